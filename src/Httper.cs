@@ -1,0 +1,112 @@
+/*
+ * Sends GET and POST requests through one shared HttpClient and returns the response body as text.
+ * A non-success status throws through EnsureSuccessStatusCode. Curl also copies the caller's
+ * headers onto the shared client's default headers, so they stay in effect for every later
+ * request, including those from GetAsync and PostAsync. testchat decrypts a stored key into a
+ * bearer header, then uses Curl to list models and to post one chat request.
+ */
+using System.Net.Http;
+using System.Text;
+using Newtonsoft.Json;
+
+namespace SylaTra
+{
+	internal class Httper
+	{
+		/// <summary>
+		/// Shared by the static methods and every instance, so default headers set here affect all
+		/// of them.
+		/// </summary>
+		static readonly HttpClient client = new HttpClient();
+
+		internal static async Task<string> GetAsync(string url)
+		{
+			HttpResponseMessage response = await client.GetAsync(url);
+			response.EnsureSuccessStatusCode();
+			string body = await response.Content.ReadAsStringAsync();
+			return body;
+		}
+
+
+		internal static async Task<string> PostAsync(string url, string json)
+		{
+			HttpContent content = new StringContent(json, Encoding.UTF8, "application/json");
+			HttpResponseMessage response = await client.PostAsync(url, content);
+			response.EnsureSuccessStatusCode();
+			string body = await response.Content.ReadAsStringAsync();
+			return body;
+		}
+
+		/// <summary>
+		/// When post is false, json is ignored and a GET is sent.
+		/// </summary>
+		internal async Task<string> Curl<T>(string url, string json, Dictionary<string, string> headers, bool post = true)
+		{
+			HttpContent content = null;
+
+			foreach (var h in headers)
+			{
+				// Removing before adding replaces an existing value instead of adding a second
+				// value under the same name.
+				client.DefaultRequestHeaders.Remove(h.Key);
+				client.DefaultRequestHeaders.Add(h.Key, h.Value);
+			}
+
+			if (post)
+			{
+				// A null or empty json sends the POST with no body.
+				if (!string.IsNullOrEmpty(json))
+				{
+					content = new StringContent(json, Encoding.UTF8, "application/json");
+				}
+				var response1 = await client.PostAsync(url, content);
+				response1.EnsureSuccessStatusCode();
+				string body1 = await response1.Content.ReadAsStringAsync();
+				return body1;
+			}
+
+			var response = await client.GetAsync(url);
+			response.EnsureSuccessStatusCode();
+			string body = await response.Content.ReadAsStringAsync();
+			return body;
+		}
+
+		internal void test()
+		{
+			testjan();
+		}
+
+		internal async void testjan()
+		{
+		}
+
+		internal async void testchat()
+		{
+			Httper helper = new Httper();
+
+
+			Codec codec = new Codec("myezinbox" + ".apikey");
+			string apikey = Reggy.GetStringValue("apikey");
+			string orig = codec.Decrypt(apikey);
+			Dictionary<string, string> headers = new Dictionary<string, string>() { { "Authorization", "Bearer " + orig } };
+
+			//1// Get info about GPT models - you will need a token to access
+			string getit = "https://api.openai.com/v1/models";
+			string json = await helper.Curl<object>(getit, null, headers, false);
+			var models = JsonConvert.DeserializeObject<ChatGPTModels>(json);
+			// Created is treated as Unix time, and reading Data[0] needs at least one model entry.
+			DateTime datum1 = Util.unix2DateTime(models.Data[0].Created);
+
+
+			//2// Access API
+
+			var x = new { model = "gpt-3.5-turbo", messages = new List<object>() { new { role = "system", content = "You are a smart AI." }, new { role = "user", content = "what year was Elvis born and where" } } };
+
+			string posit = "https://api.openai.com/v1/chat/completions";
+			// Serializes to a model name plus a messages array of role/content pairs, system first
+			// and then user.
+			json = JsonConvert.SerializeObject(x);
+			string body = await helper.Curl<object>(posit, json, headers);
+		}
+	}
+}

@@ -1,0 +1,140 @@
+/*
+ * Holds one mail message as plain fields. Translate fills it from a MimeKit message: Message-Id,
+ * sender, comma-joined recipients, local date and body. In spam mode the HTML is rebuilt from
+ * extracted text instead of kept.
+ */
+using MimeKit;
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Text;
+
+namespace SylaTra
+{
+	public class PkeeMail
+	{
+		internal string to { get; set; } = string.Empty;
+		internal string received_by { get; set; } = string.Empty;
+		internal string from { get; set; } = string.Empty;
+		internal string cc { get; set; } = string.Empty;
+		internal string bcc { get; set; } = string.Empty;
+		internal string subject { get; set; } = string.Empty;
+		internal string html { get; set; } = string.Empty;
+		internal string text { get; set; } = string.Empty;
+		internal string folder { get; set; } = string.Empty;
+		internal DateTime date { get; set; } = DateTime.Now;
+		internal List<string> attachments = new List<string>();
+		internal bool highlight;
+		internal int rowid = -1;
+		internal string uid { get; set; } = string.Empty;
+		internal bool read { get; set; }
+		internal bool ai { get; set; }
+		internal bool sent { get; set; }
+
+		internal static PkeeMail Translate(string address, MimeMessage message, List<string> attaches, bool spam = false)
+		{
+			PkeeMail mendel = new PkeeMail();
+			mendel.uid = message.MessageId;
+			mendel.received_by = address;
+			mendel.attachments = attaches;
+			mendel.subject = message.Subject;
+
+			// A non-null subject gets two trailing spaces, and a null subject stays null.
+			if (mendel.subject != null)
+				mendel.subject += "  ";
+
+			foreach (InternetAddress i in message.From)
+			{
+				if (i is MailboxAddress m)
+				{
+					string ads = m.Address;
+					string fm = m.Name;
+					if (fm != null && fm.Length > 0)
+						mendel.from = fm + "<" + ads + ">";
+					else
+						mendel.from = ads;
+				}
+			}
+
+			foreach (InternetAddress i in message.To)
+			{
+				if (i is MailboxAddress m)
+				{
+					string ads = m.Address;
+
+					string to = m.Name;
+					if (mendel.to.Length > 0)
+						mendel.to += ",";
+					if (to != null && to.Length > 0)
+						mendel.to += to + "<" + ads + ">";
+					else
+						mendel.to += ads;
+				}
+			}
+
+			mendel.date = message.Date.LocalDateTime;
+
+			// text stays empty when the message has no text part.
+			if (!string.IsNullOrEmpty(message.TextBody))
+			{
+				mendel.text = HATHelper.CleanText(message.TextBody);
+			}
+
+			// In spam mode the original markup is dropped: text comes from the HTML body, and html
+			// is generated from that text.
+			if (spam)
+			{
+				mendel.text = HATHelper.Html2Text(message.HtmlBody);
+				mendel.html = Util.Text2Html(mendel.text);
+			}
+			else
+			{
+				mendel.html = message.HtmlBody;
+			}
+
+			return mendel;
+		}
+
+		private static string CleanGmail(string data)
+		{
+			if (data == null || data.Length < 1)
+				return string.Empty;
+
+			try
+			{
+				byte[] bytes = Convert.FromBase64String(data.Replace('-', '+').Replace('_', '/'));
+
+				return (new string(Encoding.ASCII.GetChars(bytes)));
+			}
+			catch (Exception)
+			{
+			}
+			return data;
+		}
+
+		/// <summary>
+		/// Tries URL-safe base64 ('-' to '+', '_' to '/') decoded as ASCII. If the input is not
+		/// valid base64, it is kept, e.g. "hi" stays "hi" while "aGk=" becomes "hi". Curly double
+		/// quotes are then turned into backticks.
+		/// </summary>
+		protected static string CleanText(string data)
+		{
+			if (data == null || data.Length < 1)
+				return string.Empty;
+
+			try
+			{
+				byte[] bytes = Convert.FromBase64String(data.Replace('-', '+').Replace('_', '/'));
+
+				data = (new string(Encoding.ASCII.GetChars(bytes)));
+			}
+			catch (Exception)
+			{
+			}
+			return data.Replace("“", "`")
+					.Replace("”", "`");
+		}
+
+		public static string _copyright = "Copyright (c) 2023 - 2025 RalriTro.com All rights reserved";
+	}
+}
