@@ -8,6 +8,7 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using System.Timers;
+using Timer = System.Timers.Timer;
 
 namespace SylaTra
 {

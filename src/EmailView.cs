@@ -10,7 +10,6 @@
  * The current PkeeMail in _pkee and the _edit flag are shared by nearly every method, and _edit
  * must be set before navigating to the editor.
  */
-using SylaTra.AIs;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.Wpf;
 using System;
@@ -20,6 +19,7 @@ using HtmlAgilityPack;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using System.Timers;
+using Timer = System.Timers.Timer;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
@@ -27,7 +27,6 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Threading;
 using static SylaTra.EmailListControl;
-using myezinbox;
 
 namespace SylaTra
 {

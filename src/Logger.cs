@@ -196,15 +196,4 @@ namespace SylaTra
             Instance.stream_.Flush();
         }
     }
-
-    /// <summary>
-    /// A plain holder whose fields start as empty strings rather than null.
-    /// </summary>
-    public class Kitty
-    {
-        internal string name = string.Empty;
-        internal string email = string.Empty;
-        internal string password = string.Empty;
-    }
-
 }

@@ -47,7 +47,7 @@ internal class SettingsExport
         
         Logger.Instance.Info("start export (get) op");
         string key;
-        var regkey = Reggy.get();
+        var regkey = Reggy.Key();
         var settings = new Settings();
 
         key = "apikey.0";
@@ -101,7 +101,7 @@ internal class SettingsExport
 
     internal static void moveregistryshitaround()
     {
-        var _Regkey = Reggy.get();
+        var _Regkey = Reggy.Key();
         if (_Regkey.GetValue("moved", null) != null) return;
 
         string key;
@@ -157,7 +157,7 @@ internal class SettingsExport
         var settingsIN = deserializer.Deserialize<Settings>(yaml);
 
         var settingsNOW= _Get();
-        var regkey = Reggy.get();
+        var regkey = Reggy.Key();
         string emailsTHISCOMPUTER = regkey.GetValue("emails", string.Empty) as string;
 
         string emails;

@@ -15,6 +15,9 @@ namespace SylaTra
         }
     }
 
+    /// <summary>
+    /// A plain holder whose fields start as empty strings rather than null.
+    /// </summary>
     public class Kitty
     {
         internal string name = string.Empty;

@@ -230,7 +230,7 @@ namespace SylaTra
       }
     }
 
-    internal int Execute(string sql, object[] parms)
+    internal int Execute(string sql, params object[] parms)
     {
       try
       {
@@ -362,7 +362,7 @@ namespace SylaTra
       return null;
 
     }
-    internal List<Hashtable> Select(string sql, object[] parms)
+    internal List<Hashtable> Select(string sql, params object[] parms)
     {
       // columnNames_ is reset on every query and filled from the first row, so it stays null when
       // the query returns no rows.
