@@ -1,0 +1,110 @@
+namespace SylaTra.Tests
+{
+    public class StoreTests : TestEnv
+    {
+        private static PkeeMail Received(string account, string messageId, string subject)
+        {
+            return new PkeeMail
+            {
+                uid = messageId,
+                received_by = account,
+                from = "Sender <sender@example.test>",
+                to = account,
+                subject = subject,
+                html = "<p>" + subject + "</p>",
+                text = subject,
+                date = DateTime.Now.AddMinutes(-5),
+            };
+        }
+
+        private static List<PkeeMail> Listed(string account, string folder)
+        {
+            return new EmailsTable().GetAllEmails(DateTime.Now.AddDays(-1), DateTime.Now, folder)
+                .Where(m => m.received_by == account).ToList();
+        }
+
+        [Fact]
+        public void ReceivedMailIsStoredOncePerIdAndListedInItsFolder()
+        {
+            const string account = "store1@example.test";
+            var table = new EmailsTable();
+
+            Assert.True(table.InsertReceivedEmail(Received(account, "<m1@example.test>", "First"), EmailsTable.Inbox));
+            Assert.False(table.InsertReceivedEmail(Received(account, "<m1@example.test>", "First again"), EmailsTable.Inbox));
+            Assert.True(table.InsertReceivedEmail(Received(account, "<m2@example.test>", "Spammy"), EmailsTable.Spam));
+
+            var inbox = Listed(account, EmailsTable.Inbox);
+            Assert.Equal("First", Assert.Single(inbox).subject);
+            Assert.False(inbox[0].read);
+            Assert.Equal("Spammy", Assert.Single(Listed(account, EmailsTable.Spam)).subject);
+        }
+
+        [Fact]
+        public void DeleteMovesToDeletedThenRemovesFromDeleted()
+        {
+            const string account = "store2@example.test";
+            var table = new EmailsTable();
+            table.InsertReceivedEmail(Received(account, "<d1@example.test>", "Doomed"), EmailsTable.Inbox);
+            var mail = Assert.Single(Listed(account, EmailsTable.Inbox));
+
+            table.Delete(mail.rowid, EmailsTable.Inbox);
+            Assert.Empty(Listed(account, EmailsTable.Inbox));
+            Assert.Equal(mail.rowid, Assert.Single(Listed(account, EmailsTable.Deleted)).rowid);
+
+            table.Delete(mail.rowid, EmailsTable.Deleted);
+            Assert.Empty(Listed(account, EmailsTable.Deleted));
+        }
+
+        [Fact]
+        public void AddressBookFindsUpdatesAndDeletesIgnoringCase()
+        {
+            var book = new AddressBookTable();
+            Assert.True(book.Insert("Ada Friend", "Ada@Example.test", null, DateTime.Now));
+
+            Assert.Equal("ada@example.test", book.GetEmail("ADA FRIEND"));
+            var id = book.GetId("ada@EXAMPLE.test");
+            Assert.NotNull(id);
+
+            Assert.True(book.Update(Convert.ToInt32(id), "Ada Lovelace", "Ada@Example.test"));
+            Assert.Equal("ada@example.test", book.GetEmail("ada lovelace"));
+            Assert.Null(book.GetEmail("Ada Friend"));
+
+            book.Delete("Ada@Example.test");
+            Assert.Null(book.GetId("ada@example.test"));
+        }
+
+        [Fact]
+        public void AccountListAddsListsAndRemoves()
+        {
+            Reggy.SaveEmails(string.Empty);
+            PassMan.Save("one@example.test", "secret-1");
+            Reggy.AddEmail("one@example.test");
+            Reggy.AddEmail("two@example.test");
+            Reggy.AddEmail("one@example.test");
+            Reggy.SetValue("two@example.test.name", "Two");
+
+            var kitties = Reggy.Kitties();
+            Assert.Equal(new[] { "one@example.test", "two@example.test" }, kitties.Select(k => k.email));
+            Assert.Equal("secret-1", kitties[0].password);
+            Assert.Equal("Two", kitties[1].name);
+
+            Reggy.RemoveEmail("One@Example.test");
+            Assert.Equal("two@example.test", Assert.Single(Reggy.Kitties()).email);
+            Assert.Null(Reggy.GetStringValue("one@example.test.password"));
+        }
+
+        [Fact]
+        public void PasswordIsStoredEncryptedPerAddress()
+        {
+            PassMan.Save("pw@example.test", "s3cret'pass");
+            string stored = Reggy.GetStringValue("pw@example.test.password");
+            Assert.False(string.IsNullOrEmpty(stored));
+            Assert.DoesNotContain("s3cret", stored);
+            Assert.Equal("s3cret'pass", PassMan.Get("pw@example.test"));
+
+            // The address is part of the key, so another account's password can't be read with it.
+            Reggy.SetValue("other@example.test.password", stored);
+            Assert.NotEqual("s3cret'pass", PassMan.Get("other@example.test"));
+        }
+    }
+}
