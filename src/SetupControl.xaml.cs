@@ -606,7 +606,7 @@ public partial class SetupControl : System.Windows.Controls.UserControl, Account
 
 	/// <summary>
 	/// Has no readiness check and reuses _chat when an earlier test created it. The result goes to
-	/// OpenAITestLabel.
+	/// JanAITestLabel.
 	/// </summary>
 	protected async void TestJanAIButtonClick(object sender, RoutedEventArgs e)
 	{
@@ -614,11 +614,11 @@ public partial class SetupControl : System.Windows.Controls.UserControl, Account
 		var systemPrompt = "You are a helpful assistant";
 		var prompt = "What year was Elvis born";
 		_chat ??= new OpenAI();
-		OpenAITestLabel.Visibility = Visibility.Visible;
-		OpenAITestLabel.Content = "One moment please...";
+		JanAITestLabel.Visibility = Visibility.Visible;
+		JanAITestLabel.Content = "One moment please...";
 		var signed = await _chat.AskQuestion(systemPrompt, prompt, false);
 		Mouse.OverrideCursor = Cursors.Arrow;
-		OpenAITestLabel.Content = signed;
+		JanAITestLabel.Content = signed;
 	}
 
 	/// <summary>
@@ -876,8 +876,8 @@ public partial class SetupControl : System.Windows.Controls.UserControl, Account
 
 	/// <summary>
 	/// An empty box deletes both the plain "apikey" and the key for the current index. Otherwise
-	/// the encrypted key is saved under the picker's raw SelectedIndex, and that index is saved as
-	/// the provider.
+	/// the encrypted key is saved under the picker's SelectedIndex (index 4 under apikey.3), and that
+	/// index is saved as the provider.
 	/// </summary>
 	internal void _apiKeyLostFocus(object sender, RoutedEventArgs e)
 	{
@@ -891,7 +891,7 @@ public partial class SetupControl : System.Windows.Controls.UserControl, Account
 		var codec = new Codec("SylaTraAI" + ".apikey");
 		var encodedkey = codec.Encrypt(_apiKey.Password);
 
-		Reggy.SetValue($"apikey.{_apiPicker.SelectedIndex}", encodedkey);
+		Reggy.SetValue($"apikey.{(_apiPicker.SelectedIndex == 4 ? 3 : _apiPicker.SelectedIndex)}", encodedkey);
 		Reggy.SetValue("apiprovider", _apiPicker.SelectedIndex);
 	}
 }

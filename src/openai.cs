@@ -147,7 +147,9 @@ internal class OpenAI
                     options.Endpoint = new Uri("http://127.0.0.1:1337/v1");
                     // The local server gets a fixed placeholder credential; nothing is decrypted.
                     ApiKeyCredential apikey_local = new ApiKeyCredential("nokey4u");
-                    _client = new global::OpenAI.Chat.ChatClient("Jan-v1-4B-Q4_K_M", apikey_local, options);
+                    // Jan serves the model typed in the settings (janaimodel); the fixed name stays for an empty one.
+                    string janmodel = Reggy.GetStringValue("janaimodel");
+                    _client = new global::OpenAI.Chat.ChatClient(string.IsNullOrEmpty(janmodel) ? "Jan-v1-4B-Q4_K_M" : janmodel, apikey_local, options);
                    
                     break;
 
