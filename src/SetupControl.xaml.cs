@@ -884,7 +884,7 @@ public partial class SetupControl : System.Windows.Controls.UserControl, Account
 		if (string.IsNullOrEmpty(_apiKey.Password))
 		{
 			Reggy.Delete($"apikey");
-			Reggy.Delete($"apikey.{_apiPicker.SelectedIndex}");
+			Reggy.Delete($"apikey.{(_apiPicker.SelectedIndex == 4 ? 3 : _apiPicker.SelectedIndex)}");
 			return;
 		}
 
