@@ -56,9 +56,8 @@ namespace SylaTra
         }
 
         /// <summary>
-        /// namekey holds the name, then the key. For an email already stored, only the name is
-        /// updated and the stored key stays. An unknown email is inserted with the given key and
-        /// local time.
+        /// namekey holds the name, then the key. For an email already stored, the name and the key
+        /// are updated. An unknown email is inserted with the given key and local time.
         /// </summary>
         internal void Update(string email, string[] namekey)
         {
@@ -69,9 +68,29 @@ namespace SylaTra
             {
                 var iid = int.Parse(id.ToString()!);
                 Update(iid, namekey[0], email);
+                this.UpdateKey(email, namekey[1]);
             }
             else
                 _ = Insert(namekey[0], email, namekey[1], DateTime.Now);
+        }
+
+        internal bool UpdateKey(string from, string key)
+        {
+            if (this.GetId(from) == null)
+            {
+                // An unknown sender is stored with an empty name.
+                return this.Insert(string.Empty, from, key, DateTime.Now);
+            }
+            // Matches email exactly, case included, and changes the row only when the key differs.
+            string sql = "Update AddressBook Set key = @p0 Where email = @p1 and key != @p0";
+            return this.Execute(sql, new object[] { key, from }) == 1;
+        }
+
+        internal object GetTheirKey(string email)
+        {
+            string sql = "Select key From AddressBook Where LOWER(email) = @p0";
+            List<Hashtable> rows = this.Select(sql, new object[] { email.ToLower() });
+            return rows.Count > 0 ? rows[0]["key"] : null;
         }
 
         internal List<Hashtable> GetAll()

@@ -17,7 +17,7 @@ namespace SylaTra {
                 if (enctext.Length == 2) {
                     email.text = enctext[0].TrimEnd();
                     string pubkey = enctext[1];
-                    Reggy.SetValue($"{EmailUtil.Raw(email.from)}.public", pubkey);
+                    new AddressBookTable().UpdateKey(EmailUtil.Raw(email.from), pubkey);
                 }
                 string decrypted = BouncyCastleECIES.Decrypt(EmailUtil.Raw(email.received_by), EmailUtil.Raw(email.from), email.text);
                 if (!string.IsNullOrEmpty(decrypted)) {
@@ -53,7 +53,7 @@ namespace SylaTra {
                 if (y > 0) {
                     string publicKey = email.html.Substring(idx, y - idx + 1).Trim();
                     if (!email.subject.ToLower().StartsWith("re:")) {
-                        Reggy.SetValue($"{EmailUtil.Raw(email.from)}.public", publicKey);
+                        new AddressBookTable().UpdateKey(EmailUtil.Raw(email.from), publicKey);
                     }
                 }
             }
@@ -125,7 +125,7 @@ namespace SylaTra {
         string myPublicKey = BouncyCastleECIES.VerifyMyKey(_pkee.from, EmailUtil.Raw(_pkee.to));
         string encryptedPk = Reggy.GetStringValue($"{_pkee.from}.private");
         string decryptedPk = PassMan.Decode(encryptedPk);
-        object objFriendPublicKey = Reggy.GetStringValue($"{EmailUtil.Raw(_pkee.to)}.public");
+        object objFriendPublicKey = new AddressBookTable().GetTheirKey(EmailUtil.Raw(_pkee.to));
         bool hasFriendKey = objFriendPublicKey != null && (objFriendPublicKey as string).Length > 10;
         if (encryp && hasFriendKey && myPublicKey != null && decryptedPk != null) {
                 string keepSubject = _pkee.subject;
