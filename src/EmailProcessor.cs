@@ -76,7 +76,6 @@ namespace SylaTra {
 
         internal static string FindFrom(int start, int keyfinderlen, string html) {
             if (start > 0) {
-                start += keyfinderlen;
                 int y = html.IndexOf("=", start);
                 int from = html.IndexOf(";", y);
                 string from_ = null;

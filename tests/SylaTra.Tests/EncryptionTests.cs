@@ -71,6 +71,12 @@ namespace SylaTra.Tests
             string key = BouncyCastleECIES.VerifyMyKey(a, b);
             Assert.EndsWith($"{Footer}. My Pub Key:{key};{a};", sent.html);
             Assert.StartsWith("<p>See you at noon.</p>", sent.html);
+            // B receives it: YouGotMail cuts the key at the first '=' after the marker and logs
+            // the sender that FindFrom reads behind it.
+            string marker = $"{Footer}. My Pub Key:";
+            int idx = sent.html.IndexOf(marker) + marker.Length;
+            Assert.Equal(key, sent.html.Substring(idx, sent.html.IndexOf("=", idx) - idx + 1));
+            Assert.Equal(a, EmailProcessor.FindFrom(idx, marker.Length, sent.html));
         }
 
         [Fact]
