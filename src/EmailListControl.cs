@@ -121,9 +121,30 @@ namespace SylaTra
             {
                 AddEmail2List(emaillist[i], false, false, mailbox);
             }
+            Switch2Address(MainWindow._address);
             MainWindow.Instance.InitFonts();
             OptimizeSizes();
             OptimizeSizesSoon();
+        }
+
+        /// <summary>
+        /// Shows only the views of the current folder received by, or sent from, that account;
+        /// "-All-" shows every view of the folder. Others are hidden like the filter hides them.
+        /// </summary>
+        internal void Switch2Address(string addr)
+        {
+            foreach (UIElement child in _emailStack.Children)
+            {
+                if (child.GetType() != typeof(EmailView))
+                {
+                    continue;
+                }
+                EmailView ec = (EmailView)child;
+                bool result = ec._pkee.folder.Equals(MainWindow._mailbox)
+                    && (addr.Equals("-All-") || ec._pkee.received_by.Equals(addr) || EmailUtil.Strip(ec._pkee.from).Equals(addr));
+                ec.Visibility = result ? Visibility.Visible : Visibility.Hidden;
+            }
+            OptimizeSizes();
         }
 
         internal void LoadEmailsFromDbAtStartup(List<Kitty> accounts, DateTime? dt = null)

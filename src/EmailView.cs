@@ -82,6 +82,11 @@ namespace SylaTra
         /// scroll the row to the top.
         /// </summary>
         private bool _created;
+        /// <summary>
+        /// Set by MaybeExtractTextMaybeInvokeAI for a message with no text; the next read-only
+        /// page load saves the body text through ExtractAndSaveText, which then checks the AI.
+        /// </summary>
+        private bool _extracting = false;
         private Timer _flashtimer = new Timer(500);
         /// <summary>
         /// Holds the subject tooltip while the row is expanded, because expanding clears it and
@@ -886,6 +891,24 @@ namespace SylaTra
         }
 
         /// <summary>
+        /// Messages with no text yet are first rendered so text can be extracted, and the AI check
+        /// happens after extraction. Messages that already have text go straight to the AI check.
+        /// </summary>
+        internal void MaybeExtractTextMaybeInvokeAI()
+        {
+            if (string.IsNullOrEmpty(_pkee.html) && string.IsNullOrEmpty(_pkee.text))
+            {
+                new EmailsTable().LoadHtmlAndText(_pkee);
+            }
+            if (string.IsNullOrEmpty(_pkee.text))
+            {
+                _extracting = true;
+                return;
+            }
+            _PossiblyInvokeAI();
+        }
+
+        /// <summary>
         /// Loads the body if it hasn't been loaded, then hands the message to _PossiblyInvokeAI
         /// only when it has text.
         /// </summary>
@@ -1336,7 +1359,14 @@ namespace SylaTra
                         _edit = false;
                     }
                     else if (_emailTop.BookButton.ToolTip.ToString().IndexOf("Close") > -1)
+                    {
                         this._SizeAndScrollReadOnlyBrowser();
+                        if (_extracting)
+                        {
+                            _extracting = false;
+                            ExtractAndSaveText();
+                        }
+                    }
                 };
             }
             Logger.Instance.Debug("injectcssforscrolling not called anymore...");
