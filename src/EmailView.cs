@@ -891,7 +891,7 @@ namespace SylaTra
         }
 
         /// <summary>
-        /// Messages with no text yet are first rendered so text can be extracted, and the AI check
+        /// Messages with no text yet get it extracted when the row is first opened, and the AI check
         /// happens after extraction. Messages that already have text go straight to the AI check.
         /// </summary>
         internal void MaybeExtractTextMaybeInvokeAI()
