@@ -1,3 +1,5 @@
+using System.Runtime.CompilerServices;
+
 // The tests share process-wide state (the settings folder, the registry stand-in, Logger, and
 // EmailsTable's once-per-process table set-up), so they run one at a time.
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -5,20 +7,20 @@
 namespace SylaTra.Tests
 {
     /// <summary>
-    /// Points the program's settings and database folder at a fresh folder for this test run:
-    /// Util.MyFolder() lies under the application-data folder, which on Linux follows
-    /// XDG_CONFIG_HOME. Tests keep apart by using their own account addresses.
+    /// Points the program's settings and database folder at a fresh folder for this test run,
+    /// before any test touches it: Util.MyFolder() lies under the application-data folder, which
+    /// on Linux follows XDG_CONFIG_HOME. Tests keep apart by using their own account addresses.
     /// </summary>
     public abstract class TestEnv : IDisposable
     {
-        protected static readonly string Folder = MakeFolder();
+        protected static string Folder { get; private set; }
 
-        private static string MakeFolder()
+        [ModuleInitializer]
+        internal static void MakeFolder()
         {
-            string folder = Path.Combine(Path.GetTempPath(), "sylatra-tests", Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(folder);
-            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", folder);
-            return folder;
+            Folder = Path.Combine(Path.GetTempPath(), "sylatra-tests", Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(Folder);
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Folder);
         }
 
         public virtual void Dispose()
