@@ -80,7 +80,7 @@ internal class SettingsExport
         {
             Logger.Instance.Info("export (get) " + email);
             key = $"{email}.encryp";
-            string value = regkey.GetValue(key) == null ? "0" : "1";
+            string value = Reggy.GetBoolValue(key, true) ? "1" : "0";
             settings.Key2Value.Add(key, value);
             key = $"{email}.private";
             Save(key, regkey, settings.Key2Value);
