@@ -125,6 +125,7 @@ namespace SylaTra
         internal bool InsertReceivedEmail(PkeeMail pk, string folder)
         {
             var date = Util.date2Unix(pk.date);
+            pk.uid += "." + pk.received_by;
             var sql = "Select rowid From Emails Where (uid = @p0)";
             var rows = Select(sql, pk.uid);
             if (rows.Count > 0)
@@ -145,7 +146,10 @@ namespace SylaTra
           + "Values            (@p0,   @p1,     @p2,           @p3,   @p4,  @p5,  @p6,    @p7,        @p8,    @p9,      @p10,   @p11)";
                 // Received mail is stored unread, and ai and highlight keep their column defaults
                 // of 0.
-                return Execute(sql, pk.uid, pk.to, pk.received_by, pk.from, pk.cc, 0, date, pk.subject, pk.html, pk.text, folder, attz) == 1;
+                if (Execute(sql, pk.uid, pk.to, pk.received_by, pk.from, pk.cc, 0, date, pk.subject, pk.html, pk.text, folder, attz) != 1)
+                    return false;
+                pk.rowid = Util.GetInt(Select("Select rowid From Emails Where (uid = @p0)", pk.uid)[0]["rowid"], -1);
+                return true;
             }
         }
         /// <summary>

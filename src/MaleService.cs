@@ -248,8 +248,8 @@ namespace SylaTra
         /// <summary>
         /// Opens the folder read-only, so fetching leaves flags on the server unchanged.
         /// Attachments of every message found are saved even when authonly is true; that flag only
-        /// skips translation and the hand-off to the main window. The IMAP UID becomes the
-        /// message's uid, and count includes only messages handed on.
+        /// skips translation and the hand-off to the main window. The count includes only
+        /// messages handed on.
         /// </summary>
         internal static void ProcessFolder( string email, IMailFolder folder, bool authonly = false )
         {
@@ -264,7 +264,6 @@ namespace SylaTra
                 if( !authonly )
                 {
                     var pm = PkeeMail.Translate( email, m, fileNames, false );
-                    pm.uid = id.ToString();
                     MainWindow.Instance.YouGotMail( pm );
                     count++;
                 }
@@ -390,6 +389,8 @@ namespace SylaTra
                     name = Reggy.GetStringValue( addr + ".name" );
                     message.To.Add( new MailboxAddress( name, addr ) );
                 }
+                foreach( string addr in pkee.cc.Split( ',', StringSplitOptions.RemoveEmptyEntries ) )
+                    message.Cc.Add( new MailboxAddress( Reggy.GetStringValue( addr + ".name" ), addr ) );
                 message.Subject = pkee.subject;
                 var builder = new BodyBuilder();
                 builder.TextBody = pkee.text;

@@ -26,7 +26,7 @@ namespace SylaTra
 			{
 				Logger.Instance.Info("Checking for email in the background...");
 
-				MainWindow.Instance.GetMailInBackground();
+				MainWindow.Instance.Dispatcher.Invoke(MainWindow.Instance.GetMailInBackground);
 			};
 
 			timer.Start();
