@@ -10,7 +10,7 @@ namespace SylaTra.Tests
     /// The AI helpers in openai.cs through the real OpenAI client, against a small chat-completions
     /// listener on the Jan provider's address (127.0.0.1:1337), picked as SetupControl does.
     /// </summary>
-    public class AITests : TestEnv
+    public class AITests : IDisposable
     {
         private static readonly TimeSpan Timeout = TimeSpan.FromSeconds(30);
         private readonly ChatListener _jan = new ChatListener();
@@ -21,10 +21,9 @@ namespace SylaTra.Tests
             Reggy.SetValue("janaimodel", "typed-model-7b");
         }
 
-        public override void Dispose()
+        public void Dispose()
         {
             _jan.Dispose();
-            base.Dispose();
         }
 
         [Fact]

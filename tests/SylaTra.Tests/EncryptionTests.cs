@@ -5,7 +5,7 @@ namespace SylaTra.Tests
     /// sending (EmailProcessor.EncryptionHelper) and receiving (YouGotMail, whose end needs the UI
     /// list) call.
     /// </summary>
-    public class EncryptionTests : TestEnv
+    public class EncryptionTests
     {
         private const string Footer = "the free AI-powered email client";
 

@@ -8,7 +8,7 @@ namespace SylaTra.Tests
     /// <summary>
     /// The mail jobs that run on Linux, against dovecot and the SMTP listener of MailServers.
     /// </summary>
-    public class MailTests : TestEnv, IClassFixture<MailServers>
+    public class MailTests : IClassFixture<MailServers>
     {
         private readonly MailServers servers;
 

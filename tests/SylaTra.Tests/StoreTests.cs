@@ -1,6 +1,6 @@
 namespace SylaTra.Tests
 {
-    public class StoreTests : TestEnv
+    public class StoreTests
     {
         private static PkeeMail Received(string account, string messageId, string subject)
         {

@@ -11,20 +11,14 @@ namespace SylaTra.Tests
     /// before any test touches it: Util.MyFolder() lies under the application-data folder, which
     /// on Linux follows XDG_CONFIG_HOME. Tests keep apart by using their own account addresses.
     /// </summary>
-    public abstract class TestEnv : IDisposable
+    internal static class TestEnv
     {
-        protected static string Folder { get; private set; }
-
         [ModuleInitializer]
         internal static void MakeFolder()
         {
-            Folder = Path.Combine(Path.GetTempPath(), "sylatra-tests", Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(Folder);
-            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Folder);
-        }
-
-        public virtual void Dispose()
-        {
+            string folder = Path.Combine(Path.GetTempPath(), "sylatra-tests", Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", folder);
         }
     }
 }
