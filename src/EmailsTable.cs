@@ -120,7 +120,8 @@ namespace SylaTra
 
         /// <summary>
         /// Returns false without inserting when a row with this uid already exists, so downloading
-        /// the same message again adds no duplicate.
+        /// the same message again adds no duplicate. The uid is stored as "&lt;Message-Id&gt;.&lt;account&gt;",
+        /// the form DeleteMessage looks for; once stored, pk carries that uid, its rowid and folder.
         /// </summary>
         internal bool InsertReceivedEmail(PkeeMail pk, string folder)
         {
@@ -149,6 +150,7 @@ namespace SylaTra
                 if (Execute(sql, pk.uid, pk.to, pk.received_by, pk.from, pk.cc, 0, date, pk.subject, pk.html, pk.text, folder, attz) != 1)
                     return false;
                 pk.rowid = Util.GetInt(Select("Select rowid From Emails Where (uid = @p0)", pk.uid)[0]["rowid"], -1);
+                pk.folder = folder;
                 return true;
             }
         }

@@ -29,13 +29,17 @@ namespace SylaTra.Tests
             const string account = "store1@example.test";
             var table = new EmailsTable();
 
-            Assert.True(table.InsertReceivedEmail(Received(account, "<m1@example.test>", "First"), EmailsTable.Inbox));
+            var first = Received(account, "<m1@example.test>", "First");
+            Assert.True(table.InsertReceivedEmail(first, EmailsTable.Inbox));
             Assert.False(table.InsertReceivedEmail(Received(account, "<m1@example.test>", "First again"), EmailsTable.Inbox));
             Assert.True(table.InsertReceivedEmail(Received(account, "<m2@example.test>", "Spammy"), EmailsTable.Spam));
 
             var inbox = Listed(account, EmailsTable.Inbox);
             Assert.Equal("First", Assert.Single(inbox).subject);
             Assert.False(inbox[0].read);
+            // The view added on arrival is the stored row, shown in its folder, so the reload
+            // after a download (matched by rowid) doesn't add it again.
+            Assert.Equal((inbox[0].rowid, EmailsTable.Inbox, inbox[0].uid), (first.rowid, first.folder, first.uid));
             Assert.Equal("Spammy", Assert.Single(Listed(account, EmailsTable.Spam)).subject);
         }
 
