@@ -896,16 +896,8 @@ namespace SylaTra
         /// </summary>
         internal void MaybeExtractTextMaybeInvokeAI()
         {
-            if (string.IsNullOrEmpty(_pkee.html) && string.IsNullOrEmpty(_pkee.text))
-            {
-                new EmailsTable().LoadHtmlAndText(_pkee);
-            }
-            if (string.IsNullOrEmpty(_pkee.text))
-            {
-                _extracting = true;
-                return;
-            }
-            _PossiblyInvokeAI();
+            MaybeInvokeAI();
+            _extracting = string.IsNullOrEmpty(_pkee.text);
         }
 
         /// <summary>
