@@ -852,6 +852,9 @@ namespace SylaTra
             // load the content into the editor.
             _edit = true;
             if (_bowser == null) await this.SimpleCreateBowserAsync();
+            // In the compose window the editor takes the view's height minus the top bar's height.
+            if (_windowParent != null)
+                _bowser.Height = ActualHeight - _emailTop.ActualHeight;
             WV2Helper.Navigate2(_bowser, root);
 
             return;
@@ -866,8 +869,7 @@ namespace SylaTra
             int editable = 0; // 8;
             string content = _pkee != null ? _pkee.html : "<div>no edit 4u!</div>";
             content = Util.CleanHtmlStrict(content);
-            // Single quotes are escaped because the content is placed inside a single-quoted
-            // script string.
+            // Single quotes become the entity &#39;, so they can't end a quoted script string.
             content = Util.EscapeSingleQuotes(content);
 
             // In text view with stored text, the text replaces the HTML, with line breaks turned

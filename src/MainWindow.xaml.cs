@@ -81,6 +81,7 @@ public partial class MainWindow : Window
 
     public MainWindow()
     {
+        InitializeComponent();
         Logger.Instance.Info("myezinbox starting...");
         Instance = this;
         _topbarWindow.mainToolbar.SetVersion(_currentversion);
@@ -129,7 +130,6 @@ public partial class MainWindow : Window
 
     protected void WindowLoaded(object sender, RoutedEventArgs e)
     {
-        InitializeComponent();
         // The wait cursor stays on through the setup below and is reset to the arrow once the
         // version check is scheduled.
         Mouse.OverrideCursor = Cursors.Wait;

@@ -204,13 +204,14 @@ namespace SylaTra
         }
 
         /// <summary>
-        /// Escapes backslashes and single quotes for a single-quoted script string.
+        /// Turns single quotes into the entity &amp;#39;, which can't end a quoted script string
+        /// and reads as a quote in the editor; backslashes are left alone.
         /// </summary>
         internal static string EscapeSingleQuotes(string text)
         {
             if (string.IsNullOrEmpty(text))
                 return string.Empty;
-            return text.Replace("\\", "\\\\").Replace("'", "\\'");
+            return text.Replace("'", "&#39;");
         }
 
         /// <summary>

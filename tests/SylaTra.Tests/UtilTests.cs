@@ -31,6 +31,12 @@ namespace SylaTra.Tests
         }
 
         [Fact]
+        public void QuotesReachTheEditorAsWritten()
+        {
+            Assert.Equal("<p>don&#39;t C:\\temp</p>", Util.EscapeSingleQuotes("<p>don't C:\\temp</p>"));
+        }
+
+        [Fact]
         public void NumbersFromSettingsFallBackOnBadText()
         {
             Assert.Equal(993, Util.GetInt("993", 143));
