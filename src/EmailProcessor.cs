@@ -65,7 +65,9 @@ namespace SylaTra {
             }
             email.html = HATHelper.CleanHtml(Util.QuickCleanHtml(email.html));
             email.subject = HATHelper.CleanText(email.subject);
-            email.text = HATHelper.Html2Text(email.html);
+            // A mail with no HTML part keeps the text of its text part.
+            if (!string.IsNullOrEmpty(email.html))
+                email.text = HATHelper.Html2Text(email.html);
             if (new EmailsTable().InsertReceivedEmail(email, "Inbox")) {
                 // ok add it
                 EmailListControl.Instance.AddEmail2List(email, false, false, "Inbox");

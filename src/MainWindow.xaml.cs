@@ -537,9 +537,10 @@ public partial class MainWindow : Window
         Application.Current.Dispatcher.Invoke(() =>
         {
             // Loads into the list only this account's rows that are newer than the reader's
-            // lastrowid. Fonts and sizes are reapplied only when at least one row arrived.
+            // lastrowid. Fonts and sizes are reapplied when a row was loaded here or when
+            // YouGotMail already added mail to the list during this run.
             int numloaded = EmailListControl.Instance.LoadNewlyDownloadedEmails(rt.email, rt.lastrowid, "Inbox");
-            if (numloaded > 0)
+            if (numloaded > 0 || _totalread > 0)
             {
                 InitFonts();
                 OptimizeSizesAfterDelay(50); // optimize after header text is set
