@@ -397,6 +397,8 @@ public partial class SetupControl : System.Windows.Controls.UserControl, Account
 
 				 button.Visibility = Visibility.Hidden;
 				 ua.DeleteAccountButton.Visibility =  ua.DefaultSendEmail.Visibility = Visibility.Visible;
+				 ua.DeleteAccountButton.Click += DeleteAccount!;
+				 ua.DeleteAccountButton.Tag = ua;
 				 Reggy.AddEmail(email);
 				 var name = ua.usernameTextbox.Text;
 				 if (!string.IsNullOrEmpty(name) )

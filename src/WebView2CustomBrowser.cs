@@ -1,9 +1,10 @@
 /*
  * Shows a modal sign-in window with an embedded browser for the authentication library's
  * interactive flow, and returns the redirect URI that carries the result. A TaskCompletionSource
- * links the browser events to the awaited result. A successful navigation to an address that
- * starts with the redirect URI completes it and closes the window. Closing the window before that
- * cancels it.
+ * links the browser events to the awaited result. The browser is created once the window is shown.
+ * A navigation to an address that starts with the redirect URI is cancelled as it starts, since
+ * nothing serves that address; the address completes the result and the window closes. Closing
+ * the window before that cancels it.
  */
 using System;
 using System.Threading;
@@ -35,18 +36,23 @@ public class WebView2CustomBrowser : ICustomWebUi
 
         window.Content = webView;
 
-        await webView.EnsureCoreWebView2Async();
-        webView.CoreWebView2.Navigate(authorizationUri.ToString());
-
-        webView.CoreWebView2.NavigationCompleted += (sender, args) =>
+        // The WebView2 creates its browser only once it has a window handle, so it starts when
+        // the window is shown.
+        window.Loaded += async (sender, args) =>
         {
-            // The prefix test ignores case, so a redirect that adds a query string after the
-            // registered URI still matches.
-            if (args.IsSuccess && webView.Source.ToString().StartsWith(redirectUri.ToString(), StringComparison.OrdinalIgnoreCase))
+            await webView.EnsureCoreWebView2Async();
+            webView.CoreWebView2.NavigationStarting += (s, e) =>
             {
-                tcs.TrySetResult(new Uri(webView.Source.ToString()));
-                window.Close();
-            }
+                // The prefix test ignores case, so a redirect that adds a query string after the
+                // registered URI still matches.
+                if (e.Uri.StartsWith(redirectUri.ToString(), StringComparison.OrdinalIgnoreCase))
+                {
+                    e.Cancel = true;
+                    tcs.TrySetResult(new Uri(e.Uri));
+                    window.Close();
+                }
+            };
+            webView.CoreWebView2.Navigate(authorizationUri.ToString());
         };
 
         window.Closed += (sender, args) =>
