@@ -809,7 +809,7 @@ public partial class SetupControl : System.Windows.Controls.UserControl, Account
 			}
 		}
 	
-		Reggy.SetValue("apiprovider", i);
+		Reggy.SetValue("apiprovider", _apiPicker.SelectedIndex);
 		AISelectionNotice.Visibility = Visibility.Visible;
 		AISelectionChanged(i);
 	}
@@ -883,17 +883,18 @@ public partial class SetupControl : System.Windows.Controls.UserControl, Account
 	/// </summary>
 	internal void _apiKeyLostFocus(object sender, RoutedEventArgs e)
 	{
+		var i = _apiPicker.SelectedIndex;
 		if (string.IsNullOrEmpty(_apiKey.Password))
 		{
 			Reggy.Delete($"apikey");
-			Reggy.Delete($"apikey.{(_apiPicker.SelectedIndex == 4 ? 3 : _apiPicker.SelectedIndex)}");
+			Reggy.Delete($"apikey.{(i == 4 ? 3 : i)}");
 			return;
 		}
 
 		var codec = new Codec("SylaTraAI" + ".apikey");
 		var encodedkey = codec.Encrypt(_apiKey.Password);
 
-		Reggy.SetValue($"apikey.{(_apiPicker.SelectedIndex == 4 ? 3 : _apiPicker.SelectedIndex)}", encodedkey);
+		Reggy.SetValue($"apikey.{(i == 4 ? 3 : i)}", encodedkey);
 		Reggy.SetValue("apiprovider", _apiPicker.SelectedIndex);
 	}
 }
