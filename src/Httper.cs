@@ -1,8 +1,7 @@
 /*
  * Sends GET and POST requests through one shared HttpClient and returns the response body as text.
- * A non-success status throws through EnsureSuccessStatusCode. Curl also copies the caller's
- * headers onto the shared client's default headers, so they stay in effect for every later
- * request, including those from GetAsync and PostAsync. testchat decrypts a stored key into a
+ * A non-success status throws through EnsureSuccessStatusCode. Curl puts the caller's headers
+ * on its own request only, so no later request sends them. testchat decrypts a stored key into a
  * bearer header, then uses Curl to list models and to post one chat request.
  */
 using System.Net.Http;
@@ -14,8 +13,7 @@ namespace SylaTra
 	internal class Httper
 	{
 		/// <summary>
-		/// Shared by the static methods and every instance, so default headers set here affect all
-		/// of them.
+		/// Shared by the static methods and every instance; headers go on each request, not here.
 		/// </summary>
 		static readonly HttpClient client = new HttpClient();
 
@@ -43,13 +41,11 @@ namespace SylaTra
 		internal async Task<string> Curl<T>(string url, string json, Dictionary<string, string> headers, bool post = true)
 		{
 			HttpContent content = null;
+			var request = new HttpRequestMessage(post ? HttpMethod.Post : HttpMethod.Get, url);
 
 			foreach (var h in headers)
 			{
-				// Removing before adding replaces an existing value instead of adding a second
-				// value under the same name.
-				client.DefaultRequestHeaders.Remove(h.Key);
-				client.DefaultRequestHeaders.Add(h.Key, h.Value);
+				request.Headers.Add(h.Key, h.Value);
 			}
 
 			if (post)
@@ -59,13 +55,14 @@ namespace SylaTra
 				{
 					content = new StringContent(json, Encoding.UTF8, "application/json");
 				}
-				var response1 = await client.PostAsync(url, content);
+				request.Content = content;
+				var response1 = await client.SendAsync(request);
 				response1.EnsureSuccessStatusCode();
 				string body1 = await response1.Content.ReadAsStringAsync();
 				return body1;
 			}
 
-			var response = await client.GetAsync(url);
+			var response = await client.SendAsync(request);
 			response.EnsureSuccessStatusCode();
 			string body = await response.Content.ReadAsStringAsync();
 			return body;

@@ -8,7 +8,8 @@ namespace SylaTra.Tests
 {
     /// <summary>
     /// The AI helpers in openai.cs through the real OpenAI client, against a small chat-completions
-    /// listener on the Jan provider's address (127.0.0.1:1337), picked as SetupControl does.
+    /// listener on the Jan provider's address (127.0.0.1:1337), picked as SetupControl does; and
+    /// Httper's requests against the same listener.
     /// </summary>
     public class AITests : IDisposable
     {
@@ -65,9 +66,24 @@ namespace SylaTra.Tests
             await Assert.ThrowsAsync<ClientResultException>(() => new OpenAI().FixCrappyEmail("a draft", OpenAI.grammerly).WaitAsync(Timeout));
         }
 
+        [Fact]
+        public async Task CurlHeadersGoWithItsOwnRequestOnly()
+        {
+            string url = "http://127.0.0.1:1337/v1/chat/completions";
+            string json = "{\"model\":\"m\",\"messages\":[{\"role\":\"user\",\"content\":\"hi\"}]}";
+            var headers = new Dictionary<string, string> { { "Authorization", "Bearer sk-test" } };
+
+            await new Httper().Curl<object>(url, json, headers).WaitAsync(Timeout);
+            Assert.Equal("Bearer sk-test", _jan.Authorization);
+
+            await Httper.PostAsync(url, json).WaitAsync(Timeout);
+            Assert.Null(_jan.Authorization);
+        }
+
         /// <summary>
         /// Answers POST /v1/chat/completions with a chat.completion whose content is the last user
-        /// message inside a fenced, wrapped html reply; with Refuse set it answers 401.
+        /// message inside a fenced, wrapped html reply; with Refuse set it answers 401. It keeps the
+        /// model and the Authorization header of the last request.
         /// </summary>
         private sealed class ChatListener : IDisposable
         {
@@ -75,6 +91,7 @@ namespace SylaTra.Tests
             private readonly Task _loop;
             internal volatile bool Refuse;
             internal string Model;
+            internal string Authorization;
 
             internal ChatListener()
             {
@@ -97,6 +114,7 @@ namespace SylaTra.Tests
                         continue;
                     }
                     var request = JsonNode.Parse(ctx.Request.InputStream)!;
+                    Authorization = ctx.Request.Headers["Authorization"];
                     string body;
                     if (Refuse)
                     {
