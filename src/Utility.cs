@@ -648,7 +648,7 @@ namespace SylaTra
 
             if (thing.GetType() == typeof(Int64))
             {
-                return (int)(Int64)thing;
+                return (Int64)thing;
             }
 
             if (thing.GetType() == typeof(Int32))
@@ -694,7 +694,7 @@ namespace SylaTra
 
             if (thing.GetType() == typeof(Int64))
             {
-                return (int)(Int64)thing;
+                return (Int64)thing;
             }
 
             if (thing.GetType() == typeof(Int32))

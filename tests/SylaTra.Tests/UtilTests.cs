@@ -45,6 +45,8 @@ namespace SylaTra.Tests
             Assert.Equal(143, Util.GetInt(DBNull.Value, 143));
             Assert.Equal(7, Util.GetInt(7L, 0));
             Assert.Equal(1700000000L, Util.GetLong("1700000000"));
+            Assert.Equal(5000000000d, Utility.GetDouble(5000000000L));
+            Assert.Equal(5000000000f, Utility.GetFloat(5000000000L));
         }
     }
 }
