@@ -69,7 +69,7 @@ namespace SylaTra
             {
                 Logger.Instance.Info("export (get) " + email);
                 keyName = email + ".encryp";
-                string boolInAString = regkey.GetValue(keyName) == null ? "0" : "1";
+                string boolInAString = Reggy.GetBoolValue(keyName, true) ? "1" : "0";
                 settings.Key2Value.Add(keyName, boolInAString);
 
                 keyName = email + ".private";

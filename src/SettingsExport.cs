@@ -271,7 +271,7 @@ internal class SettingsExport
 
         string[] array = incoming.Split(',');
         foreach (string i in array)
-            if (existing.IndexOf(i) <= -1)
+            if (Array.IndexOf(existing.Split(','), i) <= -1)
                 existing = existing + "," + i;
 
         return existing;
