@@ -94,7 +94,7 @@ namespace SylaTra
                 },
                 Stream = false,
                 MaxTokens = maxTokens,
-                Stop = new List<string> { "hello" },
+                Stop = null,
                 FrequencyPenalty = 0.0f,
                 PresencePenalty = 0.0f,
                 Temperature = 0.0f,
