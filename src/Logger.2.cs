@@ -98,20 +98,24 @@ namespace SylaTra {
     }
 
     internal static string Path() {
-      if (Instance.fStream == null) {
-        Instance.Innit();
+      lock (Instance) {
+        if (Instance.fStream == null) {
+          Instance.Innit();
+        }
+        Flush();
+        return Instance.fFilePath;
       }
-      Flush();
-      return Instance.fFilePath;
     }
 
     internal void ViewLog() {
       try {
-        if (fStream == null) {
+        lock (this) {
+          if (fStream == null) {
+            Innit();
+          }
+          Close();        
           Innit();
         }
-        Close();        
-        Innit();
       } catch (Exception ex) {
       }
     }

@@ -88,28 +88,34 @@ namespace SylaTra
 
         internal static string Path()
         {
-            if (Instance.stream_ == null)
-                Instance.Init();
-            // Flushing first makes every buffered line visible to whatever opens the returned
-            // file.
-            Flush();
-            return Instance.logName_;
+            lock (Instance)
+            {
+                if (Instance.stream_ == null)
+                    Instance.Init();
+                // Flushing first makes every buffered line visible to whatever opens the returned
+                // file.
+                Flush();
+                return Instance.logName_;
+            }
         }
 
         internal void ViewLog()
         {
             try
             {
-                if (stream_ == null)
+                lock (this)
                 {
+                    if (stream_ == null)
+                    {
+                        Init();
+                    }
+
+                    // Closing and reopening flushes all output, chooses the weekday file again and
+                    // clears the next day's file.
+                    Close();
+
                     Init();
                 }
-
-                // Closing and reopening flushes all output, chooses the weekday file again and
-                // clears the next day's file.
-                Close();
-
-                Init();
             }
             catch (Exception)
             {
