@@ -23,6 +23,11 @@ namespace SylaTra;
 class OpenAI
 {
     ChatClient _client;
+    /// <summary>
+    /// Cleared by the first AskQuestion call, so the built-in product description is prepended only
+    /// to the first question asked on this instance.
+    /// </summary>
+    bool first = true;
     string MODEL = "o4-mini";
 
     internal OpenAI()
@@ -207,7 +212,7 @@ Do not create a full HTML document because that would cause problems.
     internal async Task<string> AskQuestion(string prompt, string question, bool? sylatraai)
     {
         // sylatra ai 
-        if (sylatraai.HasValue && sylatraai.Value)
+        if (sylatraai.HasValue && sylatraai.Value && first)
         {
             // A null prompt becomes PROMPT plus two newlines here, which is long enough to pass
             // the length check that follows.
@@ -215,9 +220,13 @@ Do not create a full HTML document because that would cause problems.
         }
 
         // Prompts shorter than 10 characters, including null, are swapped for a default brevity
-        // instruction.
+        // instruction. On later questions this also drops the product description.
         if (prompt == null || prompt.Length < 10)
             prompt = "I am an intelligent adult with lots of live experience. Make your answer brief and to the point, and do not include disclaimers.";
+
+        // Set regardless of whether the product description was actually added, so a first
+        // question asked with sylatraai false or null means it is never sent.
+        first = false;
 
         List<ChatMessage> messages = new List<ChatMessage> { new UserChatMessage(prompt + " Question follows: " + question) };
 

@@ -25,9 +25,9 @@ namespace SylaTra
             {
                 Kitty = Username();
             }
-            // CreateSubKey creates each missing level of the path, so the first call on a new
-            // machine builds the path rather than failing; only the last key is opened.
-            return Registry.CurrentUser.CreateSubKey("Software\\SylaTraAI\\" + Kitty);
+            // CreateSubKey opens each level, creating it if missing, so the first call on a new
+            // machine builds the path rather than failing.
+            return Registry.CurrentUser.CreateSubKey("Software").CreateSubKey("SylaTraAI").CreateSubKey(Kitty);
         }
 
         /// <summary>

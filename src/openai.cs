@@ -39,6 +39,11 @@ internal class OpenAI
         /// Read only by provider 0; the other providers pass their own model names.
         /// </summary>
         private string? _model = "gpt-5-mini";
+        /// <summary>
+        /// Set after the first AskQuestion call of any kind, so SylaTraAIPrompt is prepended at
+        /// most once per instance.
+        /// </summary>
+        private bool alreadyprompted = false;
 
         /// <summary>
         /// Product help text prepended to a question when AskQuestion is asked to answer about the
@@ -248,21 +253,28 @@ internal class OpenAI
         internal async Task<string> AskQuestion(string prompt, string question, bool? sylatraai)
         {
 
-            // A null flag counts as false. Each call sends one message with no history, so every
-            // help question carries the help text.
+            // A null flag counts as false.
             if (sylatraai != null && (bool)sylatraai)
             {
-                prompt = SylaTraAIPrompt + "\n\n" + prompt;
+                if (!alreadyprompted)
+                {
+                    prompt = SylaTraAIPrompt + "\n\n" + prompt;
+                }
             }
 
-            // Runs after the prepend, so on a help question an empty prompt becomes the long help
-            // text and skips this default.
+            // Runs after the prepend, so on the first help question an empty prompt becomes the
+            // long help text and skips this default; on later calls the same empty prompt (length
+            // 0, under 10) gets the brief-answer default instead.
             if (prompt == null || prompt.Length < 10)
             {
                 prompt = "I am an intelligent adult with lots of live experience. Make your answer brief and to the point, and do not include disclaimers.";
             }
 
 
+
+            // Set even when sylatraai is false, so a plain question first means help text is
+            // never prepended later.
+            alreadyprompted = true;
 
             var messages = new List<global::OpenAI.Chat.ChatMessage>
             {
