@@ -381,7 +381,7 @@ internal class OpenAI
                 },
                 Stream = false,
                 MaxTokens = maxTokens,
-                Stop = new List<string> { "hello" },
+                Stop = null,
                 FrequencyPenalty = 0f,
                 PresencePenalty = 0f,
                 Temperature = 0f,
