@@ -481,6 +481,8 @@ namespace SylaTra
 
                     button.Visibility = Visibility.Collapsed;
                     ua.DeleteAccountButton.Visibility = ua.DefaultSendEmail.Visibility = Visibility.Visible;
+                    ua.DeleteAccountButton.Click += this.DeleteAccount;
+                    ua.DeleteAccountButton.Tag = ua;
                     // The address is recorded and the password saved only after validation
                     // succeeds. A failed attempt stores nothing.
                     Reggy.AddEmail(email);

@@ -10,8 +10,8 @@ public class WebView2CustomBrowser : ICustomWebUi
 {
     /// <summary>
     /// Shows a modal sign-in window. It completes with the full address, query included, of the
-    /// first successful navigation whose address starts with redirectUri. Closing the window
-    /// earlier cancels the task.
+    /// first navigation whose address starts with redirectUri; that navigation is cancelled as it
+    /// starts, since nothing serves the address. Closing the window earlier cancels the task.
     /// </summary>
     public async Task<Uri> AcquireAuthorizationCodeAsync(Uri authorizationUri, Uri redirectUri, CancellationToken cancellationToken)
     {
@@ -29,16 +29,21 @@ public class WebView2CustomBrowser : ICustomWebUi
             VerticalAlignment = VerticalAlignment.Stretch
         };
         window.Content = webView;
-        // The browser core must be ready before Navigate can be called.
-        await webView.EnsureCoreWebView2Async(null, null);
-        webView.CoreWebView2.Navigate(authorizationUri.ToString());
-        webView.CoreWebView2.NavigationCompleted += (sender, args) =>
+        // The browser core must be ready before Navigate can be called, and it starts only once
+        // the window has a handle, so it is set up when the window is shown.
+        window.Loaded += async (sender, args) =>
         {
-            if (args.IsSuccess && webView.Source.ToString().StartsWith(redirectUri.ToString(), StringComparison.OrdinalIgnoreCase))
+            await webView.EnsureCoreWebView2Async(null, null);
+            webView.CoreWebView2.NavigationStarting += (s, e) =>
             {
-                tcs.TrySetResult(new Uri(webView.Source.ToString()));
-                window.Close();
-            }
+                if (e.Uri.StartsWith(redirectUri.ToString(), StringComparison.OrdinalIgnoreCase))
+                {
+                    e.Cancel = true;
+                    tcs.TrySetResult(new Uri(e.Uri));
+                    window.Close();
+                }
+            };
+            webView.CoreWebView2.Navigate(authorizationUri.ToString());
         };
         // A close caused by a successful redirect finds the task already completed, so the result
         // stands and no cancel is set.
