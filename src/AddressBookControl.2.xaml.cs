@@ -137,8 +137,8 @@ namespace SylaTra
                     // blank name or email are skipped and stay unsaved.
                     if (c.id < 0 && !string.IsNullOrEmpty(c.name) && !string.IsNullOrEmpty(c.email))
                     {
-                        // After inserting, the id is read back by email so the next save updates
-                        // this row instead of inserting it again.
+                        // After inserting, the id of the newest row with this email is read back so
+                        // the next save updates this row instead of inserting it again.
                         if (ut.Insert(c.name, c.email, "", DateTime.UtcNow))
                             c.id = Util.GetInt(ut.GetId(c.email), 0);
                     }
@@ -163,8 +163,9 @@ namespace SylaTra
                 foreach (var cc in e.OldItems)
                 {
                     Contact cca = cc as Contact;
-                    // Deletes every stored row with exactly this email, not only the removed row.
-                    db.Delete(cca.email);
+                    // Deletes only the removed row; a row never saved has nothing stored.
+                    if (cca.id >= 0)
+                        db.Delete(cca.id);
                 }
             }
         }

@@ -1,8 +1,8 @@
 /*
  * Shows the address book as an editable grid of Contact objects loaded from the address book
  * table, and writes changes back. Saving runs in bulk when the control loses focus: new rows are
- * inserted and get their rowid back, and existing rows are updated. Removing a row deletes the
- * stored entries for its email at once, through the collection's change event. The static Instance
+ * inserted and get their rowid back, and existing rows are updated. Removing a row deletes its
+ * stored entry at once, through the collection's change event. The static Instance
  * gives other code the live control, for example to reload the grid.
  */
 using System;
@@ -113,8 +113,8 @@ namespace SylaTra
                 {
                     var c = (Contact)en.Current;
                     // New rows are stored with an empty key and the current UTC time. The rowid is
-                    // then looked up by email, ignoring case, so later saves update the row
-                    // instead of inserting it again.
+                    // then looked up by email, ignoring case, as the newest row with it, so later
+                    // saves update the row instead of inserting it again.
                     if (c.id < 0)
                     {
                         // A row missing its name or email is skipped and stays unsaved until both
@@ -148,14 +148,14 @@ namespace SylaTra
         protected void TableChanged(object? sender, NotifyCollectionChangedEventArgs e)
         {
             var table = new AddressBookTable();
-            // Only removals reach the database here; additions and edits wait for _save. Delete
-            // matches the email exactly, so every stored entry with that email is removed, not
-            // just this row.
+            // Only removals reach the database here; additions and edits wait for _save. Only
+            // the removed row is deleted, by its rowid; a row never saved has nothing stored.
             if (e.Action == NotifyCollectionChangedAction.Remove)
             {
                 foreach (Contact c in e.OldItems!)
                 {
-                    table.Delete(c.email!);
+                    if (c.id >= 0)
+                        table.Delete(c.id);
                 }
             }
         }

@@ -33,9 +33,9 @@ namespace SylaTra
 
         internal object GetId(string email)
         {
-            // Case-insensitive match. Returns the first matching rowid, or null when there is
+            // Case-insensitive match. Returns the newest matching rowid, or null when there is
             // none.
-            string sql = "Select rowid From AddressBook Where LOWER(email) = @p0";
+            string sql = "Select rowid From AddressBook Where LOWER(email) = @p0 order by rowid desc";
             List<Hashtable> rows = this.Select(sql, new object[] { email.ToLower() });
             return rows.Count > 0 ? rows[0]["rowid"] : null;
         }
@@ -105,6 +105,12 @@ namespace SylaTra
             // Exact match. Removes all rows holding this email.
             string sql = "Delete From AddressBook Where email = @p0";
             this.Execute(sql, new object[] { email });
+        }
+
+        internal void Delete(int id)
+        {
+            string sql = "Delete From AddressBook Where rowid = @p0";
+            this.Execute(sql, new object[] { id });
         }
     }
 

@@ -34,7 +34,7 @@ namespace SylaTra
 
         internal object GetId(string email)
         {
-            var sql = "Select rowid From AddressBook Where LOWER(email) = @p0";
+            var sql = "Select rowid From AddressBook Where LOWER(email) = @p0 order by rowid desc";
             var rows = Select(sql, email.ToLower());
             return rows.Count > 0 ? rows[0]["rowid"] : null;
         }
@@ -106,6 +106,12 @@ namespace SylaTra
                 return;
             var sql = "Delete From AddressBook Where email = @p0";
             Execute(sql, email);
+        }
+
+        internal void Delete(int id)
+        {
+            var sql = "Delete From AddressBook Where rowid = @p0";
+            Execute(sql, id);
         }
 
     }

@@ -73,6 +73,13 @@ namespace SylaTra.Tests
             Assert.Equal("ada@example.test", book.GetEmail("ada lovelace"));
             Assert.Null(book.GetEmail("Ada Friend"));
 
+            // A new contact with an email already stored gets its own row's id, so editing it
+            // leaves the older contact alone.
+            Assert.True(book.Insert("Ada Twin", "Ada@Example.test", "", DateTime.UtcNow));
+            Assert.True(book.Update(Convert.ToInt32(book.GetId("ada@example.test")), "Ada Two", "Ada@Example.test"));
+            Assert.Equal("ada@example.test", book.GetEmail("ada lovelace"));
+            Assert.Equal("ada@example.test", book.GetEmail("ada two"));
+
             book.Delete("Ada@Example.test");
             Assert.Null(book.GetId("ada@example.test"));
         }
