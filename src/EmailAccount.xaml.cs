@@ -28,11 +28,13 @@ namespace SylaTra
 
 		protected void UserControlLoaded(object sender, RoutedEventArgs e)
 		{
+			AuthorizeButton.Click -= ActionButtonClick;
 			AuthorizeButton.Click += ActionButtonClick;
+			AdvancedButton.Click -= AdvancedButtonClick;
 			AdvancedButton.Click += AdvancedButtonClick;
 
 			// Runs on every Loaded, which can fire again after the control is reparented. Each run
-			// adds the handlers once more.
+			// removes the handlers before adding them, so each is attached once.
 			usernameTextbox.Text = kitty.name;
 			addressTextbox.Text = kitty.email;
 
@@ -50,13 +52,16 @@ namespace SylaTra
 				}
 			}
 
+			DefaultSendEmail.Click -= DefaultSendEmailClick;
 			DefaultSendEmail.Click += DefaultSendEmailClick;
 
 			// Encryption is stored per address under "<address>.encryp" and is on when no value is
 			// stored. Handlers are attached after the initial value is set, so loading writes
 			// nothing back.
 			EncryptionCheckbox.IsChecked = Reggy.GetBoolValue(addressTextbox.Text + ".encryp", true);
+			EncryptionCheckbox.Checked -= EncryptionChecked;
 			EncryptionCheckbox.Checked += EncryptionChecked;
+			EncryptionCheckbox.Unchecked -= EncryptionUnchecked;
 			EncryptionCheckbox.Unchecked += EncryptionUnchecked;
 
 			double fs = Reggy.GetDoubleValue("fontsize");
@@ -67,6 +72,7 @@ namespace SylaTra
 				this.FontSize = fs;
 			}
 
+			addressTextbox.TextChanged -= addressTextboxTextChanged;
 			addressTextbox.TextChanged += addressTextboxTextChanged;
 		}
 

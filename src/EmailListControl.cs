@@ -119,7 +119,7 @@ namespace SylaTra
             List<PkeeMail> emaillist = new EmailsTable().GetAllEmails(from, filtercontrol._dbTo.SelectedDate, mailbox);
             for (int i = 0; i < emaillist.Count; i++)
             {
-                AddEmail2List(emaillist[i], false, false, mailbox);
+                AddEmail2List(emaillist[i], true, false, mailbox);
             }
             Switch2Address(MainWindow._address);
             MainWindow.Instance.InitFonts();
@@ -636,8 +636,8 @@ namespace SylaTra
             long oldtou = Util.date2Unix(oldTo.Value);
             long newtou = Util.date2Unix(newTo.Value);
             // When the new range lies inside the old one, the views already loaded are enough, so
-            // the ones outside the range are only hidden. Any wider range reloads from the
-            // database. The Value calls require all four dates to be set.
+            // the ones outside the range are only hidden. Any wider range reloads the shown folder
+            // from the database. The Value calls require all four dates to be set.
             if(newfromu >= oldfromu && newtou <= oldtou)
             {
                 foreach (UIElement child in _emailStack.Children)
@@ -665,8 +665,7 @@ namespace SylaTra
                         _emailStack.Children.Remove(child);
                     }
                 }
-                List<Kitty> accounts = Reggy.Kitties();
-                LoadEmailsFromDbAtStartup(accounts);
+                Switch2Box(MainWindow._mailbox);
             }
         }
 

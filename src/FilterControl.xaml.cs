@@ -54,6 +54,9 @@ namespace SylaTra
 
         void DatumChanged(object sender, SelectionChangedEventArgs e)
         {
+            // A cleared or unreadable date leaves no range to report; oldFrom and oldTo stay.
+            if (_dpFrom.SelectedDate == null || _dbTo.SelectedDate == null)
+                return;
             long fromUnix = Util.date2Unix(_dpFrom.SelectedDate.Value);
             long toUnix = Util.date2Unix(_dbTo.SelectedDate.Value);
             // An inverted range is dropped without updating oldFrom and oldTo, so the next valid

@@ -271,7 +271,7 @@ public partial class MainWindow : Window
         }
         else
         {
-            if (box.SelectedIndex < box.Items.Count)
+            if (box.SelectedIndex >= 0 && box.SelectedIndex < box.Items.Count)
             {
                 addr = (box.Items[box.SelectedIndex] as EmailAddrezz).Email;
             }
@@ -295,7 +295,7 @@ public partial class MainWindow : Window
         }
         else
         {
-            if (box.SelectedIndex < box.Items.Count)
+            if (box.SelectedIndex >= 0 && box.SelectedIndex < box.Items.Count)
             {
                 name = (box.Items[box.SelectedIndex] as Mailbox).Name;
             }
