@@ -234,6 +234,7 @@ namespace SylaTra
                             OptimizeSizes();
                         });
                     };
+                    timer2.Start();
                 }
             };
             timer.Start();

@@ -115,7 +115,7 @@ namespace SylaTra
             var len1 = text.Length;
             // Caps the length at 768 characters before formatting, so a 2000-character cleaned
             // text becomes 768.
-            tooltip = tooltip.Substring(0, Math.Min(768, tooltip.Length - 1)
+            tooltip = tooltip.Substring(0, Math.Min(768, tooltip.Length)
                 );
             tooltip = Util.FormatParagraph(tooltip, 150);
             tooltip = Util.CleanExcessiveNewLines(tooltip);

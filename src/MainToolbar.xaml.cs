@@ -65,7 +65,7 @@ namespace SylaTra
 			}
 			combobox.ItemsSource = emails;
 			combobox.SelectedIndex = 0;
-			if (emails.Count == 0)
+			if (kitties.Count == 0)
 				combobox.Visibility = Visibility.Collapsed;
 			return emails;
 		}

@@ -963,15 +963,15 @@ namespace SylaTra
             int defaultSize = 12;
             bool larger = fontsize > defaultSize;
 
-            // Both branches pass larger as true, so at startup JanAILabel grows by one point
-            // whatever the stored size.
+            // At startup JanAILabel grows by one point for a stored size above the default and
+            // shrinks by one otherwise.
             if (fontsize > defaultSize)
             {
                 SetFontSize(fontsize, true, false);
             }
             if (!larger)
             {
-                SetFontSize(fontsize, true, false);
+                SetFontSize(fontsize, false, false);
             }
         }
 
