@@ -399,12 +399,13 @@ namespace SylaTra
                             filePath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Downloads", "attached-message.eml");
                         }
 
+                        filePath = FreePath(filePath);
                         using (var stream = File.Create(filePath))
                         {
                             rfc822.Message.WriteTo(stream);
                         }
 
-                        filenames.Add(fileName);
+                        filenames.Add(Path.GetFileName(filePath));
                     }
                     catch (Exception e)
                     {
@@ -417,10 +418,11 @@ namespace SylaTra
                     {
                         var part = (MimeKit.MimePart)attachment;
                         var fileName = Path.GetFileName(part.FileName);
-                        using (var stream = File.Create(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Downloads", fileName)))
+                        string filePath = FreePath(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Downloads", String.IsNullOrEmpty(fileName) ? "attachment" : fileName));
+                        using (var stream = File.Create(filePath))
                             part.Content.DecodeTo(stream);
 
-                        filenames.Add(fileName);
+                        filenames.Add(Path.GetFileName(filePath));
                     }
                     catch (Exception e)
                     {
@@ -430,6 +432,16 @@ namespace SylaTra
             }
 
             return filenames;
+        }
+
+        // A file already in Downloads is kept: the attachment takes the first free name of
+        // "x (1).txt", "x (2).txt"...
+        private static string FreePath(string filePath)
+        {
+            string free = filePath;
+            for (int n = 1; File.Exists(free); n++)
+                free = Path.Combine(Path.GetDirectoryName(filePath), $"{Path.GetFileNameWithoutExtension(filePath)} ({n}){Path.GetExtension(filePath)}");
+            return free;
         }
 
         internal static bool SendFeedback(string subject, string text, string from, string password)

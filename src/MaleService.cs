@@ -456,8 +456,8 @@ namespace SylaTra
         }
 
         /// <summary>
-        /// Writes each attachment into Downloads, creating or overwriting a file of the same name,
-        /// and returns the names collected. Attached messages are written whole as .eml files,
+        /// Writes each attachment into Downloads as a new file, never over an existing one, and
+        /// returns the names saved under. Attached messages are written whole as .eml files,
         /// while other parts are decoded from their transfer encoding. Each attachment has its own
         /// try, so one failure is logged and the rest still run.
         /// </summary>
@@ -474,20 +474,17 @@ namespace SylaTra
                         var empty = DownloadPath( string.IsNullOrEmpty( fileName ) ? "attached-message.eml" : fileName );
                         var rfc822 = (MessagePart)attachment;
                         // With no file name the message goes to 'attached-message.eml' in
-                        // Downloads, the same path DownloadPath gives, and the returned list
-                        // receives the empty or null name.
+                        // Downloads (or the next free name), the path DownloadPath gives, and the
+                        // returned list receives the name it was saved under.
                         if( string.IsNullOrEmpty( fileName ) )
                         {
-                            empty = System.IO.Path.Combine(
-                                Environment.GetFolderPath( Environment.SpecialFolder.UserProfile ),
-                                "Downloads",
-                                "attached-message.eml" );
+                            empty = DownloadPath( "attached-message.eml" );
                         }
                         using( var stream = File.Create( empty ) )
                         {
                             rfc822.Message.WriteTo( stream );
                         }
-                        files.Add( fileName );
+                        files.Add( Path.GetFileName( empty ) );
                     }
                     catch( Exception ex )
                     {
@@ -499,15 +496,15 @@ namespace SylaTra
                     try
                     {
                         // Any attachment that is not a MessagePart is cast to MimePart. A part
-                        // with no file name makes DownloadPath throw, so that part is logged and
-                        // skipped.
+                        // with no file name is saved as 'attachment'.
                         var part = (MimePart)attachment;
                         var fileName = Path.GetFileName( part.FileName );
-                        using( var stream = File.Create( DownloadPath( fileName ) ) )
+                        var path = DownloadPath( string.IsNullOrEmpty( fileName ) ? "attachment" : fileName );
+                        using( var stream = File.Create( path ) )
                         {
                             part.Content.DecodeTo( stream );
                         }
-                        files.Add( fileName );
+                        files.Add( Path.GetFileName( path ) );
                     }
                     catch( Exception ex )
                     {
@@ -522,7 +519,8 @@ namespace SylaTra
         /// Keeps only the last segment of the name and requires the resolved path to lie directly
         /// under Downloads. The separator added before the prefix test stops a sibling folder such
         /// as 'Downloads2' from matching. Example: '..\..\x.txt' becomes 'x.txt' and resolves to
-        /// Downloads\x.txt, while an empty name resolves to Downloads itself and throws.
+        /// Downloads\x.txt, while an empty name resolves to Downloads itself and throws. A file
+        /// already there is kept, and the first free name of 'x (1).txt', 'x (2).txt'... is used.
         /// </summary>
         private static string DownloadPath( string fileName )
         {
