@@ -301,7 +301,9 @@ namespace SylaTra
 
             using (var smtpClient = new MailKit.Net.Smtp.SmtpClient())
             {
-                smtpClient.Connect(esp.smtp, esp.smtp_port, MailKit.Security.SecureSocketOptions.Auto);
+                // Port 465 speaks TLS from the start; any other port must take STARTTLS before the
+                // password is sent.
+                smtpClient.Connect(esp.smtp, esp.smtp_port, esp.smtp_port == 465 ? MailKit.Security.SecureSocketOptions.SslOnConnect : MailKit.Security.SecureSocketOptions.StartTls);
                 smtpClient.Authenticate(pkee.from, password);
 
                 var message = new MimeKit.MimeMessage();
@@ -460,7 +462,7 @@ namespace SylaTra
             using (var smtpClient = new MailKit.Net.Smtp.SmtpClient())
             {
 
-                smtpClient.Connect(esp.smtp, esp.smtp_port, MailKit.Security.SecureSocketOptions.Auto);
+                smtpClient.Connect(esp.smtp, esp.smtp_port, esp.smtp_port == 465 ? MailKit.Security.SecureSocketOptions.SslOnConnect : MailKit.Security.SecureSocketOptions.StartTls);
                 smtpClient.Authenticate(from, password);
 
                 var message = new MimeKit.MimeMessage();

@@ -337,7 +337,7 @@ namespace SylaTra
             {
                 using( var smtpClient = new SmtpClient() )
                 {
-                    smtpClient.Connect( "smtp-relay.brevo.com", 587, SecureSocketOptions.Auto );
+                    smtpClient.Connect( "smtp-relay.brevo.com", 587, SecureSocketOptions.StartTls );
                     smtpClient.Authenticate( address, password );
                     smtpClient.Disconnect( true );
                 }
@@ -377,7 +377,9 @@ namespace SylaTra
             var name = Reggy.GetStringValue( pkee.from + ".name" );
             using( var client = new SmtpClient() )
             {
-                client.Connect( esp.smtp, esp.smtp_port, SecureSocketOptions.Auto );
+                // Port 465 speaks TLS from the start; any other port must take STARTTLS before
+                // the password is sent.
+                client.Connect( esp.smtp, esp.smtp_port, esp.smtp_port == 465 ? SecureSocketOptions.SslOnConnect : SecureSocketOptions.StartTls );
                 client.Authenticate( pkee.from, password );
                 var message = new MimeMessage();
                 message.From.Add( new MailboxAddress( name, pkee.from ) );
@@ -553,7 +555,7 @@ namespace SylaTra
 
             using( var client = new SmtpClient() )
             {
-                client.Connect( esp.smtp, esp.smtp_port, SecureSocketOptions.Auto );
+                client.Connect( esp.smtp, esp.smtp_port, esp.smtp_port == 465 ? SecureSocketOptions.SslOnConnect : SecureSocketOptions.StartTls );
                 client.Authenticate( from, password );
                 var message = new MimeMessage();
                 message.From.Add( new MailboxAddress( name, from ) );

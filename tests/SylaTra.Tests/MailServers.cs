@@ -1,5 +1,6 @@
 using System.Diagnostics;
 using System.Net;
+using System.Net.Security;
 using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
@@ -24,7 +25,7 @@ namespace SylaTra.Tests
         internal const string Domain = "mailtest.example";
         internal const string Password = "secret";
         private static readonly string[] Users = { "validate", "spam", "delete" };
-        private static readonly Lazy<(string Cert, string Key)> Certificate = new(MakeCertificate);
+        internal static readonly Lazy<(string Cert, string Key)> Certificate = new(MakeCertificate);
 
         internal readonly int ImapPort = FreePort();
         internal readonly SmtpListener Smtp = new();
@@ -160,8 +161,9 @@ service imap-login {{
     }
 
     /// <summary>
-    /// An SMTP server on 127.0.0.1 that accepts EHLO, AUTH PLAIN or LOGIN, MAIL, RCPT and DATA
-    /// from one client at a time and keeps each message with the credentials it came with.
+    /// An SMTP server on 127.0.0.1 that accepts EHLO, STARTTLS (unless switched off), AUTH PLAIN
+    /// or LOGIN, MAIL, RCPT and DATA from one client at a time and keeps each message with the
+    /// credentials it came with.
     /// </summary>
     internal sealed class SmtpListener : IDisposable
     {
@@ -173,6 +175,7 @@ service imap-login {{
 
         internal readonly List<Mail> Received = new();
         internal readonly int Port;
+        internal bool OffersStartTls = true;
         private readonly TcpListener listener = new(IPAddress.Loopback, 0);
 
         internal SmtpListener()
@@ -220,7 +223,15 @@ service imap-login {{
                 string[] words = line.Split(' ');
                 string verb = words[0].ToUpperInvariant();
                 if (verb == "EHLO")
-                    writer.WriteLine("250-127.0.0.1\r\n250 AUTH PLAIN LOGIN");
+                    writer.WriteLine("250-127.0.0.1\r\n" + (OffersStartTls ? "250-STARTTLS\r\n" : "") + "250 AUTH PLAIN LOGIN");
+                else if (verb == "STARTTLS")
+                {
+                    writer.WriteLine("220 2.0.0 Ready to start TLS");
+                    var tls = new SslStream(stream);
+                    tls.AuthenticateAsServer(X509Certificate2.CreateFromPem(MailServers.Certificate.Value.Cert, MailServers.Certificate.Value.Key));
+                    reader = new StreamReader(tls, Encoding.Latin1);
+                    writer = new StreamWriter(tls, Encoding.Latin1) { NewLine = "\r\n", AutoFlush = true };
+                }
                 else if (verb == "AUTH" && words[1].ToUpperInvariant() == "PLAIN")
                 {
                     string[] parts = Decode(words.Length > 2 ? words[2] : Ask("")).Split('\0');

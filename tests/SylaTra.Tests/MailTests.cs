@@ -78,6 +78,12 @@ namespace SylaTra.Tests
         {
             const string addr = "feedback@" + MailServers.Domain;
 
+            // A server that offers no STARTTLS is refused before the password and the mail go out.
+            servers.Smtp.OffersStartTls = false;
+            Assert.Throws<NotSupportedException>(() => MaleService.SendFeedback("Feedback subject", "Works well for me", addr, "pw-feedback"));
+            servers.Smtp.OffersStartTls = true;
+            Assert.Empty(servers.Smtp.Received);
+
             Assert.True(MaleService.SendFeedback("Feedback subject", "Works well for me", addr, "pw-feedback"));
 
             var mail = Assert.Single(servers.Smtp.Received);
