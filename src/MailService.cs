@@ -215,6 +215,7 @@ namespace SylaTra
         internal static void ProcessFolder(string email, MailKit.IMailFolder folder, bool authonly = false)
         {
             folder.Open(MailKit.FolderAccess.ReadOnly);
+            var readTime = DateTime.UtcNow;
             var uids = GetFolderUids(folder, email);
             int count = 0;
             foreach (var uid in uids)
@@ -232,12 +233,15 @@ namespace SylaTra
                 }
             }
 
+            // The read time moves on only once every message is handed on.
+            Reggy.UpdateRead(email, readTime);
             Logger.Instance.Info($"New email count for {email}: {count}");
         }
 
         internal static void ProcessSpam(string email, MailKit.IMailFolder folder) 
         {
             folder.Open(MailKit.FolderAccess.ReadOnly);
+            var readTime = DateTime.UtcNow;
             var uids = GetFolderUids(folder, email + ".spam");
             foreach (var uid in uids)
             {
@@ -245,19 +249,23 @@ namespace SylaTra
 
                 EmailProcessor.YouGotSpam(PkeeMail.Translate(email, message, new List<string>(), true));
             }
+            Reggy.UpdateRead(email + ".spam", readTime);
         }
 
         private static IList<MailKit.UniqueId> GetFolderUids(MailKit.IMailFolder folder, string emailkey)
         {
             IList<MailKit.UniqueId> uids;
             var lastRead = Reggy.LastRead(emailkey);
-            Reggy.UpdateRead(emailkey, DateTime.UtcNow);
 
             if (lastRead != null)
             {
                 var seconds = DateTimeOffset.FromUnixTimeSeconds(long.Parse(lastRead.ToString()));
-                var dateQuery = MailKit.Search.SearchQuery.DeliveredAfter(seconds.DateTime);
+                // The server compares dates only, in its own time zone: ask from a day earlier and
+                // keep what arrived since the last read.
+                var dateQuery = MailKit.Search.SearchQuery.DeliveredAfter(seconds.DateTime.AddDays(-1));
                 uids = folder.Search(dateQuery);
+                uids = folder.Fetch(uids, new MailKit.FetchRequest(MailKit.MessageSummaryItems.UniqueId | MailKit.MessageSummaryItems.InternalDate))
+                    .Where(s => s.InternalDate >= seconds).Select(s => s.UniqueId).ToList();
             }
             else
             {

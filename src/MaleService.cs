@@ -249,11 +249,12 @@ namespace SylaTra
         /// Opens the folder read-only, so fetching leaves flags on the server unchanged.
         /// Attachments of every message found are saved even when authonly is true; that flag only
         /// skips translation and the hand-off to the main window. The count includes only
-        /// messages handed on.
+        /// messages handed on. The read time moves on only once every message is handed on.
         /// </summary>
         internal static void ProcessFolder( string email, IMailFolder folder, bool authonly = false )
         {
             folder.Open( FolderAccess.ReadOnly );
+            var readTime = DateTime.UtcNow;
             var ids = QueryIds( folder, email );
             int count = 0;
             foreach( var id in ids )
@@ -268,6 +269,7 @@ namespace SylaTra
                     count++;
                 }
             }
+            Reggy.UpdateRead( email, readTime );
             Logger.Instance.Info( $"New email count for {email}: {count}" );
         }
 
@@ -279,6 +281,7 @@ namespace SylaTra
         internal static void ProcessSpam( string email, IMailFolder folder )
         {
             folder.Open( FolderAccess.ReadOnly );
+            var readTime = DateTime.UtcNow;
             var ids = QueryIds( folder, email + ".spam" );
             foreach( var id in ids )
             {
@@ -286,12 +289,14 @@ namespace SylaTra
                 var pm = PkeeMail.Translate( email, m, new List<string>(), true );
                 EmailProcessor.YouGotSpam(pm);
             }
+            Reggy.UpdateRead( email + ".spam", readTime );
         }
 
         /// <summary>
         /// The stored value is parsed as Unix seconds. When it is missing or unparsable, the search
-        /// covers the last 10 days. The new read time is recorded before the search runs, so a
-        /// failing search still advances it.
+        /// covers the last 10 days. The server compares dates only, in its own time zone, so it is
+        /// asked from a day earlier and the messages it finds are kept only if they arrived at or
+        /// after that time. The caller records the new read time once its pass is done.
         /// </summary>
         private static IList<UniqueId> QueryIds( IMailFolder folder, string emailkey )
         {
@@ -304,10 +309,10 @@ namespace SylaTra
             {
                 mailDate = DateTime.UtcNow.AddDays( -10 );
             }
-            Reggy.UpdateRead( emailkey, DateTime.UtcNow );
-            var dateFilter = SearchQuery.DeliveredAfter( mailDate );
+            var dateFilter = SearchQuery.DeliveredAfter( mailDate.AddDays( -1 ) );
             var uniqueIds = folder.Search( dateFilter );
-            return uniqueIds;
+            return folder.Fetch( uniqueIds, MessageSummaryItems.UniqueId | MessageSummaryItems.InternalDate )
+                .Where( s => s.InternalDate >= mailDate ).Select( s => s.UniqueId ).ToList();
         }
 
         /// <summary>
@@ -532,6 +537,8 @@ namespace SylaTra
             {
                 throw new IOException( "Attachment name does not denote a file in Downloads: " + fileName );
             }
+            for( int n = 1; File.Exists( full ); n++ )
+                full = Path.Combine( downloads, $"{Path.GetFileNameWithoutExtension( fileName )} ({n}){Path.GetExtension( fileName )}" );
             return full;
         }
 

@@ -39,9 +39,11 @@ namespace SylaTra
 			mendel.attachments = attaches;
 			mendel.subject = message.Subject;
 
-			// A non-null subject gets two trailing spaces, and a null subject stays null.
+			// A subject gets two trailing spaces; a missing one becomes empty, as YouGotMail reads it.
 			if (mendel.subject != null)
 				mendel.subject += "  ";
+			else
+				mendel.subject = string.Empty;
 
 			foreach (InternetAddress i in message.From)
 			{

@@ -43,6 +43,17 @@ namespace SylaTra.Tests
             var stored = Assert.Single(new EmailsTable().GetNewEmails(addr, null, EmailsTable.Spam));
             Assert.StartsWith("Cheap pills", stored.subject);
             Assert.Equal("pills@other.example." + addr, stored.uid);
+
+            // Deleted from the Spam list, it stays away on a later read the same day (read times
+            // are whole seconds, so this read comes a second after the mail).
+            Thread.Sleep(1000);
+            using (var client = servers.Connect(addr))
+            {
+                MaleService.ProcessSpam(addr, client.GetFolder("Spam"));
+                new EmailsTable().Delete(stored.rowid, EmailsTable.Spam);
+                MaleService.ProcessSpam(addr, client.GetFolder("Spam"));
+            }
+            Assert.Empty(new EmailsTable().GetNewEmails(addr, null, EmailsTable.Spam));
         }
 
         [Fact]
