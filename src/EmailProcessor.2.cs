@@ -93,7 +93,6 @@ namespace SylaTra
         {
             if (start > 0)
             {
-                start += keyfinderlen;
                 int end = html.IndexOf("=", start); // we will have a trailing = if encryption enabled
                 int from = html.IndexOf(";", end);
                 string ret = null;

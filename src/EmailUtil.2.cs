@@ -48,7 +48,7 @@ namespace SylaTra {
       var header = ParseOut(text, "\"");
       var address = ParseOut(text, "<");
 
-      if (address.LastIndexOf('.') > address.IndexOf('@')) {
+      if (address.IndexOf('@') >= 0 && address.LastIndexOf('.') > address.IndexOf('@')) {
         return address;
       }
       if (address.IndexOf('@') > 0 && address.LastIndexOf('.') <= address.IndexOf('@')) {

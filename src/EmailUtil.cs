@@ -50,7 +50,7 @@ namespace SylaTra
             var lastIx = email.LastIndexOf('.');
 
 
-            if (lastIx > email.IndexOf('@'))
+            if (email.IndexOf('@') >= 0 && lastIx > email.IndexOf('@'))
                 return email;
             if (email.IndexOf('@') > 0 && email.LastIndexOf('.') <= email.IndexOf('@'))
                 return null;

@@ -31,9 +31,10 @@ namespace SylaTra
       // If the table already exists the create statement is never run.
       object tableExists = SelectOne("SELECT name FROM sqlite_master WHERE type='table' AND name='" + (name ?? string.Empty).Replace("'", "''") + "';");
       if (tableExists != null) return true;
-      // ExecuteNonQuery on CREATE TABLE returns 0 in SQLite, so this comparison only succeeds when
-      // the statement reports one changed row; failures are logged and also give 0.
-      return Execute(sql) == 1;
+      // ExecuteNonQuery on CREATE TABLE returns 0 in SQLite whether or not it worked, so the table
+      // is looked up again.
+      Execute(sql);
+      return Select("SELECT name FROM sqlite_master WHERE type='table' AND name=@p0", name).Count == 1;
 
     }
 

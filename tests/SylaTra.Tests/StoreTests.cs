@@ -59,6 +59,17 @@ namespace SylaTra.Tests
             Assert.Empty(Listed(account, EmailsTable.Deleted));
         }
 
+        private class NewTable : SqliteTable
+        {
+            internal bool Create(string name) => CreateTable(name, $"CREATE TABLE [{name}] ([x] VARCHAR)");
+        }
+
+        [Fact]
+        public void CreatingATableReportsSuccess()
+        {
+            Assert.True(new NewTable().Create("Made"));
+        }
+
         [Fact]
         public void AddressBookFindsUpdatesAndDeletesIgnoringCase()
         {
@@ -72,6 +83,9 @@ namespace SylaTra.Tests
             Assert.True(book.Update(Convert.ToInt32(id), "Ada Lovelace", "Ada@Example.test"));
             Assert.Equal("ada@example.test", book.GetEmail("ada lovelace"));
             Assert.Null(book.GetEmail("Ada Friend"));
+            // A name typed with an initial is looked up, not taken for an address.
+            Assert.True(book.Insert("Jo B. Quick", "jo@example.test", null, DateTime.Now));
+            Assert.Equal("jo@example.test", EmailUtil.FixEmail("Jo B. Quick"));
 
             book.Delete("Ada@Example.test");
             Assert.Null(book.GetId("ada@example.test"));
