@@ -104,19 +104,21 @@ namespace SylaTra
             }
         }
 
+        private static readonly object _emailLock = new object();
+
         internal bool InsertReceivedEmail(PkeeMail pk, string folder)
         {
             // The stored uid joins the server uid and the receiving account. For example, "42" for
             // "a@x" becomes "42.a@x", so two accounts with the same uid stay distinct. A uid
             // already present returns false without inserting.
             string uuid = pk.uid + "." + pk.received_by;
-            List<Hashtable> ii = this.Select("Select rowid From Emails Where uid = @p0", new object[] { uuid });
-            if (ii.Count > 0)
+            lock (_emailLock)
             {
-                return false;
-            }
-            lock (uuid)
-            {
+                List<Hashtable> ii = this.Select("Select rowid From Emails Where uid = @p0", new object[] { uuid });
+                if (ii.Count > 0)
+                {
+                    return false;
+                }
                 string attachments = string.Empty;
                 // Joins names with commas. For example, [a.pdf, b.png] gives "a.pdf,b.png", and an
                 // empty list gives an empty string.

@@ -114,7 +114,7 @@ namespace SylaTra
         }
 
         /// <summary>
-        /// Static, so all instances share one lock around building and inserting received mail.
+        /// Static, so all instances share one lock around checking for and inserting received mail.
         /// </summary>
         private static readonly object _emailLock = new();
 
@@ -127,13 +127,13 @@ namespace SylaTra
         {
             var date = Util.date2Unix(pk.date);
             pk.uid += "." + pk.received_by;
-            var sql = "Select rowid From Emails Where (uid = @p0)";
-            var rows = Select(sql, pk.uid);
-            if (rows.Count > 0)
-                return false;
-
             lock (_emailLock)
             {
+                var sql = "Select rowid From Emails Where (uid = @p0)";
+                var rows = Select(sql, pk.uid);
+                if (rows.Count > 0)
+                    return false;
+
                 // Attachments are stored as one comma-joined string; for example a.pdf and b.png
                 // become "a.pdf,b.png".
                 var attz = string.Empty;

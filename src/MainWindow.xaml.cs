@@ -202,8 +202,9 @@ public partial class MainWindow : Window
         int randomIndex = new Random().Next(funny.Length);
         TitleMessage(funny[randomIndex], false, false);
 
-        // Outside debug mode a download is requested here whatever the polling setting is.
-        if (!Util.InDebugMode())
+        // Outside debug mode a download is requested here, unless the polling set-up above has just
+        // started one.
+        if (!Util.InDebugMode() && ReaderThread.threadcount < 1)
         {
             GetMailInBackground();
         }

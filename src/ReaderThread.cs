@@ -41,7 +41,7 @@ namespace SylaTra
 
 			try
 			{
-				threadcount--;
+				Interlocked.Decrement(ref threadcount);
 
 				if( !spam && ReaderFinishedEvent != null)
 					ReaderFinishedEvent.Invoke(this, EventArgs.Empty);
