@@ -215,6 +215,7 @@ namespace SylaTra
         internal static void ProcessFolder(string email, MailKit.IMailFolder folder, bool authonly = false)
         {
             folder.Open(MailKit.FolderAccess.ReadOnly);
+            var readTime = DateTime.UtcNow;
             var uids = GetFolderUids(folder, email);
             int count = 0;
             foreach (var uid in uids)
@@ -232,12 +233,15 @@ namespace SylaTra
                 }
             }
 
+            // The read time moves on only once every message is handed on.
+            Reggy.UpdateRead(email, readTime);
             Logger.Instance.Info($"New email count for {email}: {count}");
         }
 
         internal static void ProcessSpam(string email, MailKit.IMailFolder folder) 
         {
             folder.Open(MailKit.FolderAccess.ReadOnly);
+            var readTime = DateTime.UtcNow;
             var uids = GetFolderUids(folder, email + ".spam");
             foreach (var uid in uids)
             {
@@ -245,19 +249,23 @@ namespace SylaTra
 
                 EmailProcessor.YouGotSpam(PkeeMail.Translate(email, message, new List<string>(), true));
             }
+            Reggy.UpdateRead(email + ".spam", readTime);
         }
 
         private static IList<MailKit.UniqueId> GetFolderUids(MailKit.IMailFolder folder, string emailkey)
         {
             IList<MailKit.UniqueId> uids;
             var lastRead = Reggy.LastRead(emailkey);
-            Reggy.UpdateRead(emailkey, DateTime.UtcNow);
 
             if (lastRead != null)
             {
                 var seconds = DateTimeOffset.FromUnixTimeSeconds(long.Parse(lastRead.ToString()));
-                var dateQuery = MailKit.Search.SearchQuery.DeliveredAfter(seconds.DateTime);
+                // The server compares dates only, in its own time zone: ask from a day earlier and
+                // keep what arrived since the last read.
+                var dateQuery = MailKit.Search.SearchQuery.DeliveredAfter(seconds.DateTime.AddDays(-1));
                 uids = folder.Search(dateQuery);
+                uids = folder.Fetch(uids, new MailKit.FetchRequest(MailKit.MessageSummaryItems.UniqueId | MailKit.MessageSummaryItems.InternalDate))
+                    .Where(s => s.InternalDate >= seconds).Select(s => s.UniqueId).ToList();
             }
             else
             {
@@ -301,7 +309,9 @@ namespace SylaTra
 
             using (var smtpClient = new MailKit.Net.Smtp.SmtpClient())
             {
-                smtpClient.Connect(esp.smtp, esp.smtp_port, MailKit.Security.SecureSocketOptions.Auto);
+                // Port 465 speaks TLS from the start; any other port must take STARTTLS before the
+                // password is sent.
+                smtpClient.Connect(esp.smtp, esp.smtp_port, esp.smtp_port == 465 ? MailKit.Security.SecureSocketOptions.SslOnConnect : MailKit.Security.SecureSocketOptions.StartTls);
                 smtpClient.Authenticate(pkee.from, password);
 
                 var message = new MimeKit.MimeMessage();
@@ -399,12 +409,13 @@ namespace SylaTra
                             filePath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Downloads", "attached-message.eml");
                         }
 
+                        filePath = FreePath(filePath);
                         using (var stream = File.Create(filePath))
                         {
                             rfc822.Message.WriteTo(stream);
                         }
 
-                        filenames.Add(fileName);
+                        filenames.Add(Path.GetFileName(filePath));
                     }
                     catch (Exception e)
                     {
@@ -417,10 +428,11 @@ namespace SylaTra
                     {
                         var part = (MimeKit.MimePart)attachment;
                         var fileName = Path.GetFileName(part.FileName);
-                        using (var stream = File.Create(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Downloads", fileName)))
+                        string filePath = FreePath(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Downloads", String.IsNullOrEmpty(fileName) ? "attachment" : fileName));
+                        using (var stream = File.Create(filePath))
                             part.Content.DecodeTo(stream);
 
-                        filenames.Add(fileName);
+                        filenames.Add(Path.GetFileName(filePath));
                     }
                     catch (Exception e)
                     {
@@ -430,6 +442,16 @@ namespace SylaTra
             }
 
             return filenames;
+        }
+
+        // A file already in Downloads is kept: the attachment takes the first free name of
+        // "x (1).txt", "x (2).txt"...
+        private static string FreePath(string filePath)
+        {
+            string free = filePath;
+            for (int n = 1; File.Exists(free); n++)
+                free = Path.Combine(Path.GetDirectoryName(filePath), $"{Path.GetFileNameWithoutExtension(filePath)} ({n}){Path.GetExtension(filePath)}");
+            return free;
         }
 
         internal static bool SendFeedback(string subject, string text, string from, string password)
@@ -448,7 +470,7 @@ namespace SylaTra
             using (var smtpClient = new MailKit.Net.Smtp.SmtpClient())
             {
 
-                smtpClient.Connect(esp.smtp, esp.smtp_port, MailKit.Security.SecureSocketOptions.Auto);
+                smtpClient.Connect(esp.smtp, esp.smtp_port, esp.smtp_port == 465 ? MailKit.Security.SecureSocketOptions.SslOnConnect : MailKit.Security.SecureSocketOptions.StartTls);
                 smtpClient.Authenticate(from, password);
 
                 var message = new MimeKit.MimeMessage();

@@ -249,11 +249,12 @@ namespace SylaTra
         /// Opens the folder read-only, so fetching leaves flags on the server unchanged.
         /// Attachments of every message found are saved even when authonly is true; that flag only
         /// skips translation and the hand-off to the main window. The count includes only
-        /// messages handed on.
+        /// messages handed on. The read time moves on only once every message is handed on.
         /// </summary>
         internal static void ProcessFolder( string email, IMailFolder folder, bool authonly = false )
         {
             folder.Open( FolderAccess.ReadOnly );
+            var readTime = DateTime.UtcNow;
             var ids = QueryIds( folder, email );
             int count = 0;
             foreach( var id in ids )
@@ -268,6 +269,7 @@ namespace SylaTra
                     count++;
                 }
             }
+            Reggy.UpdateRead( email, readTime );
             Logger.Instance.Info( $"New email count for {email}: {count}" );
         }
 
@@ -279,6 +281,7 @@ namespace SylaTra
         internal static void ProcessSpam( string email, IMailFolder folder )
         {
             folder.Open( FolderAccess.ReadOnly );
+            var readTime = DateTime.UtcNow;
             var ids = QueryIds( folder, email + ".spam" );
             foreach( var id in ids )
             {
@@ -286,12 +289,14 @@ namespace SylaTra
                 var pm = PkeeMail.Translate( email, m, new List<string>(), true );
                 EmailProcessor.YouGotSpam(pm);
             }
+            Reggy.UpdateRead( email + ".spam", readTime );
         }
 
         /// <summary>
         /// The stored value is parsed as Unix seconds. When it is missing or unparsable, the search
-        /// covers the last 10 days. The new read time is recorded before the search runs, so a
-        /// failing search still advances it.
+        /// covers the last 10 days. The server compares dates only, in its own time zone, so it is
+        /// asked from a day earlier and the messages it finds are kept only if they arrived at or
+        /// after that time. The caller records the new read time once its pass is done.
         /// </summary>
         private static IList<UniqueId> QueryIds( IMailFolder folder, string emailkey )
         {
@@ -304,10 +309,10 @@ namespace SylaTra
             {
                 mailDate = DateTime.UtcNow.AddDays( -10 );
             }
-            Reggy.UpdateRead( emailkey, DateTime.UtcNow );
-            var dateFilter = SearchQuery.DeliveredAfter( mailDate );
+            var dateFilter = SearchQuery.DeliveredAfter( mailDate.AddDays( -1 ) );
             var uniqueIds = folder.Search( dateFilter );
-            return uniqueIds;
+            return folder.Fetch( uniqueIds, MessageSummaryItems.UniqueId | MessageSummaryItems.InternalDate )
+                .Where( s => s.InternalDate >= mailDate ).Select( s => s.UniqueId ).ToList();
         }
 
         /// <summary>
@@ -337,7 +342,7 @@ namespace SylaTra
             {
                 using( var smtpClient = new SmtpClient() )
                 {
-                    smtpClient.Connect( "smtp-relay.brevo.com", 587, SecureSocketOptions.Auto );
+                    smtpClient.Connect( "smtp-relay.brevo.com", 587, SecureSocketOptions.StartTls );
                     smtpClient.Authenticate( address, password );
                     smtpClient.Disconnect( true );
                 }
@@ -377,7 +382,9 @@ namespace SylaTra
             var name = Reggy.GetStringValue( pkee.from + ".name" );
             using( var client = new SmtpClient() )
             {
-                client.Connect( esp.smtp, esp.smtp_port, SecureSocketOptions.Auto );
+                // Port 465 speaks TLS from the start; any other port must take STARTTLS before
+                // the password is sent.
+                client.Connect( esp.smtp, esp.smtp_port, esp.smtp_port == 465 ? SecureSocketOptions.SslOnConnect : SecureSocketOptions.StartTls );
                 client.Authenticate( pkee.from, password );
                 var message = new MimeMessage();
                 message.From.Add( new MailboxAddress( name, pkee.from ) );
@@ -456,8 +463,8 @@ namespace SylaTra
         }
 
         /// <summary>
-        /// Writes each attachment into Downloads, creating or overwriting a file of the same name,
-        /// and returns the names collected. Attached messages are written whole as .eml files,
+        /// Writes each attachment into Downloads as a new file, never over an existing one, and
+        /// returns the names saved under. Attached messages are written whole as .eml files,
         /// while other parts are decoded from their transfer encoding. Each attachment has its own
         /// try, so one failure is logged and the rest still run.
         /// </summary>
@@ -474,20 +481,17 @@ namespace SylaTra
                         var empty = DownloadPath( string.IsNullOrEmpty( fileName ) ? "attached-message.eml" : fileName );
                         var rfc822 = (MessagePart)attachment;
                         // With no file name the message goes to 'attached-message.eml' in
-                        // Downloads, the same path DownloadPath gives, and the returned list
-                        // receives the empty or null name.
+                        // Downloads (or the next free name), the path DownloadPath gives, and the
+                        // returned list receives the name it was saved under.
                         if( string.IsNullOrEmpty( fileName ) )
                         {
-                            empty = System.IO.Path.Combine(
-                                Environment.GetFolderPath( Environment.SpecialFolder.UserProfile ),
-                                "Downloads",
-                                "attached-message.eml" );
+                            empty = DownloadPath( "attached-message.eml" );
                         }
                         using( var stream = File.Create( empty ) )
                         {
                             rfc822.Message.WriteTo( stream );
                         }
-                        files.Add( fileName );
+                        files.Add( Path.GetFileName( empty ) );
                     }
                     catch( Exception ex )
                     {
@@ -499,15 +503,15 @@ namespace SylaTra
                     try
                     {
                         // Any attachment that is not a MessagePart is cast to MimePart. A part
-                        // with no file name makes DownloadPath throw, so that part is logged and
-                        // skipped.
+                        // with no file name is saved as 'attachment'.
                         var part = (MimePart)attachment;
                         var fileName = Path.GetFileName( part.FileName );
-                        using( var stream = File.Create( DownloadPath( fileName ) ) )
+                        var path = DownloadPath( string.IsNullOrEmpty( fileName ) ? "attachment" : fileName );
+                        using( var stream = File.Create( path ) )
                         {
                             part.Content.DecodeTo( stream );
                         }
-                        files.Add( fileName );
+                        files.Add( Path.GetFileName( path ) );
                     }
                     catch( Exception ex )
                     {
@@ -522,7 +526,8 @@ namespace SylaTra
         /// Keeps only the last segment of the name and requires the resolved path to lie directly
         /// under Downloads. The separator added before the prefix test stops a sibling folder such
         /// as 'Downloads2' from matching. Example: '..\..\x.txt' becomes 'x.txt' and resolves to
-        /// Downloads\x.txt, while an empty name resolves to Downloads itself and throws.
+        /// Downloads\x.txt, while an empty name resolves to Downloads itself and throws. A file
+        /// already there is kept, and the first free name of 'x (1).txt', 'x (2).txt'... is used.
         /// </summary>
         private static string DownloadPath( string fileName )
         {
@@ -532,6 +537,8 @@ namespace SylaTra
             {
                 throw new IOException( "Attachment name does not denote a file in Downloads: " + fileName );
             }
+            for( int n = 1; File.Exists( full ); n++ )
+                full = Path.Combine( downloads, $"{Path.GetFileNameWithoutExtension( fileName )} ({n}){Path.GetExtension( fileName )}" );
             return full;
         }
 
@@ -555,7 +562,7 @@ namespace SylaTra
 
             using( var client = new SmtpClient() )
             {
-                client.Connect( esp.smtp, esp.smtp_port, SecureSocketOptions.Auto );
+                client.Connect( esp.smtp, esp.smtp_port, esp.smtp_port == 465 ? SecureSocketOptions.SslOnConnect : SecureSocketOptions.StartTls );
                 client.Authenticate( from, password );
                 var message = new MimeMessage();
                 message.From.Add( new MailboxAddress( name, from ) );
