@@ -243,6 +243,8 @@ namespace SylaTra
             var sql =
                 "Select rowid, `from`, `to`, received_by, cc, read, ai, date, subject, text, folder, attachments, uid, highlight From Emails"
                 + " Where folder = @p2" + " And date >= @p0 And date <= @p1 Order By date desc";
+            // An empty to, as a cleared date picker gives, means today, the filter's default.
+            to ??= DateTime.Today;
             var _to = new DateTime(to!.Value.Year, to!.Value.Month, to!.Value.Day, 23, 59, 59);
             var _to_ = _to.AddMilliseconds(999);
             var f = from.HasValue ? Util.date2Unix(from.Value) : 0;

@@ -41,6 +41,8 @@ namespace SylaTra.Tests
             // after a download (matched by rowid) doesn't add it again.
             Assert.Equal((inbox[0].rowid, EmailsTable.Inbox, inbox[0].uid), (first.rowid, first.folder, first.uid));
             Assert.Equal("Spammy", Assert.Single(Listed(account, EmailsTable.Spam)).subject);
+            // With the To date cleared, the list runs to today.
+            Assert.Single(table.GetAllEmails(null, null, EmailsTable.Inbox), m => m.received_by == account);
         }
 
         [Fact]
