@@ -238,7 +238,7 @@ namespace SylaTra
                 }
                 // firstBit is the draft before the footer, sent to the AI; lastBit is the footer
                 // and any quoted original after it, kept unchanged and appended after the rewrite.
-                var firstBit = html.Substring(0, poweredByIndex - 1);
+                var firstBit = html.Substring(0, poweredByIndex);
                 var lastBit = html.Substring(poweredByIndex);
 
                 // show the prompt editor 
@@ -247,7 +247,18 @@ namespace SylaTra
                     return;
 
                 _StartFlashIcon();
-                var email = await new OpenAI().FixCrappyEmail(firstBit, prompt);
+                string email;
+                try
+                {
+                    email = await new OpenAI().FixCrappyEmail(firstBit, prompt);
+                }
+                catch (Exception exc)
+                {
+                    // On failure the flashing stops and the draft stays as it was.
+                    _starty = false;
+                    MessageBox.Show(exc.Message, "Failed to get AI's attention, check your account and try again later");
+                    return;
+                }
                 // Clearing _starty makes the next flash tick stop the timer.
                 _starty = false;
 

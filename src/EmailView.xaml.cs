@@ -210,13 +210,25 @@ namespace SylaTra
 
                 // The text before the footer goes to the AI, and lastBit keeps the footer itself
                 // so it can be reattached after the rewritten text.
-                string toProcess = html.Substring(0, position - 1);
+                string toProcess = html.Substring(0, position);
                 string lastBit = html.Substring(position);
 
                 _startAIProgress();
                 OpenAI openAI = new OpenAI();
 
-                string ai = await openAI.FixCrappyEmail(toProcess);
+                string ai;
+                try
+                {
+                    ai = await openAI.FixCrappyEmail(toProcess);
+                }
+                catch (Exception ex)
+                {
+                    // On failure the busy flag is cleared, so the blinking stops, and the draft
+                    // stays as it was.
+                    _aiBusy = false;
+                    MessageBox.Show(ex.Message, "Failed to get AI's attention, check your account and try again later");
+                    return;
+                }
 
                 // Clearing the flag lets the blinking timer stop itself and collapse the AI button
                 // on its next tick.
