@@ -484,7 +484,8 @@ namespace SylaTra
 
         /// <summary>
         /// Hides the compose window at once, saves the mail as outgoing rather than draft, applies
-        /// the encryption helper, and leaves the actual send to the timer.
+        /// the encryption helper, and leaves the actual send to the timer; on a failure the window
+        /// is shown again and the user told.
         /// </summary>
         protected async void SendButtonClick(object sender, RoutedEventArgs e)
         {
@@ -495,14 +496,17 @@ namespace SylaTra
                 // TitleMessage is shown while the send is still pending.
                 MainWindow.Instance.TitleMessage("   Sending, not done yet!   ");
 
-                // SaveOutgoingEmail returns null when reading the form fails;
-                // _SendEmailInBackground then logs and returns without sending.
+                // SaveOutgoingEmail returns null when reading the form fails; the encryption
+                // helper then throws and the catch below reports it.
                 _pkee = await SaveOutgoingEmail(false, false);
                 _pkee = EmailProcessor.EncryptionHelper(_pkee);
-                // When the recipients are not valid the method returns before the send timer
-                // starts.
+                // When the recipients are not valid the window is shown again and the method
+                // returns before the send timer starts.
                 if (!EmailUtil.ValidTo(_pkee))
                 {
+                    _windowParent.Show();
+                    MainWindow.Instance.TitleMessage("Email not sent");
+                    MessageBox.Show("Please enter a valid recipient", "Email not sent");
                     return;
                 }
 
@@ -512,7 +516,10 @@ namespace SylaTra
             }
             catch (Exception exc)
             {
-                Logger.Instance.Error($"send failed from {_pkee?.from} to {_pkee?.to} subject {_pkee?.subject}");
+                Logger.Instance.Error($"send failed from {_pkee?.from} to {_pkee?.to} subject {_pkee?.subject}: {exc.Message}");
+                _windowParent.Show();
+                MainWindow.Instance.TitleMessage("Email not sent");
+                MessageBox.Show(exc.Message, "Email not sent");
             }
             finally
             {
@@ -530,8 +537,14 @@ namespace SylaTra
                 Logger.Instance.Error("why is pkee null in send?");
                 return;
             }
-            // SendMail is called from the timer thread with the saved and encrypted PkeeMail.
-            MainWindow.Instance.SendMail(_pkee);
+            // SendMail is called from the timer thread with the saved and encrypted PkeeMail; when
+            // it fails the window is shown again instead of closed.
+            if (!MainWindow.Instance.SendMail(_pkee))
+            {
+                MainWindow.Instance.TitleMessageThreadSafe("Email not sent");
+                Application.Current.Dispatcher.Invoke(new Action(() => { _windowParent.Show(); MessageBox.Show("Sorry, can you try that again", "Email not sent"); }));
+                return;
+            }
             // Closing the window must happen on the UI thread, hence the Dispatcher.
             Application.Current.Dispatcher.Invoke(new Action(() => { _windowParent.Close(); }));
         }

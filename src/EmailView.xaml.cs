@@ -398,7 +398,7 @@ namespace SylaTra
 
                 // The message is saved as non-draft first, then passed through the encryption
                 // helper. It is queued for sending only when the recipients are valid; otherwise
-                // the window stays hidden and nothing is sent.
+                // the window is shown again and nothing is sent.
                 _pkee = await SaveOutgoingEmail(false);
 
                 _pkee = EmailProcessor.EncryptionHelper(_pkee);
@@ -406,12 +406,19 @@ namespace SylaTra
                 if (EmailUtil.ValidTo(_pkee))
                 {
                     _sendTimer.Start();
+                    return;
                 }
+                _windowParent.Show();
+                MainWindow.Instance.TitleMessage("Email not sent");
+                MessageBox.Show("Please enter a valid recipient", "Email not sent");
                 return;
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-                Logger.Instance.Error($"send failed from {_pkee.from} to {_pkee.to} subject {_pkee.subject}");
+                Logger.Instance.Error($"send failed from {_pkee?.from} to {_pkee?.to} subject {_pkee?.subject}: {ex.Message}");
+                _windowParent.Show();
+                MainWindow.Instance.TitleMessage("Email not sent");
+                MessageBox.Show(ex.Message, "Email not sent");
             }
             finally
             {
@@ -428,7 +435,17 @@ namespace SylaTra
                 Logger.Instance.Error("why is pkee null in send?");
                 return;
             }
-            MainWindow.Instance.SendMail(_pkee);
+            // A failed send shows the window again instead of closing it.
+            if (!MainWindow.Instance.SendMail(_pkee))
+            {
+                MainWindow.Instance.TitleMessageThreadSafe("Email not sent", false, false, false);
+                Application.Current.Dispatcher.Invoke(() =>
+                {
+                    _windowParent.Show();
+                    MessageBox.Show("Sorry, can you try that again", "Email not sent");
+                });
+                return;
+            }
 
             // Closing goes through the dispatcher because this runs on the timer's thread.
             Application.Current.Dispatcher.Invoke(() =>
