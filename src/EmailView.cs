@@ -643,12 +643,14 @@ namespace SylaTra
             _emailTop.BookButton.Visibility = Visibility.Visible;
         }
         /// <summary>
-        /// Saves the current form as a draft with cancel set, then leaves edit mode; the cancel
-        /// flag is passed through to how recipients are read.
+        /// Saves a compose or reply as a draft with cancel set, then leaves edit mode; the cancel
+        /// flag is passed through to how recipients are read. Edits of a received mail are
+        /// discarded.
         /// </summary>
         protected async void CancelButtonClick(object sender, RoutedEventArgs e)
         {
-            await SaveOutgoingEmail(true, true);
+            if (_emailTop._compose || _emailTop._reply)
+                await SaveOutgoingEmail(true, true);
             _emailTop.EndEditing();
             _emailTop.BookButton.Visibility = Visibility.Visible;
             if (this._listParent != null)

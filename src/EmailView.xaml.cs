@@ -536,7 +536,11 @@ namespace SylaTra
 
         protected async void CancelButtonClick(object sender, RoutedEventArgs e)
         {
-            await SaveOutgoingEmail(true, true);
+            // A compose or reply is kept as a draft; edits of a received mail are discarded.
+            if (_emailTop._compose || _emailTop._reply)
+            {
+                await SaveOutgoingEmail(true, true);
+            }
 
             _emailTop.EndEditing();
 
