@@ -316,11 +316,12 @@ namespace SylaTra
                     continue;
                 }
                 object obj = EmailUtil.FixEmail(array[i].Trim());
-                // When cancel is true, no message box is shown. The entry is still counted, so a
-                // separator is added for it even if FixEmail returned null.
-                if (obj == null && !cancel)
+                // When cancel is true, no message box is shown. Either way an entry FixEmail
+                // rejects is skipped.
+                if (obj == null)
                 {
-                    MessageBox.Show("Problem with email \"" + array[i].ToLower().Trim() + "\", ignorning");
+                    if (!cancel)
+                        MessageBox.Show("Problem with email \"" + array[i].ToLower().Trim() + "\", ignorning");
                     continue;
                 }
                 if (text.Length > 0)
