@@ -238,7 +238,7 @@ namespace SylaTra
                 }
                 // firstBit is the draft before the footer, sent to the AI; lastBit is the footer
                 // and any quoted original after it, kept unchanged and appended after the rewrite.
-                var firstBit = html.Substring(0, poweredByIndex - 1);
+                var firstBit = html.Substring(0, poweredByIndex);
                 var lastBit = html.Substring(poweredByIndex);
 
                 // show the prompt editor 
@@ -247,7 +247,18 @@ namespace SylaTra
                     return;
 
                 _StartFlashIcon();
-                var email = await new OpenAI().FixCrappyEmail(firstBit, prompt);
+                string email;
+                try
+                {
+                    email = await new OpenAI().FixCrappyEmail(firstBit, prompt);
+                }
+                catch (Exception exc)
+                {
+                    // On failure the flashing stops and the draft stays as it was.
+                    _starty = false;
+                    MessageBox.Show(exc.Message, "Failed to get AI's attention, check your account and try again later");
+                    return;
+                }
                 // Clearing _starty makes the next flash tick stop the timer.
                 _starty = false;
 
@@ -473,7 +484,8 @@ namespace SylaTra
 
         /// <summary>
         /// Hides the compose window at once, saves the mail as outgoing rather than draft, applies
-        /// the encryption helper, and leaves the actual send to the timer.
+        /// the encryption helper, and leaves the actual send to the timer; on a failure the window
+        /// is shown again and the user told.
         /// </summary>
         protected async void SendButtonClick(object sender, RoutedEventArgs e)
         {
@@ -484,14 +496,17 @@ namespace SylaTra
                 // TitleMessage is shown while the send is still pending.
                 MainWindow.Instance.TitleMessage("   Sending, not done yet!   ");
 
-                // SaveOutgoingEmail returns null when reading the form fails;
-                // _SendEmailInBackground then logs and returns without sending.
+                // SaveOutgoingEmail returns null when reading the form fails; the encryption
+                // helper then throws and the catch below reports it.
                 _pkee = await SaveOutgoingEmail(false, false);
                 _pkee = EmailProcessor.EncryptionHelper(_pkee);
-                // When the recipients are not valid the method returns before the send timer
-                // starts.
+                // When the recipients are not valid the window is shown again and the method
+                // returns before the send timer starts.
                 if (!EmailUtil.ValidTo(_pkee))
                 {
+                    _windowParent.Show();
+                    MainWindow.Instance.TitleMessage("Email not sent");
+                    MessageBox.Show("Please enter a valid recipient", "Email not sent");
                     return;
                 }
 
@@ -501,7 +516,10 @@ namespace SylaTra
             }
             catch (Exception exc)
             {
-                Logger.Instance.Error($"send failed from {_pkee?.from} to {_pkee?.to} subject {_pkee?.subject}");
+                Logger.Instance.Error($"send failed from {_pkee?.from} to {_pkee?.to} subject {_pkee?.subject}: {exc.Message}");
+                _windowParent.Show();
+                MainWindow.Instance.TitleMessage("Email not sent");
+                MessageBox.Show(exc.Message, "Email not sent");
             }
             finally
             {
@@ -519,8 +537,14 @@ namespace SylaTra
                 Logger.Instance.Error("why is pkee null in send?");
                 return;
             }
-            // SendMail is called from the timer thread with the saved and encrypted PkeeMail.
-            MainWindow.Instance.SendMail(_pkee);
+            // SendMail is called from the timer thread with the saved and encrypted PkeeMail; when
+            // it fails the window is shown again instead of closed.
+            if (!MainWindow.Instance.SendMail(_pkee))
+            {
+                MainWindow.Instance.TitleMessageThreadSafe("Email not sent");
+                Application.Current.Dispatcher.Invoke(new Action(() => { _windowParent.Show(); MessageBox.Show("Sorry, can you try that again", "Email not sent"); }));
+                return;
+            }
             // Closing the window must happen on the UI thread, hence the Dispatcher.
             Application.Current.Dispatcher.Invoke(new Action(() => { _windowParent.Close(); }));
         }
@@ -619,12 +643,14 @@ namespace SylaTra
             _emailTop.BookButton.Visibility = Visibility.Visible;
         }
         /// <summary>
-        /// Saves the current form as a draft with cancel set, then leaves edit mode; the cancel
-        /// flag is passed through to how recipients are read.
+        /// Saves a compose or reply as a draft with cancel set, then leaves edit mode; the cancel
+        /// flag is passed through to how recipients are read. Edits of a received mail are
+        /// discarded.
         /// </summary>
         protected async void CancelButtonClick(object sender, RoutedEventArgs e)
         {
-            await SaveOutgoingEmail(true, true);
+            if (_emailTop._compose || _emailTop._reply)
+                await SaveOutgoingEmail(true, true);
             _emailTop.EndEditing();
             _emailTop.BookButton.Visibility = Visibility.Visible;
             if (this._listParent != null)

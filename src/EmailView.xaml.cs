@@ -210,13 +210,25 @@ namespace SylaTra
 
                 // The text before the footer goes to the AI, and lastBit keeps the footer itself
                 // so it can be reattached after the rewritten text.
-                string toProcess = html.Substring(0, position - 1);
+                string toProcess = html.Substring(0, position);
                 string lastBit = html.Substring(position);
 
                 _startAIProgress();
                 OpenAI openAI = new OpenAI();
 
-                string ai = await openAI.FixCrappyEmail(toProcess);
+                string ai;
+                try
+                {
+                    ai = await openAI.FixCrappyEmail(toProcess);
+                }
+                catch (Exception ex)
+                {
+                    // On failure the busy flag is cleared, so the blinking stops, and the draft
+                    // stays as it was.
+                    _aiBusy = false;
+                    MessageBox.Show(ex.Message, "Failed to get AI's attention, check your account and try again later");
+                    return;
+                }
 
                 // Clearing the flag lets the blinking timer stop itself and collapse the AI button
                 // on its next tick.
@@ -386,7 +398,7 @@ namespace SylaTra
 
                 // The message is saved as non-draft first, then passed through the encryption
                 // helper. It is queued for sending only when the recipients are valid; otherwise
-                // the window stays hidden and nothing is sent.
+                // the window is shown again and nothing is sent.
                 _pkee = await SaveOutgoingEmail(false);
 
                 _pkee = EmailProcessor.EncryptionHelper(_pkee);
@@ -394,12 +406,19 @@ namespace SylaTra
                 if (EmailUtil.ValidTo(_pkee))
                 {
                     _sendTimer.Start();
+                    return;
                 }
+                _windowParent.Show();
+                MainWindow.Instance.TitleMessage("Email not sent");
+                MessageBox.Show("Please enter a valid recipient", "Email not sent");
                 return;
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-                Logger.Instance.Error($"send failed from {_pkee.from} to {_pkee.to} subject {_pkee.subject}");
+                Logger.Instance.Error($"send failed from {_pkee?.from} to {_pkee?.to} subject {_pkee?.subject}: {ex.Message}");
+                _windowParent.Show();
+                MainWindow.Instance.TitleMessage("Email not sent");
+                MessageBox.Show(ex.Message, "Email not sent");
             }
             finally
             {
@@ -416,7 +435,17 @@ namespace SylaTra
                 Logger.Instance.Error("why is pkee null in send?");
                 return;
             }
-            MainWindow.Instance.SendMail(_pkee);
+            // A failed send shows the window again instead of closing it.
+            if (!MainWindow.Instance.SendMail(_pkee))
+            {
+                MainWindow.Instance.TitleMessageThreadSafe("Email not sent", false, false, false);
+                Application.Current.Dispatcher.Invoke(() =>
+                {
+                    _windowParent.Show();
+                    MessageBox.Show("Sorry, can you try that again", "Email not sent");
+                });
+                return;
+            }
 
             // Closing goes through the dispatcher because this runs on the timer's thread.
             Application.Current.Dispatcher.Invoke(() =>
@@ -507,7 +536,11 @@ namespace SylaTra
 
         protected async void CancelButtonClick(object sender, RoutedEventArgs e)
         {
-            await SaveOutgoingEmail(true, true);
+            // A compose or reply is kept as a draft; edits of a received mail are discarded.
+            if (_emailTop._compose || _emailTop._reply)
+            {
+                await SaveOutgoingEmail(true, true);
+            }
 
             _emailTop.EndEditing();
 
