@@ -483,10 +483,6 @@ namespace SylaTra
                         // With no file name the message goes to 'attached-message.eml' in
                         // Downloads (or the next free name), the path DownloadPath gives, and the
                         // returned list receives the name it was saved under.
-                        if( string.IsNullOrEmpty( fileName ) )
-                        {
-                            empty = DownloadPath( "attached-message.eml" );
-                        }
                         using( var stream = File.Create( empty ) )
                         {
                             rfc822.Message.WriteTo( stream );
