@@ -177,7 +177,7 @@ namespace SylaTra
 
         private void SetFontSize()
         {
-            double size = Reggy.GetDoubleValue("fontsize");
+            double size = RegistrySettings.GetDoubleValue("fontsize");
             // A missing value (0) or anything outside 8 to 22 keeps the default font size. Any
             // value in that range is applied.
             if (size == 0 || size < 8 || size > 22) { return; }

@@ -169,7 +169,7 @@ namespace SylaTra
         }
         private void InitFonts()
         {
-            var size = Reggy.GetDoubleValue("fontsize");
+            var size = RegistrySettings.GetDoubleValue("fontsize");
             // A size of zero or outside 8 to 22 keeps the default; any size in range, such as 10
             // or 14, becomes the control's FontSize.
             if (size == 0 || size < 8 || size > 22)

@@ -15,7 +15,7 @@ namespace SylaTra
             int width, height;
             // Each saved dimension is used only if it is between 1 and 4999. Otherwise the default
             // size stays.
-            Reggy.GetSize("addrwin", out width, out height);
+            RegistrySettings.GetSize("addrwin", out width, out height);
             if (width > 0 && width < 5000)
                 this.Width = width;
             if (height > 0 && height < 5000)
@@ -33,7 +33,7 @@ namespace SylaTra
         {
             if (this.ActualWidth > 0)
             {
-                Reggy.SaveSize("addrwin", (int)this.ActualWidth, (int)this.ActualHeight);                
+                RegistrySettings.SaveSize("addrwin", (int)this.ActualWidth, (int)this.ActualHeight);                
             }
         }
 

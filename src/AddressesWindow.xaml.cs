@@ -26,7 +26,7 @@ namespace SylaTra
             WindowStyle = WindowStyle.ToolWindow;
             this.Icon = new BitmapImage(new Uri("pack://application:,,,/images/address.color.png"));
             int w, h;
-            Reggy.GetSize("addrwin", out w, out h);
+            RegistrySettings.GetSize("addrwin", out w, out h);
             if (w > 0 && w < 5000)
                 Width = w;
             if (h > 0 && h < 5000)
@@ -43,7 +43,7 @@ namespace SylaTra
         protected void WindowSizeChanged(object sender, SizeChangedEventArgs e)
         {
             if (this.ActualWidth > 0)
-                Reggy.SaveSize("addrwin", (int)this.ActualWidth, (int)this.ActualHeight);
+                RegistrySettings.SaveSize("addrwin", (int)this.ActualWidth, (int)this.ActualHeight);
 
         }
 

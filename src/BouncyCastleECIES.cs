@@ -1,6 +1,6 @@
 /*
  * End-to-end encryption between users, with BouncyCastle. Each account has one X25519 key pair:
- * the private key's base64 text is kept PassMan.Encode'd under Reggy "<me>.private", the public
+ * the private key's base64 text is kept PassMan.Encode'd under RegistrySettings "<me>.private", the public
  * key's base64 text under "<me>.public". A public key is 32 bytes, so its text is 44 characters
  * ending in exactly one '=', the form EmailProcessor cuts a received key at. Sender and receiver
  * agree on the same secret from their own private and the other's public key; its SHA-256 is the
@@ -24,8 +24,8 @@ namespace SylaTra
         /// </summary>
         internal static string VerifyMyKey(string me, string to)
         {
-            string pub = Reggy.GetStringValue($"{me}.public");
-            if (!string.IsNullOrEmpty(pub) && !string.IsNullOrEmpty(Reggy.GetStringValue($"{me}.private")))
+            string pub = RegistrySettings.GetStringValue($"{me}.public");
+            if (!string.IsNullOrEmpty(pub) && !string.IsNullOrEmpty(RegistrySettings.GetStringValue($"{me}.private")))
                 return pub;
 
             var generator = new X25519KeyPairGenerator();
@@ -33,8 +33,8 @@ namespace SylaTra
             var pair = generator.GenerateKeyPair();
             string priv = Convert.ToBase64String(((X25519PrivateKeyParameters)pair.Private).GetEncoded());
             pub = Convert.ToBase64String(((X25519PublicKeyParameters)pair.Public).GetEncoded());
-            Reggy.SetValue($"{me}.private", PassMan.Encode(priv));
-            Reggy.SetValue($"{me}.public", pub);
+            RegistrySettings.SetValue($"{me}.private", PassMan.Encode(priv));
+            RegistrySettings.SetValue($"{me}.public", pub);
             Logger.Instance.Info($"Created key pair for {me}");
             return pub;
         }
@@ -56,14 +56,14 @@ namespace SylaTra
         }
 
         /// <summary>
-        /// Decrypts what them sent to me, with my private key from Reggy and their public key from
+        /// Decrypts what them sent to me, with my private key from RegistrySettings and their public key from
         /// the address book. Returns null when it fails.
         /// </summary>
         internal static string Decrypt(string me, string them, string cipher)
         {
             try
             {
-                string mine = PassMan.Decode(Reggy.GetStringValue($"{me}.private"));
+                string mine = PassMan.Decode(RegistrySettings.GetStringValue($"{me}.private"));
                 string theirs = new AddressBookTable().GetTheirKey(them) as string;
                 byte[] data = Convert.FromBase64String(cipher);
                 byte[] nonce = new byte[12];

@@ -26,7 +26,7 @@ namespace SylaTra
         /// </summary>
         public static async Task<string> GetClientIdAsync()
         {
-            string? cachedId = Reggy.GetStringValue("AppID");
+            string? cachedId = RegistrySettings.GetStringValue("AppID");
 
             if (!string.IsNullOrWhiteSpace(cachedId))
                 return cachedId!;
@@ -46,7 +46,7 @@ namespace SylaTra
                     '\r', '\"');
                     if (!string.IsNullOrWhiteSpace(body) && IsValidClientId(body))
                     {
-                        Reggy.SetValue("AppID", body);
+                        RegistrySettings.SetValue("AppID", body);
                         return body;
                     }
                 }

@@ -16,7 +16,7 @@ namespace SylaTra
 
         internal void InitView(PkeeMail reply = null, bool forward = false)
         {
-            this._emailView._emailTop.SetFrom(Reggy.GetComposeDefault());
+            this._emailView._emailTop.SetFrom(RegistrySettings.GetComposeDefault());
             if (reply != null)
             {
                 this.Title = "Reply...";

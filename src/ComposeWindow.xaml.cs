@@ -22,7 +22,7 @@ namespace SylaTra
 
         internal void InitView(PkeeMail? reply = null, bool forward = false)
         {
-            _emailView._emailTop.SetFrom(Reggy.GetComposeDefault());
+            _emailView._emailTop.SetFrom(RegistrySettings.GetComposeDefault());
             if (reply != null)
                 Title = "Reply...";
             var timer = new System.Timers.Timer(500);

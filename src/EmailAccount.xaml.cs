@@ -42,7 +42,7 @@ namespace SylaTra
 			{
 				DefaultSendEmail.Visibility = Visibility.Visible;
 
-				string sendas = Reggy.GetStringValue("compose.default");
+				string sendas = RegistrySettings.GetStringValue("compose.default");
 				if (!string.IsNullOrEmpty(sendas))
 				{
 					if (sendas.Equals(kitty.email))
@@ -58,13 +58,13 @@ namespace SylaTra
 			// Encryption is stored per address under "<address>.encryp" and is on when no value is
 			// stored. Handlers are attached after the initial value is set, so loading writes
 			// nothing back.
-			EncryptionCheckbox.IsChecked = Reggy.GetBoolValue(addressTextbox.Text + ".encryp", true);
+			EncryptionCheckbox.IsChecked = RegistrySettings.GetBoolValue(addressTextbox.Text + ".encryp", true);
 			EncryptionCheckbox.Checked -= EncryptionChecked;
 			EncryptionCheckbox.Checked += EncryptionChecked;
 			EncryptionCheckbox.Unchecked -= EncryptionUnchecked;
 			EncryptionCheckbox.Unchecked += EncryptionUnchecked;
 
-			double fs = Reggy.GetDoubleValue("fontsize");
+			double fs = RegistrySettings.GetDoubleValue("fontsize");
 			// A stored size applies only within 8 to 22. Zero or a missing value leaves the
 			// inherited size.
 			if ((fs > 0) && (fs >= 8) && (fs <= 22))
@@ -80,12 +80,12 @@ namespace SylaTra
 		{
 			// Uses the address text as shown now. Editing the address before toggling writes under
 			// a new key.
-			Reggy.SetValue(addressTextbox.Text + ".encryp", true);
+			RegistrySettings.SetValue(addressTextbox.Text + ".encryp", true);
 		}
 
 		protected void EncryptionUnchecked(object sender, RoutedEventArgs e)
 		{
-			Reggy.SetValue(addressTextbox.Text + ".encryp", false);
+			RegistrySettings.SetValue(addressTextbox.Text + ".encryp", false);
 		}
 
 		internal void Init(Kitty kitty)
@@ -156,9 +156,9 @@ namespace SylaTra
 				}
 				// The help prompt is offered once. The flag is stored before the dialog opens, so
 				// answering No or closing it also counts as seen.
-				if (emaddr.IndexOf("@gmail.com") > 0 && Reggy.GetDoubleValue("gmail.help") < 1.0)
+				if (emaddr.IndexOf("@gmail.com") > 0 && RegistrySettings.GetDoubleValue("gmail.help") < 1.0)
 				{
-					Reggy.SetValue("gmail.help", 1.0);
+					RegistrySettings.SetValue("gmail.help", 1.0);
 					if (MessageBox.Show("Gmail requires myezinbox use an app password. " +
 						"View help on setting up a Gmail app password?","You can always click Help or Google it later",
 						MessageBoxButton.YesNo, MessageBoxImage.Question)== MessageBoxResult.Yes)
@@ -235,14 +235,14 @@ namespace SylaTra
 			// An empty name is ignored, so clearing the box keeps the old name. The name is saved
 			// under kitty.email, not the box text.
 			kitty.name = newname;
-			Reggy.SetValue(kitty.email + ".name", kitty.name);
+			RegistrySettings.SetValue(kitty.email + ".name", kitty.name);
 		}
 
 		protected void DefaultSendEmailClick(object sender, RoutedEventArgs e)
 		{
 			handler.ChangeDefault(this, (sender as RadioButton).IsChecked.Value);
 			// Stores the address whether the button ended up checked or not.
-			Reggy.SetValue("compose.default", addressTextbox.Text);
+			RegistrySettings.SetValue("compose.default", addressTextbox.Text);
 		}
 
 		protected void DefaultSendEmailIsEnabledChanged_not_used(object sender, DependencyPropertyChangedEventArgs e)

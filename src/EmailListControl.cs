@@ -47,7 +47,7 @@ namespace SylaTra
         protected void EmailListControlLoaded(object sender, RoutedEventArgs e)
         {
             GetAndShowVersion();
-            List<Kitty> accounts = Reggy.Kitties();
+            List<Kitty> accounts = RegistrySettings.Kitties();
             filtercontrol.Visibility = Visibility.Hidden;
             filtercontrol.HorizontalAlignment = System.Windows.HorizontalAlignment.Stretch;
             filtercontrol.HorizontalContentAlignment = System.Windows.HorizontalAlignment.Stretch;

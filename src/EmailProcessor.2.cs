@@ -148,12 +148,12 @@ namespace SylaTra
 
         internal static PkeeMail EncryptionHelper(PkeeMail _pkee)
         {
-            bool do_encryption = Reggy.GetBoolValue(_pkee.from + ".encryp", defaultValue: true);
+            bool do_encryption = RegistrySettings.GetBoolValue(_pkee.from + ".encryp", defaultValue: true);
 
             // the emailer generates the key pair
             string key = BouncyCastleECIES.VerifyMyKey(_pkee.from, Raw(_pkee.to));
             // our private key
-            string mykey = PassMan.Decode(Reggy.GetStringValue(_pkee.from + ".private"));
+            string mykey = PassMan.Decode(RegistrySettings.GetStringValue(_pkee.from + ".private"));
 
             object theirKeyPublic = new AddressBookTable().GetTheirKey(Raw(_pkee.to));
             bool haveTheirKey = theirKeyPublic != null && (theirKeyPublic as string).Length > 10;

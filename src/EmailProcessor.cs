@@ -57,7 +57,7 @@ namespace SylaTra {
                     }
                 }
             }
-            object al = Reggy.LastRead(email.received_by);
+            object al = RegistrySettings.LastRead(email.received_by);
             if (al != null) {
                 DateTimeOffset dateTimeOffset = new DateTimeOffset(email.date);
                 long received = dateTimeOffset.ToUnixTimeSeconds();
@@ -121,10 +121,10 @@ namespace SylaTra {
         }
 
         internal static PkeeMail EncryptionHelper(PkeeMail _pkee) {
-        bool encryp = Reggy.GetBoolValue($"{_pkee.from}.encryp", true);
+        bool encryp = RegistrySettings.GetBoolValue($"{_pkee.from}.encryp", true);
 
         string myPublicKey = BouncyCastleECIES.VerifyMyKey(_pkee.from, EmailUtil.Raw(_pkee.to));
-        string encryptedPk = Reggy.GetStringValue($"{_pkee.from}.private");
+        string encryptedPk = RegistrySettings.GetStringValue($"{_pkee.from}.private");
         string decryptedPk = PassMan.Decode(encryptedPk);
         object objFriendPublicKey = new AddressBookTable().GetTheirKey(EmailUtil.Raw(_pkee.to));
         bool hasFriendKey = objFriendPublicKey != null && (objFriendPublicKey as string).Length > 10;

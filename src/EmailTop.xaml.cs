@@ -35,7 +35,7 @@ namespace SylaTra
         {
             // The sender list is rebuilt from the stored accounts each time, and the first one is
             // selected. The reread flag does not change anything here.
-            List<Kitty> kitties = Reggy.Kitties();
+            List<Kitty> kitties = RegistrySettings.Kitties();
             List<Mailbox> addys = new List<Mailbox>();
             foreach (Kitty k in kitties)
             {

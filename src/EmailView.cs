@@ -853,9 +853,9 @@ namespace SylaTra
         /// </summary>
         private async Task _CreateEditBrowserAsync(bool compose)
         {
-            // Editing needs at least one account from Reggy.Kitties(), otherwise a message box is
+            // Editing needs at least one account from RegistrySettings.Kitties(), otherwise a message box is
             // shown and nothing opens.
-            if (Reggy.Kitties().Count < 1)
+            if (RegistrySettings.Kitties().Count < 1)
             {
                 MessageBox.Show("Can't send an email without an email account", "Error: no email accounts defined");
 
@@ -1133,8 +1133,8 @@ namespace SylaTra
                 return;
             }
 
-            string fromfilter = Reggy.GetStringValue("aifromfilter");
-            string tofilter = Reggy.GetStringValue("aitofilter");
+            string fromfilter = RegistrySettings.GetStringValue("aifromfilter");
+            string tofilter = RegistrySettings.GetStringValue("aitofilter");
             // With both filters empty automatic AI is off; with one empty, that side passes in
             // _PassesFilter.
             if (string.IsNullOrEmpty(fromfilter) && string.IsNullOrEmpty(tofilter))
@@ -1462,7 +1462,7 @@ namespace SylaTra
         /// </summary>
         private void _SetFont()
         {
-            var font = Reggy.GetDoubleValue("fontsize");
+            var font = RegistrySettings.GetDoubleValue("fontsize");
             // 0 means no saved size.
             if (font == 0)
                 return;

@@ -725,7 +725,7 @@ namespace SylaTra
         private async Task NavigateBrowser2Editor(bool quill)
         {
             // Without at least one configured account, no editor is opened.
-            if (Reggy.Kitties().Count < 1)
+            if (RegistrySettings.Kitties().Count < 1)
             {
                 MessageBox.Show("Can't send an email without an email account", "Error: no email accounts defined");
                 return;
@@ -988,8 +988,8 @@ namespace SylaTra
                 return;
             }
 
-            string aifromfilter = Reggy.GetStringValue("aifromfilter");
-            string aitofilter = Reggy.GetStringValue("aitofilter");
+            string aifromfilter = RegistrySettings.GetStringValue("aifromfilter");
+            string aitofilter = RegistrySettings.GetStringValue("aitofilter");
 
             // With both filters empty, auto AI is off. If only one is set, the empty one matches
             // every address.
@@ -1357,7 +1357,7 @@ namespace SylaTra
 
         private void InvokeInjectCSSJS()
         {
-            double fontsize = Reggy.GetDoubleValue("fontsize");
+            double fontsize = RegistrySettings.GetDoubleValue("fontsize");
             // Stored font sizes outside 8 to 22, including an unset 0, are ignored and the default
             // size stays.
             if (fontsize == 0 || fontsize < 8 || fontsize > 22)

@@ -83,7 +83,7 @@ namespace SylaTra
 
 
 			Codec codec = new Codec("myezinbox" + ".apikey");
-			string apikey = Reggy.GetStringValue("apikey");
+			string apikey = RegistrySettings.GetStringValue("apikey");
 			string orig = codec.Decrypt(apikey);
 			Dictionary<string, string> headers = new Dictionary<string, string>() { { "Authorization", "Bearer " + orig } };
 

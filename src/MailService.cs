@@ -110,7 +110,7 @@ namespace SylaTra
                 imapClient.Connect(esp.imap, esp.imap_port, MailKit.Security.SecureSocketOptions.SslOnConnect);
                 imapClient.Authenticate(email, password);
                 imapClient.Inbox.Open(MailKit.FolderAccess.ReadOnly);
-                Reggy.SetValue(email + ".imap", $"{esp.imap},{esp.imap_port}");
+                RegistrySettings.SetValue(email + ".imap", $"{esp.imap},{esp.imap_port}");
                 imapClient.Disconnect(true);
                 imapClient.Dispose();
                 if (newemail)
@@ -149,7 +149,7 @@ namespace SylaTra
 
             EmailServiceParams? esp = Server(email);
 
-            var esp_remote = Reggy.GetStringValue(email + ".imap");
+            var esp_remote = RegistrySettings.GetStringValue(email + ".imap");
             Logger.Instance.Info("imap " + email + " " + esp_remote);
             if (!String.IsNullOrEmpty(esp_remote))
             {
@@ -234,7 +234,7 @@ namespace SylaTra
             }
 
             // The read time moves on only once every message is handed on.
-            Reggy.UpdateRead(email, readTime);
+            RegistrySettings.UpdateRead(email, readTime);
             Logger.Instance.Info($"New email count for {email}: {count}");
         }
 
@@ -249,13 +249,13 @@ namespace SylaTra
 
                 EmailProcessor.YouGotSpam(PkeeMail.Translate(email, message, new List<string>(), true));
             }
-            Reggy.UpdateRead(email + ".spam", readTime);
+            RegistrySettings.UpdateRead(email + ".spam", readTime);
         }
 
         private static IList<MailKit.UniqueId> GetFolderUids(MailKit.IMailFolder folder, string emailkey)
         {
             IList<MailKit.UniqueId> uids;
-            var lastRead = Reggy.LastRead(emailkey);
+            var lastRead = RegistrySettings.LastRead(emailkey);
 
             if (lastRead != null)
             {
@@ -305,7 +305,7 @@ namespace SylaTra
             string[] tokens = pkee.from.Split('@');
             EmailServiceParams? esp = EmailServices.Find(thing => thing.suffix == tokens[1]);
 
-            string name = Reggy.GetStringValue(pkee.from + ".name");
+            string name = RegistrySettings.GetStringValue(pkee.from + ".name");
 
             using (var smtpClient = new MailKit.Net.Smtp.SmtpClient())
             {
@@ -319,7 +319,7 @@ namespace SylaTra
 
                 foreach (string to in pkee.to.Split(','))
                 {
-                    name = Reggy.GetStringValue(to + ".name");
+                    name = RegistrySettings.GetStringValue(to + ".name");
                     message.To.Add(new MimeKit.MailboxAddress(name, to));
                 }
 
@@ -462,7 +462,7 @@ namespace SylaTra
                 return true;
             }
 
-            string name = Reggy.GetStringValue(from + ".name");
+            string name = RegistrySettings.GetStringValue(from + ".name");
 
             string[] tokens = from.Split('@');
             EmailServiceParams? esp = EmailServices.Find(thing => thing.suffix == tokens[1]);

@@ -52,11 +52,11 @@ namespace SylaTra
 
 		/// <summary>
 		/// Index 0 is always -All-, so stored accounts start at index 1 in the same order
-		/// Reggy.Kitties returns them.
+		/// RegistrySettings.Kitties returns them.
 		/// </summary>
 		internal static List<EmailAddrezz> Dooper(ComboBox combobox)
 		{
-			List<Kitty> kitties = Reggy.Kitties();
+			List<Kitty> kitties = RegistrySettings.Kitties();
 			List<EmailAddrezz> emails = new List<EmailAddrezz>();
 			emails.Add(new EmailAddrezz("-All-"));
 			foreach (Kitty kitty in kitties)

@@ -6,7 +6,7 @@
  * its end through ReaderFinishedEventHandler; both hop onto the UI thread before they touch the
  * counters or the list. Status text goes to the toolbar label and to a tooltip history through
  * TitleMessage. The static fields _mailbox, _address and Instance expose the current selection and
- * the window to other classes, and the window bounds are written back through Reggy on close.
+ * the window to other classes, and the window bounds are written back through RegistrySettings on close.
  */
 using System;
 using System.Collections.Generic;
@@ -87,22 +87,22 @@ public partial class MainWindow : Window
         _topbarWindow.mainToolbar.SetVersion(_currentversion);
 
         // move old style api key to .1 key
-        string apikey = Reggy.GetStringValue("apikey");
+        string apikey = RegistrySettings.GetStringValue("apikey");
         // The single "apikey" value is copied into slot "apikey.1" only if that slot is empty. The
         // old key is deleted in both cases, so an existing "apikey.1" value wins.
         if (!string.IsNullOrEmpty(apikey))
         {
-            if (string.IsNullOrEmpty(Reggy.GetStringValue("apikey.1")))
+            if (string.IsNullOrEmpty(RegistrySettings.GetStringValue("apikey.1")))
             {
-                Reggy.SetValue("apikey.1", apikey); // move to first api key
+                RegistrySettings.SetValue("apikey.1", apikey); // move to first api key
             }
 
-            Reggy.Delete("apikey");
+            RegistrySettings.Delete("apikey");
         }
 
         // Each stored value is applied only if it lies between 1 and 4999. A saved left of 0, for
         // example, is ignored and the default position is kept.
-        Reggy.GetSizeLocation(out int wwidth, out int wheight, out int wleft, out int wtop);
+        RegistrySettings.GetSizeLocation(out int wwidth, out int wheight, out int wleft, out int wtop);
         if (wwidth > 0 && wwidth < 5000)
         {
             Width = wwidth;
@@ -170,7 +170,7 @@ public partial class MainWindow : Window
         _topbarWindow.Owner = this;
         // A download and the Poller start here only when the stored "email.check.minutes" value is
         // greater than 5.
-        if (Reggy.GetDoubleValue("email.check.minutes") > 5)
+        if (RegistrySettings.GetDoubleValue("email.check.minutes") > 5)
         {
             GetMailInBackground();
             Poller.Start();
@@ -494,9 +494,9 @@ public partial class MainWindow : Window
             _totalread = 0;
             _attachCount = 0;
             _readerThreads = [];
-            // Accounts come from Reggy.Kitties. With no accounts the method returns before the
+            // Accounts come from RegistrySettings.Kitties. With no accounts the method returns before the
             // button is disabled or any status is shown.
-            List<Kitty> kitties = Reggy.Kitties();
+            List<Kitty> kitties = RegistrySettings.Kitties();
             if (kitties.Count == 0)
             {
                 return;
@@ -614,14 +614,14 @@ public partial class MainWindow : Window
     private void MaybeCheckVersion()
     {
         // check and display version warning once a week
-        double last = Reggy.GetDoubleValue("versioncheck");
+        double last = RegistrySettings.GetDoubleValue("versioncheck");
         // The first run only stores the current time. After that a check happens at most once per
         // 604800 seconds: with last = 1000 and now = 600000, diff = 599000 is less than a week, so
         // the method returns.
         long now = Util.date2Unix(DateTime.Now);
         if (last == 0)
         {
-            Reggy.SetValue("versioncheck", (double)now);
+            RegistrySettings.SetValue("versioncheck", (double)now);
             return;
         }
         double diff = now - last;
@@ -632,7 +632,7 @@ public partial class MainWindow : Window
         }
         // The timestamp is stored before the check runs, so a failed check is not retried until a
         // week has passed.
-        Reggy.SetValue("versioncheck", (double)now);
+        RegistrySettings.SetValue("versioncheck", (double)now);
 
         // delay to not interfere with start
         Logger.Instance.Info("Check version...");
@@ -689,10 +689,10 @@ public partial class MainWindow : Window
         }
         // The sender is "compose.default" if it is set, otherwise the first configured account.
         // With neither, the user is told and false is returned.
-        string email = Reggy.GetStringValue("compose.default");
+        string email = RegistrySettings.GetStringValue("compose.default");
         if (email == null)
         {
-            List<Kitty> kitties = Reggy.Kitties();
+            List<Kitty> kitties = RegistrySettings.Kitties();
             if (kitties.Count > 0)
             {
                 email = kitties[0].email;
@@ -790,7 +790,7 @@ public partial class MainWindow : Window
         // maximized close keeps the previous normal size.
         if ((_wwidth > -1) && (_wheight > 1) && (!_mainWindowMaximixed))
         {
-            Reggy.SaveSizeLocation((int)_wwidth, (int)_wheight, (int)_wleft, (int)_wtop);
+            RegistrySettings.SaveSizeLocation((int)_wwidth, (int)_wheight, (int)_wleft, (int)_wtop);
         }
         // Exiting the process also ends the toolbar window, any open viewers and the reader
         // threads.
@@ -841,7 +841,7 @@ public partial class MainWindow : Window
     {
         // Only stored sizes from 8 to 22 are applied. A value of 0 or 24 leaves the current font
         // size unchanged.
-        double fontsize = Reggy.GetDoubleValue("fontsize");
+        double fontsize = RegistrySettings.GetDoubleValue("fontsize");
         if ((fontsize == 0) || (fontsize < 8d) || (fontsize > 22d))
         {
             return;

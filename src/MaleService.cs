@@ -125,7 +125,7 @@ namespace SylaTra
                     client.Inbox.Open( FolderAccess.ReadOnly );
                     // Saved as 'host,port', for example 'imap.gmail.com,993', and split on the
                     // comma by ReadEmails.
-                    Reggy.SetValue( email + ".imap", $"{esp.imap},{esp.imap_port}" );
+                    RegistrySettings.SetValue( email + ".imap", $"{esp.imap},{esp.imap_port}" );
                     client.Disconnect( true );
                     client.Dispose();
                     // The entry is persisted only after a successful sign-in, so the file never
@@ -181,7 +181,7 @@ namespace SylaTra
             var esp = Server( email );
             if( esp == null ) return;
 
-            var npis = Reggy.GetStringValue( email + ".imap" );
+            var npis = RegistrySettings.GetStringValue( email + ".imap" );
             Logger.Instance.Info("imap " + email + " " + npis );
             // The saved host and port override the provider entry. esp is the shared list object,
             // so this change stays in memory for every later call with the same domain and is
@@ -269,7 +269,7 @@ namespace SylaTra
                     count++;
                 }
             }
-            Reggy.UpdateRead( email, readTime );
+            RegistrySettings.UpdateRead( email, readTime );
             Logger.Instance.Info( $"New email count for {email}: {count}" );
         }
 
@@ -289,7 +289,7 @@ namespace SylaTra
                 var pm = PkeeMail.Translate( email, m, new List<string>(), true );
                 EmailProcessor.YouGotSpam(pm);
             }
-            Reggy.UpdateRead( email + ".spam", readTime );
+            RegistrySettings.UpdateRead( email + ".spam", readTime );
         }
 
         /// <summary>
@@ -300,7 +300,7 @@ namespace SylaTra
         /// </summary>
         private static IList<UniqueId> QueryIds( IMailFolder folder, string emailkey )
         {
-            var dateString = Reggy.LastRead( emailkey );
+            var dateString = RegistrySettings.LastRead( emailkey );
             DateTime mailDate;
             if( dateString != null && long.TryParse( dateString.ToString(), out long unixSeconds ) )
             {
@@ -379,7 +379,7 @@ namespace SylaTra
                 return false;
             }
 
-            var name = Reggy.GetStringValue( pkee.from + ".name" );
+            var name = RegistrySettings.GetStringValue( pkee.from + ".name" );
             using( var client = new SmtpClient() )
             {
                 // Port 465 speaks TLS from the start; any other port must take STARTTLS before
@@ -393,11 +393,11 @@ namespace SylaTra
                 var addrs = pkee.to.Split( ',' );
                 foreach( string addr in addrs )
                 {
-                    name = Reggy.GetStringValue( addr + ".name" );
+                    name = RegistrySettings.GetStringValue( addr + ".name" );
                     message.To.Add( new MailboxAddress( name, addr ) );
                 }
                 foreach( string addr in pkee.cc.Split( ',', StringSplitOptions.RemoveEmptyEntries ) )
-                    message.Cc.Add( new MailboxAddress( Reggy.GetStringValue( addr + ".name" ), addr ) );
+                    message.Cc.Add( new MailboxAddress( RegistrySettings.GetStringValue( addr + ".name" ), addr ) );
                 message.Subject = pkee.subject;
                 var builder = new BodyBuilder();
                 builder.TextBody = pkee.text;
@@ -551,7 +551,7 @@ namespace SylaTra
                 return true;
             }
 
-            var name = Reggy.GetStringValue( from + ".name" );
+            var name = RegistrySettings.GetStringValue( from + ".name" );
 
             var did = from.Split( '@' );
             var esp = _providers.Find( e => e.suffix == did[ 1 ] );

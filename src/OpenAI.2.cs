@@ -39,7 +39,7 @@ class OpenAI
         string apikey = string.Empty;
         // The setting is read as a double and truncated, so a stored 1.9 selects provider 1.
         // Values other than 0 to 3 match no case and leave _client null.
-        int apiprovider = (int) Reggy.GetDoubleValue("apiprovider");
+        int apiprovider = (int) RegistrySettings.GetDoubleValue("apiprovider");
         OpenAIClientOptions options = new OpenAIClientOptions();
 
         // Providers 0, 1 and 3 need a stored key, read per provider as "apikey.0", "apikey.1" or
@@ -49,7 +49,7 @@ class OpenAI
             case 0:
             case 1:
             case 3:
-                apikey = Reggy.GetStringValue("apikey." + apiprovider);
+                apikey = RegistrySettings.GetStringValue("apikey." + apiprovider);
                 // Returning here leaves _client null rather than building a client with an empty
                 // key.
                 if (string.IsNullOrEmpty(apikey))

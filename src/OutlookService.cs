@@ -101,11 +101,11 @@ namespace SylaTra
         internal void SendEmail(PkeeMail pkee)
         {
             var message = new MimeMessage();
-            message.From.Add(new MailboxAddress(Reggy.GetStringValue(pkee.from + ".name"), pkee.from));
+            message.From.Add(new MailboxAddress(RegistrySettings.GetStringValue(pkee.from + ".name"), pkee.from));
             foreach (var addr in pkee.to.Split(','))
-                message.To.Add(new MailboxAddress(Reggy.GetStringValue(addr + ".name"), addr));
+                message.To.Add(new MailboxAddress(RegistrySettings.GetStringValue(addr + ".name"), addr));
             foreach (var addr in pkee.cc.Split(',', StringSplitOptions.RemoveEmptyEntries))
-                message.Cc.Add(new MailboxAddress(Reggy.GetStringValue(addr + ".name"), addr));
+                message.Cc.Add(new MailboxAddress(RegistrySettings.GetStringValue(addr + ".name"), addr));
             message.Subject = pkee.subject;
             var builder = new BodyBuilder();
             builder.TextBody = pkee.text;
@@ -118,7 +118,7 @@ namespace SylaTra
 
         internal void SendFeedback(string subject, string text, string from)
         {
-            var name = Reggy.GetStringValue(from + ".name");
+            var name = RegistrySettings.GetStringValue(from + ".name");
             var message = new MimeMessage();
             message.From.Add(new MailboxAddress(name, from));
             message.To.Add(new MailboxAddress(name, "app.feedback@mailhost.example"));

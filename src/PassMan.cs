@@ -1,5 +1,5 @@
 /*
- * Stores and reads account passwords through Reggy, encrypted with a Codec whose key includes the
+ * Stores and reads account passwords through RegistrySettings, encrypted with a Codec whose key includes the
  * address. Save and Get must build the same key string or decryption fails. Encode and Decode use
  * one key that does not depend on the address.
  */
@@ -15,7 +15,7 @@ namespace SylaTra
 			int letsmakesureits1 = 1;
 			Codec c = new Codec($"SylaTraAI.{address}.{letsmakesureits1}");
 			string epass = c.Encrypt(password);
-			Reggy.SetValue(address + ".password", epass);
+			RegistrySettings.SetValue(address + ".password", epass);
 		}
 
 		internal static string Get(string address)
@@ -30,7 +30,7 @@ namespace SylaTra
 
 			int letsmakesureits1 = 1;
 			Codec c = new Codec($"SylaTraAI.{address}.{letsmakesureits1}");
-			string epass = Reggy.GetStringValue(address + ".password");
+			string epass = RegistrySettings.GetStringValue(address + ".password");
 			// Null means there is no value under "<address>.password".
 			if (epass == null)
 			{
@@ -39,7 +39,7 @@ namespace SylaTra
 			}
 
 			if (epass.Length == 0)
-				epass = Reggy.GetStringValue(address + ".password") ?? "";
+				epass = RegistrySettings.GetStringValue(address + ".password") ?? "";
 
 			// Every failure path logs and returns string.Empty, so callers see a missing password
 			// and an undecryptable one alike.

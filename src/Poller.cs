@@ -13,7 +13,7 @@ namespace SylaTra
 
 		internal static void Start()
 		{
-			double interval = Reggy.GetDoubleValue("email.check.minutes");
+			double interval = RegistrySettings.GetDoubleValue("email.check.minutes");
 			// Below 2 minutes no timer is created, so polling stays off.
 			if (interval < 2)
 				return;

@@ -24,14 +24,14 @@ namespace SylaTra
 			InitializeComponent();
 
 			string prom = OpenAI.vulcan;
-			string cur = Reggy.GetStringValue("read.prompt");
+			string cur = RegistrySettings.GetStringValue("read.prompt");
 
 			if (!read)
 			{
 				_grammerly = true;
 
 				prom = OpenAI.grammerly;
-				cur = Reggy.GetStringValue("grammerly.prompt");
+				cur = RegistrySettings.GetStringValue("grammerly.prompt");
 
 			}
 
@@ -51,9 +51,9 @@ namespace SylaTra
 			_currentPrompt = PromptTextBox.Text;
 			//Save it
 			if (_grammerly)
-				Reggy.SetValue("grammerly.prompt", _currentPrompt);
+				RegistrySettings.SetValue("grammerly.prompt", _currentPrompt);
 			else
-				Reggy.SetValue("read.prompt", _currentPrompt);
+				RegistrySettings.SetValue("read.prompt", _currentPrompt);
 
 			_result = true;
 			ClosePopup();

@@ -73,7 +73,7 @@ namespace SylaTra
             // Each stored account gets a row that is already authorized: its address is read-only
             // and it shows delete, encryption and default-send controls instead of the Authorize
             // button.
-            foreach (Kitty k in Reggy.Kitties())
+            foreach (Kitty k in RegistrySettings.Kitties())
             {
                 EmailAccount ua = new EmailAccount(k);
                 ua.handler = this;
@@ -121,26 +121,26 @@ namespace SylaTra
             ee.Add(fa);
 
             // Load the user's text filters if present
-            AIFromFilterTextbox.Text = Util.GetString(Reggy.GetStringValue("aifromfilter"));
-            AIToFilterTextbox.Text = Util.GetString(Reggy.GetStringValue("aitofilter"));
-            janAIModel.Text = Util.GetString(Reggy.GetStringValue("janaimodel"));
+            AIFromFilterTextbox.Text = Util.GetString(RegistrySettings.GetStringValue("aifromfilter"));
+            AIToFilterTextbox.Text = Util.GetString(RegistrySettings.GetStringValue("aitofilter"));
+            janAIModel.Text = Util.GetString(RegistrySettings.GetStringValue("janaimodel"));
 
             // Load agreement states if present
-            Agree1.IsChecked = Reggy.GetBoolValue("agree1", false);
-            Agree2.IsChecked = Reggy.GetBoolValue("agree2", false);
-            Agree3.IsChecked = Reggy.GetBoolValue("agree3", false);
+            Agree1.IsChecked = RegistrySettings.GetBoolValue("agree1", false);
+            Agree2.IsChecked = RegistrySettings.GetBoolValue("agree2", false);
+            Agree3.IsChecked = RegistrySettings.GetBoolValue("agree3", false);
 
             gptApi.IsEnabled = true;
 
             // The value 23 is written by ChatGptMouseDown and JanAIMouseDown. Any other stored
             // value, including none, shows the tip.
-            if (Reggy.GetDoubleValue("newbiemsg") != 23)
+            if (RegistrySettings.GetDoubleValue("newbiemsg") != 23)
             {
                 NewbieMessage.Visibility = Visibility.Visible;
             }
 
             // The cast truncates a stored fraction, so 4.7 is shown as 4.
-            int min = (int)Reggy.GetDoubleValue("email.check.minutes");
+            int min = (int)RegistrySettings.GetDoubleValue("email.check.minutes");
             MinutesTextbox.Text = min.ToString();
             // Subscribed only after the text is filled in, so loading the value does not run
             // validation or store it again.
@@ -148,7 +148,7 @@ namespace SylaTra
 
             // Provider index: 0 OpenAI, 1 DeepSeek, 2 Jan.ai, 3 OpenRouter. Index 0 is already
             // selected by the XAML.
-            int selected = (int)Reggy.GetDoubleValue("apiprovider");
+            int selected = (int)RegistrySettings.GetDoubleValue("apiprovider");
             if(selected != 0)
             {
                 _apiPicker.SelectedIndex = selected;
@@ -162,7 +162,7 @@ namespace SylaTra
             Codec c = new Codec("SylaTraAI" + ".apikey");
             // Each provider's key is stored encrypted under "apikey.{index}", for example
             // "apikey.3" for OpenRouter.
-            string enc_key = Reggy.GetStringValue($"apikey.{selected}");
+            string enc_key = RegistrySettings.GetStringValue($"apikey.{selected}");
             _apiKey.Password = c.Decrypt(enc_key);
 
             this.InitFonts();
@@ -188,7 +188,7 @@ namespace SylaTra
             }
 
             // Persist deletion
-            Reggy.RemoveEmail(toRemove);
+            RegistrySettings.RemoveEmail(toRemove);
             new EmailsTable().DeleteAll(toRemove);
             TokenCacheHelper.Delete(toRemove);
 
@@ -224,7 +224,7 @@ namespace SylaTra
                 }
                 // Valid values are stored on each keystroke, so typing "15" stores 1 only if
                 // allowed. Here 1 is rejected, and then 15 is stored.
-                Reggy.SetValue("email.check.minutes", ret);
+                RegistrySettings.SetValue("email.check.minutes", ret);
             }
             else
             {
@@ -245,7 +245,7 @@ namespace SylaTra
         {
             // Path one requires all three agreements plus a key for the current provider.
             // Otherwise a configured Jan.ai model alone is enough, with no agreements needed.
-            if (Reggy.GetBoolValue("agree1", false) && Reggy.GetBoolValue("agree2", false) && Reggy.GetBoolValue("agree3", false) && HaveChatGPTApiKey())
+            if (RegistrySettings.GetBoolValue("agree1", false) && RegistrySettings.GetBoolValue("agree2", false) && RegistrySettings.GetBoolValue("agree3", false) && HaveChatGPTApiKey())
             {
                 return true;
             }
@@ -262,24 +262,24 @@ namespace SylaTra
         internal static bool ChatGPTReady()
         {
             // Jan.ai, provider 2, skips the agreement and key checks entirely.
-            if (Reggy.GetDoubleValue("apiprovider") == 2)
+            if (RegistrySettings.GetDoubleValue("apiprovider") == 2)
             {
                 return true;
             }
 
-            if (Reggy.GetBoolValue("agree1", false) == false)
+            if (RegistrySettings.GetBoolValue("agree1", false) == false)
             {
                 return false;
             }
 
-            if (Reggy.GetBoolValue("agree2", false) == false)
+            if (RegistrySettings.GetBoolValue("agree2", false) == false)
             {
                 return false;
             }
 
             // All three agreements must be set. Any missing one returns false before the key is
             // looked at.
-            if(Reggy.GetBoolValue("agree3", false) == false)
+            if(RegistrySettings.GetBoolValue("agree3", false) == false)
             {
                 return false;
             }
@@ -295,7 +295,7 @@ namespace SylaTra
         {
             // This only checks that the model name is non-empty; it does not check whether the
             // server responds.
-            return !string.IsNullOrEmpty(Reggy.GetStringValue("janaimodel"));
+            return !string.IsNullOrEmpty(RegistrySettings.GetStringValue("janaimodel"));
         }
 
         /// <summary>
@@ -485,13 +485,13 @@ namespace SylaTra
                     ua.DeleteAccountButton.Tag = ua;
                     // The address is recorded and the password saved only after validation
                     // succeeds. A failed attempt stores nothing.
-                    Reggy.AddEmail(email);
+                    RegistrySettings.AddEmail(email);
 
                     string name = ua.usernameTextbox.Text;
 
                     if (string.IsNullOrEmpty(name) == false)
                     {
-                        Reggy.SetValue(email + ".name", name);
+                        RegistrySettings.SetValue(email + ".name", name);
                     }
 
                     // The password is saved for OAuth (Outlook) accounts too, where it may be
@@ -589,7 +589,7 @@ namespace SylaTra
             string enc_key = c.Encrypt(gptApi.Password);
             // This writes the provider-independent "apikey" entry, not "apikey.{index}".
             // HaveChatGPTApiKey reads only the per-provider entry.
-            Reggy.SetValue("apikey", enc_key);
+            RegistrySettings.SetValue("apikey", enc_key);
         }
 
         /// <summary>
@@ -604,7 +604,7 @@ namespace SylaTra
                 return;
             }
             // An empty prompt is not saved, so the last non-empty prompt stays stored.
-            Reggy.SetValue("prompt.chatgpt", gptPrompt.Text);
+            RegistrySettings.SetValue("prompt.chatgpt", gptPrompt.Text);
         }
 
         /// <summary>
@@ -616,7 +616,7 @@ namespace SylaTra
         {
             // This is saved on every keystroke. Only the stored copy is trimmed; the text box
             // keeps the user's spaces.
-            Reggy.SetValue("aifromfilter", AIFromFilterTextbox.Text.Trim());
+            RegistrySettings.SetValue("aifromfilter", AIFromFilterTextbox.Text.Trim());
         }
 
         /// <summary>
@@ -626,7 +626,7 @@ namespace SylaTra
         /// <param name="e">The event data for the text change event.</param>
         protected void AIToFilterTextChanged(object sender, TextChangedEventArgs e)
         {
-            Reggy.SetValue("aitofilter", AIToFilterTextbox.Text.Trim());
+            RegistrySettings.SetValue("aitofilter", AIToFilterTextbox.Text.Trim());
         }
 
         /// <summary>
@@ -684,7 +684,7 @@ namespace SylaTra
         {
             // This is saved on every focus loss, including an empty value, which makes JanAiReady
             // return false.
-            Reggy.SetValue("janaimodel", janAIModel.Text);
+            RegistrySettings.SetValue("janaimodel", janAIModel.Text);
         }
 
         /// <summary>
@@ -701,7 +701,7 @@ namespace SylaTra
         /// <param name="e">The event data associated with the checked event.</param>
         protected void Agree1Checked(object sender, RoutedEventArgs e)
         {
-            Reggy.SetValue("agree1", true);
+            RegistrySettings.SetValue("agree1", true);
         }
 
         /// <summary>
@@ -711,7 +711,7 @@ namespace SylaTra
         /// <param name="e">The event data associated with the unchecked event.</param>
         protected void Agree1Unchecked(object sender, RoutedEventArgs e)
         {
-            Reggy.SetValue("agree1", false);
+            RegistrySettings.SetValue("agree1", false);
         }
 
         /// <summary>
@@ -721,7 +721,7 @@ namespace SylaTra
         /// <param name="e">The event data associated with the checked event.</param>
         protected void Agree2Checked(object sender, RoutedEventArgs e)
         {
-            Reggy.SetValue("agree2", true);
+            RegistrySettings.SetValue("agree2", true);
         }
 
         /// <summary>
@@ -731,7 +731,7 @@ namespace SylaTra
         /// <param name="e">The event data associated with the unchecked event.</param>
         protected void Agree2Unchecked(object sender, RoutedEventArgs e)
         {
-            Reggy.SetValue("agree2", false);
+            RegistrySettings.SetValue("agree2", false);
         }
 
         /// <summary>
@@ -741,7 +741,7 @@ namespace SylaTra
         /// <param name="e">The event data associated with the checked event.</param>
         protected void Agree3Checked(object sender, RoutedEventArgs e)
         {
-            Reggy.SetValue("agree3", true);
+            RegistrySettings.SetValue("agree3", true);
         }
 
         /// <summary>
@@ -752,7 +752,7 @@ namespace SylaTra
         /// <param name="e">The event data associated with the unchecked event.</param>
         protected void Agree3Unchecked(object sender, RoutedEventArgs e)
         {
-            Reggy.SetValue("agree3", false);
+            RegistrySettings.SetValue("agree3", false);
         }
 
         /// <summary>
@@ -762,7 +762,7 @@ namespace SylaTra
         /// <param name="e">The event data associated with the checked event.</param>
         protected void Agree4Checked(object sender, RoutedEventArgs e)
         {
-            Reggy.SetValue("agree4", true);
+            RegistrySettings.SetValue("agree4", true);
         }
 
         /// <summary>
@@ -772,7 +772,7 @@ namespace SylaTra
         /// <param name="e">The event data associated with the unchecked event.</param>
         protected void Agree4Unchecked(object sender, RoutedEventArgs e)
         {
-            Reggy.SetValue("agree4", false);
+            RegistrySettings.SetValue("agree4", false);
         }
 
         /// <summary>
@@ -795,7 +795,7 @@ namespace SylaTra
         {
             // Marks the tip as seen; SetupControlLoaded hides NewbieMessage only for this exact
             // value.
-            Reggy.SetValue("newbiemsg", 23);
+            RegistrySettings.SetValue("newbiemsg", 23);
         }
 
         /// <summary>
@@ -814,7 +814,7 @@ namespace SylaTra
                 janaisettingsarea.Visibility = Visibility.Visible;
             }
             // Opening or closing the Jan.ai section also counts as having seen the tip.
-            Reggy.SetValue("newbiemsg", 23);
+            RegistrySettings.SetValue("newbiemsg", 23);
         }
 
         /// <summary>
@@ -873,7 +873,7 @@ namespace SylaTra
         {
             // This reads the stored model, not the text box. An edit counts only after the box
             // loses keyboard focus and the value is saved.
-            string model = Util.GetString(Reggy.GetStringValue("janaimodel"));
+            string model = Util.GetString(RegistrySettings.GetStringValue("janaimodel"));
             if(!string.IsNullOrEmpty(model))
             {
                 JanAI s = new JanAI();
@@ -937,7 +937,7 @@ namespace SylaTra
 
             // The size is stored on every call, including during initialization, where it rewrites
             // the same value.
-            Reggy.SetValue("fontsize", fontsize);
+            RegistrySettings.SetValue("fontsize", fontsize);
 
             // During startup the main window is not notified, and only this panel is resized.
             if (notInitialization)
@@ -949,11 +949,11 @@ namespace SylaTra
         /// <summary>
         /// Loads application font preferences from stored settings and applies the font size to the application.
         /// </summary>
-        /// <remarks>This method retrieves the 'fontsize' setting from the Reggy store and uses it to
+        /// <remarks>This method retrieves the 'fontsize' setting from the RegistrySettings store and uses it to
         /// initialize the application's font size.</remarks>
         protected void InitFonts()
         {
-            double fontsize = Reggy.GetDoubleValue("fontsize");
+            double fontsize = RegistrySettings.GetDoubleValue("fontsize");
             // Stored sizes outside 8 to 22, or a missing value read as 0, leave the default layout
             // untouched.
             if (fontsize == 0 || fontsize < 8 || fontsize > 22)
@@ -1076,7 +1076,7 @@ namespace SylaTra
         {
             // For a SolidColorBrush, ToString gives the "#AARRGGBB" form, for example "#FFFFFFFF"
             // for White.
-            Reggy.SetValue("backcolor", selectedColor.ToString());
+            RegistrySettings.SetValue("backcolor", selectedColor.ToString());
         }
 
         /// <summary>
@@ -1085,7 +1085,7 @@ namespace SylaTra
         /// <returns>A string representing the hexadecimal value of the previously saved color.</returns>
         public static string LoadSelectedColor()
         {
-            string ret = Reggy.GetStringValue("backcolor");
+            string ret = RegistrySettings.GetStringValue("backcolor");
             return ret;
         }
 
@@ -1106,7 +1106,7 @@ namespace SylaTra
             if (selectedIndex != 2)
             {
                 String TAG = "SylaTraAI";
-                string enc_key = Reggy.GetStringValue($"apikey.{selectedIndex}");
+                string enc_key = RegistrySettings.GetStringValue($"apikey.{selectedIndex}");
                 // A provider with no stored key clears the box, so one provider's key never shows
                 // under another.
                 if (!string.IsNullOrEmpty(enc_key))
@@ -1122,7 +1122,7 @@ namespace SylaTra
 
             // Unlike startup, a user selection is stored immediately and shows the provider
             // notice.
-            Reggy.SetValue("apiprovider", selectedIndex);
+            RegistrySettings.SetValue("apiprovider", selectedIndex);
 
             this.AISelectionNotice.Visibility = Visibility.Visible;
 
@@ -1194,14 +1194,14 @@ namespace SylaTra
         internal static bool HaveChatGPTApiKey()
         {
             // Jan.ai needs no key, so it counts as having one.
-            if((int)Reggy.GetDoubleValue("apiprovider") == 2)
+            if((int)RegistrySettings.GetDoubleValue("apiprovider") == 2)
             {
                 return true;
             }
 
             // The stored provider index picks the entry, for example "apikey.1" for DeepSeek. Only
             // presence is checked; the key is not decrypted.
-            string enc_key = Reggy.GetStringValue($"apikey.{(int)Reggy.GetDoubleValue("apiprovider")}");
+            string enc_key = RegistrySettings.GetStringValue($"apikey.{(int)RegistrySettings.GetDoubleValue("apiprovider")}");
             return !string.IsNullOrEmpty(enc_key);
         }
 
@@ -1211,18 +1211,18 @@ namespace SylaTra
             // provider's entry, so HaveChatGPTApiKey becomes false for that provider.
             if(string.IsNullOrEmpty(_apiKey.Password))
             {
-                Reggy.Delete("apikey");
-                Reggy.Delete($"apikey.{this._apiPicker.SelectedIndex}");
+                RegistrySettings.Delete("apikey");
+                RegistrySettings.Delete($"apikey.{this._apiPicker.SelectedIndex}");
                 return;
             }
             Codec c = new Codec("SylaTraAI" + ".apikey");
             string enc_key = c.Encrypt(_apiKey.Password);
             // The entry is keyed by the picker's current index, so a key is saved under whichever
             // provider is selected when focus leaves.
-            Reggy.SetValue($"apikey.{this._apiPicker.SelectedIndex}", enc_key);
+            RegistrySettings.SetValue($"apikey.{this._apiPicker.SelectedIndex}", enc_key);
             // Saving a key also records the selected provider, keeping "apiprovider" consistent
             // with the key just stored.
-            Reggy.SetValue("apiprovider", this._apiPicker.SelectedIndex);
+            RegistrySettings.SetValue("apiprovider", this._apiPicker.SelectedIndex);
         }
     }
 }

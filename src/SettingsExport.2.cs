@@ -44,7 +44,7 @@ namespace SylaTra
         private Settings Got_Settings()
         {
             Logger.Instance.Info("start export (get) op");
-            RegistryKey regkey = Reggy.get();
+            RegistryKey regkey = RegistrySettings.get();
 
             Settings settings = new Settings();
 
@@ -69,7 +69,7 @@ namespace SylaTra
             {
                 Logger.Instance.Info("export (get) " + email);
                 keyName = email + ".encryp";
-                string boolInAString = Reggy.GetBoolValue(keyName, true) ? "1" : "0";
+                string boolInAString = RegistrySettings.GetBoolValue(keyName, true) ? "1" : "0";
                 settings.Key2Value.Add(keyName, boolInAString);
 
                 keyName = email + ".private";
@@ -93,7 +93,7 @@ namespace SylaTra
 
         internal static void moveregistryshitaround()
         {
-            RegistryKey registryKey = Reggy.get();
+            RegistryKey registryKey = RegistrySettings.get();
 
             if (registryKey.GetValue("moved", null) != null)
                 return;
@@ -108,17 +108,17 @@ namespace SylaTra
                 keyName = "name." + email;
                 string newName = email + ".name";
                 Logger.Instance.Info("reorg " + email + " 2");
-                Reggy.Move(registryKey, keyName, newName);
+                RegistrySettings.Move(registryKey, keyName, newName);
 
                 keyName = "password." + email;
                 newName = email + ".password";
                 Logger.Instance.Info("reorg " + email + " 3");
-                Reggy.Move(registryKey, keyName, newName);
+                RegistrySettings.Move(registryKey, keyName, newName);
 
                 keyName = "imap." + email;
                 newName = email + ".imap";
                 Logger.Instance.Info("reorg " + email + " 4");
-                Reggy.Move(registryKey, keyName, newName);
+                RegistrySettings.Move(registryKey, keyName, newName);
                 Logger.Instance.Info("reorg " + email + " 5");
             }
 
@@ -156,7 +156,7 @@ namespace SylaTra
             Settings incoming = deserializer.Deserialize<Settings>(yaml);
             Settings existing = Got_Settings();
 
-            RegistryKey regkey = Reggy.get();
+            RegistryKey regkey = RegistrySettings.get();
 
             string existingSettings = regkey.GetValue("emails", string.Empty) as string;
 

@@ -47,7 +47,7 @@ internal class SettingsExport
         
         Logger.Instance.Info("start export (get) op");
         string key;
-        var regkey = Reggy.Key();
+        var regkey = RegistrySettings.Key();
         var settings = new Settings();
 
         key = "apikey.0";
@@ -80,7 +80,7 @@ internal class SettingsExport
         {
             Logger.Instance.Info("export (get) " + email);
             key = $"{email}.encryp";
-            string value = Reggy.GetBoolValue(key, true) ? "1" : "0";
+            string value = RegistrySettings.GetBoolValue(key, true) ? "1" : "0";
             settings.Key2Value.Add(key, value);
             key = $"{email}.private";
             Save(key, regkey, settings.Key2Value);
@@ -101,7 +101,7 @@ internal class SettingsExport
 
     internal static void moveregistryshitaround()
     {
-        var _Regkey = Reggy.Key();
+        var _Regkey = RegistrySettings.Key();
         if (_Regkey.GetValue("moved", null) != null) return;
 
         string key;
@@ -116,15 +116,15 @@ internal class SettingsExport
             key = "name." + email;
             string key_ = email + ".name";
             Logger.Instance.Info("reorg " + email + " 2");
-            Reggy.Move(_Regkey, key, key_);
+            RegistrySettings.Move(_Regkey, key, key_);
             key = "password." + email;
             key_ = email + ".password";
             Logger.Instance.Info("reorg " + email + " 3");
-            Reggy.Move(_Regkey, key, key_);
+            RegistrySettings.Move(_Regkey, key, key_);
             key = "imap." + email;
             key_ = email + ".imap";
             Logger.Instance.Info("reorg " + email + " 4");
-            Reggy.Move(_Regkey, key, key_);
+            RegistrySettings.Move(_Regkey, key, key_);
             Logger.Instance.Info("reorg " + email + " 5");
         }
 
@@ -157,7 +157,7 @@ internal class SettingsExport
         var settingsIN = deserializer.Deserialize<Settings>(yaml);
 
         var settingsNOW= _Get();
-        var regkey = Reggy.Key();
+        var regkey = RegistrySettings.Key();
         string emailsTHISCOMPUTER = regkey.GetValue("emails", string.Empty) as string;
 
         string emails;

@@ -12,7 +12,7 @@ namespace SylaTra
             InitializeComponent();
             Instance = this;
             this.WindowStyle = WindowStyle.ToolWindow;
-            Reggy.GetSize("setwin", out int width, out int height);
+            RegistrySettings.GetSize("setwin", out int width, out int height);
             if (width > 0 && width < 5000)
                 Width = width;
             if (height > 0 && height < 5000)
@@ -32,7 +32,7 @@ namespace SylaTra
         {
             if (ActualWidth <= 0)
                 return;
-            Reggy.SaveSize("setwin", (int)ActualWidth, (int)ActualHeight);
+            RegistrySettings.SaveSize("setwin", (int)ActualWidth, (int)ActualHeight);
         }
 
         protected void WindowClosing(object sender, System.ComponentModel.CancelEventArgs e)

@@ -21,7 +21,7 @@ public partial class SettingsWindow : Window
 
         int w = 0, h = 0;
         // load size info
-        Reggy.GetSize("setwin", out w, out h);
+        RegistrySettings.GetSize("setwin", out w, out h);
 
         if (w > 0 && w < 5000) this.Width = w;
         if (h > 0 && h < 5000) this.Height = h;
@@ -39,7 +39,7 @@ public partial class SettingsWindow : Window
     {
         // save last size
         // when minimized it sends zeros (do not save)
-        if (this.ActualWidth > 0) Reggy.SaveSize("setwin", (int)this.ActualWidth, (int)this.ActualHeight);
+        if (this.ActualWidth > 0) RegistrySettings.SaveSize("setwin", (int)this.ActualWidth, (int)this.ActualHeight);
     }
 
     protected void WindowClosing(object sender, System.ComponentModel.CancelEventArgs e)

@@ -1,10 +1,10 @@
 /*
- * Builds and drives the settings panel, with nearly every edit written straight back to Reggy so
+ * Builds and drives the settings panel, with nearly every edit written straight back to RegistrySettings so
  * there is no separate save step. On load it fills emailAddressStack with one locked row per
  * stored account plus a blank row for a new one, then restores the filter, consent, polling,
  * provider, key and font values. EmailAccount rows call back into ActionButtonClicked and
  * ChangeDefault through AccountActionHandler. The static checks AIReady, ChatGPTReady, JanAiReady
- * and HaveChatGPTApiKey read the same Reggy keys, so other code can ask whether AI may be used
+ * and HaveChatGPTApiKey read the same RegistrySettings keys, so other code can ask whether AI may be used
  * without a loaded panel. API keys are stored encrypted per provider index, and indexes 3 and 4
  * share the key stored under apikey.3 when read.
  */
@@ -52,7 +52,7 @@ public partial class SetupControl : System.Windows.Controls.UserControl, Account
 
 		var stackPanelChildren = emailAddressStack.Children;
 		EmailAccount myEmail;
-		var kittyList = Reggy.Kitties();
+		var kittyList = RegistrySettings.Kitties();
 		
 		// Existing accounts get a read-only address, hidden authorize, advanced, password and
 		// server controls, and a delete button whose Tag points back to the row so DeleteAccount
@@ -96,26 +96,26 @@ public partial class SetupControl : System.Windows.Controls.UserControl, Account
 		myEmail.EncryptionCheckbox.Visibility = myEmail.EncryptionLabel.Visibility = deleteBtn.Visibility = Visibility.Hidden;
 		stackPanelChildren.Add(myEmail);
 
-		AIFromFilterTextbox.Text = Util.GetString(Reggy.GetStringValue("aifromfilter"));
-		AIToFilterTextbox.Text = Util.GetString(Reggy.GetStringValue("aitofilter"));
-		janAIModel.Text = Util.GetString(Reggy.GetStringValue("janaimodel"));
-		Agree1.IsChecked = Reggy.GetBoolValue("agree1", false);
-		Agree2.IsChecked = Reggy.GetBoolValue("agree2", false);
-		Agree3.IsChecked = Reggy.GetBoolValue("agree3", false);		
+		AIFromFilterTextbox.Text = Util.GetString(RegistrySettings.GetStringValue("aifromfilter"));
+		AIToFilterTextbox.Text = Util.GetString(RegistrySettings.GetStringValue("aitofilter"));
+		janAIModel.Text = Util.GetString(RegistrySettings.GetStringValue("janaimodel"));
+		Agree1.IsChecked = RegistrySettings.GetBoolValue("agree1", false);
+		Agree2.IsChecked = RegistrySettings.GetBoolValue("agree2", false);
+		Agree3.IsChecked = RegistrySettings.GetBoolValue("agree3", false);		
 		gptApi.IsEnabled = true; 
 
 		// The tip stays visible until JanAIMouseDown stores 23 under newbiemsg.
-		if(Reggy.GetDoubleValue("newbiemsg") != 23)
+		if(RegistrySettings.GetDoubleValue("newbiemsg") != 23)
 		{
 			NewbieMessage.Visibility = Visibility.Visible;
 		}
 
-		var mins = (int)Reggy.GetDoubleValue("email.check.minutes");
+		var mins = (int)RegistrySettings.GetDoubleValue("email.check.minutes");
 		MinutesTextbox.Text = mins.ToString();
 		MinutesTextbox.TextChanged += MinutesTextboxTextChanged;
 
 		// Index 0 needs no assignment because the ComboBox already starts at SelectedIndex 0.
-		int selectedAPI = (int)Reggy.GetDoubleValue("apiprovider");
+		int selectedAPI = (int)RegistrySettings.GetDoubleValue("apiprovider");
 		if (selectedAPI != 0)
 		{
 			_apiPicker.SelectedIndex = selectedAPI;
@@ -136,7 +136,7 @@ public partial class SetupControl : System.Windows.Controls.UserControl, Account
 			selectedAPI = 3;
 		}
 
-		string key = Reggy.GetStringValue($"apikey.{selectedAPI}");
+		string key = RegistrySettings.GetStringValue($"apikey.{selectedAPI}");
 
 		_apiKey.Password = codec.Decrypt(key);
 
@@ -144,7 +144,7 @@ public partial class SetupControl : System.Windows.Controls.UserControl, Account
 	}
 
 	/// <summary>
-	/// Runs only after the user answers Yes. The stripped address is then removed from Reggy, the
+	/// Runs only after the user answers Yes. The stripped address is then removed from RegistrySettings, the
 	/// emails table, the token cache, this panel, the main window and the Outlook token store, in
 	/// that order.
 	/// </summary>
@@ -162,7 +162,7 @@ public partial class SetupControl : System.Windows.Controls.UserControl, Account
 			return;
 		}
 
-		Reggy.RemoveEmail(parted);
+		RegistrySettings.RemoveEmail(parted);
 		var t = new EmailsTable();
 		t.DeleteAll(parted);
 		TokenCacheHelper.Delete(parted);
@@ -173,7 +173,7 @@ public partial class SetupControl : System.Windows.Controls.UserControl, Account
 
 	/// <summary>
 	/// 0 is accepted and means polling is off; otherwise the minimum is 3. For example, "2" only
-	/// shows a title message and leaves the last saved value in Reggy, and "5" is saved.
+	/// shows a title message and leaves the last saved value in RegistrySettings, and "5" is saved.
 	/// Non-numeric text clears the box and saves nothing.
 	/// </summary>
 	protected void MinutesTextboxTextChanged(object sender, TextChangedEventArgs e)
@@ -187,7 +187,7 @@ public partial class SetupControl : System.Windows.Controls.UserControl, Account
 				return;
 			}
 
-			Reggy.SetValue("email.check.minutes", val);
+			RegistrySettings.SetValue("email.check.minutes", val);
 			return;
 		}
 
@@ -202,9 +202,9 @@ public partial class SetupControl : System.Windows.Controls.UserControl, Account
 	/// </summary>
 	internal static bool AIReady()
 	{
-		if (Reggy.GetBoolValue("agree1", false) 
-			&& Reggy.GetBoolValue("agree2", false) 
-			&& Reggy.GetBoolValue("agree3", false) 
+		if (RegistrySettings.GetBoolValue("agree1", false) 
+			&& RegistrySettings.GetBoolValue("agree2", false) 
+			&& RegistrySettings.GetBoolValue("agree3", false) 
 			&& HaveChatGPTApiKey()
 		)
 		{
@@ -225,12 +225,12 @@ public partial class SetupControl : System.Windows.Controls.UserControl, Account
 	/// </summary>
 	internal static bool ChatGPTReady()
 	{
-		if(Reggy.GetDoubleValue("apiprovider") == 2)
+		if(RegistrySettings.GetDoubleValue("apiprovider") == 2)
 		{
 			return true;
 		}
 
-		if (Reggy.GetBoolValue("agree1", false) && Reggy.GetBoolValue("agree2", false) && Reggy.GetBoolValue("agree3", false) && HaveChatGPTApiKey())
+		if (RegistrySettings.GetBoolValue("agree1", false) && RegistrySettings.GetBoolValue("agree2", false) && RegistrySettings.GetBoolValue("agree3", false) && HaveChatGPTApiKey())
 		{
 			return true;
 		}
@@ -242,7 +242,7 @@ public partial class SetupControl : System.Windows.Controls.UserControl, Account
 	/// </summary>
 	internal static bool JanAiReady()
 	{
-		return !string.IsNullOrEmpty(Reggy.GetStringValue("janaimodel"));
+		return !string.IsNullOrEmpty(RegistrySettings.GetStringValue("janaimodel"));
 	}
 
 	protected void OpenChatGPTLink(object sender, RoutedEventArgs e)
@@ -399,11 +399,11 @@ public partial class SetupControl : System.Windows.Controls.UserControl, Account
 				 ua.DeleteAccountButton.Visibility =  ua.DefaultSendEmail.Visibility = Visibility.Visible;
 				 ua.DeleteAccountButton.Click += DeleteAccount!;
 				 ua.DeleteAccountButton.Tag = ua;
-				 Reggy.AddEmail(email);
+				 RegistrySettings.AddEmail(email);
 				 var name = ua.usernameTextbox.Text;
 				 if (!string.IsNullOrEmpty(name) )
 				 {
-				   Reggy.SetValue(email + ".name", name);
+				   RegistrySettings.SetValue(email + ".name", name);
 				 }
 				 PassMan.Save(email, password);
 			}
@@ -486,7 +486,7 @@ public partial class SetupControl : System.Windows.Controls.UserControl, Account
 		{
 			var codec = new Codec("SylaTraAI" + ".apikey");
 			var encoded = codec.Encrypt(gptApi.Password);
-			Reggy.SetValue("apikey", encoded);
+			RegistrySettings.SetValue("apikey", encoded);
 		}
 	}
 
@@ -496,7 +496,7 @@ public partial class SetupControl : System.Windows.Controls.UserControl, Account
 		{
 			return;
 		}
-		Reggy.SetValue("prompt.chatgpt", gptPrompt.Text);
+		RegistrySettings.SetValue("prompt.chatgpt", gptPrompt.Text);
 	}
 
 	/// <summary>
@@ -504,12 +504,12 @@ public partial class SetupControl : System.Windows.Controls.UserControl, Account
 	/// </summary>
 	protected void AIFromFilterTextChanged(object sender, TextChangedEventArgs e)
 	{
-		Reggy.SetValue("aifromfilter", AIFromFilterTextbox.Text.Trim());
+		RegistrySettings.SetValue("aifromfilter", AIFromFilterTextbox.Text.Trim());
 	}
 
 	protected void AIToFilterTextChanged(object sender, TextChangedEventArgs e)
 	{
-		Reggy.SetValue("aitofilter", AIToFilterTextbox.Text.Trim());
+		RegistrySettings.SetValue("aitofilter", AIToFilterTextbox.Text.Trim());
 	}
 
 
@@ -527,41 +527,41 @@ public partial class SetupControl : System.Windows.Controls.UserControl, Account
 	/// </summary>
 	protected void janAILostKeyboardFocus(object sender, KeyboardFocusChangedEventArgs e)
 	{
-		Reggy.SetValue("janaimodel", janAIModel.Text);         
+		RegistrySettings.SetValue("janaimodel", janAIModel.Text);         
 	}
 
 	protected void Agree1Checked(object sender, RoutedEventArgs e)
 	{
-		Reggy.SetValue("agree1", true);
+		RegistrySettings.SetValue("agree1", true);
 	}
 	protected void Agree1Unchecked(object sender, RoutedEventArgs e)
 	{
-		Reggy.SetValue("agree1", false);
+		RegistrySettings.SetValue("agree1", false);
 	}
 	protected void Agree2Checked(object sender, RoutedEventArgs e)
 	{
-		Reggy.SetValue("agree2", true);
+		RegistrySettings.SetValue("agree2", true);
 	}
 	protected void Agree2Unchecked(object sender, RoutedEventArgs e)
 	{
-		Reggy.SetValue("agree2", false);
+		RegistrySettings.SetValue("agree2", false);
 	}
 	protected void Agree3Checked(object sender, RoutedEventArgs e)
 	{
-		Reggy.SetValue("agree3", true);
+		RegistrySettings.SetValue("agree3", true);
 	}
 	protected void Agree3Unchecked(object sender, RoutedEventArgs e)
 	{
-		Reggy.SetValue("agree3", false);
+		RegistrySettings.SetValue("agree3", false);
 	}
 	protected void Agree4Checked(object sender, RoutedEventArgs e)
 	{
-		Reggy.SetValue("agree4", true);
+		RegistrySettings.SetValue("agree4", true);
 	}
 
 	protected void Agree4Unchecked(object sender, RoutedEventArgs e)
 	{
-		Reggy.SetValue("agree4", false);
+		RegistrySettings.SetValue("agree4", false);
 	}
 
 	/// <summary>
@@ -580,7 +580,7 @@ public partial class SetupControl : System.Windows.Controls.UserControl, Account
 			janaisettingsarea.Visibility = Visibility.Visible;
 		}
 
-		Reggy.SetValue("newbiemsg", 23);
+		RegistrySettings.SetValue("newbiemsg", 23);
 	}
 
 	/// <summary>
@@ -668,7 +668,7 @@ public partial class SetupControl : System.Windows.Controls.UserControl, Account
 			ua.SetFontSize(fontsize, larger);
 		}
 
-		Reggy.SetValue("fontsize", fontsize);
+		RegistrySettings.SetValue("fontsize", fontsize);
 
 		if(notInitialization)
 		{
@@ -683,7 +683,7 @@ public partial class SetupControl : System.Windows.Controls.UserControl, Account
 	/// </summary>
 	protected void InitFonts()
 	{
-		var initialFontSize = Reggy.GetDoubleValue("fontsize");
+		var initialFontSize = RegistrySettings.GetDoubleValue("fontsize");
 		if(initialFontSize == 0 || initialFontSize < 8 || initialFontSize > 22)
 		{
 			return;
@@ -770,7 +770,7 @@ public partial class SetupControl : System.Windows.Controls.UserControl, Account
 
 	protected void SaveSelectedColor(Brush selectedColor)
 	{
-		Reggy.SetValue("backcolor", selectedColor.ToString()!);
+		RegistrySettings.SetValue("backcolor", selectedColor.ToString()!);
 	}
 
 	/// <summary>
@@ -778,7 +778,7 @@ public partial class SetupControl : System.Windows.Controls.UserControl, Account
 	/// </summary>
 	public static string? LoadSelectedColor()
 	{
-		var savedcolor = Reggy.GetStringValue("backcolor");
+		var savedcolor = RegistrySettings.GetStringValue("backcolor");
 
 	   return savedcolor;
 	}
@@ -797,7 +797,7 @@ public partial class SetupControl : System.Windows.Controls.UserControl, Account
 			var codec = new Codec("SylaTraAI" + ".apikey");
 
 			// Index 4 reads apikey.3, so both entries 3 and 4 show the same key.
-			string encoded = Reggy.GetStringValue($"apikey.{(i == 4 ? 3 : i)}");
+			string encoded = RegistrySettings.GetStringValue($"apikey.{(i == 4 ? 3 : i)}");
 			if (!string.IsNullOrEmpty(encoded))
 			{
 				var decoded = codec.Decrypt(encoded);
@@ -809,7 +809,7 @@ public partial class SetupControl : System.Windows.Controls.UserControl, Account
 			}
 		}
 	
-		Reggy.SetValue("apiprovider", _apiPicker.SelectedIndex);
+		RegistrySettings.SetValue("apiprovider", _apiPicker.SelectedIndex);
 		AISelectionNotice.Visibility = Visibility.Visible;
 		AISelectionChanged(i);
 	}
@@ -864,7 +864,7 @@ public partial class SetupControl : System.Windows.Controls.UserControl, Account
 	/// </summary>
 	internal static bool HaveChatGPTApiKey()
 	{
-		int selected = (int)Reggy.GetDoubleValue("apiprovider");
+		int selected = (int)RegistrySettings.GetDoubleValue("apiprovider");
 		if (selected == 2)
 		{
 			return true;
@@ -873,7 +873,7 @@ public partial class SetupControl : System.Windows.Controls.UserControl, Account
 		{
 			selected = 3;
 		}
-		return !string.IsNullOrEmpty(Reggy.GetStringValue($"apikey.{selected}"));
+		return !string.IsNullOrEmpty(RegistrySettings.GetStringValue($"apikey.{selected}"));
 	}
 
 	/// <summary>
@@ -886,16 +886,16 @@ public partial class SetupControl : System.Windows.Controls.UserControl, Account
 		var i = _apiPicker.SelectedIndex;
 		if (string.IsNullOrEmpty(_apiKey.Password))
 		{
-			Reggy.Delete($"apikey");
-			Reggy.Delete($"apikey.{(i == 4 ? 3 : i)}");
+			RegistrySettings.Delete($"apikey");
+			RegistrySettings.Delete($"apikey.{(i == 4 ? 3 : i)}");
 			return;
 		}
 
 		var codec = new Codec("SylaTraAI" + ".apikey");
 		var encodedkey = codec.Encrypt(_apiKey.Password);
 
-		Reggy.SetValue($"apikey.{(i == 4 ? 3 : i)}", encodedkey);
-		Reggy.SetValue("apiprovider", _apiPicker.SelectedIndex);
+		RegistrySettings.SetValue($"apikey.{(i == 4 ? 3 : i)}", encodedkey);
+		RegistrySettings.SetValue("apiprovider", _apiPicker.SelectedIndex);
 	}
 }
 }

@@ -20,7 +20,7 @@ namespace SylaTra
     {
       // The file name is prefixed with the user name, so each user gets a separate database; the
       // field default is overwritten here.
-      dbName_ = Reggy.Username() + ".sylatra.s3db";
+      dbName_ = RegistrySettings.Username() + ".sylatra.s3db";
       // projectRoot_ is static, so every instance overwrites the shared value.
       projectRoot_ = Util.MyFolder();
     }

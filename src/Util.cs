@@ -15,7 +15,7 @@ namespace SylaTra
     {
         /// <summary>
         /// Whole seconds since 1970-01-01 UTC; an Unspecified kind counts as local time, as in
-        /// Reggy.UpdateRead.
+        /// RegistrySettings.UpdateRead.
         /// </summary>
         internal static long date2Unix(DateTime when)
         {

@@ -13,7 +13,7 @@ namespace SylaTra
     /// Holds per-user settings under HKCU\Software\SylaTraAI\&lt;user name&gt;, so Windows
     /// accounts sharing a machine each keep their own accounts and window layout.
     /// </summary>
-    public class Reggy
+    public class RegistrySettings
     {
         /// <summary>
         /// Cached user name, filled on the first Key() call and reused for the rest of the process.

@@ -102,7 +102,7 @@ internal class OpenAI
             Codec codec = new Codec(filename);
 
             // The stored number is cast to int, which truncates, so a stored 3.7 selects case 3.
-            int apiprovider = (int)Reggy.GetDoubleValue("apiprovider");
+            int apiprovider = (int)RegistrySettings.GetDoubleValue("apiprovider");
             OpenAIClientOptions options = new OpenAIClientOptions();
 
             // First pass only fetches the encrypted key, returning early when it is missing; case
@@ -113,12 +113,12 @@ internal class OpenAI
                     case 1: // deepseek
                     case 3: // openrouter
                         
-                    cipher = Reggy.GetStringValue($"apikey.{apiprovider}");
+                    cipher = RegistrySettings.GetStringValue($"apikey.{apiprovider}");
                     if (string.IsNullOrEmpty(cipher))return;// not configured
                     break;
                     // Reads the same stored key as case 3, so both share one credential.
                     case 4: // Grok
-                    cipher = Reggy.GetStringValue("apikey.3");
+                    cipher = RegistrySettings.GetStringValue("apikey.3");
                     if (string.IsNullOrEmpty(cipher)) return;// not configured
                     break;
             }
@@ -148,7 +148,7 @@ internal class OpenAI
                     // The local server gets a fixed placeholder credential; nothing is decrypted.
                     ApiKeyCredential apikey_local = new ApiKeyCredential("nokey4u");
                     // Jan serves the model typed in the settings (janaimodel); the fixed name stays for an empty one.
-                    string janmodel = Reggy.GetStringValue("janaimodel");
+                    string janmodel = RegistrySettings.GetStringValue("janaimodel");
                     _client = new global::OpenAI.Chat.ChatClient(string.IsNullOrEmpty(janmodel) ? "Jan-v1-4B-Q4_K_M" : janmodel, apikey_local, options);
                    
                     break;

@@ -1,7 +1,7 @@
 /*
  * Stand-in for Microsoft.Win32.Registry and RegistryKey, which throw on Linux. Compiled into the
  * program only when it is not built on Windows (see src/SylaTra.csproj); on Windows the real
- * registry is used. Only the members that Reggy and SettingsExport call are here. Values are kept
+ * registry is used. Only the members that RegistrySettings and SettingsExport call are here. Values are kept
  * in memory per key path, for the life of the process.
  */
 using System.Collections.Concurrent;

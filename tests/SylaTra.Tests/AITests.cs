@@ -18,8 +18,8 @@ namespace SylaTra.Tests
 
         public AITests()
         {
-            Reggy.SetValue("apiprovider", 2);
-            Reggy.SetValue("janaimodel", "typed-model-7b");
+            RegistrySettings.SetValue("apiprovider", 2);
+            RegistrySettings.SetValue("janaimodel", "typed-model-7b");
         }
 
         public void Dispose()

@@ -22,11 +22,11 @@ namespace SylaTra.Tests
         {
             const string a = "a.once@enc.example";
             string key = BouncyCastleECIES.VerifyMyKey(a, "b.once@enc.example");
-            string stored = Reggy.GetStringValue($"{a}.private");
+            string stored = RegistrySettings.GetStringValue($"{a}.private");
 
             Assert.Equal(key, BouncyCastleECIES.VerifyMyKey(a, "c.once@enc.example"));
-            Assert.Equal(stored, Reggy.GetStringValue($"{a}.private"));
-            Assert.Equal(key, Reggy.GetStringValue($"{a}.public"));
+            Assert.Equal(stored, RegistrySettings.GetStringValue($"{a}.private"));
+            Assert.Equal(key, RegistrySettings.GetStringValue($"{a}.public"));
             Assert.Equal(44, key.Length);
             Assert.Equal(key.Length - 1, key.IndexOf('='));
             Assert.Equal(32, Convert.FromBase64String(PassMan.Decode(stored)).Length);
@@ -38,7 +38,7 @@ namespace SylaTra.Tests
             const string a = "a.enc@enc.example", b = "b.enc@enc.example";
             new AddressBookTable().UpdateKey(b, BouncyCastleECIES.VerifyMyKey(b, a));
             // B's own public key is kept in B's settings, not A's: A knows it only from the book.
-            Reggy.Key().DeleteValue($"{b}.public");
+            RegistrySettings.Key().DeleteValue($"{b}.public");
 
             PkeeMail sent = EmailProcessor.EncryptionHelper(Mail(a, b));
 
@@ -63,7 +63,7 @@ namespace SylaTra.Tests
         {
             const string a = "a.plain@enc.example", b = "b.plain@enc.example";
             new AddressBookTable().UpdateKey(b, BouncyCastleECIES.VerifyMyKey(b, a));
-            Reggy.SetValue($"{a}.encryp", false);
+            RegistrySettings.SetValue($"{a}.encryp", false);
 
             PkeeMail sent = EmailProcessor.EncryptionHelper(Mail(a, b));
 

@@ -23,7 +23,7 @@ namespace SylaTra.Tests
             const string addr = "validate@" + MailServers.Domain;
 
             Assert.True(MaleService.Validate(addr, MailServers.Password, "", 0, "", 0));
-            Assert.Equal($"127.0.0.1,{servers.ImapPort}", Reggy.GetStringValue(addr + ".imap"));
+            Assert.Equal($"127.0.0.1,{servers.ImapPort}", RegistrySettings.GetStringValue(addr + ".imap"));
 
             Assert.False(MaleService.Validate(addr, "wrong", "", 0, "", 0));
         }

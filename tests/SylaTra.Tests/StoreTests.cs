@@ -103,34 +103,34 @@ namespace SylaTra.Tests
         [Fact]
         public void AccountListAddsListsAndRemoves()
         {
-            Reggy.SaveEmails(string.Empty);
+            RegistrySettings.SaveEmails(string.Empty);
             PassMan.Save("one@example.test", "secret-1");
-            Reggy.AddEmail("one@example.test");
-            Reggy.AddEmail("two@example.test");
-            Reggy.AddEmail("one@example.test");
-            Reggy.SetValue("two@example.test.name", "Two");
+            RegistrySettings.AddEmail("one@example.test");
+            RegistrySettings.AddEmail("two@example.test");
+            RegistrySettings.AddEmail("one@example.test");
+            RegistrySettings.SetValue("two@example.test.name", "Two");
 
-            var kitties = Reggy.Kitties();
+            var kitties = RegistrySettings.Kitties();
             Assert.Equal(new[] { "one@example.test", "two@example.test" }, kitties.Select(k => k.email));
             Assert.Equal("secret-1", kitties[0].password);
             Assert.Equal("Two", kitties[1].name);
 
-            Reggy.RemoveEmail("One@Example.test");
-            Assert.Equal("two@example.test", Assert.Single(Reggy.Kitties()).email);
-            Assert.Null(Reggy.GetStringValue("one@example.test.password"));
+            RegistrySettings.RemoveEmail("One@Example.test");
+            Assert.Equal("two@example.test", Assert.Single(RegistrySettings.Kitties()).email);
+            Assert.Null(RegistrySettings.GetStringValue("one@example.test.password"));
         }
 
         [Fact]
         public void PasswordIsStoredEncryptedPerAddress()
         {
             PassMan.Save("pw@example.test", "s3cret'pass");
-            string stored = Reggy.GetStringValue("pw@example.test.password");
+            string stored = RegistrySettings.GetStringValue("pw@example.test.password");
             Assert.False(string.IsNullOrEmpty(stored));
             Assert.DoesNotContain("s3cret", stored);
             Assert.Equal("s3cret'pass", PassMan.Get("pw@example.test"));
 
             // The address is part of the key, so another account's password can't be read with it.
-            Reggy.SetValue("other@example.test.password", stored);
+            RegistrySettings.SetValue("other@example.test.password", stored);
             Assert.NotEqual("s3cret'pass", PassMan.Get("other@example.test"));
         }
     }
