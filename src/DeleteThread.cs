@@ -1,5 +1,5 @@
 /*
- * Deletes one message on a new background thread through MaleService.DeleteMessage. Constructing
+ * Deletes one message on a new background thread through MailService.DeleteMessage. Constructing
  * the object starts the work, and no completion or error is reported back.
  */
 using System.Threading;
@@ -23,7 +23,7 @@ namespace SylaTra
 
 		private void ThreadProc()
 		{
-			MaleService.DeleteMessage( _email, _messageId );
+			MailService.DeleteMessage( _email, _messageId );
 		}
 	}
 }

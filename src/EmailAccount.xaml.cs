@@ -124,7 +124,7 @@ namespace SylaTra
 		}
 
 		/// <summary>
-		/// Provider detection runs on every keystroke. It fills the server fields from MaleService
+		/// Provider detection runs on every keystroke. It fills the server fields from MailService
 		/// when it knows the domain and clears them when it does not.
 		/// </summary>
 		protected void addressTextboxTextChanged(object sender, TextChangedEventArgs e)
@@ -176,7 +176,7 @@ namespace SylaTra
 					AdvancedButton.Visibility = Visibility.Visible;
 				}
 
-				EmailServiceParams p = MaleService.Server(box.Text);
+				EmailServiceParams p = MailService.Server(box.Text);
 				if (p != null)
 				{
 					imapTextbox.Text = p.imap;

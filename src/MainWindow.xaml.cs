@@ -148,7 +148,7 @@ public partial class MainWindow : Window
         SizeAndPlaceTopbar();
         _topbarWindow.Show();
 
-        MaleService.Initialize();
+        MailService.Initialize();
         HATHelper.CleanUpAtLaunch();
 
         _placeTopbarWindow.Tick += PlaceTopBarWindow;
@@ -715,7 +715,7 @@ public partial class MainWindow : Window
         // called.
         Application.Current.Dispatcher.Invoke(() =>
         {
-            MaleService.SendFeedback("myezinbox Feedback", text, email, password);
+            MailService.SendFeedback("myezinbox Feedback", text, email, password);
             TitleMessage("Feedback is on it's way...", false, false);
         });
         return true;
@@ -726,7 +726,7 @@ public partial class MainWindow : Window
     {
         // On failure nothing is changed. Only a successful send marks the mail as sent, adds it to
         // the sent list and updates the status.
-        if (!MaleService.SendEmail(mail))
+        if (!MailService.SendEmail(mail))
         {
             return false;
         }

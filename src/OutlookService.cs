@@ -1,6 +1,6 @@
 /*
  * Mail for Outlook-family accounts (outlook.com, live.com, hotmail.com): the same jobs as
- * MaleService, but signed in with a Microsoft token instead of a password. Tokens come from the
+ * MailService, but signed in with a Microsoft token instead of a password. Tokens come from the
  * authentication library: silently from the account's token cache file when it holds a usable
  * token, otherwise through the sign-in window. IMAP and SMTP keep separate cache files
  * ('<email>.imap.token' and '<email>.smtp.token' under the settings folder), as TokenCacheHelper
@@ -60,17 +60,17 @@ namespace SylaTra
         }
 
         /// <summary>
-        /// One read pass, as MaleService.ReadEmails: the inbox, then the junk folder as spam.
+        /// One read pass, as MailService.ReadEmails: the inbox, then the junk folder as spam.
         /// A missing junk folder is only logged; other errors reach the caller.
         /// </summary>
         internal void Download(string email)
         {
             using (var client = Imap(email))
             {
-                MaleService.ProcessFolder(email, client.Inbox);
+                MailService.ProcessFolder(email, client.Inbox);
                 try
                 {
-                    MaleService.ProcessSpam(email, client.GetFolder(JunkFolder));
+                    MailService.ProcessSpam(email, client.GetFolder(JunkFolder));
                 }
                 catch (Exception ex)
                 {
@@ -83,7 +83,7 @@ namespace SylaTra
 
         /// <summary>
         /// Removes every inbox message whose Message-Id contains messageId, as
-        /// MaleService.DeleteMessage does.
+        /// MailService.DeleteMessage does.
         /// </summary>
         internal void Delete(string email, string messageId)
         {

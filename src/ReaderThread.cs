@@ -1,6 +1,6 @@
 /*
  * Downloads mail for one account on a new thread. run stores its arguments and starts _Reader,
- * which calls MaleService.ReadEmails, decrements the shared threadcount and then raises
+ * which calls MailService.ReadEmails, decrements the shared threadcount and then raises
  * ReaderFinishedEvent unless spam is set.
  */
 using System;
@@ -35,7 +35,7 @@ namespace SylaTra
 			{ 
 				// Failures are only logged, so the finish event below still fires after a failed
 				// download.
-				MaleService.ReadEmails(email, _password); 
+				MailService.ReadEmails(email, _password); 
 			}
 			catch (Exception e) { Logger.Instance.Error("Problem downloading emails " + e.Message); }
 

@@ -431,7 +431,7 @@ namespace SylaTra
                 }
 
                 // known providers are fully supported, other providers need their server details
-                bool serverUnknown = MaleService.KnownServer(email) == false;
+                bool serverUnknown = MailService.KnownServer(email) == false;
                 // All four server fields (IMAP host and port, SMTP host and port) must be
                 // non-empty to count as provided.
                 bool advancedProvided = ua.imapTextbox.Text != null && ua.imapPortTextbox.Text != null && ua.smtpTextbox.Text != null && ua.smtpPortTextbox.Text != null &&
@@ -462,7 +462,7 @@ namespace SylaTra
                 else
                 {
                     // A port that fails to parse is passed as 0.
-                    ok = MaleService.Validate(email, password, ua.imapTextbox.Text, Util.GetInt(ua.imapPortTextbox.Text, 0), ua.smtpTextbox.Text, Util.GetInt(ua.smtpPortTextbox.Text, 0));
+                    ok = MailService.Validate(email, password, ua.imapTextbox.Text, Util.GetInt(ua.imapPortTextbox.Text, 0), ua.smtpTextbox.Text, Util.GetInt(ua.smtpPortTextbox.Text, 0));
                 }
 
                 Mouse.OverrideCursor = Cursors.Arrow;

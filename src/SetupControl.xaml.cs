@@ -335,7 +335,7 @@ public partial class SetupControl : System.Windows.Controls.UserControl, Account
 			// skip the browser prompt, the server-field check and the wait cursor.
 			if (email.ToLower().IndexOf("smtp-brevo.com") >= 0)
 			{
-				isValid = MaleService.ValidateBrevo(email, password);
+				isValid = MailService.ValidateBrevo(email, password);
 				if(!isValid)
 				{
 					return;
@@ -349,7 +349,7 @@ public partial class SetupControl : System.Windows.Controls.UserControl, Account
 					return;
 				}
 
-				var unknownImap = !MaleService.KnownServer(email);
+				var unknownImap = !MailService.KnownServer(email);
 				// All four of the IMAP host, IMAP port, SMTP host and SMTP port fields must be
 				// non-empty to count as server info.
 				var hasServerInfo = ua.imapTextbox.Text != null && ua.imapPortTextbox.Text != null && ua.smtpTextbox.Text != null && ua.smtpPortTextbox.Text != null
@@ -378,7 +378,7 @@ public partial class SetupControl : System.Windows.Controls.UserControl, Account
 				{
 					// An unparsable port reaches Validate as 0, through the default passed to
 					// Util.GetInt.
-					isValid = MaleService.Validate(email, password, ua.imapTextbox.Text, Util.GetInt(ua.imapPortTextbox.Text, 0), ua.smtpTextbox.Text, Util.GetInt(ua.smtpPortTextbox.Text, 0));
+					isValid = MailService.Validate(email, password, ua.imapTextbox.Text, Util.GetInt(ua.imapPortTextbox.Text, 0), ua.smtpTextbox.Text, Util.GetInt(ua.smtpPortTextbox.Text, 0));
 				}
 
 				Mouse.OverrideCursor = Cursors.Arrow;

@@ -83,7 +83,7 @@ service imap-login {{
             WaitForPort(ImapPort);
             File.WriteAllText("EmailServices.v2.json", $@"[{{ ""suffix"": ""{Domain}"", ""imap"": ""127.0.0.1"", ""imap_port"": {ImapPort},
   ""smtp"": ""127.0.0.1"", ""smtp_port"": {Smtp.Port}, ""spam"": ""Spam"" }}]");
-            MaleService.Initialize();
+            MailService.Initialize();
         }
 
         internal ImapClient Connect(string user)

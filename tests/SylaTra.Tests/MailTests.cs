@@ -22,10 +22,10 @@ namespace SylaTra.Tests
         {
             const string addr = "validate@" + MailServers.Domain;
 
-            Assert.True(MaleService.Validate(addr, MailServers.Password, "", 0, "", 0));
+            Assert.True(MailService.Validate(addr, MailServers.Password, "", 0, "", 0));
             Assert.Equal($"127.0.0.1,{servers.ImapPort}", RegistrySettings.GetStringValue(addr + ".imap"));
 
-            Assert.False(MaleService.Validate(addr, "wrong", "", 0, "", 0));
+            Assert.False(MailService.Validate(addr, "wrong", "", 0, "", 0));
         }
 
         [Fact]
@@ -36,8 +36,8 @@ namespace SylaTra.Tests
 
             using (var client = servers.Connect(addr))
             {
-                MaleService.ProcessSpam(addr, client.GetFolder("Spam"));
-                MaleService.ProcessSpam(addr, client.GetFolder("Spam"));
+                MailService.ProcessSpam(addr, client.GetFolder("Spam"));
+                MailService.ProcessSpam(addr, client.GetFolder("Spam"));
             }
 
             var stored = Assert.Single(new EmailsTable().GetNewEmails(addr, null, EmailsTable.Spam));
@@ -49,9 +49,9 @@ namespace SylaTra.Tests
             Thread.Sleep(1000);
             using (var client = servers.Connect(addr))
             {
-                MaleService.ProcessSpam(addr, client.GetFolder("Spam"));
+                MailService.ProcessSpam(addr, client.GetFolder("Spam"));
                 new EmailsTable().Delete(stored.rowid, EmailsTable.Spam);
-                MaleService.ProcessSpam(addr, client.GetFolder("Spam"));
+                MailService.ProcessSpam(addr, client.GetFolder("Spam"));
             }
             Assert.Empty(new EmailsTable().GetNewEmails(addr, null, EmailsTable.Spam));
         }
@@ -74,7 +74,7 @@ namespace SylaTra.Tests
             var stored = Assert.Single(new EmailsTable().GetNewEmails(addr, null, EmailsTable.Inbox));
             Assert.Equal(stored.rowid, received.rowid);
 
-            MaleService.DeleteMessage(addr, stored.uid);
+            MailService.DeleteMessage(addr, stored.uid);
 
             using (var client = servers.Connect(addr))
             {
@@ -91,11 +91,11 @@ namespace SylaTra.Tests
 
             // A server that offers no STARTTLS is refused before the password and the mail go out.
             servers.Smtp.OffersStartTls = false;
-            Assert.Throws<NotSupportedException>(() => MaleService.SendFeedback("Feedback subject", "Works well for me", addr, "pw-feedback"));
+            Assert.Throws<NotSupportedException>(() => MailService.SendFeedback("Feedback subject", "Works well for me", addr, "pw-feedback"));
             servers.Smtp.OffersStartTls = true;
             Assert.Empty(servers.Smtp.Received);
 
-            Assert.True(MaleService.SendFeedback("Feedback subject", "Works well for me", addr, "pw-feedback"));
+            Assert.True(MailService.SendFeedback("Feedback subject", "Works well for me", addr, "pw-feedback"));
 
             var mail = Assert.Single(servers.Smtp.Received);
             Assert.Equal((addr, "pw-feedback"), (mail.User, mail.Password));
