@@ -4,7 +4,7 @@
  */
 namespace SylaTra
 {
-	internal static class Langwage
+	internal static class Language
 	{
 		internal const string MyEmail = "myezinbox@RalriTro.example";
 		internal const string EncryptedSubjectLine = "💥💥💥 Encrypted by myezinbox 💥💥💥";

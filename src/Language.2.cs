@@ -3,7 +3,7 @@ namespace SylaTra
     /// <summary>
     /// These are const, so every use compiles in the value and changes need a rebuild.
     /// </summary>
-    internal static class Langwage
+    internal static class Language
     {
         internal const string MyEmail = "myezinbox@RalriTro.com";
         internal const string EncryptedSubjectLine = "💥💥💥 Encrypted by myezinbox 💥💥💥";
