@@ -8,11 +8,11 @@ namespace SylaTra
 		public string Name { get; set; } = string.Empty;
 	}
 
-	public class EmailAddrezz
+	public class EmailAddress
 	{
 		public string Email { get; set; } = string.Empty;
 
-		public EmailAddrezz(string email)
+		public EmailAddress(string email)
 		{
 			Email = email;
 		}

@@ -54,14 +54,14 @@ namespace SylaTra
 		/// Index 0 is always -All-, so stored accounts start at index 1 in the same order
 		/// RegistrySettings.Kitties returns them.
 		/// </summary>
-		internal static List<EmailAddrezz> Dooper(ComboBox combobox)
+		internal static List<EmailAddress> Dooper(ComboBox combobox)
 		{
 			List<Kitty> kitties = RegistrySettings.Kitties();
-			List<EmailAddrezz> emails = new List<EmailAddrezz>();
-			emails.Add(new EmailAddrezz("-All-"));
+			List<EmailAddress> emails = new List<EmailAddress>();
+			emails.Add(new EmailAddress("-All-"));
 			foreach (Kitty kitty in kitties)
 			{
-				emails.Add(new EmailAddrezz(kitty.email));
+				emails.Add(new EmailAddress(kitty.email));
 			}
 			combobox.ItemsSource = emails;
 			combobox.SelectedIndex = 0;
@@ -73,8 +73,8 @@ namespace SylaTra
 		protected void EmailSelectorSelectionChanged(object sender, SelectionChangedEventArgs e)
 		{
 			var cb = sender as ComboBox;
-			// Reads the item at SelectedIndex and passes it on as an EmailAddrezz.
-			EmailAddrezz emailaddress = cb.Items[cb.SelectedIndex] as EmailAddrezz;
+			// Reads the item at SelectedIndex and passes it on as an EmailAddress.
+			EmailAddress emailaddress = cb.Items[cb.SelectedIndex] as EmailAddress;
 			MainWindow.Instance.EmailChanged(emailaddress);
 		}
 

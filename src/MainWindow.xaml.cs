@@ -259,10 +259,10 @@ public partial class MainWindow : Window
 
     /// <summary>
     /// The address comes, in order, from the argument, then from the toolbar combo's current item
-    /// (expected to be an EmailAddrezz), and otherwise stays "-All-". It is stored in _address
+    /// (expected to be an EmailAddress), and otherwise stays "-All-". It is stored in _address
     /// before the list switches to it.
     /// </summary>
-    internal void EmailChanged(EmailAddrezz selectedBox)
+    internal void EmailChanged(EmailAddress selectedBox)
     {
         ComboBox box = _topbarWindow.mainToolbar.EmailSelector;
         string addr = "-All-";
@@ -274,7 +274,7 @@ public partial class MainWindow : Window
         {
             if (box.SelectedIndex >= 0 && box.SelectedIndex < box.Items.Count)
             {
-                addr = (box.Items[box.SelectedIndex] as EmailAddrezz).Email;
+                addr = (box.Items[box.SelectedIndex] as EmailAddress).Email;
             }
         }
         _address = addr;
