@@ -13,17 +13,17 @@ namespace SylaTra
 	{
 		internal AccountActionHandler handler { get; set; }
 
-		public Kitty kitty = new Kitty();
+		public Account account = new Account();
 
 		internal EmailAccount()
 		{
 			InitializeComponent();
 		}
 
-		internal EmailAccount(Kitty kitty)
+		internal EmailAccount(Account account)
 		{
 			InitializeComponent();
-			this.kitty = kitty;
+			this.account = account;
 		}
 
 		protected void UserControlLoaded(object sender, RoutedEventArgs e)
@@ -35,8 +35,8 @@ namespace SylaTra
 
 			// Runs on every Loaded, which can fire again after the control is reparented. Each run
 			// removes the handlers before adding them, so each is attached once.
-			usernameTextbox.Text = kitty.name;
-			addressTextbox.Text = kitty.email;
+			usernameTextbox.Text = account.name;
+			addressTextbox.Text = account.email;
 
 			if (!string.IsNullOrEmpty(addressTextbox.Text))
 			{
@@ -45,7 +45,7 @@ namespace SylaTra
 				string sendas = RegistrySettings.GetStringValue("compose.default");
 				if (!string.IsNullOrEmpty(sendas))
 				{
-					if (sendas.Equals(kitty.email))
+					if (sendas.Equals(account.email))
 					{
 						DefaultSendEmail.IsChecked = true;
 					}
@@ -88,9 +88,9 @@ namespace SylaTra
 			RegistrySettings.SetValue(addressTextbox.Text + ".encryp", false);
 		}
 
-		internal void Init(Kitty kitty)
+		internal void Init(Account account)
 		{
-			this.kitty = kitty;
+			this.account = account;
 		}
 
 		protected void ActionButtonClick(object sender, RoutedEventArgs e)
@@ -233,9 +233,9 @@ namespace SylaTra
 			}
 
 			// An empty name is ignored, so clearing the box keeps the old name. The name is saved
-			// under kitty.email, not the box text.
-			kitty.name = newname;
-			RegistrySettings.SetValue(kitty.email + ".name", kitty.name);
+			// under account.email, not the box text.
+			account.name = newname;
+			RegistrySettings.SetValue(account.email + ".name", account.name);
 		}
 
 		protected void DefaultSendEmailClick(object sender, RoutedEventArgs e)

@@ -47,7 +47,7 @@ namespace SylaTra
         protected void EmailListControlLoaded(object sender, RoutedEventArgs e)
         {
             GetAndShowVersion();
-            List<Kitty> accounts = RegistrySettings.Kitties();
+            List<Account> accounts = RegistrySettings.Accounts();
             filtercontrol.Visibility = Visibility.Hidden;
             filtercontrol.HorizontalAlignment = System.Windows.HorizontalAlignment.Stretch;
             filtercontrol.HorizontalContentAlignment = System.Windows.HorizontalAlignment.Stretch;
@@ -147,7 +147,7 @@ namespace SylaTra
             OptimizeSizes();
         }
 
-        internal void LoadEmailsFromDbAtStartup(List<Kitty> accounts, DateTime? dt = null)
+        internal void LoadEmailsFromDbAtStartup(List<Account> accounts, DateTime? dt = null)
         {
             if (DesignerProperties.GetIsInDesignMode(this))
             {
@@ -172,7 +172,7 @@ namespace SylaTra
             Logger.Instance.Info("Done loading emails at startup");
         }
 
-        internal void LoadEmailsFromDbAtStartupSlow(List<Kitty> accounts, DateTime? dt = null)
+        internal void LoadEmailsFromDbAtStartupSlow(List<Account> accounts, DateTime? dt = null)
         {
             if (accounts == null || accounts.Count == 0)
             {

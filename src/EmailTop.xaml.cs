@@ -28,16 +28,16 @@ namespace SylaTra
             Util.InDebugMode();
             DeleteButton.Visibility = Visibility.Hidden;
             ccStack.Visibility = SendButton.Visibility = ReplyButton.Visibility = AIButton.Visibility = EditButton.Visibility = SaveButton.Visibility = CancelButton.Visibility = Visibility.Collapsed;
-            ReReadKitties(false);
+            ReReadAccounts(false);
         }
 
-        internal void ReReadKitties(bool reread)
+        internal void ReReadAccounts(bool reread)
         {
             // The sender list is rebuilt from the stored accounts each time, and the first one is
             // selected. The reread flag does not change anything here.
-            List<Kitty> kitties = RegistrySettings.Kitties();
+            List<Account> accounts = RegistrySettings.Accounts();
             List<Mailbox> addys = new List<Mailbox>();
-            foreach (Kitty k in kitties)
+            foreach (Account k in accounts)
             {
                 addys.Add(new Mailbox { Name = k.email });
             }

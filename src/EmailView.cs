@@ -853,9 +853,9 @@ namespace SylaTra
         /// </summary>
         private async Task _CreateEditBrowserAsync(bool compose)
         {
-            // Editing needs at least one account from RegistrySettings.Kitties(), otherwise a message box is
+            // Editing needs at least one account from RegistrySettings.Accounts(), otherwise a message box is
             // shown and nothing opens.
-            if (RegistrySettings.Kitties().Count < 1)
+            if (RegistrySettings.Accounts().Count < 1)
             {
                 MessageBox.Show("Can't send an email without an email account", "Error: no email accounts defined");
 

@@ -725,7 +725,7 @@ namespace SylaTra
         private async Task NavigateBrowser2Editor(bool quill)
         {
             // Without at least one configured account, no editor is opened.
-            if (RegistrySettings.Kitties().Count < 1)
+            if (RegistrySettings.Accounts().Count < 1)
             {
                 MessageBox.Show("Can't send an email without an email account", "Error: no email accounts defined");
                 return;

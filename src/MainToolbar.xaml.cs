@@ -52,20 +52,20 @@ namespace SylaTra
 
 		/// <summary>
 		/// Index 0 is always -All-, so stored accounts start at index 1 in the same order
-		/// RegistrySettings.Kitties returns them.
+		/// RegistrySettings.Accounts returns them.
 		/// </summary>
 		internal static List<EmailAddress> Dooper(ComboBox combobox)
 		{
-			List<Kitty> kitties = RegistrySettings.Kitties();
+			List<Account> accounts = RegistrySettings.Accounts();
 			List<EmailAddress> emails = new List<EmailAddress>();
 			emails.Add(new EmailAddress("-All-"));
-			foreach (Kitty kitty in kitties)
+			foreach (Account account in accounts)
 			{
-				emails.Add(new EmailAddress(kitty.email));
+				emails.Add(new EmailAddress(account.email));
 			}
 			combobox.ItemsSource = emails;
 			combobox.SelectedIndex = 0;
-			if (kitties.Count == 0)
+			if (accounts.Count == 0)
 				combobox.Visibility = Visibility.Collapsed;
 			return emails;
 		}

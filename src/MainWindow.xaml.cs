@@ -494,10 +494,10 @@ public partial class MainWindow : Window
             _totalread = 0;
             _attachCount = 0;
             _readerThreads = [];
-            // Accounts come from RegistrySettings.Kitties. With no accounts the method returns before the
+            // Accounts come from RegistrySettings.Accounts. With no accounts the method returns before the
             // button is disabled or any status is shown.
-            List<Kitty> kitties = RegistrySettings.Kitties();
-            if (kitties.Count == 0)
+            List<Account> accounts = RegistrySettings.Accounts();
+            if (accounts.Count == 0)
             {
                 return;
             }
@@ -508,8 +508,8 @@ public partial class MainWindow : Window
 
             // threadcount starts at the number of accounts and is lowered for each skipped one, so
             // it counts the readers actually started. With three accounts and one skipped it is 2.
-            ReaderThread.threadcount = kitties.Count;
-            foreach (Kitty k in kitties)
+            ReaderThread.threadcount = accounts.Count;
+            foreach (Account k in accounts)
             {
                 // An account whose address contains this host name is never read from, and the
                 // count is lowered so that completion can still reach zero.
@@ -692,10 +692,10 @@ public partial class MainWindow : Window
         string email = RegistrySettings.GetStringValue("compose.default");
         if (email == null)
         {
-            List<Kitty> kitties = RegistrySettings.Kitties();
-            if (kitties.Count > 0)
+            List<Account> accounts = RegistrySettings.Accounts();
+            if (accounts.Count > 0)
             {
-                email = kitties[0].email;
+                email = accounts[0].email;
             }
         }
 

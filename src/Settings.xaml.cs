@@ -73,7 +73,7 @@ namespace SylaTra
             // Each stored account gets a row that is already authorized: its address is read-only
             // and it shows delete, encryption and default-send controls instead of the Authorize
             // button.
-            foreach (Kitty k in RegistrySettings.Kitties())
+            foreach (Account k in RegistrySettings.Accounts())
             {
                 EmailAccount ua = new EmailAccount(k);
                 ua.handler = this;

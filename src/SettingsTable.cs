@@ -18,7 +18,7 @@ namespace SylaTra
     /// <summary>
     /// A plain holder whose fields start as empty strings rather than null.
     /// </summary>
-    public class Kitty
+    public class Account
     {
         internal string name = string.Empty;
         internal string email = string.Empty;

@@ -52,16 +52,16 @@ public partial class SetupControl : System.Windows.Controls.UserControl, Account
 
 		var stackPanelChildren = emailAddressStack.Children;
 		EmailAccount myEmail;
-		var kittyList = RegistrySettings.Kitties();
+		var accounts = RegistrySettings.Accounts();
 		
 		// Existing accounts get a read-only address, hidden authorize, advanced, password and
 		// server controls, and a delete button whose Tag points back to the row so DeleteAccount
 		// can find it.
-		foreach (Kitty kitty in kittyList)
+		foreach (Account account in accounts)
 		{
-			myEmail = new(kitty);
+			myEmail = new(account);
 			myEmail.handler = this;			
-			myEmail.Init(kitty);
+			myEmail.Init(account);
 			stackPanelChildren.Add(myEmail);
 			myEmail.AuthorizeButton.Visibility = Visibility.Hidden;
 			myEmail.EncryptionCheckbox.Visibility = myEmail.EncryptionLabel.Visibility = myEmail.DeleteAccountButton.Visibility = Visibility.Visible;

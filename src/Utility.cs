@@ -18,16 +18,16 @@ namespace SylaTra
         /// <summary>
         /// Cached user name, filled on the first Key() call and reused for the rest of the process.
         /// </summary>
-        private static string Kitty;
+        private static string userName;
         internal static RegistryKey Key()
         {
-            if (Kitty == null)
+            if (userName == null)
             {
-                Kitty = Username();
+                userName = Username();
             }
             // CreateSubKey opens each level, creating it if missing, so the first call on a new
             // machine builds the path rather than failing.
-            return Registry.CurrentUser.CreateSubKey("Software").CreateSubKey("SylaTraAI").CreateSubKey(Kitty);
+            return Registry.CurrentUser.CreateSubKey("Software").CreateSubKey("SylaTraAI").CreateSubKey(userName);
         }
 
         /// <summary>
@@ -150,7 +150,7 @@ namespace SylaTra
             ConfigurationManager.AppSettings["emails"] = value;
         }
         /// <summary>
-        /// Appends the address as given, with no lowercasing, trimming or duplicate check. Kitties
+        /// Appends the address as given, with no lowercasing, trimming or duplicate check. Accounts
         /// skips repeated addresses when the list is read back, and AppSettings is not updated
         /// here.
         /// </summary>
@@ -383,44 +383,44 @@ namespace SylaTra
         #endregion
 
         /// <summary>
-        /// Build a Kitty list
+        /// Build the account list
         /// </summary>
-        /// <returns>Kitties</returns>
-        internal static List<Kitty> Kitties()
+        /// <returns>the accounts</returns>
+        internal static List<Account> Accounts()
         {
             // Builds one entry per distinct address in the stored list, with its password and
             // optional display name.
-            string kitties = string.Empty;
-            var kits = new List<Kitty>();
+            string addresses = string.Empty;
+            var accounts = new List<Account>();
             var emails = GetEmails();
             if (!string.IsNullOrEmpty(emails))
             {
-                foreach (var kit in emails.Split(','))
+                foreach (var address in emails.Split(','))
                 {
-                    var kitty = new Kitty();
-                    kitty.email = kit;
-                    kitty.password = PassMan.Get(kitty.email);
+                    var account = new Account();
+                    account.email = address;
+                    account.password = PassMan.Get(account.email);
 
-                    var name = GetStringValue(kitty.email + ".name");
+                    var name = GetStringValue(account.email + ".name");
                     if (name != null)
                     {
-                        kitty.name = name;
+                        account.name = name;
                     }
                     // Compares the raw split text, so only exact repeats are skipped and the first
                     // occurrence wins.
-                    if (kits.FirstOrDefault(k => k.email == kit) == null)
+                    if (accounts.FirstOrDefault(k => k.email == address) == null)
                     {
                         // don't add if dup
-                        if (kitties.Length > 0)
+                        if (addresses.Length > 0)
                         {
-                            kitties += ",";
+                            addresses += ",";
                         }
-                        kitties += kitty.email.Trim().ToLower();
-                        kits.Add(kitty);
+                        addresses += account.email.Trim().ToLower();
+                        accounts.Add(account);
                     }
                 }
             }
-            return kits;
+            return accounts;
         }
 
         internal static string GetComposeDefault()

@@ -110,13 +110,13 @@ namespace SylaTra.Tests
             RegistrySettings.AddEmail("one@example.test");
             RegistrySettings.SetValue("two@example.test.name", "Two");
 
-            var kitties = RegistrySettings.Kitties();
-            Assert.Equal(new[] { "one@example.test", "two@example.test" }, kitties.Select(k => k.email));
-            Assert.Equal("secret-1", kitties[0].password);
-            Assert.Equal("Two", kitties[1].name);
+            var accounts = RegistrySettings.Accounts();
+            Assert.Equal(new[] { "one@example.test", "two@example.test" }, accounts.Select(k => k.email));
+            Assert.Equal("secret-1", accounts[0].password);
+            Assert.Equal("Two", accounts[1].name);
 
             RegistrySettings.RemoveEmail("One@Example.test");
-            Assert.Equal("two@example.test", Assert.Single(RegistrySettings.Kitties()).email);
+            Assert.Equal("two@example.test", Assert.Single(RegistrySettings.Accounts()).email);
             Assert.Null(RegistrySettings.GetStringValue("one@example.test.password"));
         }
 
