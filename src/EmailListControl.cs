@@ -696,13 +696,13 @@ namespace SylaTra
             }));
         }
 
-        internal void FontSice(double fontsize)
+        internal void SetFontSize(double fontsize)
         {
             foreach (UIElement child in _emailStack.Children)
             {
                 if (child.GetType() == typeof(EmailView))
                 {
-                    (child as EmailView).FontSice(fontsize);
+                    (child as EmailView).SetFontSize(fontsize);
                 }
                 else if (child.GetType() == typeof(AddressBookControl))
                 {

@@ -533,7 +533,7 @@ namespace SylaTra
             AIFlag.Visibility = Visibility.Visible;
         }
 
-        internal void FontSice(double fontsize)
+        internal void SetFontSize(double fontsize)
         {
             lbDate.FontSize = _tbSubject.FontSize = (tbToFromEmail.FontSize = fontsize);
             base.FontSize = fontsize;

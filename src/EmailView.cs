@@ -1452,9 +1452,9 @@ namespace SylaTra
             }
         }
 
-        internal void FontSice(double fontsize)
+        internal void SetFontSize(double fontsize)
         {
-            _emailTop.FontSice(fontsize);
+            _emailTop.SetFontSize(fontsize);
         }
 
         /// <summary>
@@ -1469,7 +1469,7 @@ namespace SylaTra
             // Only sizes from 8 to 22 are applied; others are ignored.
             if (font < 8 || font > 22)
                 return;
-            _emailTop.FontSice(font);
+            _emailTop.SetFontSize(font);
         }
         
     }

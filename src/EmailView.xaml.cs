@@ -1350,9 +1350,9 @@ namespace SylaTra
             }
         }
 
-        internal void FontSice(double fontsize)
+        internal void SetFontSize(double fontsize)
         {
-            _emailTop.FontSice(fontsize);
+            _emailTop.SetFontSize(fontsize);
         }
 
         private void InvokeInjectCSSJS()
@@ -1364,7 +1364,7 @@ namespace SylaTra
             {
                 return;
             }
-            _emailTop.FontSice(fontsize);
+            _emailTop.SetFontSize(fontsize);
             return;
         }
     }

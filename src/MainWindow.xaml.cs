@@ -832,9 +832,9 @@ public partial class MainWindow : Window
         base.OnMouseMove(e);
     }
 
-    internal void FontSice(double fontsize)
+    internal void SetFontSize(double fontsize)
     {
-        emailListControl.FontSice(fontsize);
+        emailListControl.SetFontSize(fontsize);
     }
 
     internal void InitFonts()
@@ -847,7 +847,7 @@ public partial class MainWindow : Window
             return;
         }
 
-        emailListControl.FontSice(fontsize);
+        emailListControl.SetFontSize(fontsize);
     }
 
     internal async void MainWindowKeyDown(object sender, KeyEventArgs e)

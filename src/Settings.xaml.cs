@@ -942,7 +942,7 @@ namespace SylaTra
             // During startup the main window is not notified, and only this panel is resized.
             if (notInitialization)
             {
-                MainWindow.Instance.FontSice(fontsize);
+                MainWindow.Instance.SetFontSize(fontsize);
             }
         }
 

@@ -672,7 +672,7 @@ public partial class SetupControl : System.Windows.Controls.UserControl, Account
 
 		if(notInitialization)
 		{
-			MainWindow.Instance!.FontSice(fontsize);
+			MainWindow.Instance!.SetFontSize(fontsize);
 		}
 	}
 
