@@ -12,6 +12,6 @@ namespace SylaTra
 		internal const string DownloadAt = "download at RalriTro.example 😊";
 		internal const string FreeAIPoweredEmail = "the free AI-powered email client";
 		internal const string MyPubKey = "My Pub Key";
-		internal const string Omfg = "My Key";
+		internal const string MyKey = "My Key";
 	}
 }
