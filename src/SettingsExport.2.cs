@@ -91,7 +91,7 @@ namespace SylaTra
             return settings;
         }
 
-        internal static void moveregistryshitaround()
+        internal static void MoveRegistryValues()
         {
             RegistryKey registryKey = RegistrySettings.get();
 

@@ -99,7 +99,7 @@ internal class SettingsExport
         return settings;
     }
 
-    internal static void moveregistryshitaround()
+    internal static void MoveRegistryValues()
     {
         var _Regkey = RegistrySettings.Key();
         if (_Regkey.GetValue("moved", null) != null) return;
