@@ -23,14 +23,14 @@ namespace SylaTra
 		{
 			InitializeComponent();
 
-			string prom = OpenAI.vulcan;
+			string prom = OpenAI.ReadPrompt;
 			string cur = RegistrySettings.GetStringValue("read.prompt");
 
 			if (!read)
 			{
 				_grammerly = true;
 
-				prom = OpenAI.grammerly;
+				prom = OpenAI.GrammarPrompt;
 				cur = RegistrySettings.GetStringValue("grammerly.prompt");
 
 			}
@@ -70,7 +70,7 @@ namespace SylaTra
 		private void RestoreDefault_Click(object sender, RoutedEventArgs e)
 		{
 			// Only updates the box and field, and nothing is saved until Apply.
-			_currentPrompt = _grammerly ? OpenAI.grammerly : OpenAI.vulcan;
+			_currentPrompt = _grammerly ? OpenAI.GrammarPrompt : OpenAI.ReadPrompt;
 			PromptTextBox.Text = _currentPrompt;
 		}
 

@@ -173,13 +173,13 @@ internal class OpenAI
 
 
         /// <summary>
-        /// Makes two round trips: the first summarises with vulcan, the second asks for that
+        /// Makes two round trips: the first summarises with ReadPrompt, the second asks for that
         /// summary as an HTML snippet, so the result costs two requests.
         /// </summary>
         internal async Task<string> ProcessEmail2Requests(string content)
         {
            
-            string select_prompt = vulcan + " Text to summarize: " + content;
+            string select_prompt = ReadPrompt + " Text to summarize: " + content;
             var messages = new List<global::OpenAI.Chat.ChatMessage>
             {
                 new global::OpenAI.Chat.UserChatMessage(select_prompt)
@@ -215,9 +215,9 @@ internal class OpenAI
         /// </summary>
         internal async Task<string> ProcessEmail(string content, string? customPrompt = null)
         {
-            // Both null and empty fall back to vulcan, so passing "" gives the default summary.
+            // Both null and empty fall back to ReadPrompt, so passing "" gives the default summary.
             if(string.IsNullOrEmpty(customPrompt))
-            customPrompt = vulcan; 
+            customPrompt = ReadPrompt; 
 
             string formatLowOutput = "Format the response as a simple HTML snippet only, DO NOT return a full HTML document.";
             string select_prompt = $"{customPrompt} {formatLowOutput} Email follows: {content}";
@@ -304,12 +304,12 @@ internal class OpenAI
         /// ProcessEmail2Requests; being public static and not readonly, any code can replace it for
         /// all instances.
         /// </summary>
-        public static string vulcan = "You are a professional editor and email assistant.\r\nOptimize the following incoming email for efficient reading. \r\nRemove disclaimers, emotion, signatures, legal notices.\r\nPresent the information in an easy to reference format with bullet points, short summaries, etc.\r\nDo not add additional information or your own comments.";
+        public static string ReadPrompt = "You are a professional editor and email assistant.\r\nOptimize the following incoming email for efficient reading. \r\nRemove disclaimers, emotion, signatures, legal notices.\r\nPresent the information in an easy to reference format with bullet points, short summaries, etc.\r\nDo not add additional information or your own comments.";
         /// <summary>
         /// Instruction text for refining a reply into a ready-to-send version, in the same mutable
-        /// public static form as vulcan.
+        /// public static form as ReadPrompt.
         /// </summary>
-        public static string grammerly = "You are a professional editor and email assistant.\r\nYour task is to refine a user-provided email reply and return a final, ready-to-send version.\r\nCorrect any spelling, grammar, punctuation, or formatting errors.\r\nEnsure the tone is professional, courteous, and polite.\r\nPreserve the writer’s original voice and personality.\r\nDo not add your own comments";
+        public static string GrammarPrompt = "You are a professional editor and email assistant.\r\nYour task is to refine a user-provided email reply and return a final, ready-to-send version.\r\nCorrect any spelling, grammar, punctuation, or formatting errors.\r\nEnsure the tone is professional, courteous, and polite.\r\nPreserve the writer’s original voice and personality.\r\nDo not add your own comments";
 
 
     }

@@ -35,12 +35,12 @@ namespace SylaTra.Tests
             string reply = await new OpenAI().ProcessEmail(mail, null).WaitAsync(Timeout);
 
             Assert.Equal("typed-model-7b", _jan.Model);
-            Assert.StartsWith("<p>" + OpenAI.vulcan + " ", reply);
+            Assert.StartsWith("<p>" + OpenAI.ReadPrompt + " ", reply);
             Assert.EndsWith(" Email follows: " + mail + "</p>", reply);
 
             reply = await new OpenAI().ProcessEmail(mail, "List the dates only.").WaitAsync(Timeout);
             Assert.StartsWith("<p>List the dates only. ", reply);
-            Assert.DoesNotContain(OpenAI.vulcan, reply);
+            Assert.DoesNotContain(OpenAI.ReadPrompt, reply);
         }
 
         [Fact]
@@ -48,9 +48,9 @@ namespace SylaTra.Tests
         {
             string draft = "<p>hi bob i cant come tomorow</p>";
 
-            string reply = await new OpenAI().FixCrappyEmail(draft, OpenAI.grammerly).WaitAsync(Timeout);
+            string reply = await new OpenAI().FixCrappyEmail(draft, OpenAI.GrammarPrompt).WaitAsync(Timeout);
 
-            Assert.StartsWith("<p>" + OpenAI.grammerly + " ", reply);
+            Assert.StartsWith("<p>" + OpenAI.GrammarPrompt + " ", reply);
             Assert.EndsWith(" Email follows: " + draft + "</p>", reply);
             Assert.DoesNotContain("```", reply);
             Assert.DoesNotContain("body>", reply);
@@ -63,7 +63,7 @@ namespace SylaTra.Tests
 
             var error = await Assert.ThrowsAsync<ClientResultException>(() => new OpenAI().ProcessEmail("some mail", null).WaitAsync(Timeout));
             Assert.Equal(401, error.Status);
-            await Assert.ThrowsAsync<ClientResultException>(() => new OpenAI().FixCrappyEmail("a draft", OpenAI.grammerly).WaitAsync(Timeout));
+            await Assert.ThrowsAsync<ClientResultException>(() => new OpenAI().FixCrappyEmail("a draft", OpenAI.GrammarPrompt).WaitAsync(Timeout));
         }
 
         [Fact]
