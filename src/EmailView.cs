@@ -250,7 +250,7 @@ namespace SylaTra
                 string email;
                 try
                 {
-                    email = await new OpenAI().FixCrappyEmail(firstBit, prompt);
+                    email = await new OpenAI().FixEmail(firstBit, prompt);
                 }
                 catch (Exception exc)
                 {

@@ -219,7 +219,7 @@ namespace SylaTra
                 string ai;
                 try
                 {
-                    ai = await openAI.FixCrappyEmail(toProcess);
+                    ai = await openAI.FixEmail(toProcess);
                 }
                 catch (Exception ex)
                 {

@@ -182,7 +182,7 @@ class OpenAI
     /// Returns an HTML fragment meant to replace the draft body. On an empty completion it returns
     /// the fixed apology string instead of the original text.
     /// </summary>
-    internal async Task<string> FixCrappyEmail(string text)
+    internal async Task<string> FixEmail(string text)
     {
         string prompt = @"
 Please edit this email and correct spelling, typos, inaccuracies, bad grammer and bad formatting.

@@ -236,7 +236,7 @@ internal class OpenAI
         /// The prompt is not defaulted; a null prompt interpolates as nothing and the model sees
         /// only the output instruction and the email.
         /// </summary>
-        internal async Task<string> FixCrappyEmail(string text, string prompt)
+        internal async Task<string> FixEmail(string text, string prompt)
         {
             string formatLowOutput = "Output only the HTML snippet of the final email (no explanations or extra text).";
             string select_prompt = $"{prompt} {formatLowOutput} Email follows: {text}";

@@ -48,7 +48,7 @@ namespace SylaTra.Tests
         {
             string draft = "<p>hi bob i cant come tomorow</p>";
 
-            string reply = await new OpenAI().FixCrappyEmail(draft, OpenAI.GrammarPrompt).WaitAsync(Timeout);
+            string reply = await new OpenAI().FixEmail(draft, OpenAI.GrammarPrompt).WaitAsync(Timeout);
 
             Assert.StartsWith("<p>" + OpenAI.GrammarPrompt + " ", reply);
             Assert.EndsWith(" Email follows: " + draft + "</p>", reply);
@@ -63,7 +63,7 @@ namespace SylaTra.Tests
 
             var error = await Assert.ThrowsAsync<ClientResultException>(() => new OpenAI().ProcessEmail("some mail", null).WaitAsync(Timeout));
             Assert.Equal(401, error.Status);
-            await Assert.ThrowsAsync<ClientResultException>(() => new OpenAI().FixCrappyEmail("a draft", OpenAI.GrammarPrompt).WaitAsync(Timeout));
+            await Assert.ThrowsAsync<ClientResultException>(() => new OpenAI().FixEmail("a draft", OpenAI.GrammarPrompt).WaitAsync(Timeout));
         }
 
         [Fact]
