@@ -127,14 +127,14 @@ namespace SylaTra
         }
         internal void Error(String str)
         {
-            Right(Level.Error, str);
+            LogPrint(Level.Error, str);
         }
         internal void Info(String str)
         {
-            Right(Level.Info, str);
+            LogPrint(Level.Info, str);
         }
 
-        void Right(Level level, String str)
+        void LogPrint(Level level, String str)
         {
             try
             {
