@@ -25,7 +25,7 @@ namespace SylaTra {
     public Logger() {
     }
 
-    private void Innit() {
+    private void Init() {
       var datey = DateTimeOffset.Now;
       var dayyy = string.Empty;
       var dayyy1 = string.Empty;
@@ -100,7 +100,7 @@ namespace SylaTra {
     internal static string Path() {
       lock (Instance) {
         if (Instance.fStream == null) {
-          Instance.Innit();
+          Instance.Init();
         }
         Flush();
         return Instance.fFilePath;
@@ -111,10 +111,10 @@ namespace SylaTra {
       try {
         lock (this) {
           if (fStream == null) {
-            Innit();
+            Init();
           }
           Close();        
-          Innit();
+          Init();
         }
       } catch (Exception ex) {
       }
@@ -135,7 +135,7 @@ namespace SylaTra {
       try {
         lock (this) {
           if (fStream == null) {
-            Innit();
+            Init();
           }
           if (fStream == null) {
             return;
