@@ -26,60 +26,60 @@ namespace SylaTra {
     }
 
     private void Init() {
-      var datey = DateTimeOffset.Now;
-      var dayyy = string.Empty;
-      var dayyy1 = string.Empty;
-      switch (datey.DayOfWeek) {
+      var dt = DateTimeOffset.Now;
+      var day = string.Empty;
+      var nextDay = string.Empty;
+      switch (dt.DayOfWeek) {
         case DayOfWeek.Sunday: {
-            dayyy = "Sun";
-            dayyy1 = "Mon";
+            day = "Sun";
+            nextDay = "Mon";
             break;
           }
 
         case DayOfWeek.Monday: {
-            dayyy = "Mon";
-            dayyy1 = "Tue";
+            day = "Mon";
+            nextDay = "Tue";
             break;
           }
 
         case DayOfWeek.Tuesday: {
-            dayyy = "Tue";
-            dayyy1 = "Wed";
+            day = "Tue";
+            nextDay = "Wed";
             break;
           }
 
         case DayOfWeek.Wednesday: {
-            dayyy = "Wed";
-            dayyy1 = "Thu";
+            day = "Wed";
+            nextDay = "Thu";
             break;
           }
 
         case DayOfWeek.Thursday: {
-            dayyy = "Thu";
-            dayyy1 = "Fri";
+            day = "Thu";
+            nextDay = "Fri";
             break;
           }
 
         case DayOfWeek.Friday: {
-            dayyy = "Fri";
-            dayyy1 = "Sat";
+            day = "Fri";
+            nextDay = "Sat";
             break;
           }
 
         case DayOfWeek.Saturday: {
-            dayyy = "Sat";
-            dayyy1 = "Sun";
+            day = "Sat";
+            nextDay = "Sun";
             break;
           }
       }
 
       // create volatile log files that only last our dayz of life
       try {
-        fFilePath = Util.MyFolder() + "log." + dayyy + ".txt";
+        fFilePath = Util.MyFolder() + "log." + day + ".txt";
         fStream = new StreamWriter(fFilePath, true);
 
         // just wipe the tomorrow's log
-        var future = Util.MyFolder() + "log." + dayyy1 + ".txt";
+        var future = Util.MyFolder() + "log." + nextDay + ".txt";
         if (System.IO.File.Exists(future)) {
           System.IO.File.Delete(future);
         }
