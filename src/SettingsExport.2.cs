@@ -25,7 +25,7 @@ namespace SylaTra
 
             var serializer = new YamlDotNet.Serialization.SerializerBuilder().Build();
 
-            Settings settings = Got_Settings();
+            Settings settings = GetSettings();
 
             foreach (System.Collections.Hashtable h in new AddressBookTable().GetAll())
             {
@@ -41,7 +41,7 @@ namespace SylaTra
             MessageBox.Show("Settings have been saved to " + pathToSettingsExport, "Done");
         }
 
-        private Settings Got_Settings()
+        private Settings GetSettings()
         {
             Logger.Instance.Info("start export (get) op");
             RegistryKey regkey = RegistrySettings.get();
@@ -154,7 +154,7 @@ namespace SylaTra
             var deserializer = new YamlDotNet.Serialization.DeserializerBuilder().Build();
             string yaml = File.ReadAllText(pathToSettingsExport);
             Settings incoming = deserializer.Deserialize<Settings>(yaml);
-            Settings existing = Got_Settings();
+            Settings existing = GetSettings();
 
             RegistryKey regkey = RegistrySettings.get();
 

@@ -23,7 +23,7 @@ internal class SettingsExport
         string output = desktopPath + "\\" + SettingsFile;
         ISerializer serializer = new SerializerBuilder().Build();
 
-        Settings settings = _Get();
+        Settings settings = GetSettings();
 
         // get address book encodings list
         var ab = new AddressBookTable();
@@ -42,7 +42,7 @@ internal class SettingsExport
         MessageBox.Show("Settings have been saved to " + output, "Done");
     }
 
-    private Settings _Get()
+    private Settings GetSettings()
     {
         
         Logger.Instance.Info("start export (get) op");
@@ -156,7 +156,7 @@ internal class SettingsExport
         string yaml = File.ReadAllText(compareFile);
         var settingsIN = deserializer.Deserialize<Settings>(yaml);
 
-        var settingsNOW= _Get();
+        var settingsNOW= GetSettings();
         var regkey = RegistrySettings.Key();
         string emailsTHISCOMPUTER = regkey.GetValue("emails", string.Empty) as string;
 
