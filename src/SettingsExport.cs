@@ -13,7 +13,7 @@ internal class SettingsExport
     private string desktopPath = Environment.GetFolderPath(Environment.SpecialFolder.Desktop);
     #endregion private
 
-    #region public lol
+    #region public
     public List<string> ListofStrings;
     public Dictionary<string, string>  DictionaryOfIntegers;
     #endregion
