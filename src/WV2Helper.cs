@@ -80,7 +80,7 @@ namespace SylaTra
 			await wv2.CoreWebView2.ExecuteScriptAsync(script);
 		}
 
-		internal static async void SetContent(WebView2 _bowser, string content)
+		internal static async void SetContent(WebView2 wv2, string content)
 		{
 			// JSON serialization yields a quoted, escaped JavaScript string literal, so quotes or
 			// newlines in the HTML cannot break the script.
@@ -94,7 +94,7 @@ namespace SylaTra
 
 				Application.Current.Dispatcher.Invoke(() =>
 				{
-					_bowser.ExecuteScriptAsync(script);
+					wv2.ExecuteScriptAsync(script);
 				});
 			};
 			t.Start();
