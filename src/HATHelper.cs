@@ -111,8 +111,6 @@ namespace SylaTra
             if (string.IsNullOrEmpty(tooltip))
                 return null;
 
-            var len = tooltip.Length;
-            var len1 = text.Length;
             // Caps the length at 768 characters before formatting, so a 2000-character cleaned
             // text becomes 768.
             tooltip = tooltip.Substring(0, Math.Min(768, tooltip.Length)
@@ -135,8 +133,6 @@ namespace SylaTra
 
         static void ThreadProc()
         {
-            var _ = string.Empty;
-
             try
             {
                 // cleans out the BrowserFiles folder
