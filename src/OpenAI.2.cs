@@ -99,9 +99,9 @@ class OpenAI
             case 3: // OpenRouter
 
                 options.Endpoint = new Uri("https://openrouter.ai/api/v1");
-                ApiKeyCredential mypCredential = new ApiKeyCredential(c.Decrypt(apikey));
+                ApiKeyCredential openrouterCredential = new ApiKeyCredential(c.Decrypt(apikey));
                 _client = new ChatClient(model: "google/gemma-3-1b-it:free",
-                    credential: mypCredential,
+                    credential: openrouterCredential,
                     options: options);
                 break;
         }
