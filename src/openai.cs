@@ -179,10 +179,10 @@ internal class OpenAI
         internal async Task<string> ProcessEmail2Requests(string content)
         {
            
-            string select_prompt = ReadPrompt + " Text to summarize: " + content;
+            string full_prompt = ReadPrompt + " Text to summarize: " + content;
             var messages = new List<global::OpenAI.Chat.ChatMessage>
             {
-                new global::OpenAI.Chat.UserChatMessage(select_prompt)
+                new global::OpenAI.Chat.UserChatMessage(full_prompt)
             };
 
             ChatCompletion result1 = await _client.CompleteChatAsync(messages);
@@ -194,12 +194,12 @@ internal class OpenAI
             // request's input.
             string part1 = Util.CleanChatResponse(result1.Content[0].Text);
 
-            string formatLowOutput = "Format this text as an HTML snippet, not a full HTML document. Do not use doctype, <html>, <head>, <style> or <body> tags";
-            string translate_prompt = formatLowOutput + " Text to format: " + part1;
+            string formatInstruction = "Format this text as an HTML snippet, not a full HTML document. Do not use doctype, <html>, <head>, <style> or <body> tags";
+            string format_prompt = formatInstruction + " Text to format: " + part1;
 
             List<global::OpenAI.Chat.ChatMessage> messages2 = new List<global::OpenAI.Chat.ChatMessage>
             {
-                new global::OpenAI.Chat.UserChatMessage(translate_prompt)
+                new global::OpenAI.Chat.UserChatMessage(format_prompt)
             };
 
             ChatCompletion result2 = await _client.CompleteChatAsync(messages2);
@@ -219,12 +219,12 @@ internal class OpenAI
             if(string.IsNullOrEmpty(customPrompt))
             customPrompt = ReadPrompt; 
 
-            string formatLowOutput = "Format the response as a simple HTML snippet only, DO NOT return a full HTML document.";
-            string select_prompt = $"{customPrompt} {formatLowOutput} Email follows: {content}";
+            string formatInstruction = "Format the response as a simple HTML snippet only, DO NOT return a full HTML document.";
+            string full_prompt = $"{customPrompt} {formatInstruction} Email follows: {content}";
   
             var messages = new List<global::OpenAI.Chat.ChatMessage>
             {
-                new global::OpenAI.Chat.UserChatMessage(select_prompt)
+                new global::OpenAI.Chat.UserChatMessage(full_prompt)
             };
 
             ChatCompletion result1 = await _client.CompleteChatAsync(messages);
@@ -238,11 +238,11 @@ internal class OpenAI
         /// </summary>
         internal async Task<string> FixEmail(string text, string prompt)
         {
-            string formatLowOutput = "Output only the HTML snippet of the final email (no explanations or extra text).";
-            string select_prompt = $"{prompt} {formatLowOutput} Email follows: {text}";
+            string formatInstruction = "Output only the HTML snippet of the final email (no explanations or extra text).";
+            string full_prompt = $"{prompt} {formatInstruction} Email follows: {text}";
             var messages = new List<global::OpenAI.Chat.ChatMessage>
             {
-                new global::OpenAI.Chat.UserChatMessage(select_prompt)
+                new global::OpenAI.Chat.UserChatMessage(full_prompt)
             };
 
             ChatCompletion result1 = await _client.CompleteChatAsync(messages);
