@@ -13,7 +13,7 @@ internal class SettingsExport
     private string desktopPath = Environment.GetFolderPath(Environment.SpecialFolder.Desktop);
     #endregion private
 
-    #region public lol
+    #region public
     public List<string> ListofStrings;
     public Dictionary<string, string>  DictionaryOfIntegers;
     #endregion
@@ -23,7 +23,7 @@ internal class SettingsExport
         string output = desktopPath + "\\" + SettingsFile;
         ISerializer serializer = new SerializerBuilder().Build();
 
-        Settings settings = _Get();
+        Settings settings = GetSettings();
 
         // get address book encodings list
         var ab = new AddressBookTable();
@@ -42,7 +42,7 @@ internal class SettingsExport
         MessageBox.Show("Settings have been saved to " + output, "Done");
     }
 
-    private Settings _Get()
+    private Settings GetSettings()
     {
         
         Logger.Instance.Info("start export (get) op");
@@ -99,7 +99,7 @@ internal class SettingsExport
         return settings;
     }
 
-    internal static void moveregistryshitaround()
+    internal static void MoveRegistryValues()
     {
         var _Regkey = RegistrySettings.Key();
         if (_Regkey.GetValue("moved", null) != null) return;
@@ -156,7 +156,7 @@ internal class SettingsExport
         string yaml = File.ReadAllText(compareFile);
         var settingsIN = deserializer.Deserialize<Settings>(yaml);
 
-        var settingsNOW= _Get();
+        var settingsNOW= GetSettings();
         var regkey = RegistrySettings.Key();
         string emailsTHISCOMPUTER = regkey.GetValue("emails", string.Empty) as string;
 
