@@ -66,7 +66,7 @@ public partial class MainWindow : Window
     /// Set from WindowState on each state change. While true, MainWindowClosing skips saving the
     /// bounds.
     /// </summary>
-    private bool _mainWindowMaximixed;
+    private bool _mainWindowMaximized;
     private bool _mainWindowMinimized;
     /// <summary>
     /// Per-run totals: reset by GetMailInBackground, raised in YouGotMail and read for the summary
@@ -234,7 +234,7 @@ public partial class MainWindow : Window
 
         // Both flags are recomputed on every state change, so restoring to Normal clears them
         // both.
-        _mainWindowMaximixed = WindowState == WindowState.Maximized;
+        _mainWindowMaximized = WindowState == WindowState.Maximized;
         _mainWindowMinimized = WindowState == WindowState.Minimized;
     }
 
@@ -788,7 +788,7 @@ public partial class MainWindow : Window
     {
         // Bounds are saved only when they were recorded and the window is not maximized, so a
         // maximized close keeps the previous normal size.
-        if ((_wwidth > -1) && (_wheight > 1) && (!_mainWindowMaximixed))
+        if ((_wwidth > -1) && (_wheight > 1) && (!_mainWindowMaximized))
         {
             RegistrySettings.SaveSizeLocation((int)_wwidth, (int)_wheight, (int)_wleft, (int)_wtop);
         }
