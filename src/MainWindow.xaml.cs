@@ -809,7 +809,7 @@ public partial class MainWindow : Window
         }
     }
 
-    internal void FoodbarMouseMove(object sender, MouseEventArgs e)
+    internal void TopbarMouseMove(object sender, MouseEventArgs e)
     {
         // DragMove is called only while the left button is held and only on the UI thread, because
         // WPF refuses it otherwise. Dragging the toolbar therefore moves the main window.

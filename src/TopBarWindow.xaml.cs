@@ -46,7 +46,7 @@ public partial class TopBarWindow : Window
 
     protected void TopbarWindowMouseMove(object sender, MouseEventArgs e)
     {
-        mwa.FoodbarMouseMove(sender, e);
+        mwa.TopbarMouseMove(sender, e);
     }
 
     protected void TopbarMouseEnter(object sender, MouseEventArgs e)
