@@ -133,7 +133,7 @@ public partial class MainWindow : Window
         // The wait cursor stays on through the setup below and is reset to the arrow once the
         // version check is scheduled.
         Mouse.OverrideCursor = Cursors.Wait;
-        _topbarWindow.mwa = this;
+        _topbarWindow.mainWindow = this;
         Logger.Instance.Info("WindowLoaded");
 
         // background color

@@ -10,7 +10,7 @@ namespace SylaTra;
 public partial class TopBarWindow : Window
 {
     private const int pause = 1999;
-    internal MainWindow mwa;
+    internal MainWindow mainWindow;
     private System.Timers.Timer fadetimer = new(pause);
 
     public TopBarWindow()
@@ -46,7 +46,7 @@ public partial class TopBarWindow : Window
 
     protected void TopbarWindowMouseMove(object sender, MouseEventArgs e)
     {
-        mwa.TopbarMouseMove(sender, e);
+        mainWindow.TopbarMouseMove(sender, e);
     }
 
     protected void TopbarMouseEnter(object sender, MouseEventArgs e)

@@ -15,7 +15,7 @@ public partial class TopBarWindow : Window
 {
     System.Timers.Timer timer = new(1999);
     const int pooper = 1999;
-    internal MainWindow mwa;
+    internal MainWindow mainWindow;
     public TopBarWindow()
     {
         InitializeComponent();
@@ -54,7 +54,7 @@ public partial class TopBarWindow : Window
 
     protected void TopbarWindowMouseMove(object sender, MouseEventArgs e)
     {
-        mwa.TopbarMouseMove(sender, e);
+        mainWindow.TopbarMouseMove(sender, e);
     }
 
     protected void TopbarMouseEnter(object sender, MouseEventArgs e)
