@@ -14,7 +14,7 @@ namespace SylaTra;
 public partial class TopBarWindow : Window
 {
     System.Timers.Timer timer = new(1999);
-    const int pooper = 1999;
+    const int pause = 1999;
     internal MainWindow mainWindow;
     public TopBarWindow()
     {
@@ -31,7 +31,7 @@ public partial class TopBarWindow : Window
     {
         try
         {
-            if (timer.Interval == pooper)
+            if (timer.Interval == pause)
             {
                 timer.Stop();
                 timer.Interval = 50;
@@ -65,7 +65,7 @@ public partial class TopBarWindow : Window
 
     protected void TopbarMouseLeave(object sender, MouseEventArgs e)
     {
-        timer.Interval = pooper;
+        timer.Interval = pause;
         timer.Start();
 
     }
