@@ -13,7 +13,7 @@ namespace SylaTra;
 /// </summary>
 public partial class TopBarWindow : Window
 {
-    System.Timers.Timer timer = new(1999);
+    System.Timers.Timer timer = new(pause);
     const int pause = 1999;
     internal MainWindow mainWindow;
     public TopBarWindow()
