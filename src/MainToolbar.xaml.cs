@@ -26,17 +26,17 @@ namespace SylaTra
 			InitializeComponent();
 			Util.InDebugMode();
 
-			EmailSelector.ItemsSource = Dooper(EmailSelector);
+			EmailSelector.ItemsSource = FillAddressSelector(EmailSelector);
 			EmailSelector.SelectionChanged += EmailSelectorSelectionChanged;
 
-			MailBoxSelector.ItemsSource = Pooper(MailBoxSelector);
+			MailBoxSelector.ItemsSource = FillMailboxSelector(MailBoxSelector);
 			MailBoxSelector.SelectionChanged += MailboxSelectionChanged;
 		}
 
 		/// <summary>
 		/// Sets the combo box's items and selection itself, and returns the list as well.
 		/// </summary>
-		internal static List<Mailbox> Pooper(ComboBox combobox)
+		internal static List<Mailbox> FillMailboxSelector(ComboBox combobox)
 		{
 			List<Mailbox> mailboxes = new List<Mailbox>() {
 				new Mailbox() { Name = "Inbox"},
@@ -54,7 +54,7 @@ namespace SylaTra
 		/// Index 0 is always -All-, so stored accounts start at index 1 in the same order
 		/// RegistrySettings.Accounts returns them.
 		/// </summary>
-		internal static List<EmailAddress> Dooper(ComboBox combobox)
+		internal static List<EmailAddress> FillAddressSelector(ComboBox combobox)
 		{
 			List<Account> accounts = RegistrySettings.Accounts();
 			List<EmailAddress> emails = new List<EmailAddress>();
