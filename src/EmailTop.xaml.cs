@@ -16,7 +16,7 @@ namespace SylaTra
     {
         internal bool _compose = false;
         internal bool _reply = false;
-        private PkeeMail _pkeeBean;
+        private PkeeMail _mail;
         internal bool _open = false;
 
         public EmailTop()
@@ -91,7 +91,7 @@ namespace SylaTra
             {
                 return;
             }
-            _pkeeBean = mail;
+            _mail = mail;
             _tbSubject.Text = mail.subject;
             lbDate.Content = mail.date.ToShortDateString() + " " + mail.date.ToString("hh:mm tt");
             string TAB = "   ";
@@ -239,8 +239,8 @@ namespace SylaTra
             _reply = !_compose;
             if (_reply)
             {
-                _pkeeBean = reply;
-                _pkeeBean.read = true;
+                _mail = reply;
+                _mail.read = true;
             }
             lbTo.Content = "To:";
             lbTo.Visibility = Visibility.Visible;
@@ -340,19 +340,19 @@ namespace SylaTra
                 EditButton.Visibility = ReplyButton.Visibility = AIButton.Visibility = DeleteButton.Visibility = Visibility.Visible;
                 // The read flag is changed in memory, in the font and in the table together, so
                 // this only happens the first time the mail is opened.
-                if (_pkeeBean != null && !_pkeeBean.read)
+                if (_mail != null && !_mail.read)
                 {
                     _tbSubject.FontWeight = FontWeights.Regular;
-                    _pkeeBean.read = true;
-                    new EmailsTable().MarkRead(_pkeeBean.rowid);
+                    _mail.read = true;
+                    new EmailsTable().MarkRead(_mail.rowid);
                 }
                 AIFlag.Visibility = Visibility.Collapsed;
                 return true;
             }
             EditButton.Visibility = ReplyButton.Visibility = AIButton.Visibility = Visibility.Collapsed;
             DeleteButton.Visibility = Visibility.Hidden;
-            // Closing the view reads _pkeeBean, so SetupTop or Compose must have run first.
-            if (_pkeeBean.ai)
+            // Closing the view reads _mail, so SetupTop or Compose must have run first.
+            if (_mail.ai)
             {
                 AIFlag.Visibility = Visibility.Visible;
             }
