@@ -449,7 +449,7 @@ namespace SylaTra
             }
             else if (butt.Name.Equals(EditButton.Name))
             {
-                ChangeImage(bitmap, editransimage, "edit" + str);
+                ChangeImage(bitmap, editimage, "edit" + str);
             }
             else if (butt.Name.Equals(SendButton.Name))
             {
