@@ -264,7 +264,7 @@ namespace SylaTra
             }
             // Each box gets a thin border so the fields are visibly editable. In the XAML they
             // start with no border.
-            Thickness borderThickness = tbToCCEmail.BorderThickness = tbToFromEmail.BorderThickness = _tbSubject.BorderThickness = new Thickness(0.2);
+            tbToCCEmail.BorderThickness = tbToFromEmail.BorderThickness = _tbSubject.BorderThickness = new Thickness(0.2);
         }
 
         private void TrimSubjectSoon()
