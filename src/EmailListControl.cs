@@ -295,8 +295,8 @@ namespace SylaTra
             double maxwidth2from = 10;
             double maxwidthccstack = 10;
             double maxwidthdate = 10;
-            UIElementCollection chichi = _emailStack.Children;
-            foreach (UIElement child in chichi)
+            UIElementCollection children = _emailStack.Children;
+            foreach (UIElement child in children)
             {
                 if (child.GetType() != typeof(EmailView))
                 {
@@ -341,7 +341,7 @@ namespace SylaTra
             {
                 maxwidth2from = NinePercent;
             }
-            foreach (UIElement child in chichi)
+            foreach (UIElement child in children)
             {
                 if (child.GetType() != typeof(EmailView))
                 {
