@@ -322,9 +322,9 @@ namespace SylaTra
                     maxwidthccstack = ev._emailTop._ccWidth();
                 }
             }
-            // Despite its name this is 30% of the control width. Example: at 800 px wide the
+            // This is 30% of the control width. Example: at 800 px wide the
             // to/from column is capped at 240 px.
-            double NinePercent = 0.3 * ActualWidth;
+            double thirtyPercent = 0.3 * ActualWidth;
             // If every maximum is still at its starting value of 10, no visible view had a
             // measured width, for example before layout, so the columns are left as they are.
             if (maxwidth2from == 10 && maxwidthccstack == 10 && maxwidthdate == 10)
@@ -337,9 +337,9 @@ namespace SylaTra
             {
                 maxwidth2from = 70;
             }
-            if (maxwidth2from > NinePercent)
+            if (maxwidth2from > thirtyPercent)
             {
-                maxwidth2from = NinePercent;
+                maxwidth2from = thirtyPercent;
             }
             foreach (UIElement child in children)
             {
