@@ -46,7 +46,7 @@ namespace SylaTra
 
         protected void EmailListControlLoaded(object sender, RoutedEventArgs e)
         {
-            GetAndShowVersion();
+            ConnectFilterControl();
             List<Account> accounts = RegistrySettings.Accounts();
             filtercontrol.Visibility = Visibility.Hidden;
             filtercontrol.HorizontalAlignment = System.Windows.HorizontalAlignment.Stretch;
@@ -491,7 +491,7 @@ namespace SylaTra
 
         #region filter
 
-        private void GetAndShowVersion()
+        private void ConnectFilterControl()
         {
             filtercontrol.emaillist = this;
             filtercontrol.days1.Click += new RoutedEventHandler(DaysClick);
