@@ -495,13 +495,13 @@ namespace SylaTra
         {
             filtercontrol.emaillist = this;
             filtercontrol.days1.Click += new RoutedEventHandler(DaysClick);
-            filtercontrol.fromTextbox.TextChanged += new TextChangedEventHandler(FromTextboxChanged);
-            filtercontrol.toTextbox.TextChanged += new TextChangedEventHandler(FromTextboxChanged);
-            filtercontrol.subjectTextbox.TextChanged += new TextChangedEventHandler(FromTextboxChanged);
-            filtercontrol.bodyTextbox.TextChanged += new TextChangedEventHandler(FromTextboxChanged);
+            filtercontrol.fromTextbox.TextChanged += new TextChangedEventHandler(FilterTextChanged);
+            filtercontrol.toTextbox.TextChanged += new TextChangedEventHandler(FilterTextChanged);
+            filtercontrol.subjectTextbox.TextChanged += new TextChangedEventHandler(FilterTextChanged);
+            filtercontrol.bodyTextbox.TextChanged += new TextChangedEventHandler(FilterTextChanged);
         }
 
-        protected void FromTextboxChanged(object sender, TextChangedEventArgs e)
+        protected void FilterTextChanged(object sender, TextChangedEventArgs e)
         {
             foreach (UIElement child in _emailStack.Children)
             {
