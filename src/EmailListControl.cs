@@ -116,7 +116,7 @@ namespace SylaTra
                 }
             }
             DateTime? from = filtercontrol._dpFrom.SelectedDate;
-            List<PkeeMail> emaillist = new EmailsTable().GetAllEmails(from, filtercontrol._dbTo.SelectedDate, mailbox);
+            List<PkeeMail> emaillist = new EmailsTable().GetAllEmails(from, filtercontrol._dpTo.SelectedDate, mailbox);
             for (int i = 0; i < emaillist.Count; i++)
             {
                 AddEmail2List(emaillist[i], true, false, mailbox);
@@ -158,7 +158,7 @@ namespace SylaTra
                 return;
             }
             DateTime? from = dt == null ? filtercontrol._dpFrom.SelectedDate : dt;
-            DateTime? to = filtercontrol._dbTo.SelectedDate;
+            DateTime? to = filtercontrol._dpTo.SelectedDate;
 
             List<PkeeMail> emaillist = new EmailsTable().GetAllEmails(from, to, "Inbox");
             for (int i = 0; i < emaillist.Count; i++)
@@ -179,7 +179,7 @@ namespace SylaTra
                 return;
             }
             DateTime? from = dt == null ? filtercontrol._dpFrom.SelectedDate : dt;
-            DateTime? to = filtercontrol._dbTo.SelectedDate;
+            DateTime? to = filtercontrol._dpTo.SelectedDate;
 
             List<PkeeMail> rows = new EmailsTable().GetAllEmails(from, to, "Inbox");
 

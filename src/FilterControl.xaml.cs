@@ -39,26 +39,26 @@ namespace SylaTra
             Util.InDebugMode();
 
             _dpFrom.DisplayDate = DateTime.Today.AddDays(-30);
-            _dbTo.DisplayDate = DateTime.Today.AddDays(1).AddMilliseconds(-1);
+            _dpTo.DisplayDate = DateTime.Today.AddDays(1).AddMilliseconds(-1);
 
             _dpFrom.SelectedDate = _dpFrom.DisplayDate;
-            _dbTo.SelectedDate = _dbTo.DisplayDate;
+            _dpTo.SelectedDate = _dpTo.DisplayDate;
 
             // Captured before the handlers are attached, so the initial assignments above are not
             // reported.
             oldFrom = _dpFrom.SelectedDate;
-            oldTo = _dbTo.SelectedDate;
+            oldTo = _dpTo.SelectedDate;
             _dpFrom.SelectedDateChanged += DatumChanged;
-            _dbTo.SelectedDateChanged += DatumChanged;
+            _dpTo.SelectedDateChanged += DatumChanged;
         }
 
         void DatumChanged(object sender, SelectionChangedEventArgs e)
         {
             // A cleared or unreadable date leaves no range to report; oldFrom and oldTo stay.
-            if (_dpFrom.SelectedDate == null || _dbTo.SelectedDate == null)
+            if (_dpFrom.SelectedDate == null || _dpTo.SelectedDate == null)
                 return;
             long fromUnix = Util.date2Unix(_dpFrom.SelectedDate.Value);
-            long toUnix = Util.date2Unix(_dbTo.SelectedDate.Value);
+            long toUnix = Util.date2Unix(_dpTo.SelectedDate.Value);
             // An inverted range is dropped without updating oldFrom and oldTo, so the next valid
             // change is reported against the last valid range.
             if (fromUnix > toUnix)
@@ -67,9 +67,9 @@ namespace SylaTra
             if (pauseHandlers)
                 return;
 
-            emaillist.DateRangeChanged(oldFrom, _dpFrom.SelectedDate, oldTo, _dbTo.SelectedDate);
+            emaillist.DateRangeChanged(oldFrom, _dpFrom.SelectedDate, oldTo, _dpTo.SelectedDate);
             oldFrom = _dpFrom.SelectedDate;
-            oldTo = _dbTo.SelectedDate;
+            oldTo = _dpTo.SelectedDate;
         }
 
         protected void days1_Click(object sender, RoutedEventArgs e)
@@ -100,10 +100,10 @@ namespace SylaTra
         {
             pauseHandlers = true;
             _dpFrom.DisplayDate = DateTime.Today.AddDays(days);
-            _dbTo.DisplayDate = DateTime.Today.AddDays(1).AddMilliseconds(-1);
+            _dpTo.DisplayDate = DateTime.Today.AddDays(1).AddMilliseconds(-1);
 
             _dpFrom.SelectedDate = _dpFrom.DisplayDate;
-            _dbTo.SelectedDate = _dbTo.DisplayDate;
+            _dpTo.SelectedDate = _dpTo.DisplayDate;
             pauseHandlers = false;
             // One report after both bounds are final; the sender and args are not read.
             DatumChanged(null, null);
