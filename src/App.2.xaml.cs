@@ -14,14 +14,14 @@ namespace SylaTra
                 // is opened only if the main window already exists.
                 base.OnStartup(e);
             }
-            catch (Exception fm)
+            catch (Exception ex)
             {
                 if (SylaTra.MainWindow.Instance != null)
                 {
                     Logger.Instance.Info("View log");
                     SylaTra.MainWindow.Instance.OpenLog();
                 }
-                MessageBox.Show("Startup not going so well..." + fm.Message, "Problem...");
+                MessageBox.Show("Startup not going so well..." + ex.Message, "Problem...");
             }
         }
     }
