@@ -147,10 +147,10 @@ namespace SylaTra
                         ut.Update(c.id, c.name, c.email);
                     }
                 }
-                catch (Exception cc)
+                catch (Exception ex)
                 {
                     // A failing row is logged and the loop moves on to the remaining contacts.
-                    Logger.Instance.Error("Save address book entry: " + cc.Message);
+                    Logger.Instance.Error("Save address book entry: " + ex.Message);
                 }
             }
         }
