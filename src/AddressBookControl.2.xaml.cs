@@ -181,9 +181,9 @@ namespace SylaTra
             // A missing value (0) or anything outside 8 to 22 keeps the default font size. Any
             // value in that range is applied.
             if (size == 0 || size < 8 || size > 22) { return; }
-            int half = 12;
-            bool isBig = size > half;
-            if (size > half)
+            int defFontsize = 12;
+            bool isBig = size > defFontsize;
+            if (size > defFontsize)
                 this.FontSize = size;
             if (!isBig)
                 this.FontSize = size;
