@@ -105,7 +105,6 @@ namespace SylaTra
 
         protected void ABLostFocus(object sender, RoutedEventArgs e)
         {
-            UserControl uc = sender as UserControl;
             this._save();            
         }
 
