@@ -95,8 +95,7 @@ namespace SylaTra
             List<Hashtable> rows = ab.GetAll();
             foreach (Hashtable row in rows)
             {
-                Contact nw = new Contact(row);
-                listItems.Add(nw);
+                listItems.Add(new Contact(row));
             }
             // The handler is attached after the rows are filled, so filling the list triggers
             // nothing. Later, only removals are acted on.
