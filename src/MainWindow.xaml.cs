@@ -61,7 +61,7 @@ public partial class MainWindow : Window
     /// <summary>
     /// One-shot timer that reshows the toolbar a short time after the window is maximized.
     /// </summary>
-    private readonly DispatcherTimer _placeTopbarWindow = new();
+    private readonly DispatcherTimer _placeTopbarWindowTimer = new();
     /// <summary>
     /// Set from WindowState on each state change. While true, MainWindowClosing skips saving the
     /// bounds.
@@ -151,7 +151,7 @@ public partial class MainWindow : Window
         MailService.Initialize();
         HATHelper.CleanUpAtLaunch();
 
-        _placeTopbarWindow.Tick += PlaceTopBarWindow;
+        _placeTopbarWindowTimer.Tick += PlaceTopBarWindow;
 
         _topbarWindow.mainToolbar.DownloadButton.Click += DownloadButtonClick;
         _topbarWindow.mainToolbar.ComposeButton.Click += ComposeButtonClick;
@@ -226,8 +226,8 @@ public partial class MainWindow : Window
         if (WindowState == WindowState.Maximized)
         {
             _topbarWindow.Visibility = Visibility.Hidden;
-            _placeTopbarWindow.Interval = new TimeSpan(0, 0, 0, 0, 99);
-            _placeTopbarWindow.Start();
+            _placeTopbarWindowTimer.Interval = new TimeSpan(0, 0, 0, 0, 99);
+            _placeTopbarWindowTimer.Start();
             _topbarWindow.Left = 9d;
             _topbarWindow.Top = 4d;
         }
@@ -241,7 +241,7 @@ public partial class MainWindow : Window
     private void PlaceTopBarWindow(object sender, EventArgs e)
     {
         // Stopping first makes the timer one-shot. The next maximize starts it again.
-        _placeTopbarWindow.Stop();
+        _placeTopbarWindowTimer.Stop();
         _topbarWindow.Left = 9d; // wierd, must be 9 insead of 2, supports second monitor toned down to 3
         _topbarWindow.Top = 0d;
         _topbarWindow.Visibility = Visibility.Visible;
