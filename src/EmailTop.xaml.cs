@@ -114,7 +114,7 @@ namespace SylaTra
                     else
                     {
                         string from = TAB + "From: " + mail.from;
-                        Util.getNameEmail(mail.from, out _, out string t2);
+                        Util.getNameEmail(mail.from, out _, out string fromEmail);
                         // This sets the character budget for the sender text from the main window
                         // width. For example, 1600 px / 8 = 200, and 200 / 5 = 40 characters.
                         // Results above 100 are set to 52, and results below 32 are raised to 32,
@@ -128,13 +128,13 @@ namespace SylaTra
                         {
                             n = 32;
                         }
-                        if (t2 == null || t2.Length == 0)
+                        if (fromEmail == null || fromEmail.Length == 0)
                         {
                             tbToFromEmail.Text = Shorten(mail.from ?? "", n);
                         }
                         else
                         {
-                            tbToFromEmail.Text = Shorten(t2 ?? "", n);
+                            tbToFromEmail.Text = Shorten(fromEmail ?? "", n);
                         }
                         if (attachments.Length > 0)
                         {
