@@ -269,9 +269,9 @@ namespace SylaTra
 
         private void TrimSubjectSoon()
         {
-            var clz = new ThreadClz(this);
+            var clz = new SubjectTrimmer(this);
             // The padding goes into the subject box now and is trimmed off about 100 ms later by
-            // ThreadClz, so the first layout pass sees the padded text and the user ends up with
+            // SubjectTrimmer, so the first layout pass sees the padded text and the user ends up with
             // the plain subject.
             string subject = " \r\n                                                                                                                                                                                                        \r\n                                            ";
             _tbSubject.Text += subject;
@@ -539,13 +539,13 @@ namespace SylaTra
             base.FontSize = fontsize;
         }
 
-        private sealed class ThreadClz
+        private sealed class SubjectTrimmer
         {
             public Timer timer;
             public EmailTop owner;
             private Func<Task> trimSubject;
 
-            public ThreadClz(EmailTop owner)
+            public SubjectTrimmer(EmailTop owner)
             {
                 this.owner = owner;
             }
