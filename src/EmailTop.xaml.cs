@@ -271,8 +271,8 @@ namespace SylaTra
         {
             var clz = new SubjectTrimmer(this);
             // The padding goes into the subject box now and is trimmed off about 100 ms later by
-            // SubjectTrimmer, so the first layout pass sees the padded text and the user ends up with
-            // the plain subject.
+            // SubjectTrimmer, so the first layout pass sees the padded text and the user ends up
+            // with the plain subject.
             string subject = " \r\n                                                                                                                                                                                                        \r\n                                            ";
             _tbSubject.Text += subject;
             // System.Timers.Timer raises Elapsed on a thread-pool thread, not the UI thread, so
