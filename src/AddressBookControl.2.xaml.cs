@@ -95,8 +95,7 @@ namespace SylaTra
             List<Hashtable> rows = ab.GetAll();
             foreach (Hashtable row in rows)
             {
-                Contact nw = new Contact(row);
-                listItems.Add(nw);
+                listItems.Add(new Contact(row));
             }
             // The handler is attached after the rows are filled, so filling the list triggers
             // nothing. Later, only removals are acted on.
@@ -105,7 +104,6 @@ namespace SylaTra
 
         protected void ABLostFocus(object sender, RoutedEventArgs e)
         {
-            UserControl uc = sender as UserControl;
             this._save();            
         }
 
@@ -147,10 +145,10 @@ namespace SylaTra
                         ut.Update(c.id, c.name, c.email);
                     }
                 }
-                catch (Exception cc)
+                catch (Exception ex)
                 {
                     // A failing row is logged and the loop moves on to the remaining contacts.
-                    Logger.Instance.Error("Save address book entry: " + cc.Message);
+                    Logger.Instance.Error("Save address book entry: " + ex.Message);
                 }
             }
         }
@@ -181,9 +179,9 @@ namespace SylaTra
             // A missing value (0) or anything outside 8 to 22 keeps the default font size. Any
             // value in that range is applied.
             if (size == 0 || size < 8 || size > 22) { return; }
-            int half = 12;
-            bool isBig = size > half;
-            if (size > half)
+            int defFontsize = 12;
+            bool isBig = size > defFontsize;
+            if (size > defFontsize)
                 this.FontSize = size;
             if (!isBig)
                 this.FontSize = size;

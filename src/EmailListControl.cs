@@ -46,7 +46,7 @@ namespace SylaTra
 
         protected void EmailListControlLoaded(object sender, RoutedEventArgs e)
         {
-            GetAndShowVersion();
+            ConnectFilterControl();
             List<Account> accounts = RegistrySettings.Accounts();
             filtercontrol.Visibility = Visibility.Hidden;
             filtercontrol.HorizontalAlignment = System.Windows.HorizontalAlignment.Stretch;
@@ -116,7 +116,7 @@ namespace SylaTra
                 }
             }
             DateTime? from = filtercontrol._dpFrom.SelectedDate;
-            List<PkeeMail> emaillist = new EmailsTable().GetAllEmails(from, filtercontrol._dbTo.SelectedDate, mailbox);
+            List<PkeeMail> emaillist = new EmailsTable().GetAllEmails(from, filtercontrol._dpTo.SelectedDate, mailbox);
             for (int i = 0; i < emaillist.Count; i++)
             {
                 AddEmail2List(emaillist[i], true, false, mailbox);
@@ -158,7 +158,7 @@ namespace SylaTra
                 return;
             }
             DateTime? from = dt == null ? filtercontrol._dpFrom.SelectedDate : dt;
-            DateTime? to = filtercontrol._dbTo.SelectedDate;
+            DateTime? to = filtercontrol._dpTo.SelectedDate;
 
             List<PkeeMail> emaillist = new EmailsTable().GetAllEmails(from, to, "Inbox");
             for (int i = 0; i < emaillist.Count; i++)
@@ -179,7 +179,7 @@ namespace SylaTra
                 return;
             }
             DateTime? from = dt == null ? filtercontrol._dpFrom.SelectedDate : dt;
-            DateTime? to = filtercontrol._dbTo.SelectedDate;
+            DateTime? to = filtercontrol._dpTo.SelectedDate;
 
             List<PkeeMail> rows = new EmailsTable().GetAllEmails(from, to, "Inbox");
 
@@ -295,8 +295,8 @@ namespace SylaTra
             double maxwidth2from = 10;
             double maxwidthccstack = 10;
             double maxwidthdate = 10;
-            UIElementCollection chichi = _emailStack.Children;
-            foreach (UIElement child in chichi)
+            UIElementCollection children = _emailStack.Children;
+            foreach (UIElement child in children)
             {
                 if (child.GetType() != typeof(EmailView))
                 {
@@ -322,9 +322,9 @@ namespace SylaTra
                     maxwidthccstack = ev._emailTop._ccWidth();
                 }
             }
-            // Despite its name this is 30% of the control width. Example: at 800 px wide the
+            // This is 30% of the control width. Example: at 800 px wide the
             // to/from column is capped at 240 px.
-            double NinePercent = 0.3 * ActualWidth;
+            double thirtyPercent = 0.3 * ActualWidth;
             // If every maximum is still at its starting value of 10, no visible view had a
             // measured width, for example before layout, so the columns are left as they are.
             if (maxwidth2from == 10 && maxwidthccstack == 10 && maxwidthdate == 10)
@@ -337,11 +337,11 @@ namespace SylaTra
             {
                 maxwidth2from = 70;
             }
-            if (maxwidth2from > NinePercent)
+            if (maxwidth2from > thirtyPercent)
             {
-                maxwidth2from = NinePercent;
+                maxwidth2from = thirtyPercent;
             }
-            foreach (UIElement child in chichi)
+            foreach (UIElement child in children)
             {
                 if (child.GetType() != typeof(EmailView))
                 {
@@ -491,17 +491,17 @@ namespace SylaTra
 
         #region filter
 
-        private void GetAndShowVersion()
+        private void ConnectFilterControl()
         {
             filtercontrol.emaillist = this;
             filtercontrol.days1.Click += new RoutedEventHandler(DaysClick);
-            filtercontrol.fromTextbox.TextChanged += new TextChangedEventHandler(FromTextboxChanged);
-            filtercontrol.toTextbox.TextChanged += new TextChangedEventHandler(FromTextboxChanged);
-            filtercontrol.subjectTextbox.TextChanged += new TextChangedEventHandler(FromTextboxChanged);
-            filtercontrol.bodyTextbox.TextChanged += new TextChangedEventHandler(FromTextboxChanged);
+            filtercontrol.fromTextbox.TextChanged += new TextChangedEventHandler(FilterTextChanged);
+            filtercontrol.toTextbox.TextChanged += new TextChangedEventHandler(FilterTextChanged);
+            filtercontrol.subjectTextbox.TextChanged += new TextChangedEventHandler(FilterTextChanged);
+            filtercontrol.bodyTextbox.TextChanged += new TextChangedEventHandler(FilterTextChanged);
         }
 
-        protected void FromTextboxChanged(object sender, TextChangedEventArgs e)
+        protected void FilterTextChanged(object sender, TextChangedEventArgs e)
         {
             foreach (UIElement child in _emailStack.Children)
             {

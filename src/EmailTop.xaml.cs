@@ -16,7 +16,7 @@ namespace SylaTra
     {
         internal bool _compose = false;
         internal bool _reply = false;
-        private PkeeMail _pkeeBean;
+        private PkeeMail _mail;
         internal bool _open = false;
 
         public EmailTop()
@@ -91,7 +91,7 @@ namespace SylaTra
             {
                 return;
             }
-            _pkeeBean = mail;
+            _mail = mail;
             _tbSubject.Text = mail.subject;
             lbDate.Content = mail.date.ToShortDateString() + " " + mail.date.ToString("hh:mm tt");
             string TAB = "   ";
@@ -114,7 +114,7 @@ namespace SylaTra
                     else
                     {
                         string from = TAB + "From: " + mail.from;
-                        Util.getNameEmail(mail.from, out _, out string t2);
+                        Util.getNameEmail(mail.from, out _, out string fromEmail);
                         // This sets the character budget for the sender text from the main window
                         // width. For example, 1600 px / 8 = 200, and 200 / 5 = 40 characters.
                         // Results above 100 are set to 52, and results below 32 are raised to 32,
@@ -128,13 +128,13 @@ namespace SylaTra
                         {
                             n = 32;
                         }
-                        if (t2 == null || t2.Length == 0)
+                        if (fromEmail == null || fromEmail.Length == 0)
                         {
                             tbToFromEmail.Text = Shorten(mail.from ?? "", n);
                         }
                         else
                         {
-                            tbToFromEmail.Text = Shorten(t2 ?? "", n);
+                            tbToFromEmail.Text = Shorten(fromEmail ?? "", n);
                         }
                         if (attachments.Length > 0)
                         {
@@ -239,8 +239,8 @@ namespace SylaTra
             _reply = !_compose;
             if (_reply)
             {
-                _pkeeBean = reply;
-                _pkeeBean.read = true;
+                _mail = reply;
+                _mail.read = true;
             }
             lbTo.Content = "To:";
             lbTo.Visibility = Visibility.Visible;
@@ -264,15 +264,15 @@ namespace SylaTra
             }
             // Each box gets a thin border so the fields are visibly editable. In the XAML they
             // start with no border.
-            Thickness borderThickness = tbToCCEmail.BorderThickness = tbToFromEmail.BorderThickness = _tbSubject.BorderThickness = new Thickness(0.2);
+            tbToCCEmail.BorderThickness = tbToFromEmail.BorderThickness = _tbSubject.BorderThickness = new Thickness(0.2);
         }
 
         private void TrimSubjectSoon()
         {
-            var clz = new ThreadClz(this);
+            var clz = new SubjectTrimmer(this);
             // The padding goes into the subject box now and is trimmed off about 100 ms later by
-            // ThreadClz, so the first layout pass sees the padded text and the user ends up with
-            // the plain subject.
+            // SubjectTrimmer, so the first layout pass sees the padded text and the user ends up
+            // with the plain subject.
             string subject = " \r\n                                                                                                                                                                                                        \r\n                                            ";
             _tbSubject.Text += subject;
             // System.Timers.Timer raises Elapsed on a thread-pool thread, not the UI thread, so
@@ -340,19 +340,19 @@ namespace SylaTra
                 EditButton.Visibility = ReplyButton.Visibility = AIButton.Visibility = DeleteButton.Visibility = Visibility.Visible;
                 // The read flag is changed in memory, in the font and in the table together, so
                 // this only happens the first time the mail is opened.
-                if (_pkeeBean != null && !_pkeeBean.read)
+                if (_mail != null && !_mail.read)
                 {
                     _tbSubject.FontWeight = FontWeights.Regular;
-                    _pkeeBean.read = true;
-                    new EmailsTable().MarkRead(_pkeeBean.rowid);
+                    _mail.read = true;
+                    new EmailsTable().MarkRead(_mail.rowid);
                 }
                 AIFlag.Visibility = Visibility.Collapsed;
                 return true;
             }
             EditButton.Visibility = ReplyButton.Visibility = AIButton.Visibility = Visibility.Collapsed;
             DeleteButton.Visibility = Visibility.Hidden;
-            // Closing the view reads _pkeeBean, so SetupTop or Compose must have run first.
-            if (_pkeeBean.ai)
+            // Closing the view reads _mail, so SetupTop or Compose must have run first.
+            if (_mail.ai)
             {
                 AIFlag.Visibility = Visibility.Visible;
             }
@@ -449,7 +449,7 @@ namespace SylaTra
             }
             else if (butt.Name.Equals(EditButton.Name))
             {
-                ChangeImage(bitmap, editransimage, "edit" + str);
+                ChangeImage(bitmap, editimage, "edit" + str);
             }
             else if (butt.Name.Equals(SendButton.Name))
             {
@@ -539,13 +539,13 @@ namespace SylaTra
             base.FontSize = fontsize;
         }
 
-        private sealed class ThreadClz
+        private sealed class SubjectTrimmer
         {
             public Timer timer;
             public EmailTop owner;
             private Func<Task> trimSubject;
 
-            public ThreadClz(EmailTop owner)
+            public SubjectTrimmer(EmailTop owner)
             {
                 this.owner = owner;
             }

@@ -61,12 +61,12 @@ public partial class MainWindow : Window
     /// <summary>
     /// One-shot timer that reshows the toolbar a short time after the window is maximized.
     /// </summary>
-    private readonly DispatcherTimer _placeTopbarWindow = new();
+    private readonly DispatcherTimer _placeTopbarWindowTimer = new();
     /// <summary>
     /// Set from WindowState on each state change. While true, MainWindowClosing skips saving the
     /// bounds.
     /// </summary>
-    private bool _mainWindowMaximixed;
+    private bool _mainWindowMaximized;
     private bool _mainWindowMinimized;
     /// <summary>
     /// Per-run totals: reset by GetMailInBackground, raised in YouGotMail and read for the summary
@@ -133,7 +133,7 @@ public partial class MainWindow : Window
         // The wait cursor stays on through the setup below and is reset to the arrow once the
         // version check is scheduled.
         Mouse.OverrideCursor = Cursors.Wait;
-        _topbarWindow.mwa = this;
+        _topbarWindow.mainWindow = this;
         Logger.Instance.Info("WindowLoaded");
 
         // background color
@@ -151,7 +151,7 @@ public partial class MainWindow : Window
         MailService.Initialize();
         HATHelper.CleanUpAtLaunch();
 
-        _placeTopbarWindow.Tick += PlaceTopBarWindow;
+        _placeTopbarWindowTimer.Tick += PlaceTopBarWindow;
 
         _topbarWindow.mainToolbar.DownloadButton.Click += DownloadButtonClick;
         _topbarWindow.mainToolbar.ComposeButton.Click += ComposeButtonClick;
@@ -226,22 +226,22 @@ public partial class MainWindow : Window
         if (WindowState == WindowState.Maximized)
         {
             _topbarWindow.Visibility = Visibility.Hidden;
-            _placeTopbarWindow.Interval = new TimeSpan(0, 0, 0, 0, 99);
-            _placeTopbarWindow.Start();
+            _placeTopbarWindowTimer.Interval = new TimeSpan(0, 0, 0, 0, 99);
+            _placeTopbarWindowTimer.Start();
             _topbarWindow.Left = 9d;
             _topbarWindow.Top = 4d;
         }
 
         // Both flags are recomputed on every state change, so restoring to Normal clears them
         // both.
-        _mainWindowMaximixed = WindowState == WindowState.Maximized;
+        _mainWindowMaximized = WindowState == WindowState.Maximized;
         _mainWindowMinimized = WindowState == WindowState.Minimized;
     }
 
     private void PlaceTopBarWindow(object sender, EventArgs e)
     {
         // Stopping first makes the timer one-shot. The next maximize starts it again.
-        _placeTopbarWindow.Stop();
+        _placeTopbarWindowTimer.Stop();
         _topbarWindow.Left = 9d; // wierd, must be 9 insead of 2, supports second monitor toned down to 3
         _topbarWindow.Top = 0d;
         _topbarWindow.Visibility = Visibility.Visible;
@@ -788,7 +788,7 @@ public partial class MainWindow : Window
     {
         // Bounds are saved only when they were recorded and the window is not maximized, so a
         // maximized close keeps the previous normal size.
-        if ((_wwidth > -1) && (_wheight > 1) && (!_mainWindowMaximixed))
+        if ((_wwidth > -1) && (_wheight > 1) && (!_mainWindowMaximized))
         {
             RegistrySettings.SaveSizeLocation((int)_wwidth, (int)_wheight, (int)_wleft, (int)_wtop);
         }
@@ -809,7 +809,7 @@ public partial class MainWindow : Window
         }
     }
 
-    internal void FoodbarMouseMove(object sender, MouseEventArgs e)
+    internal void TopbarMouseMove(object sender, MouseEventArgs e)
     {
         // DragMove is called only while the left button is held and only on the UI thread, because
         // WPF refuses it otherwise. Dragging the toolbar therefore moves the main window.

@@ -13,9 +13,9 @@ namespace SylaTra;
 /// </summary>
 public partial class TopBarWindow : Window
 {
-    System.Timers.Timer timer = new(1999);
-    const int pooper = 1999;
-    internal MainWindow mwa;
+    System.Timers.Timer timer = new(pause);
+    const int pause = 1999;
+    internal MainWindow mainWindow;
     public TopBarWindow()
     {
         InitializeComponent();
@@ -31,7 +31,7 @@ public partial class TopBarWindow : Window
     {
         try
         {
-            if (timer.Interval == pooper)
+            if (timer.Interval == pause)
             {
                 timer.Stop();
                 timer.Interval = 50;
@@ -54,7 +54,7 @@ public partial class TopBarWindow : Window
 
     protected void TopbarWindowMouseMove(object sender, MouseEventArgs e)
     {
-        mwa.FoodbarMouseMove(sender, e);
+        mainWindow.TopbarMouseMove(sender, e);
     }
 
     protected void TopbarMouseEnter(object sender, MouseEventArgs e)
@@ -65,7 +65,7 @@ public partial class TopBarWindow : Window
 
     protected void TopbarMouseLeave(object sender, MouseEventArgs e)
     {
-        timer.Interval = pooper;
+        timer.Interval = pause;
         timer.Start();
 
     }
