@@ -57,7 +57,7 @@ namespace SylaTra
         /// </summary>
         Timer _sendemailtimer = new Timer(50);
 
-        private WebView2 _bowser;
+        private WebView2 _browser;
 
         internal EmailListControl _listParent;
         internal ComposeWindow _windowParent;
@@ -133,12 +133,12 @@ namespace SylaTra
 
         void InitializeComponent_cool()
         {
-            this._bowser = new Microsoft.Web.WebView2.Wpf.WebView2();
-            ((System.ComponentModel.ISupportInitialize)(this._bowser)).BeginInit();
-            this._bowser.VerticalAlignment = VerticalAlignment.Stretch;
-            this._bowser.HorizontalAlignment = HorizontalAlignment.Stretch;
-            this.edgeContainer.Children.Add(this._bowser);
-            ((System.ComponentModel.ISupportInitialize)(this._bowser)).EndInit();
+            this._browser = new Microsoft.Web.WebView2.Wpf.WebView2();
+            ((System.ComponentModel.ISupportInitialize)(this._browser)).BeginInit();
+            this._browser.VerticalAlignment = VerticalAlignment.Stretch;
+            this._browser.HorizontalAlignment = HorizontalAlignment.Stretch;
+            this.edgeContainer.Children.Add(this._browser);
+            ((System.ComponentModel.ISupportInitialize)(this._browser)).EndInit();
         }
 
         private async Task InitializeWebView2Async()
@@ -149,7 +149,7 @@ namespace SylaTra
 
             // Initialize the WebView2 environment with the custom user data folder
             var environment = await CoreWebView2Environment.CreateAsync(null, userDataFolder);
-            await _bowser.EnsureCoreWebView2Async(environment);
+            await _browser.EnsureCoreWebView2Async(environment);
         }
 
         protected void EmailControlLoaded_does_nothing(object sender, RoutedEventArgs e)
@@ -267,7 +267,7 @@ namespace SylaTra
                 var cleanresult = Util.CleanHtmlStrict(email) + " " + lastBit;
                 cleanresult = Util.CleanHtmlStrict(cleanresult);
                 cleanresult = Util.EscapeSingleQuotes(cleanresult);
-                WV2Helper.SetContent(_bowser, cleanresult);
+                WV2Helper.SetContent(_browser, cleanresult);
                 return;
             }
 
@@ -458,7 +458,7 @@ namespace SylaTra
             try
             {
                 string fileNamePath = _WriteBrowserFile(uid, html, "html");
-                WV2Helper.Navigate2(_bowser, fileNamePath);
+                WV2Helper.Navigate2(_browser, fileNamePath);
             }
             catch (Exception exc)
             {
@@ -479,7 +479,7 @@ namespace SylaTra
                 }
             ";
 
-            WV2Helper.ExecuteScript(_bowser, script);
+            WV2Helper.ExecuteScript(_browser, script);
         }
 
         /// <summary>
@@ -842,7 +842,7 @@ namespace SylaTra
                 // The 5 ms delay lets the call return before focus moves to the browser.
                 Application.Current.Dispatcher.Invoke(async () => {
                     await Task.Delay(5);
-                    _bowser.Focus();
+                    _browser.Focus();
                 });
             }
         }
@@ -872,16 +872,16 @@ namespace SylaTra
             {
                 // Inside the list the editor takes the list's height minus the top bar's height.
                 double hite = _listParent.ActualHeight - _emailTop.ActualHeight;
-                WV2Helper.IncreaseHeight(_bowser, hite);
+                WV2Helper.IncreaseHeight(_browser, hite);
             }
             // Must be set before navigating, because the DOMContentLoaded handler checks it to
             // load the content into the editor.
             _edit = true;
-            if (_bowser == null) await this.SimpleCreateBowserAsync();
+            if (_browser == null) await this.SimpleCreateBowserAsync();
             // In the compose window the editor takes the view's height minus the top bar's height.
             if (_windowParent != null)
-                _bowser.Height = ActualHeight - _emailTop.ActualHeight;
-            WV2Helper.Navigate2(_bowser, root);
+                _browser.Height = ActualHeight - _emailTop.ActualHeight;
+            WV2Helper.Navigate2(_browser, root);
 
             return;
         }
@@ -910,11 +910,11 @@ namespace SylaTra
             if (editable > 0)
             {
                 var druid = "insertHtml('" + content + "');";
-                await _bowser.ExecuteScriptAsync(druid);
+                await _browser.ExecuteScriptAsync(druid);
             }
             // The content is set through WV2Helper.SetContent, then focus moves to the browser
             // unless composing.
-            WV2Helper.SetContent(_bowser, content);
+            WV2Helper.SetContent(_browser, content);
             _Focus();
         }
 
@@ -974,8 +974,8 @@ namespace SylaTra
                 // The browser navigates to the file prepared by HATHelper.Prepare4BrowserNavigate;
                 // the script after it runs against the page being shown at that moment.
                 var htmlPath = HATHelper.Prepare4BrowserNavigate(_pkee);
-                WV2Helper.Navigate2(_bowser, htmlPath);
-                WV2Helper.ExecuteScript(_bowser, "document.body.readability = true;");
+                WV2Helper.Navigate2(_browser, htmlPath);
+                WV2Helper.ExecuteScript(_browser, "document.body.readability = true;");
                 if (!_emailTop._compose)
                     _Focus();
             }
@@ -1047,7 +1047,7 @@ namespace SylaTra
 
             var htmlPath = HATHelper.CreateHtmlDocument(_pkee.uid, content, text);
 
-            WV2Helper.Navigate2(_bowser, htmlPath);
+            WV2Helper.Navigate2(_browser, htmlPath);
             _Focus();
         }
 
@@ -1061,7 +1061,7 @@ namespace SylaTra
                 string cmdSize = "document.body.scrollHeight.toString();";
                 // ExecuteScriptAsync returns JSON, so the number arrives in quotes that are
                 // removed before parsing.
-                string result = (await _bowser.CoreWebView2.ExecuteScriptAsync(cmdSize)).Replace("\"", "");
+                string result = (await _browser.CoreWebView2.ExecuteScriptAsync(cmdSize)).Replace("\"", "");
 
                 if (int.TryParse(result, out int offsetHeight))
                 {
@@ -1107,7 +1107,7 @@ namespace SylaTra
                 {
                     // The timer runs off the UI thread; the browser script is run through the
                     // Dispatcher.
-                    var text = await _bowser.ExecuteScriptAsync("document.body.innerText");
+                    var text = await _browser.ExecuteScriptAsync("document.body.innerText");
                     if (!String.IsNullOrEmpty(text))
                     {
                         _pkee.text = HATHelper.CleanText(text); ;
@@ -1217,7 +1217,7 @@ namespace SylaTra
                 await Dispatcher.Invoke(async () =>
                 {
                     string cmdSize = "document.body.scrollHeight.toString();";
-                    string result = (await _bowser.CoreWebView2.ExecuteScriptAsync(cmdSize)).Replace("\"", "");
+                    string result = (await _browser.CoreWebView2.ExecuteScriptAsync(cmdSize)).Replace("\"", "");
                     if (int.TryParse(result, out int offsetHeight))
                     {
                         // While the Cancel button is visible the row keeps its size and only the
@@ -1251,7 +1251,7 @@ namespace SylaTra
                         // when longer than 32 characters.
                         if (string.IsNullOrEmpty(_pkee.text))
                         {
-                            var text = await _bowser.ExecuteScriptAsync("document.body.innerText");
+                            var text = await _browser.ExecuteScriptAsync("document.body.innerText");
                             _pkee.text = text;
                             if (_pkee.text != null && _pkee.text.Length > 32)
                             {
@@ -1273,7 +1273,7 @@ namespace SylaTra
         /// </summary>
         public async Task ExpandOrCollapseViewAsync(bool expand)
         {
-            if (this._bowser == null) await this.CreateBowserAsync();
+            if (this._browser == null) await this.CreateBowserAsync();
             if (expand)
             {
                 // The body is loaded from the database only when both HTML and text are empty.
@@ -1339,11 +1339,11 @@ namespace SylaTra
 
         private async void  InjectCSSForScrolling()
         {
-            if (_bowser != null && _bowser.CoreWebView2 != null)
+            if (_browser != null && _browser.CoreWebView2 != null)
             {
                 var css = "body { overflow-x: auto; }";
                 var druid = "var style = document.createElement('style'); style.innerHTML = `" + css + "`; document.head.appendChild(style);";
-                await _bowser.CoreWebView2.ExecuteScriptAsync(druid);
+                await _browser.CoreWebView2.ExecuteScriptAsync(druid);
             }
         }
 
@@ -1353,22 +1353,22 @@ namespace SylaTra
         /// </summary>
         private async Task CreateBowserAsync()
         {
-            this._bowser = new Microsoft.Web.WebView2.Wpf.WebView2();
-            this._bowser.VerticalAlignment = VerticalAlignment.Stretch;
-            this._bowser.HorizontalAlignment = HorizontalAlignment.Stretch;
+            this._browser = new Microsoft.Web.WebView2.Wpf.WebView2();
+            this._browser.VerticalAlignment = VerticalAlignment.Stretch;
+            this._browser.HorizontalAlignment = HorizontalAlignment.Stretch;
 
-            this.edgeContainer.Children.Add(this._bowser);
+            this.edgeContainer.Children.Add(this._browser);
             // The WebView2 user data folder lives in a cache subfolder of Util.MyFolder().
             var buser = Util.MyFolder() + "/cache";
             var environment = await CoreWebView2Environment.CreateAsync(null, buser);
-            if (this._bowser != null)
-                await this._bowser.EnsureCoreWebView2Async(environment);
+            if (this._browser != null)
+                await this._browser.EnsureCoreWebView2Async(environment);
             // The handler routes each finished page: in compose, reply or edit it loads the editor
             // content; otherwise, when the row is open, it sizes and scrolls the read-only page.
-            if (this._bowser != null)
+            if (this._browser != null)
             {
                 // setting focus in some kind of event that fires when done
-                this._bowser.CoreWebView2.DOMContentLoaded += (sender, args) =>
+                this._browser.CoreWebView2.DOMContentLoaded += (sender, args) =>
                 {
                     _emailTop.IsCancelButtonVisible();
                     if (_emailTop._compose || _emailTop._reply || _edit)
@@ -1401,7 +1401,7 @@ namespace SylaTra
         private async Task<string> GetEditorContentText()
         {
             string promise = @"tinymce.activeEditor.getContent({ format: 'text' })";
-            var result = await _bowser.ExecuteScriptAsync(promise);
+            var result = await _browser.ExecuteScriptAsync(promise);
 
             return result;
         }
@@ -1411,7 +1411,7 @@ namespace SylaTra
         /// </summary>
         private async Task<string> GetEditorContentHtml()
         {
-            var content = await WV2Helper.GetTinyContent(_bowser, _pkee);
+            var content = await WV2Helper.GetTinyContent(_browser, _pkee);
             return content;
         }
 
