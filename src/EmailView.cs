@@ -877,7 +877,7 @@ namespace SylaTra
             // Must be set before navigating, because the DOMContentLoaded handler checks it to
             // load the content into the editor.
             _edit = true;
-            if (_browser == null) await this.SimpleCreateBowserAsync();
+            if (_browser == null) await this.SimpleCreateBrowserAsync();
             // In the compose window the editor takes the view's height minus the top bar's height.
             if (_windowParent != null)
                 _browser.Height = ActualHeight - _emailTop.ActualHeight;
@@ -1273,7 +1273,7 @@ namespace SylaTra
         /// </summary>
         public async Task ExpandOrCollapseViewAsync(bool expand)
         {
-            if (this._browser == null) await this.CreateBowserAsync();
+            if (this._browser == null) await this.CreateBrowserAsync();
             if (expand)
             {
                 // The body is loaded from the database only when both HTML and text are empty.
@@ -1331,9 +1331,9 @@ namespace SylaTra
                 edgeBorder.BorderThickness = new Thickness(0, 0, 0, 0.2);
         }
 
-        private async Task SimpleCreateBowserAsync()
+        private async Task SimpleCreateBrowserAsync()
         {
-            await CreateBowserAsync();
+            await CreateBrowserAsync();
             return;
         }
 
@@ -1351,7 +1351,7 @@ namespace SylaTra
         /// Creates the WebView2 inside edgeContainer with its data folder under the app's cache,
         /// then attaches the DOMContentLoaded handler that every later navigation goes through.
         /// </summary>
-        private async Task CreateBowserAsync()
+        private async Task CreateBrowserAsync()
         {
             this._browser = new Microsoft.Web.WebView2.Wpf.WebView2();
             this._browser.VerticalAlignment = VerticalAlignment.Stretch;

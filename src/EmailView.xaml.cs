@@ -1124,7 +1124,7 @@ namespace SylaTra
         {
             if (_browser == null)
             {
-                await CreateBowserAsync();
+                await CreateBrowserAsync();
             }
 
             if (expand)
@@ -1195,7 +1195,7 @@ namespace SylaTra
 
         private async Task CreateWebBrowser()
         {
-            await CreateBowserAsync();
+            await CreateBrowserAsync();
         }
 
         private async void InjectCSSForScrolling()
@@ -1208,7 +1208,7 @@ namespace SylaTra
             }
         }
 
-        private async Task CreateBowserAsync()
+        private async Task CreateBrowserAsync()
         {
             _browser = new WebView2();
             _browser.VerticalAlignment = VerticalAlignment.Stretch;
