@@ -131,7 +131,7 @@ namespace SylaTra
             };
         }
 
-        void InitializeComponent_cool()
+        void InitializeBrowser()
         {
             this._browser = new Microsoft.Web.WebView2.Wpf.WebView2();
             ((System.ComponentModel.ISupportInitialize)(this._browser)).BeginInit();
