@@ -134,11 +134,11 @@ namespace SylaTra
         void InitializeBrowser()
         {
             this._browser = new Microsoft.Web.WebView2.Wpf.WebView2();
-            ((System.ComponentModel.ISupportInitialize)(this._browser)).BeginInit();
+            this._browser.BeginInit();
             this._browser.VerticalAlignment = VerticalAlignment.Stretch;
             this._browser.HorizontalAlignment = HorizontalAlignment.Stretch;
             this.edgeContainer.Children.Add(this._browser);
-            ((System.ComponentModel.ISupportInitialize)(this._browser)).EndInit();
+            this._browser.EndInit();
         }
 
         private async Task InitializeWebView2Async()
