@@ -72,7 +72,7 @@ namespace SylaTra
         /// True while an AI request is running; the flash timer keeps the AI button visible and
         /// flashing until this turns false.
         /// </summary>
-        private bool _starty;
+        private bool _aiBusy;
         /// <summary>
         /// Alternates each flash tick between the hover look and the normal look of the AI button.
         /// </summary>
@@ -255,12 +255,12 @@ namespace SylaTra
                 catch (Exception exc)
                 {
                     // On failure the flashing stops and the draft stays as it was.
-                    _starty = false;
+                    _aiBusy = false;
                     MessageBox.Show(exc.Message, "Failed to get AI's attention, check your account and try again later");
                     return;
                 }
-                // Clearing _starty makes the next flash tick stop the timer.
-                _starty = false;
+                // Clearing _aiBusy makes the next flash tick stop the timer.
+                _aiBusy = false;
 
                 // The rewritten text and the kept tail are cleaned together, then single quotes
                 // are escaped before the result is handed to WV2Helper.SetContent.
@@ -308,7 +308,7 @@ namespace SylaTra
             {
                 // On failure the flashing stops, the original HTML is shown again in place of the
                 // busy page, and the error goes to a message box and the title bar.
-                _starty = false;
+                _aiBusy = false;
                 _LoadHtmlIntoBrowser(_pkee.uid, _pkee.html);
                 var title = "Failed to get AI's attention, check your account and try again later";
                 MessageBox.Show(exc.Message, title);
@@ -317,7 +317,7 @@ namespace SylaTra
             }
             // On success the answer is merged into the stored HTML by ProcessResults and the page
             // is reloaded and scrolled to the top.
-            _starty = false;
+            _aiBusy = false;
             ProcessResults(_pkee, result);
             _LoadHtmlIntoBrowser(_pkee.uid, _pkee.html);
             _Scroll2Top();
@@ -375,16 +375,16 @@ namespace SylaTra
             return editedPrompt;
         }
         /// <summary>
-        /// Flashes the AI button every 500 ms by toggling its hover look until _starty is cleared.
+        /// Flashes the AI button every 500 ms by toggling its hover look until _aiBusy is cleared.
         /// </summary>
         private void _StartFlashIcon()
         {
             _flashtimer.Elapsed += async (sender, args) => {
                 // Elapsed runs off the UI thread, so all button changes go through the Dispatcher.
                 this.Dispatcher.Invoke(() => {
-                    // Once _starty is false the timer stops and, outside compose and reply, the AI
+                    // Once _aiBusy is false the timer stops and, outside compose and reply, the AI
                     // button is collapsed because the message is now processed.
-                    if (!_starty)
+                    if (!_aiBusy)
                     {
                         _flashtimer.Stop();
                         bool compose = _emailTop._compose;
@@ -403,8 +403,8 @@ namespace SylaTra
                     _flashy = !_flashy;
                 });
             };
-            // _starty is set before the timer starts so the first tick keeps the button visible.
-            _starty = true;
+            // _aiBusy is set before the timer starts so the first tick keeps the button visible.
+            _aiBusy = true;
             _flashtimer.Start();
         }
 
