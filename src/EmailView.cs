@@ -76,7 +76,7 @@ namespace SylaTra
         /// <summary>
         /// Alternates each flash tick between the hover look and the normal look of the AI button.
         /// </summary>
-        private bool _flashy = true;
+        private bool _alternateAIIcon = true;
         /// <summary>
         /// Guards the first expansion so the read-only page is built once; later expansions only
         /// scroll the row to the top.
@@ -396,11 +396,11 @@ namespace SylaTra
                     {
                         _emailTop.AIButton.Visibility = Visibility.Visible;
                     }
-                    if (_flashy)
+                    if (_alternateAIIcon)
                         _emailTop.ButtonMouseEnter(_emailTop.AIButton, null);
                     else
                         _emailTop.ButtonMouseLeave(_emailTop.AIButton, null);
-                    _flashy = !_flashy;
+                    _alternateAIIcon = !_alternateAIIcon;
                 });
             };
             // _aiBusy is set before the timer starts so the first tick keeps the button visible.
