@@ -871,8 +871,8 @@ namespace SylaTra
             if (_listParent != null)
             {
                 // Inside the list the editor takes the list's height minus the top bar's height.
-                double hite = _listParent.ActualHeight - _emailTop.ActualHeight;
-                WV2Helper.IncreaseHeight(_browser, hite);
+                double targetHeight = _listParent.ActualHeight - _emailTop.ActualHeight;
+                WV2Helper.IncreaseHeight(_browser, targetHeight);
             }
             // Must be set before navigating, because the DOMContentLoaded handler checks it to
             // load the content into the editor.
@@ -909,8 +909,8 @@ namespace SylaTra
             }
             if (editable > 0)
             {
-                var druid = "insertHtml('" + content + "');";
-                await _browser.ExecuteScriptAsync(druid);
+                var script = "insertHtml('" + content + "');";
+                await _browser.ExecuteScriptAsync(script);
             }
             // The content is set through WV2Helper.SetContent, then focus moves to the browser
             // unless composing.
@@ -1084,12 +1084,12 @@ namespace SylaTra
         private double _TargetMaxHeight()
         {
             var target = _listParent.ActualHeight + _listParent.Padding.Top + _listParent.Padding.Bottom + _listParent.Margin.Top + _listParent.Margin.Bottom + 5;
-            var pattarget = _emailTop.ActualHeight + _emailTop.Padding.Top + _emailTop.Padding.Bottom + _emailTop.Margin.Top + _emailTop.Margin.Bottom;
-            // For a list 600 high with no padding or margins and a top bar of 80, pants is 605 -
+            var topHeight = _emailTop.ActualHeight + _emailTop.Padding.Top + _emailTop.Padding.Bottom + _emailTop.Margin.Top + _emailTop.Margin.Bottom;
+            // For a list 600 high with no padding or margins and a top bar of 80, maxHeight is 605 -
             // 80 = 525.
-            var pants = target - pattarget;
+            var maxHeight = target - topHeight;
 
-            return pants;
+            return maxHeight;
         }
 
         /// <summary>
@@ -1184,9 +1184,9 @@ namespace SylaTra
 
             // Any entry matching is enough to return true.
             var addresses = filter.Split(new [] { ',' });
-            foreach (var etch in addresses)
+            foreach (var entry in addresses)
             {
-                var parts = etch.Trim().Split(' ');
+                var parts = entry.Trim().Split(' ');
                 int start = 0;
                 foreach (var part in parts)
                 {
@@ -1342,8 +1342,8 @@ namespace SylaTra
             if (_browser != null && _browser.CoreWebView2 != null)
             {
                 var css = "body { overflow-x: auto; }";
-                var druid = "var style = document.createElement('style'); style.innerHTML = `" + css + "`; document.head.appendChild(style);";
-                await _browser.CoreWebView2.ExecuteScriptAsync(druid);
+                var script = "var style = document.createElement('style'); style.innerHTML = `" + css + "`; document.head.appendChild(style);";
+                await _browser.CoreWebView2.ExecuteScriptAsync(script);
             }
         }
 
@@ -1359,8 +1359,8 @@ namespace SylaTra
 
             this.edgeContainer.Children.Add(this._browser);
             // The WebView2 user data folder lives in a cache subfolder of Util.MyFolder().
-            var buser = Util.MyFolder() + "/cache";
-            var environment = await CoreWebView2Environment.CreateAsync(null, buser);
+            var cacheFolder = Util.MyFolder() + "/cache";
+            var environment = await CoreWebView2Environment.CreateAsync(null, cacheFolder);
             if (this._browser != null)
                 await this._browser.EnsureCoreWebView2Async(environment);
             // The handler routes each finished page: in compose, reply or edit it loads the editor
