@@ -152,7 +152,7 @@ namespace SylaTra
             await _browser.EnsureCoreWebView2Async(environment);
         }
 
-        protected void EmailControlLoaded_does_nothing(object sender, RoutedEventArgs e)
+        protected void EmailControlLoaded(object sender, RoutedEventArgs e)
         {
         }
 

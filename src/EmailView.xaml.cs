@@ -123,7 +123,7 @@ namespace SylaTra
             var environment = await Microsoft.Web.WebView2.Core.CoreWebView2Environment.CreateAsync(null, userDataFolder);
             await _browser.EnsureCoreWebView2Async(environment);
         }
-        protected void EmailControlLoaded_does_nothing(object sender, RoutedEventArgs e)
+        protected void EmailControlLoaded(object sender, RoutedEventArgs e)
         {
         }
 
