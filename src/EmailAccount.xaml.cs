@@ -245,7 +245,7 @@ namespace SylaTra
 			RegistrySettings.SetValue("compose.default", addressTextbox.Text);
 		}
 
-		protected void DefaultSendEmailIsEnabledChanged_not_used(object sender, DependencyPropertyChangedEventArgs e)
+		protected void DefaultSendEmailIsEnabledChanged(object sender, DependencyPropertyChangedEventArgs e)
 		{}
 
 		internal void SetFontSize(double fontsize, bool larger)
