@@ -298,7 +298,7 @@ namespace SylaTra
             ProcessResults(_pkee, results);
             ReloadHtml(_pkee.uid, _pkee.html);
             
-            OneLook2The7Top();
+            _Scroll2Top();
         }
 
         private void _startAIProgress()
@@ -374,7 +374,7 @@ namespace SylaTra
             WV2Helper.Navigate2(_browser, content);
         }
 
-        private void OneLook2The7Top()
+        private void _Scroll2Top()
         {
             string script = @"
                 window.onload = function() {
