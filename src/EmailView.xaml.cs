@@ -1267,7 +1267,7 @@ namespace SylaTra
                 InjectCSSForScrolling();
             }
 
-            InvokeInjectCSSJS();
+            _SetFont();
         }
 
         private async Task<string> GetBrowserText()
@@ -1355,7 +1355,7 @@ namespace SylaTra
             _emailTop.SetFontSize(fontsize);
         }
 
-        private void InvokeInjectCSSJS()
+        private void _SetFont()
         {
             double fontsize = RegistrySettings.GetDoubleValue("fontsize");
             // Stored font sizes outside 8 to 22, including an unset 0, are ignored and the default
