@@ -33,7 +33,7 @@ namespace SylaTra
 
         public int row;
 
-        private bool _messageOnDocumentCompleted = false;
+        private bool _viewingText = false;
 
         internal PkeeMail _pkee;
 
@@ -768,7 +768,7 @@ namespace SylaTra
             content = Util.CleanHtmlStrict(content);
             // If the plain-text view was showing, the text is HTML-encoded and its line breaks
             // become <br>, so the edit starts from what the user saw.
-            if (_messageOnDocumentCompleted && _pkee.text != null && _pkee.text.Length > 0)
+            if (_viewingText && _pkee.text != null && _pkee.text.Length > 0)
             {
                 string content2 = content = System.Net.WebUtility.HtmlEncode(_pkee.text);
                 content = content2;
@@ -884,13 +884,13 @@ namespace SylaTra
             OptimizeSizesSoon();
 
             FocusOnBrowsDoc();
-            _messageOnDocumentCompleted = true;
+            _viewingText = true;
         }
 
         private void BrowsDocToHtml()
         {
             ShowContent(_pkee.html, false);
-            _messageOnDocumentCompleted = false;
+            _viewingText = false;
         }
 
         private void ShowContent(string content, bool text = false)
