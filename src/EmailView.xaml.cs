@@ -948,11 +948,11 @@ namespace SylaTra
             #endregion
 
             #region _emailTop.ActualHeight + _emailTop.Padding.Top + _emailTop.Padding.Bottom + _emailTop.Margin.Top + _emailTop.Margin.Bottom
-            double emailtophehheight = _emailTop.ActualHeight +
+            double emailTopHeight = _emailTop.ActualHeight +
                 _emailTop.Padding.Top + _emailTop.Padding.Bottom +
                 _emailTop.Margin.Top + _emailTop.Margin.Bottom;
             #endregion
-            return (listheight - emailtophehheight);
+            return (listheight - emailTopHeight);
         }
         private void ExtractAndSaveText()
         {
@@ -1035,14 +1035,14 @@ namespace SylaTra
             {
                 return true;
             }
-            string[] wordNGrams = filter.Split(',');
+            string[] phrases = filter.Split(',');
 
-            foreach (string phrase in wordNGrams)
+            foreach (string phrase in phrases)
             {
 
-                string[] two4ones = phrase.Trim().Split(' ');
+                string[] words = phrase.Trim().Split(' ');
                 int index = 0;
-                foreach (string one in two4ones)
+                foreach (string one in words)
                 {
                     index = address.IndexOf(one, index, StringComparison.OrdinalIgnoreCase);
                     if (index == -1)
