@@ -770,8 +770,7 @@ namespace SylaTra
             // become <br>, so the edit starts from what the user saw.
             if (_viewingText && _pkee.text != null && _pkee.text.Length > 0)
             {
-                string content2 = content = System.Net.WebUtility.HtmlEncode(_pkee.text);
-                content = content2;
+                content = System.Net.WebUtility.HtmlEncode(_pkee.text);
 
                 content = content.Replace("\r\n", "<br>");
                 content = content.Replace("\n", "<br>");
