@@ -343,7 +343,7 @@ namespace SylaTra
         /// </summary>
         /// <param name="sender">The source of the event.</param>
         /// <param name="e">The event data containing information about the navigation request.</param>
-        protected void Navigate2Faces(object sender, RequestNavigateEventArgs e)
+        protected void OpenGooglePolicyLink(object sender, RequestNavigateEventArgs e)
         {
             Navigate2("https://developers.google.com/terms/api-services-user-data-policy");
         }

@@ -270,7 +270,7 @@ public partial class SetupControl : System.Windows.Controls.UserControl, Account
 		Navigate2("https://openrouter.ai");
 	}
 
-	protected void Navigate2Faces(object sender, RequestNavigateEventArgs e)
+	protected void OpenGooglePolicyLink(object sender, RequestNavigateEventArgs e)
 	{
 		Navigate2("https://developers.google.com/terms/api-services-user-data-policy");
 	}
