@@ -601,9 +601,9 @@ public partial class SetupControl : System.Windows.Controls.UserControl, Account
 		Mouse.OverrideCursor = Cursors.Wait;
 		OpenAITestLabel.Visibility = Visibility.Visible;
 		OpenAITestLabel.Content = "One moment please...";
-		var signed = await _chat.AskQuestion(systemPrompt, prompt, false);
+		var answer = await _chat.AskQuestion(systemPrompt, prompt, false);
 		Mouse.OverrideCursor = Cursors.Arrow;
-		OpenAITestLabel.Content = signed;
+		OpenAITestLabel.Content = answer;
 	}
 
 	/// <summary>
@@ -618,9 +618,9 @@ public partial class SetupControl : System.Windows.Controls.UserControl, Account
 		_chat ??= new OpenAI();
 		JanAITestLabel.Visibility = Visibility.Visible;
 		JanAITestLabel.Content = "One moment please...";
-		var signed = await _chat.AskQuestion(systemPrompt, prompt, false);
+		var answer = await _chat.AskQuestion(systemPrompt, prompt, false);
 		Mouse.OverrideCursor = Cursors.Arrow;
-		JanAITestLabel.Content = signed;
+		JanAITestLabel.Content = answer;
 	}
 
 	/// <summary>
