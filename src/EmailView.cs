@@ -737,10 +737,10 @@ namespace SylaTra
             bool bNew = reply == null;
             int original = 0;
             string sep = "<br><hr>";
-            var potext = "the free AI-powered email client";
+            var tagline = "the free AI-powered email client";
             // The footer text; the AI button looks for this "Powered by" markup to split a draft
             // into body and footer.
-            var powered = "Powered by <a href=\"https://RalriTro.com\">myezinbox</a> - " + potext;
+            var powered = "Powered by <a href=\"https://RalriTro.com\">myezinbox</a> - " + tagline;
             if (original != 0)
             {
                 sep = "<br>____________________________________________________________________________________________________<br>";
@@ -756,7 +756,7 @@ namespace SylaTra
             {
                 // When the original already carries the footer, either this exact markup or the
                 // link path together with the tag line, no second footer or separator is added.
-                if (reply?.html.IndexOf(powered) > -1 || reply?.html.IndexOf("RalriTro.com/SylaTraAI") > -1 && reply.html.IndexOf(potext) > -1)
+                if (reply?.html.IndexOf(powered) > -1 || reply?.html.IndexOf("RalriTro.com/SylaTraAI") > -1 && reply.html.IndexOf(tagline) > -1)
                 {
                     powered = string.Empty;
                     sep = string.Empty;

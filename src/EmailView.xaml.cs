@@ -624,8 +624,8 @@ namespace SylaTra
 
 
             string sep = "<br><hr>";
-            string warp = "the free AI-powered email client";
-            string powered = "Powered by <a href=\"https://RalriTro.com\">myezinbox</a> - " + warp;
+            string tagline = "the free AI-powered email client";
+            string powered = "Powered by <a href=\"https://RalriTro.com\">myezinbox</a> - " + tagline;
             if (minus)
             {
                 sep = "<br>____________________________________________________________________________________________________<br>";
@@ -645,7 +645,7 @@ namespace SylaTra
                 // If the quoted mail already carries this client's footer, it is not added a
                 // second time and no separator is used.
                 if (reply.html.IndexOf(powered) > -1 ||
-                    (reply.html.IndexOf("RalriTro.com/SylaTraAI") > -1 && reply.html.IndexOf(warp) > -1))
+                    (reply.html.IndexOf("RalriTro.com/SylaTraAI") > -1 && reply.html.IndexOf(tagline) > -1))
                 {
                     powered = string.Empty;
                     sep = string.Empty;
