@@ -1400,8 +1400,8 @@ namespace SylaTra
         /// </summary>
         private async Task<string> GetEditorContentText()
         {
-            string promise = @"tinymce.activeEditor.getContent({ format: 'text' })";
-            var result = await _browser.ExecuteScriptAsync(promise);
+            string script = @"tinymce.activeEditor.getContent({ format: 'text' })";
+            var result = await _browser.ExecuteScriptAsync(script);
 
             return result;
         }
