@@ -68,7 +68,7 @@ namespace SylaTra
         {
             SetupControl.LoadSelectedColor();
 
-            UIElementCollection ee = emailAddressStack.Children;
+            UIElementCollection stackPanelChildren = emailAddressStack.Children;
 
             // Each stored account gets a row that is already authorized: its address is read-only
             // and it shows delete, encryption and default-send controls instead of the Authorize
@@ -78,7 +78,7 @@ namespace SylaTra
                 EmailAccount ua = new EmailAccount(k);
                 ua.handler = this;
                 ua.Init(k);
-                ee.Add(ua);
+                stackPanelChildren.Add(ua);
 
                 ua.AuthorizeButton.Visibility = Visibility.Collapsed;
                 // This chained assignment makes all four targets Visible, and v takes the same
@@ -118,7 +118,7 @@ namespace SylaTra
             fa.DefaultSendEmail.Visibility = Visibility.Hidden;
             Button DeleteAccount = fa.DeleteAccountButton;
             fa.EncryptionCheckbox.Visibility = fa.EncryptionLabel.Visibility = DeleteAccount.Visibility = Visibility.Collapsed;
-            ee.Add(fa);
+            stackPanelChildren.Add(fa);
 
             // Load the user's text filters if present
             AIFromFilterTextbox.Text = Util.GetString(RegistrySettings.GetStringValue("aifromfilter"));
@@ -509,15 +509,15 @@ namespace SylaTra
             // The loop stops at the first row whose address is empty. A new blank row is added
             // only when none exists, so there is always one place to enter another account.
             bool foundOne = false;
-            UIElementCollection ee = emailAddressStack.Children;
-            IEnumerator eee = ee.GetEnumerator();
-            while (eee.MoveNext() && !foundOne)
+            UIElementCollection stackPanelChildren = emailAddressStack.Children;
+            IEnumerator enumerator = stackPanelChildren.GetEnumerator();
+            while (enumerator.MoveNext() && !foundOne)
             {
-                if (eee.Current.GetType() == typeof(EmailAccount))
+                if (enumerator.Current.GetType() == typeof(EmailAccount))
                 {
                     // The parameter ua is reused here and points at a different row from this
                     // point on.
-                    ua = (EmailAccount)eee.Current;
+                    ua = (EmailAccount)enumerator.Current;
 
                     if (ua.addressTextbox.Text.Length == 0)
                     {
@@ -536,7 +536,7 @@ namespace SylaTra
                 // collapsed, password grid visible.
                 ua.serverGrid3.Visibility = ua.serverGrid4.Visibility = serverSettings3.Visibility = serverSettings2.Visibility = serverSettings1.Visibility = Visibility.Collapsed;
                 ua.passwordGrid.Visibility = Visibility.Visible;
-                ee.Add(ua);
+                stackPanelChildren.Add(ua);
             }
         }
 
@@ -549,12 +549,12 @@ namespace SylaTra
         /// <param name="ischecked">true to set the specified account as the default; otherwise, false.</param>
         public void ChangeDefault(EmailAccount ua, bool ischecked)
         {
-            IEnumerator eee = emailAddressStack.Children.GetEnumerator();
-            while (eee.MoveNext())
+            IEnumerator enumerator = emailAddressStack.Children.GetEnumerator();
+            while (enumerator.MoveNext())
             {
-                if (eee.Current.GetType() == typeof(EmailAccount))
+                if (enumerator.Current.GetType() == typeof(EmailAccount))
                 {
-                    EmailAccount ea = (EmailAccount)eee.Current;
+                    EmailAccount ea = (EmailAccount)enumerator.Current;
 
                     // enforce only one default send account
                     if (!ea.Equals(ua) && !string.IsNullOrEmpty(ea.addressTextbox.Text))
