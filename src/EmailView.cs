@@ -180,9 +180,9 @@ namespace SylaTra
         protected void ReplyButtonClick(object sender, RoutedEventArgs e)
         {
             HideButtonClick(sender, e);
-            // Holding Ctrl while clicking asks the list to open the reply maximized.
-            var maximized = Keyboard.Modifiers == ModifierKeys.Control;
-            _listParent.Compose(_pkee, maximized);
+            // Holding Ctrl while clicking Reply turns the reply into a forward.
+            var forward = Keyboard.Modifiers == ModifierKeys.Control;
+            _listParent.Compose(_pkee, forward);
         }
 
         /// <summary>
