@@ -445,9 +445,7 @@ namespace SylaTra
         /// </summary>
         private string _WriteBrowserFile(string uid, string html, string suffix)
         {
-            var htmlPath = HATHelper.CreateHtmlDocument(uid, html);
-
-            return htmlPath;
+            return HATHelper.CreateHtmlDocument(uid, html);
         }
         /// <summary>
         /// Writes the HTML to a file and navigates the browser to it; failures are logged and
@@ -1401,9 +1399,7 @@ namespace SylaTra
         private async Task<string> GetEditorContentText()
         {
             string script = @"tinymce.activeEditor.getContent({ format: 'text' })";
-            var result = await _browser.ExecuteScriptAsync(script);
-
-            return result;
+            return await _browser.ExecuteScriptAsync(script);
         }
 
         /// <summary>
@@ -1411,8 +1407,7 @@ namespace SylaTra
         /// </summary>
         private async Task<string> GetEditorContentHtml()
         {
-            var content = await WV2Helper.GetTinyContent(_browser, _pkee);
-            return content;
+            return await WV2Helper.GetTinyContent(_browser, _pkee);
         }
 
         /// <summary>
