@@ -1085,8 +1085,7 @@ namespace SylaTra
         /// <returns>A string representing the hexadecimal value of the previously saved color.</returns>
         public static string LoadSelectedColor()
         {
-            string ret = RegistrySettings.GetStringValue("backcolor");
-            return ret;
+            return RegistrySettings.GetStringValue("backcolor");
         }
 
         /// <summary>

@@ -778,9 +778,7 @@ public partial class SetupControl : System.Windows.Controls.UserControl, Account
 	/// </summary>
 	public static string? LoadSelectedColor()
 	{
-		var savedcolor = RegistrySettings.GetStringValue("backcolor");
-
-	   return savedcolor;
+		return RegistrySettings.GetStringValue("backcolor");
 	}
 
 	/// <summary>
