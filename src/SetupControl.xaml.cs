@@ -690,14 +690,14 @@ public partial class SetupControl : System.Windows.Controls.UserControl, Account
 		}
 
 		int initialFontSizeDefault = 12;
-		bool doDouble = initialFontSize > initialFontSizeDefault;
+		bool larger = initialFontSize > initialFontSizeDefault;
 
 		if (initialFontSize > initialFontSizeDefault )
 		{
 			SetFontSize(initialFontSize, true, false);
 		}
 
-		if (!doDouble)
+		if (!larger)
 		{
 			SetFontSize(initialFontSize, false, false);
 		}
