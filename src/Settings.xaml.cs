@@ -116,8 +116,8 @@ namespace SylaTra
             // Hidden rather than Collapsed, so the blank row keeps the same layout width as the
             // filled rows.
             fa.DefaultSendEmail.Visibility = Visibility.Hidden;
-            Button DeleteAccount = fa.DeleteAccountButton;
-            fa.EncryptionCheckbox.Visibility = fa.EncryptionLabel.Visibility = DeleteAccount.Visibility = Visibility.Collapsed;
+            Button deleteBtn = fa.DeleteAccountButton;
+            fa.EncryptionCheckbox.Visibility = fa.EncryptionLabel.Visibility = deleteBtn.Visibility = Visibility.Collapsed;
             stackPanelChildren.Add(fa);
 
             // Load the user's text filters if present
