@@ -637,7 +637,7 @@ namespace SylaTra
                 et.UpdateText(_pkee);
             }
             // Going back to the read-only page also clears _edit.
-            this._CreateReadonlyBrowserAsync();
+            this._CreateReadonlyBrowser();
             _emailTop.BookButton.Visibility = Visibility.Visible;
         }
         /// <summary>
@@ -659,7 +659,7 @@ namespace SylaTra
                 {
                     this._listParent.EmailNotSent(this);
                 }
-                this._CreateReadonlyBrowserAsync();
+                this._CreateReadonlyBrowser();
             }
             if (this._windowParent != null)
             {
@@ -949,7 +949,7 @@ namespace SylaTra
         /// back to the text view when there is no HTML, and clears _edit so DOMContentLoaded won't
         /// load the editor.
         /// </summary>
-        private void _CreateReadonlyBrowserAsync()
+        private void _CreateReadonlyBrowser()
         {
             try
             {
@@ -1299,7 +1299,7 @@ namespace SylaTra
                 if (!_created)
                 {
                     _created = true;
-                    this._CreateReadonlyBrowserAsync();
+                    this._CreateReadonlyBrowser();
                 }
                 else
                     _listParent._scroll2Top(this);
