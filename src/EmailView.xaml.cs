@@ -530,7 +530,7 @@ namespace SylaTra
                 new EmailsTable().UpdateText(_pkee);
             }
 
-            ExtractionCompleteReload();
+            _CreateReadonlyBrowser();
             _emailTop.BookButton.Visibility = System.Windows.Visibility.Visible;
         }
 
@@ -551,7 +551,7 @@ namespace SylaTra
                 {
                     _listParent.EmailNotSent(this);
                 }
-                ExtractionCompleteReload();
+                _CreateReadonlyBrowser();
             }
             if (_windowParent != null)
             {
@@ -830,7 +830,7 @@ namespace SylaTra
             _navigatingTo = HtmlTempFile(_pkee.uid, contentfinal, "html");
         }
 
-        private void ExtractionCompleteReload()
+        private void _CreateReadonlyBrowser()
         {
             _editMode = false;
 
@@ -1154,7 +1154,7 @@ namespace SylaTra
                 if (!_viewLoaded)
                 {
                     _viewLoaded = true;
-                    ExtractionCompleteReload();
+                    _CreateReadonlyBrowser();
                 }
                 else
                 {
