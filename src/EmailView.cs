@@ -57,7 +57,7 @@ namespace SylaTra
         /// </summary>
         Timer _sendemailtimer = new Timer(50);
 
-        private WebView2 _bowser;
+        private WebView2 _browser;
 
         internal EmailListControl _listParent;
         internal ComposeWindow _windowParent;
@@ -72,11 +72,11 @@ namespace SylaTra
         /// True while an AI request is running; the flash timer keeps the AI button visible and
         /// flashing until this turns false.
         /// </summary>
-        private bool _starty;
+        private bool _aiBusy;
         /// <summary>
         /// Alternates each flash tick between the hover look and the normal look of the AI button.
         /// </summary>
-        private bool _flashy = true;
+        private bool _alternateAIIcon = true;
         /// <summary>
         /// Guards the first expansion so the read-only page is built once; later expansions only
         /// scroll the row to the top.
@@ -131,14 +131,14 @@ namespace SylaTra
             };
         }
 
-        void InitializeComponent_cool()
+        void InitializeBrowser()
         {
-            this._bowser = new Microsoft.Web.WebView2.Wpf.WebView2();
-            ((System.ComponentModel.ISupportInitialize)(this._bowser)).BeginInit();
-            this._bowser.VerticalAlignment = VerticalAlignment.Stretch;
-            this._bowser.HorizontalAlignment = HorizontalAlignment.Stretch;
-            this.edgeContainer.Children.Add(this._bowser);
-            ((System.ComponentModel.ISupportInitialize)(this._bowser)).EndInit();
+            this._browser = new Microsoft.Web.WebView2.Wpf.WebView2();
+            this._browser.BeginInit();
+            this._browser.VerticalAlignment = VerticalAlignment.Stretch;
+            this._browser.HorizontalAlignment = HorizontalAlignment.Stretch;
+            this.edgeContainer.Children.Add(this._browser);
+            this._browser.EndInit();
         }
 
         private async Task InitializeWebView2Async()
@@ -149,10 +149,10 @@ namespace SylaTra
 
             // Initialize the WebView2 environment with the custom user data folder
             var environment = await CoreWebView2Environment.CreateAsync(null, userDataFolder);
-            await _bowser.EnsureCoreWebView2Async(environment);
+            await _browser.EnsureCoreWebView2Async(environment);
         }
 
-        protected void EmailControlLoaded_does_nothing(object sender, RoutedEventArgs e)
+        protected void EmailControlLoaded(object sender, RoutedEventArgs e)
         {
         }
 
@@ -180,9 +180,9 @@ namespace SylaTra
         protected void ReplyButtonClick(object sender, RoutedEventArgs e)
         {
             HideButtonClick(sender, e);
-            // Holding Ctrl while clicking asks the list to open the reply maximized.
-            var maximized = Keyboard.Modifiers == ModifierKeys.Control;
-            _listParent.Compose(_pkee, maximized);
+            // Holding Ctrl while clicking Reply turns the reply into a forward.
+            var forward = Keyboard.Modifiers == ModifierKeys.Control;
+            _listParent.Compose(_pkee, forward);
         }
 
         /// <summary>
@@ -255,19 +255,19 @@ namespace SylaTra
                 catch (Exception exc)
                 {
                     // On failure the flashing stops and the draft stays as it was.
-                    _starty = false;
+                    _aiBusy = false;
                     MessageBox.Show(exc.Message, "Failed to get AI's attention, check your account and try again later");
                     return;
                 }
-                // Clearing _starty makes the next flash tick stop the timer.
-                _starty = false;
+                // Clearing _aiBusy makes the next flash tick stop the timer.
+                _aiBusy = false;
 
                 // The rewritten text and the kept tail are cleaned together, then single quotes
                 // are escaped before the result is handed to WV2Helper.SetContent.
                 var cleanresult = Util.CleanHtmlStrict(email) + " " + lastBit;
                 cleanresult = Util.CleanHtmlStrict(cleanresult);
                 cleanresult = Util.EscapeSingleQuotes(cleanresult);
-                WV2Helper.SetContent(_bowser, cleanresult);
+                WV2Helper.SetContent(_browser, cleanresult);
                 return;
             }
 
@@ -308,7 +308,7 @@ namespace SylaTra
             {
                 // On failure the flashing stops, the original HTML is shown again in place of the
                 // busy page, and the error goes to a message box and the title bar.
-                _starty = false;
+                _aiBusy = false;
                 _LoadHtmlIntoBrowser(_pkee.uid, _pkee.html);
                 var title = "Failed to get AI's attention, check your account and try again later";
                 MessageBox.Show(exc.Message, title);
@@ -317,7 +317,7 @@ namespace SylaTra
             }
             // On success the answer is merged into the stored HTML by ProcessResults and the page
             // is reloaded and scrolled to the top.
-            _starty = false;
+            _aiBusy = false;
             ProcessResults(_pkee, result);
             _LoadHtmlIntoBrowser(_pkee.uid, _pkee.html);
             _Scroll2Top();
@@ -375,16 +375,16 @@ namespace SylaTra
             return editedPrompt;
         }
         /// <summary>
-        /// Flashes the AI button every 500 ms by toggling its hover look until _starty is cleared.
+        /// Flashes the AI button every 500 ms by toggling its hover look until _aiBusy is cleared.
         /// </summary>
         private void _StartFlashIcon()
         {
             _flashtimer.Elapsed += async (sender, args) => {
                 // Elapsed runs off the UI thread, so all button changes go through the Dispatcher.
                 this.Dispatcher.Invoke(() => {
-                    // Once _starty is false the timer stops and, outside compose and reply, the AI
+                    // Once _aiBusy is false the timer stops and, outside compose and reply, the AI
                     // button is collapsed because the message is now processed.
-                    if (!_starty)
+                    if (!_aiBusy)
                     {
                         _flashtimer.Stop();
                         bool compose = _emailTop._compose;
@@ -396,15 +396,15 @@ namespace SylaTra
                     {
                         _emailTop.AIButton.Visibility = Visibility.Visible;
                     }
-                    if (_flashy)
+                    if (_alternateAIIcon)
                         _emailTop.ButtonMouseEnter(_emailTop.AIButton, null);
                     else
                         _emailTop.ButtonMouseLeave(_emailTop.AIButton, null);
-                    _flashy = !_flashy;
+                    _alternateAIIcon = !_alternateAIIcon;
                 });
             };
-            // _starty is set before the timer starts so the first tick keeps the button visible.
-            _starty = true;
+            // _aiBusy is set before the timer starts so the first tick keeps the button visible.
+            _aiBusy = true;
             _flashtimer.Start();
         }
 
@@ -445,9 +445,7 @@ namespace SylaTra
         /// </summary>
         private string _WriteBrowserFile(string uid, string html, string suffix)
         {
-            var htmlPath = HATHelper.CreateHtmlDocument(uid, html);
-
-            return htmlPath;
+            return HATHelper.CreateHtmlDocument(uid, html);
         }
         /// <summary>
         /// Writes the HTML to a file and navigates the browser to it; failures are logged and
@@ -458,7 +456,7 @@ namespace SylaTra
             try
             {
                 string fileNamePath = _WriteBrowserFile(uid, html, "html");
-                WV2Helper.Navigate2(_bowser, fileNamePath);
+                WV2Helper.Navigate2(_browser, fileNamePath);
             }
             catch (Exception exc)
             {
@@ -479,7 +477,7 @@ namespace SylaTra
                 }
             ";
 
-            WV2Helper.ExecuteScript(_bowser, script);
+            WV2Helper.ExecuteScript(_browser, script);
         }
 
         /// <summary>
@@ -639,7 +637,7 @@ namespace SylaTra
                 et.UpdateText(_pkee);
             }
             // Going back to the read-only page also clears _edit.
-            this._CreateReadonlyBrowserAsync();
+            this._CreateReadonlyBrowser();
             _emailTop.BookButton.Visibility = Visibility.Visible;
         }
         /// <summary>
@@ -661,7 +659,7 @@ namespace SylaTra
                 {
                     this._listParent.EmailNotSent(this);
                 }
-                this._CreateReadonlyBrowserAsync();
+                this._CreateReadonlyBrowser();
             }
             if (this._windowParent != null)
             {
@@ -737,10 +735,10 @@ namespace SylaTra
             bool bNew = reply == null;
             int original = 0;
             string sep = "<br><hr>";
-            var potext = "the free AI-powered email client";
+            var tagline = "the free AI-powered email client";
             // The footer text; the AI button looks for this "Powered by" markup to split a draft
             // into body and footer.
-            var powered = "Powered by <a href=\"https://RalriTro.com\">myezinbox</a> - " + potext;
+            var powered = "Powered by <a href=\"https://RalriTro.com\">myezinbox</a> - " + tagline;
             if (original != 0)
             {
                 sep = "<br>____________________________________________________________________________________________________<br>";
@@ -756,7 +754,7 @@ namespace SylaTra
             {
                 // When the original already carries the footer, either this exact markup or the
                 // link path together with the tag line, no second footer or separator is added.
-                if (reply?.html.IndexOf(powered) > -1 || reply?.html.IndexOf("RalriTro.com/SylaTraAI") > -1 && reply.html.IndexOf(potext) > -1)
+                if (reply?.html.IndexOf(powered) > -1 || reply?.html.IndexOf("RalriTro.com/SylaTraAI") > -1 && reply.html.IndexOf(tagline) > -1)
                 {
                     powered = string.Empty;
                     sep = string.Empty;
@@ -842,7 +840,7 @@ namespace SylaTra
                 // The 5 ms delay lets the call return before focus moves to the browser.
                 Application.Current.Dispatcher.Invoke(async () => {
                     await Task.Delay(5);
-                    _bowser.Focus();
+                    _browser.Focus();
                 });
             }
         }
@@ -871,17 +869,17 @@ namespace SylaTra
             if (_listParent != null)
             {
                 // Inside the list the editor takes the list's height minus the top bar's height.
-                double hite = _listParent.ActualHeight - _emailTop.ActualHeight;
-                WV2Helper.IncreaseHeight(_bowser, hite);
+                double targetHeight = _listParent.ActualHeight - _emailTop.ActualHeight;
+                WV2Helper.IncreaseHeight(_browser, targetHeight);
             }
             // Must be set before navigating, because the DOMContentLoaded handler checks it to
             // load the content into the editor.
             _edit = true;
-            if (_bowser == null) await this.SimpleCreateBowserAsync();
+            if (_browser == null) await this.SimpleCreateBrowserAsync();
             // In the compose window the editor takes the view's height minus the top bar's height.
             if (_windowParent != null)
-                _bowser.Height = ActualHeight - _emailTop.ActualHeight;
-            WV2Helper.Navigate2(_bowser, root);
+                _browser.Height = ActualHeight - _emailTop.ActualHeight;
+            WV2Helper.Navigate2(_browser, root);
 
             return;
         }
@@ -909,12 +907,12 @@ namespace SylaTra
             }
             if (editable > 0)
             {
-                var druid = "insertHtml('" + content + "');";
-                await _bowser.ExecuteScriptAsync(druid);
+                var script = "insertHtml('" + content + "');";
+                await _browser.ExecuteScriptAsync(script);
             }
             // The content is set through WV2Helper.SetContent, then focus moves to the browser
             // unless composing.
-            WV2Helper.SetContent(_bowser, content);
+            WV2Helper.SetContent(_browser, content);
             _Focus();
         }
 
@@ -951,7 +949,7 @@ namespace SylaTra
         /// back to the text view when there is no HTML, and clears _edit so DOMContentLoaded won't
         /// load the editor.
         /// </summary>
-        private void _CreateReadonlyBrowserAsync()
+        private void _CreateReadonlyBrowser()
         {
             try
             {
@@ -974,8 +972,8 @@ namespace SylaTra
                 // The browser navigates to the file prepared by HATHelper.Prepare4BrowserNavigate;
                 // the script after it runs against the page being shown at that moment.
                 var htmlPath = HATHelper.Prepare4BrowserNavigate(_pkee);
-                WV2Helper.Navigate2(_bowser, htmlPath);
-                WV2Helper.ExecuteScript(_bowser, "document.body.readability = true;");
+                WV2Helper.Navigate2(_browser, htmlPath);
+                WV2Helper.ExecuteScript(_browser, "document.body.readability = true;");
                 if (!_emailTop._compose)
                     _Focus();
             }
@@ -1047,7 +1045,7 @@ namespace SylaTra
 
             var htmlPath = HATHelper.CreateHtmlDocument(_pkee.uid, content, text);
 
-            WV2Helper.Navigate2(_bowser, htmlPath);
+            WV2Helper.Navigate2(_browser, htmlPath);
             _Focus();
         }
 
@@ -1061,7 +1059,7 @@ namespace SylaTra
                 string cmdSize = "document.body.scrollHeight.toString();";
                 // ExecuteScriptAsync returns JSON, so the number arrives in quotes that are
                 // removed before parsing.
-                string result = (await _bowser.CoreWebView2.ExecuteScriptAsync(cmdSize)).Replace("\"", "");
+                string result = (await _browser.CoreWebView2.ExecuteScriptAsync(cmdSize)).Replace("\"", "");
 
                 if (int.TryParse(result, out int offsetHeight))
                 {
@@ -1084,12 +1082,12 @@ namespace SylaTra
         private double _TargetMaxHeight()
         {
             var target = _listParent.ActualHeight + _listParent.Padding.Top + _listParent.Padding.Bottom + _listParent.Margin.Top + _listParent.Margin.Bottom + 5;
-            var pattarget = _emailTop.ActualHeight + _emailTop.Padding.Top + _emailTop.Padding.Bottom + _emailTop.Margin.Top + _emailTop.Margin.Bottom;
-            // For a list 600 high with no padding or margins and a top bar of 80, pants is 605 -
+            var topHeight = _emailTop.ActualHeight + _emailTop.Padding.Top + _emailTop.Padding.Bottom + _emailTop.Margin.Top + _emailTop.Margin.Bottom;
+            // For a list 600 high with no padding or margins and a top bar of 80, maxHeight is 605 -
             // 80 = 525.
-            var pants = target - pattarget;
+            var maxHeight = target - topHeight;
 
-            return pants;
+            return maxHeight;
         }
 
         /// <summary>
@@ -1107,7 +1105,7 @@ namespace SylaTra
                 {
                     // The timer runs off the UI thread; the browser script is run through the
                     // Dispatcher.
-                    var text = await _bowser.ExecuteScriptAsync("document.body.innerText");
+                    var text = await _browser.ExecuteScriptAsync("document.body.innerText");
                     if (!String.IsNullOrEmpty(text))
                     {
                         _pkee.text = HATHelper.CleanText(text); ;
@@ -1184,9 +1182,9 @@ namespace SylaTra
 
             // Any entry matching is enough to return true.
             var addresses = filter.Split(new [] { ',' });
-            foreach (var etch in addresses)
+            foreach (var entry in addresses)
             {
-                var parts = etch.Trim().Split(' ');
+                var parts = entry.Trim().Split(' ');
                 int start = 0;
                 foreach (var part in parts)
                 {
@@ -1217,7 +1215,7 @@ namespace SylaTra
                 await Dispatcher.Invoke(async () =>
                 {
                     string cmdSize = "document.body.scrollHeight.toString();";
-                    string result = (await _bowser.CoreWebView2.ExecuteScriptAsync(cmdSize)).Replace("\"", "");
+                    string result = (await _browser.CoreWebView2.ExecuteScriptAsync(cmdSize)).Replace("\"", "");
                     if (int.TryParse(result, out int offsetHeight))
                     {
                         // While the Cancel button is visible the row keeps its size and only the
@@ -1251,7 +1249,7 @@ namespace SylaTra
                         // when longer than 32 characters.
                         if (string.IsNullOrEmpty(_pkee.text))
                         {
-                            var text = await _bowser.ExecuteScriptAsync("document.body.innerText");
+                            var text = await _browser.ExecuteScriptAsync("document.body.innerText");
                             _pkee.text = text;
                             if (_pkee.text != null && _pkee.text.Length > 32)
                             {
@@ -1273,7 +1271,7 @@ namespace SylaTra
         /// </summary>
         public async Task ExpandOrCollapseViewAsync(bool expand)
         {
-            if (this._bowser == null) await this.CreateBowserAsync();
+            if (this._browser == null) await this.CreateBrowserAsync();
             if (expand)
             {
                 // The body is loaded from the database only when both HTML and text are empty.
@@ -1301,7 +1299,7 @@ namespace SylaTra
                 if (!_created)
                 {
                     _created = true;
-                    this._CreateReadonlyBrowserAsync();
+                    this._CreateReadonlyBrowser();
                 }
                 else
                     _listParent._scroll2Top(this);
@@ -1331,19 +1329,19 @@ namespace SylaTra
                 edgeBorder.BorderThickness = new Thickness(0, 0, 0, 0.2);
         }
 
-        private async Task SimpleCreateBowserAsync()
+        private async Task SimpleCreateBrowserAsync()
         {
-            await CreateBowserAsync();
+            await CreateBrowserAsync();
             return;
         }
 
         private async void  InjectCSSForScrolling()
         {
-            if (_bowser != null && _bowser.CoreWebView2 != null)
+            if (_browser != null && _browser.CoreWebView2 != null)
             {
                 var css = "body { overflow-x: auto; }";
-                var druid = "var style = document.createElement('style'); style.innerHTML = `" + css + "`; document.head.appendChild(style);";
-                await _bowser.CoreWebView2.ExecuteScriptAsync(druid);
+                var script = "var style = document.createElement('style'); style.innerHTML = `" + css + "`; document.head.appendChild(style);";
+                await _browser.CoreWebView2.ExecuteScriptAsync(script);
             }
         }
 
@@ -1351,24 +1349,24 @@ namespace SylaTra
         /// Creates the WebView2 inside edgeContainer with its data folder under the app's cache,
         /// then attaches the DOMContentLoaded handler that every later navigation goes through.
         /// </summary>
-        private async Task CreateBowserAsync()
+        private async Task CreateBrowserAsync()
         {
-            this._bowser = new Microsoft.Web.WebView2.Wpf.WebView2();
-            this._bowser.VerticalAlignment = VerticalAlignment.Stretch;
-            this._bowser.HorizontalAlignment = HorizontalAlignment.Stretch;
+            this._browser = new Microsoft.Web.WebView2.Wpf.WebView2();
+            this._browser.VerticalAlignment = VerticalAlignment.Stretch;
+            this._browser.HorizontalAlignment = HorizontalAlignment.Stretch;
 
-            this.edgeContainer.Children.Add(this._bowser);
+            this.edgeContainer.Children.Add(this._browser);
             // The WebView2 user data folder lives in a cache subfolder of Util.MyFolder().
-            var buser = Util.MyFolder() + "/cache";
-            var environment = await CoreWebView2Environment.CreateAsync(null, buser);
-            if (this._bowser != null)
-                await this._bowser.EnsureCoreWebView2Async(environment);
+            var cacheFolder = Util.MyFolder() + "/cache";
+            var environment = await CoreWebView2Environment.CreateAsync(null, cacheFolder);
+            if (this._browser != null)
+                await this._browser.EnsureCoreWebView2Async(environment);
             // The handler routes each finished page: in compose, reply or edit it loads the editor
             // content; otherwise, when the row is open, it sizes and scrolls the read-only page.
-            if (this._bowser != null)
+            if (this._browser != null)
             {
                 // setting focus in some kind of event that fires when done
-                this._bowser.CoreWebView2.DOMContentLoaded += (sender, args) =>
+                this._browser.CoreWebView2.DOMContentLoaded += (sender, args) =>
                 {
                     _emailTop.IsCancelButtonVisible();
                     if (_emailTop._compose || _emailTop._reply || _edit)
@@ -1400,10 +1398,8 @@ namespace SylaTra
         /// </summary>
         private async Task<string> GetEditorContentText()
         {
-            string promise = @"tinymce.activeEditor.getContent({ format: 'text' })";
-            var result = await _bowser.ExecuteScriptAsync(promise);
-
-            return result;
+            string script = @"tinymce.activeEditor.getContent({ format: 'text' })";
+            return await _browser.ExecuteScriptAsync(script);
         }
 
         /// <summary>
@@ -1411,8 +1407,7 @@ namespace SylaTra
         /// </summary>
         private async Task<string> GetEditorContentHtml()
         {
-            var content = await WV2Helper.GetTinyContent(_bowser, _pkee);
-            return content;
+            return await WV2Helper.GetTinyContent(_browser, _pkee);
         }
 
         /// <summary>

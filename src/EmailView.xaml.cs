@@ -33,7 +33,7 @@ namespace SylaTra
 
         public int row;
 
-        private bool _messageOnDocumentCompleted = false;
+        private bool _viewingText = false;
 
         internal PkeeMail _pkee;
 
@@ -123,7 +123,7 @@ namespace SylaTra
             var environment = await Microsoft.Web.WebView2.Core.CoreWebView2Environment.CreateAsync(null, userDataFolder);
             await _browser.EnsureCoreWebView2Async(environment);
         }
-        protected void EmailControlLoaded_does_nothing(object sender, RoutedEventArgs e)
+        protected void EmailControlLoaded(object sender, RoutedEventArgs e)
         {
         }
 
@@ -298,7 +298,7 @@ namespace SylaTra
             ProcessResults(_pkee, results);
             ReloadHtml(_pkee.uid, _pkee.html);
             
-            OneLook2The7Top();
+            _Scroll2Top();
         }
 
         private void _startAIProgress()
@@ -374,7 +374,7 @@ namespace SylaTra
             WV2Helper.Navigate2(_browser, content);
         }
 
-        private void OneLook2The7Top()
+        private void _Scroll2Top()
         {
             string script = @"
                 window.onload = function() {
@@ -530,7 +530,7 @@ namespace SylaTra
                 new EmailsTable().UpdateText(_pkee);
             }
 
-            ExtractionCompleteReload();
+            _CreateReadonlyBrowser();
             _emailTop.BookButton.Visibility = System.Windows.Visibility.Visible;
         }
 
@@ -551,7 +551,7 @@ namespace SylaTra
                 {
                     _listParent.EmailNotSent(this);
                 }
-                ExtractionCompleteReload();
+                _CreateReadonlyBrowser();
             }
             if (_windowParent != null)
             {
@@ -624,8 +624,8 @@ namespace SylaTra
 
 
             string sep = "<br><hr>";
-            string warp = "the free AI-powered email client";
-            string powered = "Powered by <a href=\"https://RalriTro.com\">myezinbox</a> - " + warp;
+            string tagline = "the free AI-powered email client";
+            string powered = "Powered by <a href=\"https://RalriTro.com\">myezinbox</a> - " + tagline;
             if (minus)
             {
                 sep = "<br>____________________________________________________________________________________________________<br>";
@@ -645,7 +645,7 @@ namespace SylaTra
                 // If the quoted mail already carries this client's footer, it is not added a
                 // second time and no separator is used.
                 if (reply.html.IndexOf(powered) > -1 ||
-                    (reply.html.IndexOf("RalriTro.com/SylaTraAI") > -1 && reply.html.IndexOf(warp) > -1))
+                    (reply.html.IndexOf("RalriTro.com/SylaTraAI") > -1 && reply.html.IndexOf(tagline) > -1))
                 {
                     powered = string.Empty;
                     sep = string.Empty;
@@ -768,10 +768,9 @@ namespace SylaTra
             content = Util.CleanHtmlStrict(content);
             // If the plain-text view was showing, the text is HTML-encoded and its line breaks
             // become <br>, so the edit starts from what the user saw.
-            if (_messageOnDocumentCompleted && _pkee.text != null && _pkee.text.Length > 0)
+            if (_viewingText && _pkee.text != null && _pkee.text.Length > 0)
             {
-                string content2 = content = System.Net.WebUtility.HtmlEncode(_pkee.text);
-                content = content2;
+                content = System.Net.WebUtility.HtmlEncode(_pkee.text);
 
                 content = content.Replace("\r\n", "<br>");
                 content = content.Replace("\n", "<br>");
@@ -831,7 +830,7 @@ namespace SylaTra
             _navigatingTo = HtmlTempFile(_pkee.uid, contentfinal, "html");
         }
 
-        private void ExtractionCompleteReload()
+        private void _CreateReadonlyBrowser()
         {
             _editMode = false;
 
@@ -884,13 +883,13 @@ namespace SylaTra
             OptimizeSizesSoon();
 
             FocusOnBrowsDoc();
-            _messageOnDocumentCompleted = true;
+            _viewingText = true;
         }
 
         private void BrowsDocToHtml()
         {
             ShowContent(_pkee.html, false);
-            _messageOnDocumentCompleted = false;
+            _viewingText = false;
         }
 
         private void ShowContent(string content, bool text = false)
@@ -948,11 +947,11 @@ namespace SylaTra
             #endregion
 
             #region _emailTop.ActualHeight + _emailTop.Padding.Top + _emailTop.Padding.Bottom + _emailTop.Margin.Top + _emailTop.Margin.Bottom
-            double emailtophehheight = _emailTop.ActualHeight +
+            double emailTopHeight = _emailTop.ActualHeight +
                 _emailTop.Padding.Top + _emailTop.Padding.Bottom +
                 _emailTop.Margin.Top + _emailTop.Margin.Bottom;
             #endregion
-            return (listheight - emailtophehheight);
+            return (listheight - emailTopHeight);
         }
         private void ExtractAndSaveText()
         {
@@ -1035,14 +1034,14 @@ namespace SylaTra
             {
                 return true;
             }
-            string[] wordNGrams = filter.Split(',');
+            string[] phrases = filter.Split(',');
 
-            foreach (string phrase in wordNGrams)
+            foreach (string phrase in phrases)
             {
 
-                string[] two4ones = phrase.Trim().Split(' ');
+                string[] words = phrase.Trim().Split(' ');
                 int index = 0;
-                foreach (string one in two4ones)
+                foreach (string one in words)
                 {
                     index = address.IndexOf(one, index, StringComparison.OrdinalIgnoreCase);
                     if (index == -1)
@@ -1124,7 +1123,7 @@ namespace SylaTra
         {
             if (_browser == null)
             {
-                await CreateBowserAsync();
+                await CreateBrowserAsync();
             }
 
             if (expand)
@@ -1155,7 +1154,7 @@ namespace SylaTra
                 if (!_viewLoaded)
                 {
                     _viewLoaded = true;
-                    ExtractionCompleteReload();
+                    _CreateReadonlyBrowser();
                 }
                 else
                 {
@@ -1195,7 +1194,7 @@ namespace SylaTra
 
         private async Task CreateWebBrowser()
         {
-            await CreateBowserAsync();
+            await CreateBrowserAsync();
         }
 
         private async void InjectCSSForScrolling()
@@ -1208,7 +1207,7 @@ namespace SylaTra
             }
         }
 
-        private async Task CreateBowserAsync()
+        private async Task CreateBrowserAsync()
         {
             _browser = new WebView2();
             _browser.VerticalAlignment = VerticalAlignment.Stretch;
@@ -1267,7 +1266,7 @@ namespace SylaTra
                 InjectCSSForScrolling();
             }
 
-            InvokeInjectCSSJS();
+            _SetFont();
         }
 
         private async Task<string> GetBrowserText()
@@ -1355,7 +1354,7 @@ namespace SylaTra
             _emailTop.SetFontSize(fontsize);
         }
 
-        private void InvokeInjectCSSJS()
+        private void _SetFont()
         {
             double fontsize = RegistrySettings.GetDoubleValue("fontsize");
             // Stored font sizes outside 8 to 22, including an unset 0, are ignored and the default

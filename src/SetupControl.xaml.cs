@@ -270,7 +270,7 @@ public partial class SetupControl : System.Windows.Controls.UserControl, Account
 		Navigate2("https://openrouter.ai");
 	}
 
-	protected void Navigate2Faces(object sender, RequestNavigateEventArgs e)
+	protected void OpenGooglePolicyLink(object sender, RequestNavigateEventArgs e)
 	{
 		Navigate2("https://developers.google.com/terms/api-services-user-data-policy");
 	}
@@ -601,9 +601,9 @@ public partial class SetupControl : System.Windows.Controls.UserControl, Account
 		Mouse.OverrideCursor = Cursors.Wait;
 		OpenAITestLabel.Visibility = Visibility.Visible;
 		OpenAITestLabel.Content = "One moment please...";
-		var signed = await _chat.AskQuestion(systemPrompt, prompt, false);
+		var answer = await _chat.AskQuestion(systemPrompt, prompt, false);
 		Mouse.OverrideCursor = Cursors.Arrow;
-		OpenAITestLabel.Content = signed;
+		OpenAITestLabel.Content = answer;
 	}
 
 	/// <summary>
@@ -618,9 +618,9 @@ public partial class SetupControl : System.Windows.Controls.UserControl, Account
 		_chat ??= new OpenAI();
 		JanAITestLabel.Visibility = Visibility.Visible;
 		JanAITestLabel.Content = "One moment please...";
-		var signed = await _chat.AskQuestion(systemPrompt, prompt, false);
+		var answer = await _chat.AskQuestion(systemPrompt, prompt, false);
 		Mouse.OverrideCursor = Cursors.Arrow;
-		JanAITestLabel.Content = signed;
+		JanAITestLabel.Content = answer;
 	}
 
 	/// <summary>
@@ -690,14 +690,14 @@ public partial class SetupControl : System.Windows.Controls.UserControl, Account
 		}
 
 		int initialFontSizeDefault = 12;
-		bool doDouble = initialFontSize > initialFontSizeDefault;
+		bool larger = initialFontSize > initialFontSizeDefault;
 
 		if (initialFontSize > initialFontSizeDefault )
 		{
 			SetFontSize(initialFontSize, true, false);
 		}
 
-		if (!doDouble)
+		if (!larger)
 		{
 			SetFontSize(initialFontSize, false, false);
 		}
@@ -778,9 +778,7 @@ public partial class SetupControl : System.Windows.Controls.UserControl, Account
 	/// </summary>
 	public static string? LoadSelectedColor()
 	{
-		var savedcolor = RegistrySettings.GetStringValue("backcolor");
-
-	   return savedcolor;
+		return RegistrySettings.GetStringValue("backcolor");
 	}
 
 	/// <summary>
