@@ -15,7 +15,7 @@ namespace SylaTra
 	{
 		private string _currentPrompt;
 		private bool _result;
-		private bool _grammerly;
+		private bool _grammar;
 
 		public event Action<bool, string> Closed;
 
@@ -28,7 +28,7 @@ namespace SylaTra
 
 			if (!read)
 			{
-				_grammerly = true;
+				_grammar = true;
 
 				prom = OpenAI.GrammarPrompt;
 				cur = RegistrySettings.GetStringValue("grammerly.prompt");
@@ -50,7 +50,7 @@ namespace SylaTra
 			// constructor treats an empty value as unset.
 			_currentPrompt = PromptTextBox.Text;
 			//Save it
-			if (_grammerly)
+			if (_grammar)
 				RegistrySettings.SetValue("grammerly.prompt", _currentPrompt);
 			else
 				RegistrySettings.SetValue("read.prompt", _currentPrompt);
@@ -70,7 +70,7 @@ namespace SylaTra
 		private void RestoreDefault_Click(object sender, RoutedEventArgs e)
 		{
 			// Only updates the box and field, and nothing is saved until Apply.
-			_currentPrompt = _grammerly ? OpenAI.GrammarPrompt : OpenAI.ReadPrompt;
+			_currentPrompt = _grammar ? OpenAI.GrammarPrompt : OpenAI.ReadPrompt;
 			PromptTextBox.Text = _currentPrompt;
 		}
 

@@ -44,7 +44,7 @@ namespace SylaTra.Tests
         }
 
         [Fact]
-        public async Task FixCrappyEmailSendsThePromptAndReturnsTheCleanedRewrite()
+        public async Task FixEmailSendsThePromptAndReturnsTheCleanedRewrite()
         {
             string draft = "<p>hi bob i cant come tomorow</p>";
 
