@@ -33,17 +33,17 @@ namespace SylaTra
 
 		internal static PkeeMail Translate(string address, MimeMessage message, List<string> attaches, bool spam = false)
 		{
-			PkeeMail mendel = new PkeeMail();
-			mendel.uid = message.MessageId;
-			mendel.received_by = address;
-			mendel.attachments = attaches;
-			mendel.subject = message.Subject;
+			PkeeMail mail = new PkeeMail();
+			mail.uid = message.MessageId;
+			mail.received_by = address;
+			mail.attachments = attaches;
+			mail.subject = message.Subject;
 
 			// A subject gets two trailing spaces; a missing one becomes empty, as YouGotMail reads it.
-			if (mendel.subject != null)
-				mendel.subject += "  ";
+			if (mail.subject != null)
+				mail.subject += "  ";
 			else
-				mendel.subject = string.Empty;
+				mail.subject = string.Empty;
 
 			foreach (InternetAddress i in message.From)
 			{
@@ -52,9 +52,9 @@ namespace SylaTra
 					string ads = m.Address;
 					string fm = m.Name;
 					if (fm != null && fm.Length > 0)
-						mendel.from = fm + "<" + ads + ">";
+						mail.from = fm + "<" + ads + ">";
 					else
-						mendel.from = ads;
+						mail.from = ads;
 				}
 			}
 
@@ -65,36 +65,36 @@ namespace SylaTra
 					string ads = m.Address;
 
 					string to = m.Name;
-					if (mendel.to.Length > 0)
-						mendel.to += ",";
+					if (mail.to.Length > 0)
+						mail.to += ",";
 					if (to != null && to.Length > 0)
-						mendel.to += to + "<" + ads + ">";
+						mail.to += to + "<" + ads + ">";
 					else
-						mendel.to += ads;
+						mail.to += ads;
 				}
 			}
 
-			mendel.date = message.Date.LocalDateTime;
+			mail.date = message.Date.LocalDateTime;
 
 			// text stays empty when the message has no text part.
 			if (!string.IsNullOrEmpty(message.TextBody))
 			{
-				mendel.text = HATHelper.CleanText(message.TextBody);
+				mail.text = HATHelper.CleanText(message.TextBody);
 			}
 
 			// In spam mode the original markup is dropped: text comes from the HTML body, and html
 			// is generated from that text.
 			if (spam)
 			{
-				mendel.text = HATHelper.Html2Text(message.HtmlBody);
-				mendel.html = Util.Text2Html(mendel.text);
+				mail.text = HATHelper.Html2Text(message.HtmlBody);
+				mail.html = Util.Text2Html(mail.text);
 			}
 			else
 			{
-				mendel.html = message.HtmlBody;
+				mail.html = message.HtmlBody;
 			}
 
-			return mendel;
+			return mail;
 		}
 
 		private static string CleanGmail(string data)
