@@ -286,7 +286,7 @@ namespace SylaTra
             tt.folder = this.GetString("folder", row);
             if (row.ContainsKey("attachments") && row["attachments"].GetType() != typeof(DBNull))
             {
-                tt.attachments = this.getFkingList(row, "attachments");
+                tt.attachments = this.GetListValue(row, "attachments");
             }
             tt.subject = this.GetString("subject", row);
             return tt;
@@ -297,7 +297,7 @@ namespace SylaTra
             // A missing or NULL column yields an empty string.
             if (row.ContainsKey(field) && row[field].GetType() != typeof(DBNull) )
             {
-                return this.getFkingString(row, field);
+                return this.GetStringValue(row, field);
             }
             return string.Empty;
         }

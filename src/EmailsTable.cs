@@ -329,7 +329,7 @@ namespace SylaTra
 
             if (row.ContainsKey("attachments") && row["attachments"]!.GetType() != typeof(DBNull))
             {
-                pkee.attachments = getFkingList(row, "attachments");
+                pkee.attachments = GetListValue(row, "attachments");
             }
             pkee.subject = Fill("subject", row);
             return pkee;
@@ -341,7 +341,7 @@ namespace SylaTra
         private string Fill(string field, Hashtable row)
         {
             if (row.ContainsKey(field) && row[field]!.GetType() != typeof(DBNull))
-                return getFkingString(row, field);
+                return GetStringValue(row, field);
             return string.Empty;
         }
 

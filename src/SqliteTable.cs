@@ -128,7 +128,7 @@ namespace SylaTra
       database_ = null;
     }
 
-    protected string getFkingString(Hashtable hash, string name)
+    protected string GetStringValue(Hashtable hash, string name)
     {
       if (hash == null || hash.Count == 0) { return string.Empty; }
       // DBNull and missing keys both map to an empty string; a non-string value throws an
@@ -140,7 +140,7 @@ namespace SylaTra
       return string.Empty;
     }
 
-    protected List<string> getFkingList(Hashtable hash, string name)
+    protected List<string> GetListValue(Hashtable hash, string name)
     {
       List<string> fuck = new List<string>();
       if (hash == null || hash.Count == 0 || hash[name] == null || hash[name].GetType() == typeof(System.DBNull)) { return fuck; }
