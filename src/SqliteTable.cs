@@ -142,16 +142,16 @@ namespace SylaTra
 
     protected List<string> GetListValue(Hashtable hash, string name)
     {
-      List<string> fuck = new List<string>();
-      if (hash == null || hash.Count == 0 || hash[name] == null || hash[name].GetType() == typeof(System.DBNull)) { return fuck; }
+      List<string> list = new List<string>();
+      if (hash == null || hash.Count == 0 || hash[name] == null || hash[name].GetType() == typeof(System.DBNull)) { return list; }
       // The stored value is split on commas with no trimming, so "a, b" gives "a" and " b", and an
       // empty string gives one empty entry.
       string[] split = hash[name].ToString().Split(",");
       foreach (string str in split)
       {
-        fuck.Add(str);
+        list.Add(str);
       }
-      return fuck;
+      return list;
     }
 
     //Testing
