@@ -255,41 +255,41 @@ namespace SylaTra
 
         private List<PkeeMail> HashList2Pkee(List<Hashtable> rows)
         {
-            List<PkeeMail> tt = new List<PkeeMail>();
+            List<PkeeMail> list = new List<PkeeMail>();
             for (int i = 0; i < rows.Count; i++)
             {
-                tt.Add(this.hash2Pkee(rows[i]));
+                list.Add(this.hash2Pkee(rows[i]));
             }
-            return tt;
+            return list;
         }
 
         private PkeeMail hash2Pkee(Hashtable row)
         {
-            PkeeMail tt = new PkeeMail();
+            PkeeMail pkee = new PkeeMail();
 
-            tt.rowid = Util.GetInt(row["rowid"], 0);
-            tt.uid = this.GetString("uid", row);
-            tt.to = this.GetString("to", row);
-            tt.from = this.GetString("from", row);
-            tt.received_by = this.GetString("received_by", row);
-            tt.read = Util.GetBool(row["read"]);
+            pkee.rowid = Util.GetInt(row["rowid"], 0);
+            pkee.uid = this.GetString("uid", row);
+            pkee.to = this.GetString("to", row);
+            pkee.from = this.GetString("from", row);
+            pkee.received_by = this.GetString("received_by", row);
+            pkee.read = Util.GetBool(row["read"]);
             object val = row["date"];
-            tt.date = Util.unix2DateTime(Util.GetInt(val, 0));
+            pkee.date = Util.unix2DateTime(Util.GetInt(val, 0));
             // ai and attachments can be NULL in older rows. Their defaults are then kept.
             if (row.ContainsKey("ai") && row["ai"].GetType() != typeof(DBNull))
             {
-                tt.ai = Util.GetBool(row["ai"]);
+                pkee.ai = Util.GetBool(row["ai"]);
             }
-            tt.cc = this.GetString("cc", row);
-            tt.text = this.GetString("text", row);
-            tt.html = this.GetString("html", row);
-            tt.folder = this.GetString("folder", row);
+            pkee.cc = this.GetString("cc", row);
+            pkee.text = this.GetString("text", row);
+            pkee.html = this.GetString("html", row);
+            pkee.folder = this.GetString("folder", row);
             if (row.ContainsKey("attachments") && row["attachments"].GetType() != typeof(DBNull))
             {
-                tt.attachments = this.GetListValue(row, "attachments");
+                pkee.attachments = this.GetListValue(row, "attachments");
             }
-            tt.subject = this.GetString("subject", row);
-            return tt;
+            pkee.subject = this.GetString("subject", row);
+            return pkee;
         }
 
         private string GetString(string field, Hashtable row)
