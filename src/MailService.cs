@@ -181,14 +181,14 @@ namespace SylaTra
             var esp = Server( email );
             if( esp == null ) return;
 
-            var npis = RegistrySettings.GetStringValue( email + ".imap" );
-            Logger.Instance.Info("imap " + email + " " + npis );
+            var savedImap = RegistrySettings.GetStringValue( email + ".imap" );
+            Logger.Instance.Info("imap " + email + " " + savedImap );
             // The saved host and port override the provider entry. esp is the shared list object,
             // so this change stays in memory for every later call with the same domain and is
             // written out by the next save.
-            if( !string.IsNullOrEmpty( npis ) )
+            if( !string.IsNullOrEmpty( savedImap ) )
             {
-                var tokens = npis.Split(',');
+                var tokens = savedImap.Split(',');
                 Logger.Instance.Info(email + " tokens[1] " + tokens[ 1 ]);
                 esp.imap = tokens[ 0 ];
                 esp.imap_port = Util.GetInt(tokens[ 1 ], esp.imap_port);
