@@ -371,8 +371,8 @@ namespace SylaTra
                 return true;
             }
 
-            var did = pkee.from.Split( '@' );
-            var esp = _providers.Find( e => e.suffix == did[ 1 ] );
+            var tokens = pkee.from.Split( '@' );
+            var esp = _providers.Find( e => e.suffix == tokens[ 1 ] );
             if( esp == null )
             {
                 MainWindow.Instance.Warn( "Failed to find SMTP settings for " + pkee.from + ", cannot access email server", "Warning" );
@@ -553,8 +553,8 @@ namespace SylaTra
 
             var name = RegistrySettings.GetStringValue( from + ".name" );
 
-            var did = from.Split( '@' );
-            var esp = _providers.Find( e => e.suffix == did[ 1 ] );
+            var tokens = from.Split( '@' );
+            var esp = _providers.Find( e => e.suffix == tokens[ 1 ] );
 
             using( var client = new SmtpClient() )
             {
