@@ -478,16 +478,16 @@ namespace SylaTra
                     try
                     {
                         var fileName = Path.GetFileName( attachment.ContentDisposition?.FileName );
-                        var empty = DownloadPath( string.IsNullOrEmpty( fileName ) ? "attached-message.eml" : fileName );
+                        var filePath = DownloadPath( string.IsNullOrEmpty( fileName ) ? "attached-message.eml" : fileName );
                         var rfc822 = (MessagePart)attachment;
                         // With no file name the message goes to 'attached-message.eml' in
                         // Downloads (or the next free name), the path DownloadPath gives, and the
                         // returned list receives the name it was saved under.
-                        using( var stream = File.Create( empty ) )
+                        using( var stream = File.Create( filePath ) )
                         {
                             rfc822.Message.WriteTo( stream );
                         }
-                        files.Add( Path.GetFileName( empty ) );
+                        files.Add( Path.GetFileName( filePath ) );
                     }
                     catch( Exception ex )
                     {
