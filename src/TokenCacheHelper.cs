@@ -29,15 +29,15 @@ namespace SylaTra
 		/// </summary>
 		internal static void Delete(string email)
 		{
-			string folder = "imap";
+			string scope = "imap";
 
-			CacheFilePath = $"{Util.MyFolder()}/{email}.{folder}.token";
+			CacheFilePath = $"{Util.MyFolder()}/{email}.{scope}.token";
 
 			if (File.Exists(CacheFilePath)) File.Delete(CacheFilePath);
 
-			folder = "smtp";
+			scope = "smtp";
 
-			CacheFilePath = $"{Util.MyFolder()}/{email}.{folder}.token";
+			CacheFilePath = $"{Util.MyFolder()}/{email}.{scope}.token";
 
 			if (File.Exists(CacheFilePath)) File.Delete(CacheFilePath);
 		}
