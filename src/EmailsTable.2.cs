@@ -240,7 +240,7 @@ namespace SylaTra
         {
             string sql = "Select rowid,* From Emails Where rowid > @p0 And received_by = @p1 And folder = @p2 Order By date desc";
             // A null lastrowid becomes -1, which returns every matching row.
-            long rid = !lastrowid.HasValue ? -1: (long)lastrowid.Value;
+            long rid = !lastrowid.HasValue ? -1: lastrowid.Value;
             var rows = this.Select(sql, new object[] { rid, received_by, folder });
             return this.HashList2Pkee(rows);
         }
