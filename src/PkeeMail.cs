@@ -50,9 +50,9 @@ namespace SylaTra
 				if (i is MailboxAddress m)
 				{
 					string ads = m.Address;
-					string fm = m.Name;
-					if (fm != null && fm.Length > 0)
-						mail.from = fm + "<" + ads + ">";
+					string name = m.Name;
+					if (name != null && name.Length > 0)
+						mail.from = name + "<" + ads + ">";
 					else
 						mail.from = ads;
 				}
@@ -64,11 +64,11 @@ namespace SylaTra
 				{
 					string ads = m.Address;
 
-					string to = m.Name;
+					string name = m.Name;
 					if (mail.to.Length > 0)
 						mail.to += ",";
-					if (to != null && to.Length > 0)
-						mail.to += to + "<" + ads + ">";
+					if (name != null && name.Length > 0)
+						mail.to += name + "<" + ads + ">";
 					else
 						mail.to += ads;
 				}
