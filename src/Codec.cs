@@ -101,13 +101,13 @@ namespace SylaTra
                     return null;
                 }
                 success = true;
-                var encode = System.Text.Encoding.UTF8.GetString(decrypt);
-                var index = encode.IndexOf(_Delimiter);
+                var text = System.Text.Encoding.UTF8.GetString(decrypt);
+                var index = text.IndexOf(_Delimiter);
                 // Only the text before the first delimiter is returned. An empty original string
                 // puts the delimiter at index 0, so it is reported as a failure.
                 if (index > 0)
                 {
-                    return encode.Substring(0, index);
+                    return text.Substring(0, index);
                 }
                 success = false;
                 return null;
