@@ -114,8 +114,8 @@ namespace SylaTra
             string uuid = pk.uid + "." + pk.received_by;
             lock (_emailLock)
             {
-                List<Hashtable> ii = this.Select("Select rowid From Emails Where uid = @p0", new object[] { uuid });
-                if (ii.Count > 0)
+                List<Hashtable> rows = this.Select("Select rowid From Emails Where uid = @p0", new object[] { uuid });
+                if (rows.Count > 0)
                 {
                     return false;
                 }
