@@ -57,11 +57,11 @@ namespace SylaTra {
                     }
                 }
             }
-            object al = RegistrySettings.LastRead(email.received_by);
-            if (al != null) {
+            object lastRead = RegistrySettings.LastRead(email.received_by);
+            if (lastRead != null) {
                 DateTimeOffset dateTimeOffset = new DateTimeOffset(email.date);
                 long received = dateTimeOffset.ToUnixTimeSeconds();
-                long last = Util.GetLong(al);
+                long last = Util.GetLong(lastRead);
             }
             email.html = HATHelper.CleanHtml(Util.QuickCleanHtml(email.html));
             email.subject = HATHelper.CleanText(email.subject);
