@@ -173,7 +173,7 @@ namespace SylaTra
             else if (do_encryption)
             {
                 // append our key for future messages
-                _pkee.html = _pkee.html.Replace("the free AI-powered email client", $"{"the free AI-powered email client"}. {"My Pub Key"}:{key};{_pkee.from};");
+                _pkee.html = _pkee.html.Replace("the free AI-powered email client", $"{Language.FreeAIPoweredEmail}. {Language.MyPubKey}:{key};{_pkee.from};");
             }
             return _pkee;
         }

@@ -140,7 +140,7 @@ namespace SylaTra {
         } else if (_pkee.html != null) {
             // append a key we play nice later
             _pkee.html = _pkee.html.Replace("the free AI-powered email client"
-                , $"the free AI-powered email client. {"My Pub Key"}:{myPublicKey};{_pkee.from};");
+                , $"the free AI-powered email client. {Language.MyPubKey}:{myPublicKey};{_pkee.from};");
         }
         return _pkee;
         }
