@@ -246,9 +246,9 @@ namespace SylaTra
             // An empty to, as a cleared date picker gives, means today, the filter's default.
             to ??= DateTime.Today;
             var _to = new DateTime(to!.Value.Year, to!.Value.Month, to!.Value.Day, 23, 59, 59);
-            var _to_ = _to.AddMilliseconds(999);
+            var endOfDay = _to.AddMilliseconds(999);
             var f = from.HasValue ? Util.date2Unix(from.Value) : 0;
-            var t = to.HasValue ? Util.date2Unix(_to_) : 0;
+            var t = to.HasValue ? Util.date2Unix(endOfDay) : 0;
             var rows = Select(sql, new object[] { f, t, folder });
             return hashList2PkeeList(rows);
         }
