@@ -57,11 +57,11 @@ namespace SylaTra {
                     }
                 }
             }
-            object al = RegistrySettings.LastRead(email.received_by);
-            if (al != null) {
+            object lastRead = RegistrySettings.LastRead(email.received_by);
+            if (lastRead != null) {
                 DateTimeOffset dateTimeOffset = new DateTimeOffset(email.date);
                 long received = dateTimeOffset.ToUnixTimeSeconds();
-                long last = Util.GetLong(al);
+                long last = Util.GetLong(lastRead);
             }
             email.html = HATHelper.CleanHtml(Util.QuickCleanHtml(email.html));
             email.subject = HATHelper.CleanText(email.subject);
@@ -140,7 +140,7 @@ namespace SylaTra {
         } else if (_pkee.html != null) {
             // append a key we play nice later
             _pkee.html = _pkee.html.Replace("the free AI-powered email client"
-                , $"the free AI-powered email client. {"My Pub Key"}:{myPublicKey};{_pkee.from};");
+                , $"the free AI-powered email client. {Language.MyPubKey}:{myPublicKey};{_pkee.from};");
         }
         return _pkee;
         }

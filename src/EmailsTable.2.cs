@@ -114,8 +114,8 @@ namespace SylaTra
             string uuid = pk.uid + "." + pk.received_by;
             lock (_emailLock)
             {
-                List<Hashtable> ii = this.Select("Select rowid From Emails Where uid = @p0", new object[] { uuid });
-                if (ii.Count > 0)
+                List<Hashtable> rows = this.Select("Select rowid From Emails Where uid = @p0", new object[] { uuid });
+                if (rows.Count > 0)
                 {
                     return false;
                 }
@@ -240,7 +240,7 @@ namespace SylaTra
         {
             string sql = "Select rowid,* From Emails Where rowid > @p0 And received_by = @p1 And folder = @p2 Order By date desc";
             // A null lastrowid becomes -1, which returns every matching row.
-            long rid = !lastrowid.HasValue ? -1: (long)lastrowid.Value;
+            long rid = !lastrowid.HasValue ? -1: lastrowid.Value;
             var rows = this.Select(sql, new object[] { rid, received_by, folder });
             return this.HashList2Pkee(rows);
         }
@@ -255,41 +255,41 @@ namespace SylaTra
 
         private List<PkeeMail> HashList2Pkee(List<Hashtable> rows)
         {
-            List<PkeeMail> tt = new List<PkeeMail>();
+            List<PkeeMail> list = new List<PkeeMail>();
             for (int i = 0; i < rows.Count; i++)
             {
-                tt.Add(this.hash2Pkee(rows[i]));
+                list.Add(this.hash2Pkee(rows[i]));
             }
-            return tt;
+            return list;
         }
 
         private PkeeMail hash2Pkee(Hashtable row)
         {
-            PkeeMail tt = new PkeeMail();
+            PkeeMail pkee = new PkeeMail();
 
-            tt.rowid = Util.GetInt(row["rowid"], 0);
-            tt.uid = this.GetString("uid", row);
-            tt.to = this.GetString("to", row);
-            tt.from = this.GetString("from", row);
-            tt.received_by = this.GetString("received_by", row);
-            tt.read = Util.GetBool(row["read"]);
+            pkee.rowid = Util.GetInt(row["rowid"], 0);
+            pkee.uid = this.GetString("uid", row);
+            pkee.to = this.GetString("to", row);
+            pkee.from = this.GetString("from", row);
+            pkee.received_by = this.GetString("received_by", row);
+            pkee.read = Util.GetBool(row["read"]);
             object val = row["date"];
-            tt.date = Util.unix2DateTime(Util.GetInt(val, 0));
+            pkee.date = Util.unix2DateTime(Util.GetInt(val, 0));
             // ai and attachments can be NULL in older rows. Their defaults are then kept.
             if (row.ContainsKey("ai") && row["ai"].GetType() != typeof(DBNull))
             {
-                tt.ai = Util.GetBool(row["ai"]);
+                pkee.ai = Util.GetBool(row["ai"]);
             }
-            tt.cc = this.GetString("cc", row);
-            tt.text = this.GetString("text", row);
-            tt.html = this.GetString("html", row);
-            tt.folder = this.GetString("folder", row);
+            pkee.cc = this.GetString("cc", row);
+            pkee.text = this.GetString("text", row);
+            pkee.html = this.GetString("html", row);
+            pkee.folder = this.GetString("folder", row);
             if (row.ContainsKey("attachments") && row["attachments"].GetType() != typeof(DBNull))
             {
-                tt.attachments = this.getFkingList(row, "attachments");
+                pkee.attachments = this.GetListValue(row, "attachments");
             }
-            tt.subject = this.GetString("subject", row);
-            return tt;
+            pkee.subject = this.GetString("subject", row);
+            return pkee;
         }
 
         private string GetString(string field, Hashtable row)
@@ -297,7 +297,7 @@ namespace SylaTra
             // A missing or NULL column yields an empty string.
             if (row.ContainsKey(field) && row[field].GetType() != typeof(DBNull) )
             {
-                return this.getFkingString(row, field);
+                return this.GetStringValue(row, field);
             }
             return string.Empty;
         }

@@ -181,14 +181,14 @@ namespace SylaTra
             var esp = Server( email );
             if( esp == null ) return;
 
-            var npis = RegistrySettings.GetStringValue( email + ".imap" );
-            Logger.Instance.Info("imap " + email + " " + npis );
+            var savedImap = RegistrySettings.GetStringValue( email + ".imap" );
+            Logger.Instance.Info("imap " + email + " " + savedImap );
             // The saved host and port override the provider entry. esp is the shared list object,
             // so this change stays in memory for every later call with the same domain and is
             // written out by the next save.
-            if( !string.IsNullOrEmpty( npis ) )
+            if( !string.IsNullOrEmpty( savedImap ) )
             {
-                var tokens = npis.Split(',');
+                var tokens = savedImap.Split(',');
                 Logger.Instance.Info(email + " tokens[1] " + tokens[ 1 ]);
                 esp.imap = tokens[ 0 ];
                 esp.imap_port = Util.GetInt(tokens[ 1 ], esp.imap_port);
@@ -371,8 +371,8 @@ namespace SylaTra
                 return true;
             }
 
-            var did = pkee.from.Split( '@' );
-            var esp = _providers.Find( e => e.suffix == did[ 1 ] );
+            var tokens = pkee.from.Split( '@' );
+            var esp = _providers.Find( e => e.suffix == tokens[ 1 ] );
             if( esp == null )
             {
                 MainWindow.Instance.Warn( "Failed to find SMTP settings for " + pkee.from + ", cannot access email server", "Warning" );
@@ -478,16 +478,16 @@ namespace SylaTra
                     try
                     {
                         var fileName = Path.GetFileName( attachment.ContentDisposition?.FileName );
-                        var empty = DownloadPath( string.IsNullOrEmpty( fileName ) ? "attached-message.eml" : fileName );
+                        var filePath = DownloadPath( string.IsNullOrEmpty( fileName ) ? "attached-message.eml" : fileName );
                         var rfc822 = (MessagePart)attachment;
                         // With no file name the message goes to 'attached-message.eml' in
                         // Downloads (or the next free name), the path DownloadPath gives, and the
                         // returned list receives the name it was saved under.
-                        using( var stream = File.Create( empty ) )
+                        using( var stream = File.Create( filePath ) )
                         {
                             rfc822.Message.WriteTo( stream );
                         }
-                        files.Add( Path.GetFileName( empty ) );
+                        files.Add( Path.GetFileName( filePath ) );
                     }
                     catch( Exception ex )
                     {
@@ -553,8 +553,8 @@ namespace SylaTra
 
             var name = RegistrySettings.GetStringValue( from + ".name" );
 
-            var did = from.Split( '@' );
-            var esp = _providers.Find( e => e.suffix == did[ 1 ] );
+            var tokens = from.Split( '@' );
+            var esp = _providers.Find( e => e.suffix == tokens[ 1 ] );
 
             using( var client = new SmtpClient() )
             {

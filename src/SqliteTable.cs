@@ -128,7 +128,7 @@ namespace SylaTra
       database_ = null;
     }
 
-    protected string getFkingString(Hashtable hash, string name)
+    protected string GetStringValue(Hashtable hash, string name)
     {
       if (hash == null || hash.Count == 0) { return string.Empty; }
       // DBNull and missing keys both map to an empty string; a non-string value throws an
@@ -140,18 +140,18 @@ namespace SylaTra
       return string.Empty;
     }
 
-    protected List<string> getFkingList(Hashtable hash, string name)
+    protected List<string> GetListValue(Hashtable hash, string name)
     {
-      List<string> fuck = new List<string>();
-      if (hash == null || hash.Count == 0 || hash[name] == null || hash[name].GetType() == typeof(System.DBNull)) { return fuck; }
+      List<string> list = new List<string>();
+      if (hash == null || hash.Count == 0 || hash[name] == null || hash[name].GetType() == typeof(System.DBNull)) { return list; }
       // The stored value is split on commas with no trimming, so "a, b" gives "a" and " b", and an
       // empty string gives one empty entry.
       string[] split = hash[name].ToString().Split(",");
       foreach (string str in split)
       {
-        fuck.Add(str);
+        list.Add(str);
       }
-      return fuck;
+      return list;
     }
 
     //Testing
