@@ -269,7 +269,7 @@ namespace SylaTra
 
         private void TrimSubjectSoon()
         {
-            var clz = new SubjectTrimmer(this);
+            var trimmer = new SubjectTrimmer(this);
             // The padding goes into the subject box now and is trimmed off about 100 ms later by
             // SubjectTrimmer, so the first layout pass sees the padded text and the user ends up
             // with the plain subject.
@@ -277,9 +277,9 @@ namespace SylaTra
             _tbSubject.Text += subject;
             // System.Timers.Timer raises Elapsed on a thread-pool thread, not the UI thread, so
             // the trim in OnTimedEvent has to go through the Dispatcher.
-            clz.timer = new Timer(100.0);
-            clz.timer.Elapsed += new ElapsedEventHandler(clz.OnTimedEvent);
-            clz.timer.Start();
+            trimmer.timer = new Timer(100.0);
+            trimmer.timer.Elapsed += new ElapsedEventHandler(trimmer.OnTimedEvent);
+            trimmer.timer.Start();
         }
 
         private string[] SplitAddresses(string content)
