@@ -393,29 +393,29 @@ namespace SylaTra
           }
         }
        
-        SQLiteDataReader readdr = selectCmd.ExecuteReader();
+        SQLiteDataReader reader = selectCmd.ExecuteReader();
 
 
 
-        while (readdr.Read())
+        while (reader.Read())
         {
-          object[] row = new object[readdr.FieldCount];
-          if (columnNames_ == null && readdr.FieldCount > 0)
+          object[] row = new object[reader.FieldCount];
+          if (columnNames_ == null && reader.FieldCount > 0)
           {
-            columnNames_ = new string[readdr.FieldCount];
-            for (int i = 0; i < readdr.FieldCount; i++)
+            columnNames_ = new string[reader.FieldCount];
+            for (int i = 0; i < reader.FieldCount; i++)
             {
-              columnNames_[i] = readdr.GetName(i);
+              columnNames_[i] = reader.GetName(i);
             }
 
           }
           Hashtable hashy = new Hashtable();
-          for (int i = 0; i < readdr.FieldCount; i++)
+          for (int i = 0; i < reader.FieldCount; i++)
           {
-            row[i] = readdr.GetValue(i);
+            row[i] = reader.GetValue(i);
             // Hashtable.Add throws on a repeated key, so a result with two columns of the same
             // name ends in the catch and returns only the rows read so far.
-            hashy.Add(readdr.GetName(i), readdr.GetValue(i));
+            hashy.Add(reader.GetName(i), reader.GetValue(i));
           }
           // Every row is returned, including ones with a DBNull first column; the empty-row filter
           // only affects the local list.
@@ -464,25 +464,25 @@ namespace SylaTra
 
         SQLiteCommand selectCmd = new SQLiteCommand(@database_);
         selectCmd.CommandText = sql;
-        SQLiteDataReader readdr = selectCmd.ExecuteReader();
+        SQLiteDataReader reader = selectCmd.ExecuteReader();
 
 
-        while (readdr.Read())
+        while (reader.Read())
         {
-          object[] row = new object[readdr.FieldCount];
-          if (columnNames_ == null && readdr.FieldCount > 0)
+          object[] row = new object[reader.FieldCount];
+          if (columnNames_ == null && reader.FieldCount > 0)
           {
-            columnNames_ = new string[readdr.FieldCount];
-            for (int i = 0; i < readdr.FieldCount; i++)
+            columnNames_ = new string[reader.FieldCount];
+            for (int i = 0; i < reader.FieldCount; i++)
             {
-              columnNames_[i] = readdr.GetName(i);
+              columnNames_[i] = reader.GetName(i);
             }
 
           }
 
-          for (int i = 0; i < readdr.FieldCount; i++)
+          for (int i = 0; i < reader.FieldCount; i++)
           {
-            row[i] = readdr.GetValue(i);
+            row[i] = reader.GetValue(i);
           }
           if (!IsEmptyRow(row))
           {
